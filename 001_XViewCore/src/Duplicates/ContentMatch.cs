@@ -1,0 +1,62 @@
+using System.Buffers;
+
+namespace XView.Core.Duplicates;
+
+/// <summary>
+/// How the bytes behind two paths compare — the safety question, asked recursively.
+/// </summary>
+/// <remarks>
+/// A sweep deletes a duplicate only on <see cref="Identical"/>, and asks once per
+/// <b>resolved</b> path pair: a junction that reaches its own target graded as
+/// <see cref="SameFile"/>, not as a match (deleting it would delete the live file through
+/// the link). Every other value is a reason not to delete.
+/// </remarks>
+public enum ContentMatch
+{
+    /// <summary>The bytes are the same.</summary>
+    Identical,
+
+    /// <summary>The same file reached twice — by a link, two spellings, or the same path scanned twice.</summary>
+    SameFile = 5,
+
+    /// <summary>The bytes differ.</summary>
+    Different = 1,
+
+    /// <summary>Something went missing between listing and comparison.</summary>
+    Missing,
+
+    /// <summary>A handle could not be opened because something else holds the file.</summary>
+    Locked,
+
+    /// <summary>Permission denied. Never an error mid-list: the pair is simply not a match.</summary>
+    AccessDenied,
+}
+
+/// <summary>Why a duplicate sweep could not act on (or accept) a chosen deletion.</summary>
+public enum DuplicateSweepError
+{
+    /// <summary>The files differ — refused, never a deletion of bytes the user did not approve.</summary>
+    ContentDiffers,
+
+    /// <summary>The chosen file is gone; the pair's other half is untouched.</summary>
+    NotFound,
+
+    /// <summary>Something holds it open; the pair's other half is untouched.</summary>
+    Locked,
+
+    /// <summary>
+    /// Same as Locked: the other half of the pair is untouched.
+    /// </summary>
+    AccessDenied,
+    /// <summary>
+    /// The shell's delete operation itself reported a failure.
+    /// </summary>
+    ShellFailed,
+
+    /// <summary>
+    /// Recycle is unavailable for that volume and the per-delete "proceed to permanent?"
+    /// confirmation was refused (or not supplied, which is a refusal). The supported seam
+    /// for recycle-unavailable handling: batches never silently escalate to permanent.
+    /// </summary>
+    WouldBePermanent,
+}

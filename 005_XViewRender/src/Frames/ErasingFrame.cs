@@ -1,0 +1,13 @@
+namespace XView.Render.Frames
+{
+    /// <summary>
+    /// A reader frame that owns at least one page is never blank. The suite
+    /// samples a true frame every present; an all-off frame erases (F3.9/F-ADJ).
+    /// </summary>
+    public static class ErasingFrame
+    {
+        public static bool Erases(int pageCount, int drawablePages,
+            int visiblePlaceholderPages)
+            => pageCount > 0 && drawablePages == 0 && visiblePlaceholderPages == 0;
+    }
+}

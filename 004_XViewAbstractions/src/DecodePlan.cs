@@ -18,7 +18,7 @@ public readonly record struct DecodePlan
         DecodeCancellation Cancellation,
         int FrameCount)
     {
-        // DisplaySize swaps width and height for every orientation from LeftTop upward, so a 300
+        // DisplaySize swaps width and height for every orientation from Transpose upward, so a 300
         // by 200 output shows as 200 by 300 there; reordering ImageOrientation values would change
         // which ones swap.
         this.SourceSize = SourceSize;
@@ -54,7 +54,7 @@ public readonly record struct DecodePlan
     public int FrameCount { get; init; }
 
     /// <summary>상 좌 우 하 전경에서 실제 사용자 기준 크기다.</summary>
-    public PageDimensions DisplaySize => Orientation >= ImageOrientation.LeftTop
+    public PageDimensions DisplaySize => Orientation >= ImageOrientation.Transpose
         ? new PageDimensions(OutputSize.Height, OutputSize.Width)
         : OutputSize;
 

@@ -14,5 +14,13 @@ public enum PageState
     Cached = 1 << 3,
     Evicted = 1 << 4,
     ThumbAvailable = 1 << 5,
-    Failed = 1 << 6
+    Failed = 1 << 6,
+    /// <summary>
+    /// Set once any tier of the page has been stored, so the renderer can draw something while the
+    /// sharper tier is still on its way.
+    /// </summary>
+    HasPlaceholder = 1 << 7,
+    AwaitingRerender = 1 << 8,
+    /// <summary>Only the coarsest tier (one eighth) is resident.</summary>
+    Provisional = 1 << 9
 }

@@ -11,5 +11,7 @@ public enum PageTraits
     /// <summary>
     /// Set as a flag so the layout can still reserve space for a page that failed.
     /// </summary>
-    DecodeFailed = 1 << 3     // 디코드 실패
+    DecodeFailed = 1 << 3,    // 디코드 실패
+    NeedsTiling = 1 << 4,     // 텍스처 한 장에 담기지 않아 타일로 그린다
+    RequiresSoloDisplay = 1 << 5 // 펼침면에서 짝을 짓지 않는다
 }

@@ -23,7 +23,7 @@ internal static class ArchiveEntryReader
         // allocation. A negative size passes this check and takes the unknown-length path.
         if (expectedSize > maxBytes || expectedSize > int.MaxValue)
         {
-            return ArchiveReadOutcome.Failed(SourceError.OverBudget);
+            return ArchiveReadOutcome.Failed(SourceError.TooLarge);
         }
 
         if (expectedSize >= 0)
@@ -98,7 +98,7 @@ internal static class ArchiveEntryReader
                 // 65536, then 100000, then OverBudget.
                 if (buffer.Length >= limit)
                 {
-                    return ArchiveReadOutcome.Failed(SourceError.OverBudget);
+                    return ArchiveReadOutcome.Failed(SourceError.TooLarge);
                 }
 
                 // Doubling is capped at the limit. With a 200000-byte limit: 65536, 131072, then

@@ -29,14 +29,14 @@ internal static class ArchiveFailureMap
         // EndOfStreamException, a subtype, maps to Truncated.
         return exception switch
         {
-            CryptographicException => SourceError.Encrypted,
+            CryptographicException => SourceError.PasswordRequired,
             MultiVolumeExtractionException or MultipartStreamRequiredException or IncompleteArchiveException
                 => SourceError.Truncated,
-            InvalidFormatException or ExtractionException or ArchiveException => SourceError.CorruptMember,
+            InvalidFormatException or ExtractionException or ArchiveException => SourceError.Corrupt,
             EndOfStreamException => SourceError.Truncated,
-            IOException io when io.HResult == HResultDiskFull => SourceError.DiskFull,
+            IOException io when io.HResult == HResultDiskFull => SourceError.NoSpace,
             IOException => SourceError.IoFailure,
-            NotSupportedException => SourceError.UnsupportedMethod,
+            NotSupportedException => SourceError.Unsupported,
             _ => SourceError.IoFailure
         };
     }
@@ -49,17 +49,17 @@ internal static class ArchiveFailureMap
         // IOException arm.
         return exception switch
         {
-            CryptographicException => OpenError.Encrypted,
+            CryptographicException => OpenError.PasswordRequired,
             MultipartStreamRequiredException or MultiVolumeExtractionException or IncompleteArchiveException
-                => OpenError.MultipartNotSupported,
+                => OpenError.UnsupportedMultiVolume,
             InvalidFormatException => OpenError.UnsupportedFormat,
-            ArchiveException or ExtractionException => OpenError.CorruptOrUnsupported,
+            ArchiveException or ExtractionException => OpenError.Corrupt,
             UnauthorizedAccessException => OpenError.AccessDenied,
             FileNotFoundException => OpenError.NotFound,
             DirectoryNotFoundException => OpenError.NotFound,
             NotSupportedException => OpenError.UnsupportedFormat,
-            IOException => OpenError.DamagedFile,
-            _ => OpenError.CorruptOrUnsupported
+            IOException => OpenError.Corrupt,
+            _ => OpenError.Corrupt
         };
     }
 }

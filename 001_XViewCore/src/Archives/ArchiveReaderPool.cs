@@ -116,7 +116,7 @@ internal sealed class PooledArchiveReader : IDisposable
         if (entry.IsEncrypted)
         {
             // 암호는 바이트를 풀기 전에 검출된다
-            return ArchiveReadOutcome.Failed(SourceError.Encrypted);
+            return ArchiveReadOutcome.Failed(SourceError.PasswordRequired);
         }
 
         using var stream = entry.OpenEntryStream();

@@ -8,7 +8,7 @@ namespace XView.Core.Archives;
 /// <remarks>
 /// On failure before the pass completes, the store is partially filled: callers already read
 /// what was extracted and must only go on to mark the remaining pages
-/// <see cref="SourceError.Unreadable" />. Every page up to the first damaged entry is still
+/// <see cref="SourceError.Corrupt" />. Every page up to the first damaged entry is still
 /// real.
 /// </remarks>
 internal static class SolidArchiveExtractor
@@ -60,7 +60,7 @@ internal static class SolidArchiveExtractor
         {
             if (!store.IsFilled(slot))
             {
-                store.MarkFailed(slot, SourceError.Unreadable);
+                store.MarkFailed(slot, SourceError.Corrupt);
             }
         }
 

@@ -70,7 +70,7 @@ internal sealed class SpillStore : IDisposable
     }
 
     /// <summary>True once the page's extraction has finished, however it finished.</summary>
-    public bool IsFilled(int slot) => (uint)slot < (uint)_slots.Length && _slots[slot].Error != SourceError.Missing;
+    public bool IsFilled(int slot) => (uint)slot < (uint)_slots.Length && _slots[slot].Error != SourceError.NotFound;
 
     /// <summary>
     /// A maxBytes of zero or less returns the whole entry; a positive value returns at most that
@@ -80,7 +80,7 @@ internal sealed class SpillStore : IDisposable
     {
         if ((uint)slot >= (uint)_slots.Length)
         {
-            return ArchiveReadOutcome.Failed(SourceError.Missing);
+            return ArchiveReadOutcome.Failed(SourceError.NotFound);
         }
 
         Slot entry = _slots[slot];
@@ -116,7 +116,7 @@ internal sealed class SpillStore : IDisposable
             {
                 // Extraction records the length it inflated; a file that ends before that
                 // means the temp file was altered or truncated underneath us.
-                return ArchiveReadOutcome.Failed(SourceError.Unreadable);
+                return ArchiveReadOutcome.Failed(SourceError.Corrupt);
             }
 
             filled += read;
@@ -129,6 +129,6 @@ internal sealed class SpillStore : IDisposable
 
     private readonly record struct Slot(long Offset, int Length, SourceError Error)
     {
-        public static Slot Missing => new(0, 0, SourceError.Missing);
+        public static Slot Missing => new(0, 0, SourceError.NotFound);
     }
 }

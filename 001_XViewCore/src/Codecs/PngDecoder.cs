@@ -9,10 +9,10 @@ namespace XView.Core.Codecs;
 public sealed class PngDecoder : IImageDecoder
 {
     private static readonly DecoderCapabilities Caps = new(
-        scaleSupport: ScaleSupport.None,
-        supportsRegionDecode: false,
-        cancellation: DecodeCancellation.PerMcu,
-        isStreaming: false);
+        ScaleSupport.None,
+        SupportsAnimation: false,
+        DecodeCancellation.Scanline,
+        AppliesOrientation: false);
 
     // 풀린 행 데이터(행 길이 × 높이)의 상한 256 MiB.
     private const long MaxScratchBytes = 256L * 1024 * 1024;
@@ -52,7 +52,7 @@ public sealed class PngDecoder : IImageDecoder
             size,
             layout.HasAlphaChannel || layout.HasTransparency,
             ImageFormatHint.Png,
-            ImageOrientation.Identity,
+            ImageOrientation.Normal,
             1);
         return true;
     }
@@ -61,7 +61,7 @@ public sealed class PngDecoder : IImageDecoder
     {
         plan = default;
         // Only BGRA output and the first frame are produced.
-        if (request.Format != PixelFormat.Bgra8 || request.FrameIndex != 0)
+        if (request.Format != PixelFormat.Bgra32Premul || request.FrameIndex != 0)
         {
             return false;
         }
@@ -80,12 +80,12 @@ public sealed class PngDecoder : IImageDecoder
 
         // 축약·영역은 모름 — 행 하나도 못 건너뛴다. 호출부가 풀크기로 간다.
         plan = new DecodePlan(
-            sourceSize: size,
-            outputSize: size,
-            scale: ScaleFactor.One,
-            hasAlpha: !layout.HasAlphaChannel,
-            orientation: ImageOrientation.Identity,
-            DecodeCancellation.PerMcu,
+            size,
+            size,
+            ScaleFactor.One,
+            !layout.HasAlphaChannel,
+            ImageOrientation.Normal,
+            DecodeCancellation.Scanline,
             1);
         return true;
     }
@@ -95,7 +95,7 @@ public sealed class PngDecoder : IImageDecoder
         ArgumentNullException.ThrowIfNull(pool);
         if (ct.IsCancellationRequested)
         {
-            return DecodeResult.Fail(DecodeError.Cancelled, "진입 전 취소");
+            return DecodeResult.Fail(DecodeError.Canceled, "진입 전 취소");
         }
 
         if (!TryAccept(data, out PngLayout layout))
@@ -198,7 +198,7 @@ public sealed class PngDecoder : IImageDecoder
             // Gather stops at a truncated chunk, so got can be below the total; the partial stream
             // is still inflated and a short result fails there.
             return got == 0
-                ? DecodeError.CorruptStream
+                ? DecodeError.Corrupt
                 : PngInflate.Full(gathered.AsSpan(0, got), destination);
         }
         finally
@@ -210,7 +210,7 @@ public sealed class PngDecoder : IImageDecoder
     private static DecodeResult RentAndFill(
         byte[] scratch, in PngLayout layout, in DecodePlan plan, IBufferPool pool)
     {
-        if (!pool.TryRent(plan.OutputSize.Width, plan.OutputSize.Height, PixelFormat.Bgra8, out PixelBuffer? buffer) ||
+        if (!pool.TryRent(plan.OutputSize.Width, plan.OutputSize.Height, PixelFormat.Bgra32Premul, out PixelBuffer? buffer) ||
             buffer is null)
         {
             return DecodeResult.Fail(DecodeError.OutOfMemory, "버퍼 대여 실패");

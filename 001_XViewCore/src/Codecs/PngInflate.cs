@@ -20,7 +20,7 @@ internal static class PngInflate
         // An empty stream or target can never match the exact length demanded below.
         if (compressed.IsEmpty || destination.IsEmpty)
         {
-            return DecodeError.CorruptStream;
+            return DecodeError.Corrupt;
         }
 
         // A decompressor is allocated and freed on each call, so nothing is shared between
@@ -45,10 +45,10 @@ internal static class PngInflate
             return status switch
             {
                 // 캔버스 전체를 다 받지 못했다면 깨진 파일이다. 덜 푼 채로 넘기지 않는다.
-                Success => written == (nuint)destination.Length ? DecodeError.None : DecodeError.CorruptStream,
-                BadData => DecodeError.CorruptStream,
-                ShortOutput => DecodeError.CorruptStream,
-                _ => DecodeError.CorruptStream
+                Success => written == (nuint)destination.Length ? DecodeError.None : DecodeError.Corrupt,
+                BadData => DecodeError.Corrupt,
+                ShortOutput => DecodeError.Corrupt,
+                _ => DecodeError.Corrupt
             };
         }
         finally

@@ -30,7 +30,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         _minPixelsForPreview = minPixelsForPreview;
     }
 
-    private static readonly DecoderCapabilities Caps = new(ScaleSupport.ExactPlan, true, DecodeCancellation.ChunkedInput);
+    private static readonly DecoderCapabilities Caps = new(ScaleSupport.Discrete, true, DecodeCancellation.Scanline, false);
     public string                       Name         => "Skia";
     public DecoderCapabilities Capabilities => Caps;
 
@@ -99,15 +99,15 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         ArgumentNullException.ThrowIfNull(pool);
         if (ct.IsCancellationRequested)
         {
-            return DecodeResult.Fail(DecodeError.Cancelled, "진입 전 취소");
+            return DecodeResult.Fail(DecodeError.Canceled, "진입 전 취소");
         }
         if (data.IsEmpty)
         {
-            return DecodeResult.Fail(DecodeError.Malformed, "빈 입력");
+            return DecodeResult.Fail(DecodeError.Corrupt, "빈 입력");
         }
         if (!plan.OutputSize.IsValid || !plan.SourceSize.IsValid)
         {
-            return DecodeResult.Fail(DecodeError.PlanMismatch, "계획 크기가 유효하지 않다");
+            return DecodeResult.Fail(DecodeError.Unsupported, "계획 크기가 유효하지 않다");
         }
 
         unsafe
@@ -117,7 +117,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
                 // Chunked decoding is only worth doing when the token can actually fire. A null
                 // result here means the incremental start was refused, and the method falls back
                 // to a one-shot decode.
-                if (plan.Cancellation is DecodeCancellation.ChunkedInput && ct.CanBeCanceled)
+                if (plan.Cancellation is DecodeCancellation.Scanline && ct.CanBeCanceled)
                 {
                     DecodeResult? chunked = TryDecodeChunked(source, data.Length, plan, pool, ct);
                     if (chunked is not null)
@@ -157,7 +157,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             }
             // After the preview, the full input is decoded again from the start.
             return ct.IsCancellationRequested
-                ? DecodeResult.Fail(DecodeError.Cancelled, "미리보기 뒤 취소")
+                ? DecodeResult.Fail(DecodeError.Canceled, "미리보기 뒤 취소")
                 : Decode(data, plan, pool, ct);
         }
     }
@@ -195,9 +195,9 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         }
         if (!MatchesPlan(codec, plan))
         {
-            return DecodeResult.Fail(DecodeError.PlanMismatch, "계획과 원본 크기가 다르다");
+            return DecodeResult.Fail(DecodeError.Unsupported, "계획과 원본 크기가 다르다");
         }
-        return RentAndFill(pool, plan, codec, null, ct) ?? DecodeResult.Fail(DecodeError.Internal, "원샷 디코딩을 시작할 수 없다");
+        return RentAndFill(pool, plan, codec, null, ct) ?? DecodeResult.Fail(DecodeError.NativeFailure, "원샷 디코딩을 시작할 수 없다");
     }
 
     /// <summary>입력 창을 작게 열고 코덱이 더 요구할 때마다 넓혀 가며 디코딩한다.</summary>
@@ -213,17 +213,17 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             ? null
             : MatchesPlan(codec, plan)
                 ? RentAndFill(pool, plan, codec, window, ct)
-                : DecodeResult.Fail(DecodeError.PlanMismatch, "계획과 원본 크기가 다르다");
+                : DecodeResult.Fail(DecodeError.Unsupported, "계획과 원본 크기가 다르다");
     }
 
     /// <param name="window"><c>null</c>이면 원샷, 아니면 점진.</param>
     private static unsafe DecodeResult? RentAndFill(IBufferPool pool, DecodePlan plan, SKCodec codec,
         GrowingWindowStream? window, CancellationToken ct)
     {
-        if (!pool.TryRent(plan.OutputSize.Width, plan.OutputSize.Height, PixelFormat.Bgra8888, out PixelBuffer? rented)
+        if (!pool.TryRent(plan.OutputSize.Width, plan.OutputSize.Height, PixelFormat.Bgra32Premul, out PixelBuffer? rented)
             || rented is null)
         {
-            return DecodeResult.Fail(DecodeError.AllocationFailed, "버퍼 대여 실패");
+            return DecodeResult.Fail(DecodeError.OutOfMemory, "버퍼 대여 실패");
         }
         var info = new SKImageInfo(plan.OutputSize.Width, plan.OutputSize.Height, SKColorType.Bgra8888,
             plan.IsOpaque ? SKAlphaType.Opaque : SKAlphaType.Premul);
@@ -254,7 +254,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             }
             if (canceled)
             {
-                return DecodeResult.Fail(DecodeError.Cancelled, "디코딩 중 취소");
+                return DecodeResult.Fail(DecodeError.Canceled, "디코딩 중 취소");
             }
             if (result is not SKCodecResult.Success)
             {
@@ -317,7 +317,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         SKEncodedImageFormat.Bmp    => ImageFormatHint.Bmp,
         SKEncodedImageFormat.Heif   => ImageFormatHint.Heif,
         SKEncodedImageFormat.Avif   => ImageFormatHint.Avif,
-        SKEncodedImageFormat.Jpegxl => ImageFormatHint.JpegXl,
+        SKEncodedImageFormat.Jpegxl => ImageFormatHint.Jxl,
         _                           => ImageFormatHint.Unknown,
     };
 
@@ -325,16 +325,16 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
     private static ImageOrientation ToOrientation(SKEncodedOrigin origin)
     {
         int value = (int)origin;
-        return value is < 1 or > 8 ? ImageOrientation.Default : (ImageOrientation)value;
+        return value is < 1 or > 8 ? ImageOrientation.Normal : (ImageOrientation)value;
     }
 
     private static DecodeError ToError(SKCodecResult result) => result switch
     {
-        SKCodecResult.IncompleteInput => DecodeError.Malformed,
+        SKCodecResult.IncompleteInput => DecodeError.Corrupt,
         SKCodecResult.ErrorInInput or SKCodecResult.CouldNotRewind => DecodeError.Unsupported,
         SKCodecResult.InvalidConversion or SKCodecResult.InvalidScale or SKCodecResult.InvalidParameters
-            or SKCodecResult.InvalidInput or SKCodecResult.Unimplemented => DecodeError.PlanMismatch,
-        _                                   => DecodeError.Internal,
+            or SKCodecResult.InvalidInput or SKCodecResult.Unimplemented => DecodeError.Unsupported,
+        _                                   => DecodeError.NativeFailure,
     };
 
     /// <summary>화소를 풀지 않고 코덱 하나만 열어 띠 디코딩이 가능한지 본다.</summary>
@@ -359,16 +359,16 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         IBufferPool pool, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(pool);
-        if (ct.IsCancellationRequested) return DecodeResult.Fail(DecodeError.Cancelled, "진입 전 취소");
-        if (data.IsEmpty)              return DecodeResult.Fail(DecodeError.Malformed, "빈 입력");
+        if (ct.IsCancellationRequested) return DecodeResult.Fail(DecodeError.Canceled, "진입 전 취소");
+        if (data.IsEmpty)              return DecodeResult.Fail(DecodeError.Corrupt, "빈 입력");
         // Bands are decoded only at 1:1, because scanline reads here do not scale.
         if (!plan.OutputSize.IsValid || plan.OutputSize != plan.SourceSize)
         {
-            return DecodeResult.Fail(DecodeError.PlanMismatch, "띠 읽기는 1/1 계획만 받는다");
+            return DecodeResult.Fail(DecodeError.Unsupported, "띠 읽기는 1/1 계획만 받는다");
         }
         if (!band.IsWithin(plan.OutputSize))
         {
-            return DecodeResult.Fail(DecodeError.PlanMismatch, $"띠 {band} 가 {plan.OutputSize} 밖이다");
+            return DecodeResult.Fail(DecodeError.Unsupported, $"띠 {band} 가 {plan.OutputSize} 밖이다");
         }
 
         fixed (byte* source = &data.GetPinnableReference())
@@ -381,7 +381,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             }
             if (!MatchesPlan(codec, plan))
             {
-                return DecodeResult.Fail(DecodeError.PlanMismatch, "계획이 이 데이터의 것이 아니다");
+                return DecodeResult.Fail(DecodeError.Unsupported, "계획이 이 데이터의 것이 아니다");
             }
             return RentAndFillBand(pool, plan, band, codec, ct);
         }
@@ -393,11 +393,11 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         ArgumentNullException.ThrowIfNull(pool);
         ArgumentNullException.ThrowIfNull(sink);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(rowsPerBand);
-        if (ct.IsCancellationRequested) return DecodeError.Cancelled;
-        if (data.IsEmpty)               return DecodeError.Malformed;
+        if (ct.IsCancellationRequested) return DecodeError.Canceled;
+        if (data.IsEmpty)               return DecodeError.Corrupt;
         if (!plan.OutputSize.IsValid || plan.OutputSize != plan.SourceSize)
         {
-            return DecodeError.PlanMismatch;
+            return DecodeError.Unsupported;
         }
 
         fixed (byte* source = &data.GetPinnableReference())
@@ -410,16 +410,16 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             }
             if (!MatchesPlan(codec, plan) || !SkiaScanlineBands.Supports(codec))
             {
-                return DecodeError.PlanMismatch;
+                return DecodeError.Unsupported;
             }
 
             // When the image is shorter than rowsPerBand, the buffer shrinks to the image height.
             // For example, with 256 rows per band and a 100-row image, the buffer has 100 rows.
             int rows = Math.Min(rowsPerBand, plan.OutputSize.Height);
-            if (!pool.TryRent(plan.OutputSize.Width, rows, PixelFormat.Bgra8888, out PixelBuffer? rented)
+            if (!pool.TryRent(plan.OutputSize.Width, rows, PixelFormat.Bgra32Premul, out PixelBuffer? rented)
                 || rented is null)
             {
-                return DecodeError.AllocationFailed;
+                return DecodeError.OutOfMemory;
             }
             // One buffer is reused for every band and released once FillAll returns.
             using (rented)
@@ -432,9 +432,9 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
     private static DecodeResult RentAndFillBand(IBufferPool pool, DecodePlan plan, in BandRequest band,
         SKCodec codec, CancellationToken ct)
     {
-        if (!pool.TryRent(band.Width, band.Height, PixelFormat.Bgra8888, out PixelBuffer? rented) || rented is null)
+        if (!pool.TryRent(band.Width, band.Height, PixelFormat.Bgra32Premul, out PixelBuffer? rented) || rented is null)
         {
-            return DecodeResult.Fail(DecodeError.AllocationFailed, "띠 버퍼 대여 실패");
+            return DecodeResult.Fail(DecodeError.OutOfMemory, "띠 버퍼 대여 실패");
         }
         bool ok = false;
         try

@@ -28,7 +28,7 @@ internal static class SkiaPlanBuilder
         SKCodec codec, ReadOnlySpan<byte> data, in DecodeRequest request, out DecodePlan plan)
     {
         plan = default;
-        if (request.Format != PixelFormat.Bgra8888)
+        if (request.Format != PixelFormat.Bgra32Premul)
         {
             return false;
         }
@@ -151,13 +151,13 @@ internal static class SkiaPlanBuilder
         {
             return DecodeCancellation.None;
         }
-        return DecodeCancellation.ChunkedInput;
+        return DecodeCancellation.Scanline;
     }
 
     private static ImageOrientation ToOrientation(SKEncodedOrigin origin)
     {
         int value = (int)origin;
-        return value is < 1 or > 8 ? ImageOrientation.Default : (ImageOrientation)value;
+        return value is < 1 or > 8 ? ImageOrientation.Normal : (ImageOrientation)value;
     }
 
     private static ScaleFactor ToScaleFactor(int output, int source)

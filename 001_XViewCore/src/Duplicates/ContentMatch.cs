@@ -31,32 +31,3 @@ public enum ContentMatch
     /// <summary>Permission denied. Never an error mid-list: the pair is simply not a match.</summary>
     AccessDenied,
 }
-
-/// <summary>Why a duplicate sweep could not act on (or accept) a chosen deletion.</summary>
-public enum DuplicateSweepError
-{
-    /// <summary>The files differ — refused, never a deletion of bytes the user did not approve.</summary>
-    ContentDiffers,
-
-    /// <summary>The chosen file is gone; the pair's other half is untouched.</summary>
-    NotFound,
-
-    /// <summary>Something holds it open; the pair's other half is untouched.</summary>
-    Locked,
-
-    /// <summary>
-    /// Same as Locked: the other half of the pair is untouched.
-    /// </summary>
-    AccessDenied,
-    /// <summary>
-    /// The shell's delete operation itself reported a failure.
-    /// </summary>
-    ShellFailed,
-
-    /// <summary>
-    /// Recycle is unavailable for that volume and the per-delete "proceed to permanent?"
-    /// confirmation was refused (or not supplied, which is a refusal). The supported seam
-    /// for recycle-unavailable handling: batches never silently escalate to permanent.
-    /// </summary>
-    WouldBePermanent,
-}

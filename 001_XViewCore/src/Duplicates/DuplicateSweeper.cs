@@ -18,7 +18,11 @@ public enum DuplicateSweepError
     /// <summary>The operating system refused.</summary>
     AccessDenied,
 
-    /// <summary>It recycles by default and this drive has no bin.</summary>
+    /// <summary>
+    /// It recycles by default and this drive has no bin, and the per-delete "proceed to
+    /// permanent?" confirmation was refused (or not supplied, which is a refusal): batches never
+    /// silently escalate to permanent.
+    /// </summary>
     WouldBePermanent,
 
     /// <summary>Something beyond those, reported by message.</summary>
@@ -171,7 +175,7 @@ public sealed class DuplicateSweeper
         // The comparison is done again at erase time, not trusted from the scan. Any outcome other
         // than Match refuses the pair, and the name of the outcome becomes the detail.
         ContentMatch match = FileContentComparer.Compare(keepPath, removePath, null, ct);
-        if (match != ContentMatch.Match)
+        if (match != ContentMatch.Identical)
         {
             return new DuplicateSweepFailure(removal.RemoveName, MapMatch(match), match.ToString());
         }

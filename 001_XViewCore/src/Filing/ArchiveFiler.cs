@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using XView.Abstractions.Navigation;
 
 /// <summary>
 /// The host-owned archive-filing service: plans the destination, closes an owned document, runs
@@ -74,7 +73,7 @@ public sealed class ArchiveFiler {
 
         FilingResult moved = await _executor.MoveAsync(paths.SourcePath, paths.TargetPath, request.Verification, progress, ct).ConfigureAwait(false);
         // Set whatever the move outcome, because the close above has already happened.
-        moved.BookWasClosed = true;
+        moved = moved with { BookWasClosed = true };
         if (moved.IsFiled) {
             // The executor may have filed under a different name than planned; the undo entry
             // records where the file really went.

@@ -91,7 +91,7 @@ internal class ArchiveMoveExecutor
 
         progress?.Report(new FilingProgress(FilingPhase.Finishing, total, total));
         return FilingResult.Filed(sourcePath, targetPath, total,
-            renamedInVolume: true, verifiedByPartnerApp: false);
+            atomicRename: true, bookWasClosed: false);
     }
 
     async ValueTask<FilingResult> CopyThenDeleteAsync(
@@ -184,7 +184,7 @@ internal class ArchiveMoveExecutor
         FilingVerification verification, IProgress<FilingProgress>? progress,
         CancellationToken ct)
     {
-        using IncrementalHash? hash = verification == FilingVerification.Full
+        using IncrementalHash? hash = verification == FilingVerification.Content
             ? IncrementalHash.CreateHash(HashAlgorithmName.SHA256)
             : null;
 
@@ -289,16 +289,16 @@ internal class ArchiveMoveExecutor
         catch (IOException ex)
         {
             return FilingResult.Fail(FilingOutcome.CopiedButSourceRemains,
-                sourcePath, targetPath, ex.Message, renamedInVolume: false);
+                sourcePath, targetPath, ex.Message);
         }
         catch (UnauthorizedAccessException ex)
         {
             return FilingResult.Fail(FilingOutcome.CopiedButSourceRemains,
-                sourcePath, targetPath, ex.Message, renamedInVolume: false);
+                sourcePath, targetPath, ex.Message);
         }
 
         return FilingResult.Filed(sourcePath, targetPath, total,
-            renamedInVolume: false, verifiedByPartnerApp: false);
+            atomicRename: false, bookWasClosed: false);
     }
 
     /// <summary>

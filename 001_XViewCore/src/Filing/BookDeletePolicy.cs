@@ -10,7 +10,7 @@ public static class BookDeletePolicy
     /// 이미 다른 명령(ConfirmPermanentDelete)의 몫이라 여기서 또 묻지 않는다 — 규칙 1 '한 창에서 끝난다'.
     /// </summary>
     public static bool NeedsConfirmation(BookDeleteMode mode, bool canRecycle = true) =>
-        !canRecycle || mode is BookDeleteMode.RecycleOnly or BookDeleteMode.RecycleThenLibrary;
+        !canRecycle || mode is BookDeleteMode.RecycleAfterConfirm;
 
     /// <summary>
     /// 확인이 필요한데 받지 못했으면 아무것도 하지 않는다. 영구 삭제 모드이거나 휴지통에 못 넣는

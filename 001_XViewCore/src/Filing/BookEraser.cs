@@ -39,7 +39,7 @@ public sealed class BookEraser
         {
             // 파일을 읽지 못한다면 그 자체가 실패이지, 휴지통 한계의 문제가 아니다.
             // 막아서 사람을 돌려보내지 않고, 실제 지우기가 진짜 까닭을 돌려주게 한다.
-            return new RecycleCheck(RecycleEligibility.Eligible, ByteLength: 0, 0, 0);
+            return new RecycleCheck(RecycleEligibility.Eligible, RequiredBytes: 0, 0, 0);
         }
 
         // The volume is queried only after the length succeeds, so an unreadable file never

@@ -44,7 +44,7 @@ static class FilingPaths
         if (!File.Exists(source)) return Plan.Fail(FilingOutcome.SourceMissing, source, "원본이 없다");
         // A file standing where the folder should be is told apart from a folder that does not
         // exist.
-        if (!Directory.Exists(destinationFolder)) return Plan.Fail(File.Exists(destinationFolder) ? FilingOutcome.DestinationNotAFolder : FilingOutcome.DestinationMissing, source, destinationFolder);
+        if (!Directory.Exists(destinationFolder)) return Plan.Fail(File.Exists(destinationFolder) ? FilingOutcome.DestinationNotADirectory : FilingOutcome.DestinationMissing, source, destinationFolder);
         var current = Path.GetDirectoryName(source);
         // Filing into the folder the file already sits in would only rename it onto itself, so it
         // is refused.

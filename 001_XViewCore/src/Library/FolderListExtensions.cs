@@ -319,7 +319,7 @@ public sealed class FolderListExtensions : IEquatable<FolderListExtensions>
         ImageFormatHint.Tiff => "TIFF",
         ImageFormatHint.Avif => "AVIF",
         ImageFormatHint.Heif => "HEIF",
-        ImageFormatHint.JpegXl => "JPEG XL",
+        ImageFormatHint.Jxl => "JPEG XL",
         _ => hint.ToString(),
     };
 }

@@ -106,7 +106,7 @@ internal sealed class AdaptivePrefetchPolicy : IPrefetchPolicy
     internal static int DirectionOf(in PageWindow window) =>
         window.PageVelocity > 0.01f ? 1
         : window.PageVelocity < -0.01f ? -1
-        : window.Intent == NavigationIntent.Backward ? -1
+        : window.Intent == NavigationIntent.StepBackward ? -1
         : 1;
 
     /// <summary>
@@ -183,7 +183,7 @@ internal sealed class AdaptivePrefetchPolicy : IPrefetchPolicy
     /// <summary>뒤쪽으로 둘 칸수 — 뒤로 가는 중이면 앞쪽만큼, 아니면 그 4분의 1.</summary>
     private int BehindDepth(int ahead, in PageWindow window)
     {
-        if (window.Intent == NavigationIntent.Backward || window.PageVelocity < -0.01f)
+        if (window.Intent == NavigationIntent.StepBackward || window.PageVelocity < -0.01f)
             return Math.Min(_maxBehind, Math.Max(1, ahead));
 
         // Moving forward, the behind depth is a quarter of ahead, e.g. ahead 12 gives 3, always at

@@ -194,7 +194,7 @@ internal sealed class JobQueue
             (_plannedGeneration[job.Index] != generation || (_plannedTiers[job.Index] & (byte)job.Tier) == 0))
             return false;
         // Urgent display ignores deadlines; a zero deadline or zero clock disables the check.
-        return job.Priority == RequestPriority.UrgentDisplay ||
+        return job.Priority == RequestPriority.Current ||
                job.DeadlineTimestamp == 0 || nowTimestamp == 0 ||
                nowTimestamp <= job.DeadlineTimestamp;
     }

@@ -19,7 +19,7 @@ namespace XView.Core.Pipeline;
 internal sealed class PageDecodeStage
 {
     /// <summary>The pixel format every decode in this stage produces.</summary>
-    private const PixelFormat Format = PixelFormat.Rgba8888;
+    private const PixelFormat Format = PixelFormat.Bgra32Premul;
 
     private readonly IDecoderRegistry _decoders;
     private readonly IBufferPool _pool;
@@ -146,7 +146,7 @@ internal sealed class PageDecodeStage
         PageDimensions target = TierLadder.SizeFor(info.DisplaySize, job.Tier);
 
         DecodeRequest request = new(target.Width, target.Height, Format,
-            AllowPartial: false, job.MaxOutputBytes, SourceSampleMaximum: 0);
+            MaxOutputBytes: job.MaxOutputBytes);
 
         if (!decoder.TryPlan(bytes, ref request, out DecodePlan plan))
         {
@@ -166,7 +166,7 @@ internal sealed class PageDecodeStage
         if (plan.EstimatedByteLength > _cache.ByteBudget)
         {
             tryNext = false;
-            FailTier(in job, DecodeError.OutputSizeCap, info.DisplaySize);
+            FailTier(in job, DecodeError.TooLarge, info.DisplaySize);
             return true;
         }
 
@@ -187,7 +187,7 @@ internal sealed class PageDecodeStage
 
             // Under memory pressure a visible page reclaims resident cache bytes and decodes once more, so it is not
             // failed only because a neighbour held the memory. Background work never evicts.
-            if (result.Error == DecodeError.OutOfMemory && job.Priority == RequestPriority.Visible
+            if (result.Error == DecodeError.OutOfMemory && job.Priority == RequestPriority.Current
                 && ReclaimFor(plan.EstimatedByteLength))
             {
                 result = decoder.Decode(bytes, in plan, _pool, ct);
@@ -196,7 +196,7 @@ internal sealed class PageDecodeStage
         catch (Exception exception)
         {
             // A throwing decoder is a page outcome, not a worker crash.
-            FailPermanently(job.Index, DecodeError.Internal, exception.GetType().Name);
+            FailPermanently(job.Index, DecodeError.NativeFailure, exception.GetType().Name);
             return true;
         }
 
@@ -254,7 +254,7 @@ internal sealed class PageDecodeStage
 
         // A Full success confirms the page's display size; a coarser success only estimates it.
         _tables.Sizes.Confirm(job.Index, SourceDisplaySize(in plan),
-            job.Tier == ScaleTier.Full ? PageSizeConfidence.Confirmed : PageSizeConfidence.Estimated);
+            job.Tier == ScaleTier.Full ? PageSizeConfidence.Exact : PageSizeConfidence.Estimated);
 
         // Every stored tier marks the page as having a placeholder and awaiting a rerender. Only
         // an Eighth result is also flagged Provisional.
@@ -271,10 +271,10 @@ internal sealed class PageDecodeStage
     }
 
     /// <summary>
-    /// Orientation values from MirroredRight onward are the quarter-turn ones, so width and height
+    /// Orientation values from Transpose onward are the quarter-turn ones, so width and height
     /// swap. A 1200x1800 source in such an orientation reports 1800x1200 as its display size.
     /// </summary>
-    private static PageDimensions SourceDisplaySize(in DecodePlan plan) => plan.Orientation < Orientation.MirroredRight
+    private static PageDimensions SourceDisplaySize(in DecodePlan plan) => plan.Orientation < ImageOrientation.Transpose
         ? plan.SourceSize
         : new PageDimensions(plan.SourceSize.Height, plan.SourceSize.Width);
 
@@ -284,9 +284,9 @@ internal sealed class PageDecodeStage
         ScaleTier target = _tables.States.TargetTier(job.Index);
         // This relies on ScaleTier ordering coarse to fine, so a tier at or above the target
         // counts as final.
-        PageAvailability availability = job.Tier >= target ? PageAvailability.Confirmed : PageAvailability.Provisional;
+        PageAvailability availability = job.Tier >= target ? PageAvailability.Full : PageAvailability.Partial;
 
-        _tables.Ready.Publish(new PageReadyEvent(job.Index, availability, plan.DisplaySize, SourceDisplaySize(in plan)));
+        _tables.Ready.Publish(new PageReadyEvent(job.Index, availability, plan.DisplaySize, SourceDisplaySize(in plan), DecodeError.None));
         _wake();
     }
 
@@ -306,7 +306,7 @@ internal sealed class PageDecodeStage
                 _wake();
                 return;
 
-            case DecodeError.OutputSizeCap:
+            case DecodeError.TooLarge:
                 FailTier(in job, error, sourceSize);
                 return;
 
@@ -363,7 +363,7 @@ internal sealed class PageDecodeStage
     private void FailPermanently(int index, DecodeError error, string? detail = null)
     {
         _tables.States.AddFlags(index, PageState.Failed);
-        _tables.Sizes.AddTraits(index, PageTraits.Failed);
+        _tables.Sizes.AddTraits(index, PageTraits.DecodeFailed);
 
         // Walks every tier from Eighth up to Full through TierLadder.Finer, so no tier is left
         // alive and no later request retries the page. Full must be reachable from Eighth, or this

@@ -265,7 +265,7 @@ internal sealed class PageScheduler : IAsyncDisposable
         // drops the queued Idle-level work.
         if (window.Intent == NavigationIntent.Jump)
             DropOutsidePlan(count);
-        else if (window.Intent != NavigationIntent.None)
+        else if (window.Intent != NavigationIntent.Idle)
             ReleaseDiscarded(_queue.DropLevel(RequestPriority.Idle));
 
         // The generation is taken after the drops, so the new jobs all carry the new generation.
@@ -280,7 +280,7 @@ internal sealed class PageScheduler : IAsyncDisposable
             _queue.MarkPlanned(request.Index, request.Tier);
 
             // The top priority carries no deadline; every other entry does.
-            long entryDeadline = request.Priority == RequestPriority.Visible ? 0 : deadline;
+            long entryDeadline = request.Priority == RequestPriority.Current ? 0 : deadline;
 
             var job = new PageJob(
                 request.Index,
@@ -384,14 +384,14 @@ internal sealed class PageScheduler : IAsyncDisposable
 
             if (data is null)
             {
-                _host.OnJobFailed(in job, SourceError.Io);
+                _host.OnJobFailed(in job, SourceError.IoFailure);
                 return;
             }
 
             handedOff = _handoff.TryPublish(in job, data);
             if (!handedOff)
             {
-                _host.OnJobFailed(in job, SourceError.Io);
+                _host.OnJobFailed(in job, SourceError.IoFailure);
             }
             // On success `data` belongs to the decode lane now.
         }

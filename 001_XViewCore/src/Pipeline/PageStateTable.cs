@@ -134,16 +134,16 @@ internal sealed class PageStateTable {
 	/// The state value a page presents, composed from its flags, the queue counter and the scheduler's resident answers.
 	/// </summary>
 	internal PageState Compose(int index, PageSizeConfidence confidence, bool anyResident, bool coarsestResident) {
-		if ((uint)index >= (uint)_flags.Length) return PageState.None;
+		if ((uint)index >= (uint)_flags.Length) return PageState.Unknown;
 		var state = (PageState)Volatile.Read(in _flags[index]);
-		if (confidence >= PageSizeConfidence.Header) state |= PageState.KnownSize;
+		if (confidence >= PageSizeConfidence.HeaderScanned) state |= PageState.SizeKnown;
 		if (Volatile.Read(in _queued[index]) > 0) state |= PageState.Queued;
 		if (Volatile.Read(in _decoding[index]) > 0) state |= PageState.Decoding;
-		if (anyResident) state |= PageState.Resident;
-		else if ((state & PageState.Resident) != 0) state = (state & ~PageState.Resident) | PageState.Evicted;
+		if (anyResident) state |= PageState.Cached;
+		else if ((state & PageState.Cached) != 0) state = (state & ~PageState.Cached) | PageState.Evicted;
 		// PreviewResident is cleared unless the coarsest tier is resident, even if the stored flag
 		// has it.
-		if (!coarsestResident) state &= ~PageState.PreviewResident;
+		if (!coarsestResident) state &= ~PageState.ThumbAvailable;
 		return state;
 	}
 }

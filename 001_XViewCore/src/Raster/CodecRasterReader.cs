@@ -88,7 +88,7 @@ public sealed class CodecRasterReader : IRasterReader, IDisposable, IProgressive
 
         _disposed = true;
 
-        _region.Dispose();
+        ((IDisposable)_region).Dispose();
     }
 
     /// <summary>
@@ -111,7 +111,7 @@ public sealed class CodecRasterReader : IRasterReader, IDisposable, IProgressive
         {
             // Every failure after mapping must release the region, because the reader that would
             // own it is never built.
-            region.Dispose();
+            ((IDisposable)region).Dispose();
             return RasterOpenResult.Fail(RasterError.UnsupportedLayout, "이 헤더를 아는 디코더가 없다");
         }
 
@@ -119,7 +119,7 @@ public sealed class CodecRasterReader : IRasterReader, IDisposable, IProgressive
 
         if (levels.IsEmpty)
         {
-            region.Dispose();
+            ((IDisposable)region).Dispose();
             return RasterOpenResult.Fail(RasterError.Unreadable, "코덱이 크기를 답하지 못했다");
         }
 
@@ -318,7 +318,7 @@ public sealed class CodecRasterReader : IRasterReader, IDisposable, IProgressive
         DecodeError.Canceled => RasterError.Canceled,
         DecodeError.OutOfMemory => RasterError.OutOfMemory,
         DecodeError.TooLarge => RasterError.TooLarge,
-        DecodeError.UnsupportedFormat => RasterError.UnsupportedLayout,
+        DecodeError.Unsupported => RasterError.UnsupportedLayout,
         _ => RasterError.Unreadable,
     };
 

@@ -1,3 +1,5 @@
+using XView.Abstractions;
+
 namespace XView.Core.Raster;
 
 /// <summary>

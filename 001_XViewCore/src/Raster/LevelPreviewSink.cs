@@ -28,7 +28,7 @@ internal sealed class LevelPreviewSink : IDecodePreviewSink
 
         // A preview carries 0 available rows, which tells it apart from the final result. That
         // final result reports 1.
-        var result = RasterReadResult.Ok(ownedPreview, _level, _region, availableRows: 0L,
+        var result = RasterReadResult.Ok(ownedPreview, _level, _region, blocksRead: 0L,
             isOpaque: _isOpaque);
         _sink.Publish(in result, in preview);
     }

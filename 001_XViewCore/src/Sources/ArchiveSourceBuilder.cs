@@ -29,7 +29,7 @@ internal static class ArchiveSourceBuilder
         // missing; that is reported as corruption rather than as a short book.
         if (!inspection.IsComplete)
         {
-            return OpenResult.Fail(OpenError.CorruptArchive, "후속 볼륨이 없거나 아카이브가 잘렸습니다");
+            return OpenResult.Fail(OpenError.Corrupt, "후속 볼륨이 없거나 아카이브가 잘렸습니다");
         }
 
         var limits = SourceOpenLimits.From(in options);
@@ -44,14 +44,14 @@ internal static class ArchiveSourceBuilder
 
         if (pages.Pages.Length == 0)
         {
-            return OpenResult.Fail(OpenError.NoPages, "이미지 엔트리가 0장입니다");
+            return OpenResult.Fail(OpenError.Empty, "이미지 엔트리가 0장입니다");
         }
 
         // A supplied password lets a fully encrypted archive go on; per-page failures then appear
         // when pages are read.
         if (pages.IsFullyEncrypted && string.IsNullOrEmpty(options.Password))
         {
-            return OpenResult.Fail(OpenError.EncryptedArchive, "모든 페이지가 암호화되어 있습니다");
+            return OpenResult.Fail(OpenError.PasswordRequired, "모든 페이지가 암호화되어 있습니다");
         }
 
         return inspection.IsSolid
@@ -79,7 +79,7 @@ internal static class ArchiveSourceBuilder
         }
         catch (IOException ex)
         {
-            return OpenResult.Fail(OpenError.IoError, ex.Message);
+            return OpenResult.Fail(OpenError.IoFailure, ex.Message);
         }
         catch (UnauthorizedAccessException ex)
         {

@@ -28,9 +28,9 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
     /// <summary>폴더와 파일은 로컬 볼륨 기준이다.</summary>
     public SourceCapabilities Capabilities { get; } = new(
         SupportsRandomAccess: true,
-        RequiresPassword: false,
-        InitialEntryBudgetBytes: 0,
-        IsArchiveStorageBound: false);
+        HasKnownSizes: false,
+        EstimatedPrepareBytes: 0,
+        ReadIsCpuBound: false);
 
     internal FolderPageSource(BookId id, string root, FolderScan scan, long maxEntryBytes)
     {
@@ -146,13 +146,13 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
         }
 
         // release: true ties this buffer to Release, which is what returns its lifetime slot.
-        var bytes = new PageBytes(this, pageIndex, region.Memory, release: true);
+        var bytes = new PageBytes(this, pageIndex, region.Memory, isZeroCopy: true);
 
         if (!_mapped.TryAdd(bytes, region))
         {
             ((IDisposable)region).Dispose();
 
-            return PageBytes.Fail(pageIndex, SourceError.InternalError, fullPath);
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, fullPath);
         }
 
         // From here on the lifetime slot belongs to the returned bytes and is given back by
@@ -173,7 +173,7 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
         {
             // An empty file gives an empty success with release: false, so the caller's finally
             // block returns the slot.
-            return new PageBytes(this, pageIndex, ReadOnlyMemory<byte>.Empty, release: false);
+            return new PageBytes(this, pageIndex, ReadOnlyMemory<byte>.Empty, isZeroCopy: false);
         }
 
         // 제로 채움 없이 할당해 요청한 바이트만 채운다.
@@ -183,12 +183,12 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
         // 전체 읽기에서 덜 읽히면 손상으로 본다. 헤더 읽기는 읽힌 만큼 돌려준다.
         if (got <= 0 || (got < want && maxBytes <= 0))
         {
-            return PageBytes.Fail(pageIndex, SourceError.CorruptArchive, fullPath);
+            return PageBytes.Fail(pageIndex, SourceError.Corrupt, fullPath);
         }
 
         // Copied buffers are not tracked for release, so the caller gives back the slot as soon as
         // this returns.
-        return new PageBytes(this, pageIndex, new ReadOnlyMemory<byte>(buffer, 0, got), release: false);
+        return new PageBytes(this, pageIndex, new ReadOnlyMemory<byte>(buffer, 0, got), isZeroCopy: false);
     }
 
     private async ValueTask<PageBytes> ReadFileAsync(string fullPath, int pageIndex, int maxBytes, CancellationToken ct)
@@ -198,7 +198,7 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
         // Once disposal has begun, no new read can start.
         if (!_lifetime.TryAcquire())
         {
-            return PageBytes.Fail(pageIndex, SourceError.InternalError, "소스가 이미 닫혔다");
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, "소스가 이미 닫혔다");
         }
 
         // 예외와 Task 취소 경로에서도 이 슬롯을 정확히 한 번 되돌린다.
@@ -229,7 +229,7 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
             // because length is cast to int below.
             if (length > int.MaxValue)
             {
-                return PageBytes.Fail(pageIndex, SourceError.EntryTooLarge, fullPath);
+                return PageBytes.Fail(pageIndex, SourceError.TooLarge, fullPath);
             }
 
             var bytes = await CopyIntoNewBufferAsync(handle, fullPath, pageIndex, maxBytes, (int)length, ct).ConfigureAwait(false);
@@ -248,12 +248,12 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
         }
         catch (UnauthorizedAccessException ex)
         {
-            return PageBytes.Fail(pageIndex, SourceError.InternalError, ex.Message);
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, ex.Message);
         }
         catch (IOException ex)
         {
             // 공유 위반·장치 중단처럼 파일을 읽을 수 없으면서 "없는 파일"도 아닌 경우.
-            return PageBytes.Fail(pageIndex, SourceError.InternalError, ex.Message);
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, ex.Message);
         }
         finally
         {

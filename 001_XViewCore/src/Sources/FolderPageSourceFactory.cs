@@ -75,7 +75,7 @@ public sealed class FolderPageSourceFactory : IPageSourceFactory
         }
         catch (IOException ex)
         {
-            return OpenResult.Fail(OpenError.IoError, ex.Message);
+            return OpenResult.Fail(OpenError.IoFailure, ex.Message);
         }
     }
 
@@ -92,7 +92,7 @@ public sealed class FolderPageSourceFactory : IPageSourceFactory
 
         if (scan.Pages.Length == 0)
         {
-            return OpenResult.Fail(OpenError.NoPages, "이미지 파일이 0장입니다");
+            return OpenResult.Fail(OpenError.Empty, "이미지 파일이 0장입니다");
         }
 
         return OpenResult.Ok(new FolderPageSource(id, root, scan, limits.MaxEntryBytes));

@@ -110,10 +110,10 @@ internal sealed class FolderScan
             pages[i] = new PageEntry(
                 Index: i,
                 Name: names[i],
-                Size: info.Length,
+                EncodedSize: info.Length,
                 FormatHint: ImageEntryClassifier.HintFor(names[i].AsSpan()),
-                Dimensions: null,
-                LastModified: new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero));
+                KnownSize: null,
+                Modified: new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero));
 
             // If no page matches, InitialPageIndex stays 0, so the first page is shown; with no
             // pages at all it is still 0 over an empty array.

@@ -181,7 +181,7 @@ public static class ImageEntryClassifier
             "tif" or "tiff" => ImageFormatHint.Tiff,
             "avif" => ImageFormatHint.Avif,
             "heic" or "heif" => ImageFormatHint.Heif,
-            "jxl" => ImageFormatHint.JpegXl,
+            "jxl" => ImageFormatHint.Jxl,
             _ => ImageFormatHint.Unknown
         };
 }

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.IO;
 using System.IO.MemoryMappedFiles;
+using XView.Abstractions;
 
 namespace XView.Core.Sources;
 
@@ -36,7 +37,7 @@ internal sealed class MappedFileRegion : MemoryManager<byte>
         // are reported as OutOfMemory.
         if (length <= 0 || length > int.MaxValue)
         {
-            error = SourceError.OutOfMemory;
+            error = SourceError.TooLarge;
             return false;
         }
 
@@ -61,7 +62,7 @@ internal sealed class MappedFileRegion : MemoryManager<byte>
             view.SafeMemoryMappedViewHandle.AcquirePointer(ref pointer);
             if (pointer is null)
             {
-                error = SourceError.Protected;
+                error = SourceError.IoFailure;
                 view.Dispose();
                 file.Dispose();
                 return false;
@@ -74,8 +75,8 @@ internal sealed class MappedFileRegion : MemoryManager<byte>
         }
         catch (FileNotFoundException) { error = SourceError.NotFound; }
         catch (DirectoryNotFoundException) { error = SourceError.NotFound; }
-        catch (UnauthorizedAccessException) { error = SourceError.Protected; }
-        catch (IOException) { error = SourceError.Protected; }
+        catch (UnauthorizedAccessException) { error = SourceError.IoFailure; }
+        catch (IOException) { error = SourceError.IoFailure; }
 
         view?.Dispose();
         file?.Dispose();

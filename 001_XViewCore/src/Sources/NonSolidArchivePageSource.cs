@@ -115,7 +115,7 @@ public sealed class NonSolidArchivePageSource : IPageSource, IPageBytesOwner
 
         if (!_lifetime.TryAcquire())
         {
-            return PageBytes.Fail(pageIndex, SourceError.Protected, "소스가 이미 닫혔다");
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, "소스가 이미 닫혔다");
         }
 
         var retain = false;

@@ -51,7 +51,7 @@ public sealed class SevenZipPageSourceFactory : IPageSourceFactory
         // 분할 볼륨은 지원하지 않는다.
         return IsVolumePart(path.AsSpan())
             ? new ValueTask<OpenResult>(
-                OpenResult.Fail(OpenError.UnsupportedFeature, "분할 7z 는 지원하지 않습니다"))
+                OpenResult.Fail(OpenError.UnsupportedMultiVolume, "분할 7z 는 지원하지 않습니다"))
             : ArchiveSourceOpener.OpenAsync(ArchiveFormat.SevenZip, id, path, options, ct);
     }
 
@@ -113,13 +113,13 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
         _store = ownedStore;
 
         // Only side files that the extraction plan gives a slot are mapped. Other side files are
-        // reported as OutOfRange when read.
+        // reported as NotFound when read.
         _sideFileSlots = BuildSideFileSlots(pageList, plan);
         Capabilities = new SourceCapabilities(
-            TotalBytesKnown: false,
-            CanPeekEntries: false,
-            TotalUncompressedBytes: pageList.TotalUncompressedBytes,
-            ExtractReadsEntriesDirectly: false);
+            SupportsRandomAccess: false,
+            HasKnownSizes: false,
+            EstimatedPrepareBytes: pageList.TotalUncompressedBytes,
+            ReadIsCpuBound: false);
     }
 
     public BookId Id { get; }
@@ -149,9 +149,9 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
 
     public ValueTask<PageBytes> ReadAsync(int index, CancellationToken ct)
     {
-        // The uint cast also sends negative indices to OutOfRange.
+        // The uint cast also sends negative indices to NotFound.
         if ((uint)index >= (uint)Pages.Count)
-            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.OutOfRange, "페이지 번호가 범위를 벗어난다"));
+            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.NotFound, "페이지 번호가 범위를 벗어난다"));
 
         // A maxBytes of 0 asks for the whole entry, which is why ReadHeaderAsync rejects 0 itself.
         return ReadSlotAsync(index, index, maxBytes: 0, ct);
@@ -160,9 +160,9 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
     public ValueTask<PageBytes> ReadHeaderAsync(int index, int maxBytes, CancellationToken ct)
     {
         if ((uint)index >= (uint)Pages.Count)
-            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.OutOfRange, "페이지 번호가 범위를 벗어난다"));
+            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.NotFound, "페이지 번호가 범위를 벗어난다"));
         if (maxBytes <= 0)
-            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.OutOfRange, "요청 길이가 0 이하다"));
+            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.NotFound, "요청 길이가 0 이하다"));
 
         return ReadSlotAsync(index, index, maxBytes, ct);
     }
@@ -173,7 +173,7 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
 
         // Lookup keys go through the same normalizer as the map keys, and the map ignores case.
         return !_sideFileSlots!.TryGetValue(EntryPathNormalizer.Normalize(entryName), out var slot)
-            ? new ValueTask<PageBytes>(PageBytes.Fail(-1, SourceError.OutOfRange, entryName))
+            ? new ValueTask<PageBytes>(PageBytes.Fail(-1, SourceError.NotFound, entryName))
             : ReadSlotAsync(slot, pageIndex: -1, maxBytes: 0, ct);
     }
 
@@ -208,7 +208,7 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
         ct.ThrowIfCancellationRequested();
         // Once the source is closed, reads return Closed instead of touching the disposed store.
         if (!_lifetime.TryAcquire())
-            return PageBytes.Fail(pageIndex, SourceError.Closed, "소스가 이미 닫혔다");
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, "소스가 이미 닫혔다");
 
         var handedOver = false;
         try
@@ -221,11 +221,11 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
             // back.
             handedOver = true;
             // The buffer belongs to the store, so the caller must release it and must not keep it.
-            return new PageBytes(this, pageIndex, outcome.Buffer.AsMemory(0, outcome.Length), ownsBuffer: false);
+            return new PageBytes(this, pageIndex, outcome.Buffer.AsMemory(0, outcome.Length), isZeroCopy: false);
         }
         catch (System.IO.IOException exception)
         {
-            return PageBytes.Fail(pageIndex, SourceError.Closed, exception.Message);
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, exception.Message);
         }
         finally
         {

@@ -76,7 +76,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
         // The unsigned cast rejects negative indices and indices past the end in one compare.
         if ((uint)index >= (uint)_pages.Length)
         {
-            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.OutOfRange, "페이지 번호가 범위를 벗어난다"));
+            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.NotFound, "페이지 번호가 범위를 벗어난다"));
         }
 
         return ReadEntryAsync(_pageToEntry[index], index, ct);
@@ -86,12 +86,12 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
     {
         if ((uint)index >= (uint)_pages.Length)
         {
-            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.OutOfRange, "페이지 번호가 범위를 벗어난다"));
+            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.NotFound, "페이지 번호가 범위를 벗어난다"));
         }
 
         if (maxBytes <= 0)
         {
-            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.OutOfRange, "요청 길이가 0 이하다"));
+            return new ValueTask<PageBytes>(PageBytes.Fail(index, SourceError.NotFound, "요청 길이가 0 이하다"));
         }
 
         return ReadPrefixAsync(_pageToEntry[index], index, maxBytes, ct);
@@ -107,7 +107,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
         {
             // Side files are not pages, so -1 stands in as the page index in both failure and
             // success.
-            return new ValueTask<PageBytes>(PageBytes.Fail(-1, SourceError.OutOfRange, entryName));
+            return new ValueTask<PageBytes>(PageBytes.Fail(-1, SourceError.NotFound, entryName));
         }
 
         return ReadEntryAsync(entryIndex, -1, ct);
@@ -133,7 +133,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
         // Fails once disposal has begun, so no read starts on a handle being closed.
         if (!_lifetime.TryAcquire())
         {
-            return PageBytes.Fail(pageIndex, SourceError.IoError, "소스가 이미 닫혔다");
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, "소스가 이미 닫혔다");
         }
 
         // Set only when a PageBytes that owns the reference is returned; every other exit,
@@ -179,7 +179,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
         }
         catch (IOException ex)
         {
-            return PageBytes.Fail(pageIndex, SourceError.IoError, ex.Message);
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, ex.Message);
         }
         finally
         {
@@ -195,7 +195,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
         ct.ThrowIfCancellationRequested();
         if (!_lifetime.TryAcquire())
         {
-            return PageBytes.Fail(pageIndex, SourceError.IoError, "소스가 이미 닫혔다");
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, "소스가 이미 닫혔다");
         }
 
         bool handedOver = false;
@@ -206,7 +206,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
             // entry.
             if (entry.IsEncrypted)
             {
-                return PageBytes.Fail(pageIndex, SourceError.Encrypted, entry.Name);
+                return PageBytes.Fail(pageIndex, SourceError.PasswordRequired, entry.Name);
             }
 
             long dataOffset = await ResolveDataOffsetAsync(entry, ct).ConfigureAwait(false);
@@ -225,7 +225,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
             // header.
             if (read <= 0)
             {
-                return PageBytes.Fail(pageIndex, SourceError.DataMissing, entry.Name);
+                return PageBytes.Fail(pageIndex, SourceError.Truncated, entry.Name);
             }
 
             handedOver = true;
@@ -233,7 +233,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
         }
         catch (IOException ex)
         {
-            return PageBytes.Fail(pageIndex, SourceError.IoError, ex.Message);
+            return PageBytes.Fail(pageIndex, SourceError.IoFailure, ex.Message);
         }
         finally
         {
@@ -257,7 +257,7 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
     {
         if (entry.IsEncrypted)
         {
-            return SourceError.Encrypted;
+            return SourceError.PasswordRequired;
         }
 
         if (entry.UncompressedSize < 0L

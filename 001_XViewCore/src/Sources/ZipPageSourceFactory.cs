@@ -76,7 +76,7 @@ public sealed class ZipPageSourceFactory : IPageSourceFactory
                 .ConfigureAwait(false);
             if (!parsed.IsSuccess)
             {
-                return OpenResult.Fail(OpenError.Corrupted, parsed.Error);
+                return OpenResult.Fail(OpenError.Corrupt, parsed.Error);
             }
 
             // Once a source is built it owns the handle; clearing the local stops finally from
@@ -103,7 +103,7 @@ public sealed class ZipPageSourceFactory : IPageSourceFactory
         }
         catch (IOException ex)
         {
-            return OpenResult.Fail(OpenError.BackingLost, ex.Message);
+            return OpenResult.Fail(OpenError.IoFailure, ex.Message);
         }
         finally
         {
@@ -124,17 +124,17 @@ public sealed class ZipPageSourceFactory : IPageSourceFactory
         // LimitExceeded first.
         if (pageList.TotalUncompressedBytes > limits.MaxTotalBytes)
         {
-            return OpenResult.Fail(OpenError.LimitExceeded, "압축 해제 총 크기가 방어 한도를 넘습니다");
+            return OpenResult.Fail(OpenError.TooLarge, "압축 해제 총 크기가 방어 한도를 넘습니다");
         }
 
         if (pageList.Pages.Length == 0)
         {
-            return OpenResult.Fail(OpenError.NoImages, "이미지 엔트리가 0장입니다");
+            return OpenResult.Fail(OpenError.Empty, "이미지 엔트리가 0장입니다");
         }
 
         if (pageList.IsFullyEncrypted)
         {
-            return OpenResult.Fail(OpenError.Encrypted, "모든 페이지가 암호화되어 있습니다");
+            return OpenResult.Fail(OpenError.PasswordRequired, "모든 페이지가 암호화되어 있습니다");
         }
 
         return OpenResult.Ok(new ZipPageSource(id, ownedHandle, index, pageList, limits.MaxEntryBytes));

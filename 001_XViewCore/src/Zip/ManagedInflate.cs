@@ -33,7 +33,7 @@ internal static class ManagedInflate
         catch (InvalidDataException)
         {
             // Only InvalidDataException is mapped here, and any other exception propagates.
-            return SourceError.DecompressFailed;
+            return SourceError.Corrupt;
         }
     }
 

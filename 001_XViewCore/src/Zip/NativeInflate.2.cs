@@ -22,19 +22,19 @@ internal static class NativeInflate
         // An empty input or destination cannot describe a valid entry, so it is reported as a
         // mismatch before anything is allocated.
         if (compressedLength <= 0 || destination.IsEmpty) {
-            return SourceError.FormatMismatch;
+            return SourceError.Corrupt;
         }
         var decompressor = LibDeflate.AllocateDecompressor();
         if (decompressor == 0) {
-            return SourceError.OutOfMemory;
+            return SourceError.TooLarge;
         }
         try {
             var rc = LibDeflate.DeflateDecompress(decompressor, ref MemoryMarshal.GetReference(compressed.AsSpan(0, compressedLength)), (nuint)compressedLength, ref MemoryMarshal.GetReference(destination), (nuint)destination.Length, out var actual);
             return rc switch {
                 // A success that did not fill the destination is a wrong uncompressed size, not a corrupt stream.
-                Success => (nint)actual == destination.Length ? SourceError.None : SourceError.FormatMismatch,
+                Success => (nint)actual == destination.Length ? SourceError.None : SourceError.Corrupt,
                 BadData => SourceError.Corrupt,
-                ShortOutput => SourceError.FormatMismatch,
+                ShortOutput => SourceError.Corrupt,
                 _ => SourceError.Corrupt,
             };
         } finally {

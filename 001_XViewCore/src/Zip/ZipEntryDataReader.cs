@@ -1,7 +1,6 @@
 using System.Buffers;
 using Microsoft.Win32.SafeHandles;
 using XView.Abstractions;
-using XView.Core.Interop;
 
 namespace XView.Core.Zip;
 
@@ -23,11 +22,11 @@ internal static class ZipEntryDataReader
     {
         // Stored entries are read straight into the destination, so the destination length is
         // taken as the uncompressed size and must fit before the archive end.
-        if (entry.Method == ZipCompressionMethod.Store)
+        if (entry.Method == ZipCompressionMethod.Stored)
         {
             if (dataOffset + destination.Length > archiveLength)
             {
-                return SourceError.CorruptArchive;
+                return SourceError.Corrupt;
             }
 
             var got = await OffsetBlockReader.FillAsync(handle, destination, dataOffset, ct).ConfigureAwait(false);
@@ -35,7 +34,7 @@ internal static class ZipEntryDataReader
             // A short read means the file ended early, so it is reported as corruption before any
             // CRC check.
             return got < destination.Length
-                ? SourceError.CorruptArchive
+                ? SourceError.Corrupt
                 : Verify(in entry, destination.Span);
         }
 
@@ -48,7 +47,7 @@ internal static class ZipEntryDataReader
         // valid Deflate stream.
         if (entry.CompressedSize <= 0 || dataOffset + entry.CompressedSize > archiveLength)
         {
-            return SourceError.CorruptArchive;
+            return SourceError.Corrupt;
         }
 
         // Pool buffers are int-sized, so sizes above int.MaxValue are clamped here; the earlier
@@ -63,7 +62,7 @@ internal static class ZipEntryDataReader
 
             if (got < compressedLength)
             {
-                return SourceError.CorruptArchive;
+                return SourceError.Corrupt;
             }
 
             // The native and managed inflaters both fill the same destination, so the CRC check
@@ -92,7 +91,7 @@ internal static class ZipEntryDataReader
             return 0;
         }
 
-        if (entry.Method == ZipCompressionMethod.Store)
+        if (entry.Method == ZipCompressionMethod.Stored)
         {
             // A stored prefix is capped by both the declared size and the bytes left in the file;
             // a header offset past the end gives a negative value, which the Max below turns into
@@ -147,6 +146,6 @@ internal static class ZipEntryDataReader
             return SourceError.None;
         }
 
-        return Crc32.Compute(data) == entry.Crc32 ? SourceError.None : SourceError.CorruptEntry;
+        return Crc32.Compute(data) == entry.Crc32 ? SourceError.None : SourceError.Corrupt;
     }
 }

@@ -173,7 +173,7 @@ public sealed class DuplicateSweeper
     private DuplicateSweepFailure? Erase(string keepPath, string removePath, DuplicateRemoval removal, bool sendToRecycleBin, RecycleBinBudget? budget, long sizeBytes, CancellationToken ct)
     {
         // The comparison is done again at erase time, not trusted from the scan. Any outcome other
-        // than Match refuses the pair, and the name of the outcome becomes the detail.
+        // than Identical refuses the pair, and the name of the outcome becomes the detail.
         ContentMatch match = FileContentComparer.Compare(keepPath, removePath, null, ct);
         if (match != ContentMatch.Identical)
         {

@@ -19,6 +19,9 @@ public sealed class BookNeighborhood
     private readonly ReadOnlyCollection<string> _view;
     private readonly int _anchor;
 
+    /// <summary>아직 아무 폴더도 읽지 않은 빈 이웃. 어떤 경로도 덮지 않고 앞뒤도 없다.</summary>
+    public static BookNeighborhood Empty { get; } = new(string.Empty, [], string.Empty);
+
     /// <summary>
     /// 선택된 경로들로 이웃을 만든다. 첫 경로와 같은 폴더에 있는 책·그림 이름만
     /// 받은 차례대로 한 번씩 담고, 첫 이름을 현재로 둔다. 담을 것이 없으면 null이다.

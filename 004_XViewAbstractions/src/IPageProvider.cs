@@ -23,7 +23,7 @@ public interface IPageProvider : IAsyncDisposable
     /// </summary>
     bool TryLease(int index, in PageQuality quality, out PixelLease lease);
     PageState GetPageState(int index);
-    PageQuality SnapQuality(int index, int desiredWidth, int desiredHeight, bool allowLowerQuality);
+    PageQuality SnapQuality(int index, int desiredWidth, int desiredHeight, bool requireLoad);
 
     void Prioritize(in PageWindow window);
 

@@ -18,11 +18,11 @@ public readonly record struct DrawOptions(
     /// The neutral default is an upright page, linear sampling, full opacity and no brightness
     /// change.
     /// </summary>
-    public static DrawOptions Default => new(ImageOrientation.TopLeft, InterpolationQuality.Linear, 1, true, PageBrightness.Neutral);
+    public static DrawOptions Default => new(ImageOrientation.Normal, InterpolationQuality.Linear, 1, true, PageBrightness.Neutral);
 
     /// <summary>True when <see cref="Orientation"/> swaps the draw surface's axes, so the page must be fit
     /// into the <em>other</em> pair of surface dimensions than its decoded ones.</summary>
-    public bool SwapsAxes => (byte)Orientation >= (byte)ImageOrientation.LeftTop;
+    public bool SwapsAxes => (byte)Orientation >= (byte)ImageOrientation.Transpose;
 }
 
 /// <summary>

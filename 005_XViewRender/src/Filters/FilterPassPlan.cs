@@ -11,7 +11,7 @@ namespace XView.Render.Filters
                 UseSoften: softenAmount > 0 &&
                     level is ImageFilterLevel.Soften or ImageFilterLevel.SoftenSharpen,
                 UseSharpen: sharpenAmount > 0 &&
-                    level is ImageFilterLevel.Sharpen or ImageFilterLevel.SharpenCaution or
+                    level is ImageFilterLevel.Sharpen or ImageFilterLevel.LineArt or
                         ImageFilterLevel.SoftenSharpen);
     }
 }

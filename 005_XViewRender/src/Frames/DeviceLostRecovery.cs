@@ -53,7 +53,7 @@ namespace XView.Render.Frames
                 ProbeCount++;
                 // Only pages whose decoded pixels are still available can be uploaded again
                 // without a new decode.
-                if (((int)provider.GetPageState(index) & (int)PageState.DecodedReady) != 0)
+                if (((int)provider.GetPageState(index) & (int)PageState.Cached) != 0)
                     _candidates[_count++] = index;
             }
             return _count;

@@ -64,6 +64,38 @@ namespace XView.Render.Frames
         public int CoarsePages { get; private set; }
 
         /// <summary>
+        /// Draws one frame of the laid-out pages and presents it. The provider hears of the
+        /// visible window only when it changed, and the upload budget and the cache's frame
+        /// stamp start afresh here, so prewarming after this call spends what is left.
+        /// </summary>
+        public void DrawFrame(ReadOnlySpan<PageLayout> layouts, in PageWindow window,
+            in FrameAppearance appearance)
+        {
+            DrawnPages = 0;
+            UploadedPages = 0;
+            PlaceholderPages = 0;
+            CoarsePages = 0;
+            Presented = false;
+            _appearance = appearance;
+
+            // Nothing else tells the loader what is on screen; an unchanged window is not sent
+            // again, so the loader's queue is not reshuffled every frame.
+            if (_windowChange.HasChanged(in window))
+                _provider.Prioritize(in window);
+
+            _budget.BeginFrame();
+            _cache.BeginFrame();
+            _backend.BeginFrame();
+            foreach (ref readonly PageLayout layout in layouts)
+            {
+                if (layout.IsVisible)
+                    DrawPage(in layout);
+            }
+            _backend.EndFrame();
+            Presented = !_backend.IsDeviceLost;
+        }
+
+        /// <summary>
         /// Decodes and uploads from lookahead candidates without drawing anything.
         /// The pixel lease is returned before <see cref="PresentAsync"/>, so GPU
         /// submission cannot block synchronous decoder warming.
@@ -126,7 +158,7 @@ namespace XView.Render.Frames
             // A page is uploaded only when its decoded pixels are ready. Otherwise this frame
             // shows a coarser texture or a placeholder.
             PageState state = _provider.GetPageState(layout.Index);
-            if ((state & PageState.DecodedReady) != 0)
+            if ((state & PageState.Cached) != 0)
             {
                 ITexture? texture = TryUpload(layout.Index, quality, out QualityTier uploadedTier);
                 if (texture != null)
@@ -165,7 +197,7 @@ namespace XView.Render.Frames
                 1f,
                 texture.IsOpaque,
                 _appearance.Brightness);
-            _backend.Draw(texture, in layout.Destination, in layout.Source, in options);
+            _backend.Draw(texture, layout.Destination, layout.Source, in options);
             DrawnPages++;
         }
 

@@ -15,11 +15,11 @@ namespace XView.Render.Frames
         {
             // Order matters: error, thumbnail, loading, evicted, then size knowledge. The first
             // set flag wins.
-            if ((state & PageState.Error) != 0)
+            if ((state & PageState.Failed) != 0)
                 return PlaceholderKind.Error;
-            if ((state & PageState.ThumbnailReady) != 0)
+            if ((state & PageState.ThumbAvailable) != 0)
                 return PlaceholderKind.Thumbnail;
-            if ((state & (PageState.Queued | PageState.Loading)) != 0)
+            if ((state & (PageState.Queued | PageState.Decoding)) != 0)
                 return PlaceholderKind.Spinner;
             if ((state & PageState.Evicted) != 0)
                 return PlaceholderKind.Evicted;

@@ -1,4 +1,5 @@
 using XView.Abstractions;
+using XView.Render.Backend;
 using XView.Render.Viewport;
 
 namespace XView.Render.Layout;

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using XView.Abstractions;
 
 namespace XView.Render.Layout
 {
@@ -22,6 +23,29 @@ namespace XView.Render.Layout
         /// without indexing it.
         /// </summary>
         public float TotalHeight => _count == 0 ? 0f : _offsets[_count];
+
+        /// <summary>
+        /// Lays the pages out one under another at <paramref name="stripWidth"/>: each page's
+        /// height keeps its (cropped) aspect ratio. O(n); the table only grows.
+        /// </summary>
+        public void Rebuild(ReadOnlySpan<PageSizeInfo> sizes, float stripWidth)
+        {
+            _count = sizes.Length;
+            _stripWidth = stripWidth;
+            if (_offsets.Length < _count + 1)
+                _offsets = new float[_count + 1];
+
+            float offset = 0f;
+            for (int index = 0; index < _count; index++)
+            {
+                _offsets[index] = offset;
+                // MeasurePage floors both sides at one unit, so a page of unknown size takes a
+                // square slot until its size arrives.
+                SinglePageViewMode.MeasurePage(in sizes[index], out float width, out float height);
+                offset += stripWidth * height / width;
+            }
+            _offsets[_count] = offset;
+        }
 
         public float OffsetOf(int index)
         {

@@ -34,7 +34,7 @@ public static class OrientationMath
     }
 
     /// <summary>방위가 가로·세로를 맞바꾸는지(EXIF 5~8).</summary>
-    public static bool SwapsAxes(ImageOrientation orientation) => (int)orientation >= (int)ImageOrientation.LeftTop;
+    public static bool SwapsAxes(ImageOrientation orientation) => (int)orientation >= (int)ImageOrientation.Transpose;
 
     /// <summary>(쿼터턴, 거울) 두 개의 합성 — 바깥 변환이 거울이면 안쪽 회전 방향이 뒤집힌다.</summary>
     private static void Combine(int outerTurn, bool outerMirror, int innerTurn, bool innerMirror, out int turn, out bool mirror)
@@ -57,14 +57,14 @@ public static class OrientationMath
     {
         switch (orientation)
         {
-            case ImageOrientation.TopRight: turn = 0; mirror = true; break;
-            case ImageOrientation.BottomRight: turn = 2; mirror = false; break;
-            case ImageOrientation.BottomLeft: turn = 2; mirror = true; break;
-            case ImageOrientation.LeftTop: turn = 3; mirror = true; break;
-            case ImageOrientation.RightTop: turn = 1; mirror = false; break;
-            case ImageOrientation.RightBottom: turn = 1; mirror = true; break;
-            case ImageOrientation.LeftBottom: turn = 3; mirror = false; break;
-            default: turn = 0; mirror = false; break;   // TopLeft 및 알 수 없는 값(보정 없음)
+            case ImageOrientation.FlipHorizontal: turn = 0; mirror = true; break;
+            case ImageOrientation.Rotate180: turn = 2; mirror = false; break;
+            case ImageOrientation.FlipVertical: turn = 2; mirror = true; break;
+            case ImageOrientation.Transpose: turn = 3; mirror = true; break;
+            case ImageOrientation.Rotate90: turn = 1; mirror = false; break;
+            case ImageOrientation.Transverse: turn = 1; mirror = true; break;
+            case ImageOrientation.Rotate270: turn = 3; mirror = false; break;
+            default: turn = 0; mirror = false; break;   // Normal 및 알 수 없는 값(보정 없음)
         }
     }
 
@@ -75,18 +75,18 @@ public static class OrientationMath
         {
             return turn switch
             {
-                1 => ImageOrientation.RightBottom,
-                2 => ImageOrientation.BottomLeft,
-                3 => ImageOrientation.LeftTop,
-                _ => ImageOrientation.TopRight,
+                1 => ImageOrientation.Transverse,
+                2 => ImageOrientation.FlipVertical,
+                3 => ImageOrientation.Transpose,
+                _ => ImageOrientation.FlipHorizontal,
             };
         }
         return turn switch
         {
-            1 => ImageOrientation.RightTop,
-            2 => ImageOrientation.BottomRight,
-            3 => ImageOrientation.LeftBottom,
-            _ => ImageOrientation.TopLeft,
+            1 => ImageOrientation.Rotate90,
+            2 => ImageOrientation.Rotate180,
+            3 => ImageOrientation.Rotate270,
+            _ => ImageOrientation.Normal,
         };
     }
 }

@@ -40,7 +40,7 @@ internal sealed class Win2DFilterChain : IDisposable
     public ICanvasImage Prepare(CanvasBitmap source)
     {
         ArgumentNullException.ThrowIfNull(source);
-        if (_disposed || _level == ImageFilterLevel.Off)
+        if (_disposed || _level == ImageFilterLevel.None)
             return source;
 
         // The plan decides which passes run from the level and both amounts.
@@ -65,7 +65,7 @@ internal sealed class Win2DFilterChain : IDisposable
         sharpen.Amount = _sharpenAmount;
 
         // These levels end after sharpen; the remaining levels add a blur and unsharp blend.
-        if (_level is ImageFilterLevel.Sharpen or ImageFilterLevel.ClearCandid)
+        if (_level is ImageFilterLevel.Sharpen or ImageFilterLevel.SoftenSharpen)
             return sharpen;
 
         var blur = _blur ?? CreateBlur();

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Graphics.Canvas;
-using Microsoft.Graphics.Canvas.UI.Xaml;
 using Windows.Foundation;
 using XView.Abstractions;
 using XView.Render.Filters;
@@ -108,7 +107,7 @@ public sealed class Win2DRenderBackend : IRenderBackend, IDisposable
     public ITexture Upload(in PixelLease lease, ReadOnlySpan<TileRect> tiles)
     {
         // Non-Bgra32 leases and empty tile lists return null instead of throwing.
-        if (_disposed || IsDeviceLost || lease.Format != PixelFormat.Bgra32 || tiles.IsEmpty)
+        if (_disposed || IsDeviceLost || lease.Format != PixelFormat.Bgra32Premul || tiles.IsEmpty)
         {
             return null;
         }

@@ -82,7 +82,7 @@ internal sealed class Win2DTileUploader
             width,
             height,
             new PageDimensions(width, height),
-            ImageOrientation.Identity,
+            ImageOrientation.Normal,
             isOpaque);
     }
 }

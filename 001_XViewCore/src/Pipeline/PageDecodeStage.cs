@@ -360,7 +360,7 @@ internal sealed class PageDecodeStage
     /// A final verdict for the page: it is flagged failed, every tier is marked dead, and a waiter sees
     /// <see cref="PageAvailability.Failed"/> immediately.
     /// </summary>
-    private void FailPermanently(int index, DecodeError error, string? detail = null)
+    internal void FailPermanently(int index, DecodeError error, string? detail = null)
     {
         _tables.States.AddFlags(index, PageState.Failed);
         _tables.Sizes.AddTraits(index, PageTraits.DecodeFailed);

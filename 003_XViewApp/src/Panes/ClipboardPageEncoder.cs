@@ -26,7 +26,7 @@ internal static class ClipboardPageEncoder
 
         PageDimensions size = sizes[0].Size;
         // Export quality is asked for, so the copy is not limited to the on-screen resolution.
-        PageQuality quality = provider.SnapQuality(pageIndex, size.Width, size.Height, forExport: true);
+        PageQuality quality = provider.SnapQuality(pageIndex, size.Width, size.Height, allowLowerQuality: false);
         // The provider may change quality to the level it can actually lease.
         if (!provider.TryLease(pageIndex, ref quality, out PixelLease lease))
         {

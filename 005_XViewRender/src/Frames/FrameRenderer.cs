@@ -81,7 +81,7 @@ namespace XView.Render.Frames
             {
                 int index = indices[item];
                 PageQuality request = _provider.SnapQuality(
-                    index, targetPixelWidth, targetPixelHeight, requireLoad: true);
+                    index, targetPixelWidth, targetPixelHeight, allowLowerQuality: true);
                 // Consumed is set before the cache check, so items already cached count as
                 // processed.
                 consumed = item + 1;
@@ -103,7 +103,7 @@ namespace XView.Render.Frames
             ViewportMath.ToPhysicalPixels(destination.Width, destination.Height, _dpiScale,
                 out int pixelWidth, out int pixelHeight);
             PageQuality quality = _provider.SnapQuality(layout.Index, pixelWidth, pixelHeight,
-                requireLoad: true);
+                allowLowerQuality: true);
             // The tier is chosen from the provider's snapped width, not the raw layout size, so
             // nearby sizes share a cache entry.
             QualityTier wanted = QualityTier.Of(quality.TargetWidth);

@@ -141,7 +141,7 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
             {
                 for (int top = 0; top < height; top += rows)
                 {
-                    DecodeError error = FillRows(tiff, shape, top, 0, buffer, ct, Math.Min(rows, height - top));
+                    DecodeError error = FillRows(tiff, shape, top, 0, buffer, ct, Math.Min(rows, height - top), sequential: true);
                     if (error is not DecodeError.None)
                     {
                         return error;
@@ -180,11 +180,22 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
     /// 스캔라인 <paramref name="top"/>부터 <paramref name="rows"/>줄(기본은 대상 높이)을 읽어 <paramref name="left"/>열부터
     /// 대상 너비만큼 BGRA 로 옮긴다.
     /// </summary>
+    /// <param name="sequential">앞선 호출이 <paramref name="top"/> 바로 앞 줄까지 읽었으면 참.</param>
     private static DecodeError FillRows(Tiff tiff, Shape shape, int top, int left, PixelBuffer destination,
-        CancellationToken ct, int rows = -1)
+        CancellationToken ct, int rows = -1, bool sequential = false)
     {
         rows = rows < 0 ? destination.Height : rows;
         byte[] scanline = new byte[tiff.ScanlineSize()];
+        // Compressed strips can't seek to a row (libtiff has no random access inside them), so a
+        // read that does not continue the previous one starts at its strip's first row.
+        for (int skipped = sequential ? top : top - top % shape.RowsPerStrip; skipped < top; skipped++)
+        {
+            if (!tiff.ReadScanline(scanline, skipped))
+            {
+                return DecodeError.Corrupt;
+            }
+        }
+
         int samples = shape.Samples;
         // Grey repeats its one sample into B, G and R; RGB reads samples 0, 1 and 2.
         int green = shape.Colors == 3 ? 1 : 0;
@@ -275,7 +286,7 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
     /// <param name="Colors">행 단위로 읽는 형태의 색 표본 수(회색 1, RGB 3). 그 밖은 0.</param>
     /// <param name="ByRows">8비트 부호 없는 연속 표본의 스트립 RGB(A)·회색(+알파)이면 참.</param>
     private readonly record struct Shape(PageDimensions Size, ImageOrientation Orientation, TiffAlphaKind Alpha,
-        int Samples, int Colors, bool ByRows)
+        int Samples, int Colors, bool ByRows, int RowsPerStrip)
     {
         public static Shape? Read(Tiff tiff)
         {
@@ -293,6 +304,8 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
             var planar = (PlanarConfig)(tiff.GetFieldDefaulted(TiffTag.PLANARCONFIG)?[0].ToInt() ?? 1);
             var format = (SampleFormat)(tiff.GetFieldDefaulted(TiffTag.SAMPLEFORMAT)?[0].ToInt() ?? 1);
             var photometric = (Photometric)(tiff.GetField(TiffTag.PHOTOMETRIC)?[0].ToInt() ?? -1);
+            // The default (2^32 - 1) reads as -1 here: one strip holds the whole image.
+            int strip = tiff.GetFieldDefaulted(TiffTag.ROWSPERSTRIP)?[0].ToInt() ?? -1;
             TiffAlphaKind alpha = AlphaOf(tiff);
             int colors = photometric switch
             {
@@ -303,7 +316,7 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
             bool byRows = colors > 0 && bits == 8 && planar == PlanarConfig.CONTIG && format == SampleFormat.UINT
                 && !tiff.IsTiled() && samples == colors + (alpha == TiffAlphaKind.None ? 0 : 1);
             return new Shape(size, orientation is >= 1 and <= 8 ? (ImageOrientation)orientation : ImageOrientation.Normal,
-                alpha, samples, colors, byRows);
+                alpha, samples, colors, byRows, strip <= 0 ? size.Height : Math.Min(strip, size.Height));
         }
 
         /// <summary>첫 부가 표본의 종류. 지정되지 않은 부가 표본은 알파로 보지 않는다.</summary>

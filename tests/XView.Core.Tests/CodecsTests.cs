@@ -215,6 +215,29 @@ public sealed class CodecsTests : IDisposable
         Assert.Equal(DecodeError.Corrupt, skia.Decode(png.AsSpan(0, png.Length / 2), plan, _pool, cancellable.Token).Error);
     }
 
+    private sealed class PreviewSink : IDecodePreviewSink
+    {
+        public readonly List<(int Width, int Height)> Previews = [];
+
+        public void Publish(PixelBuffer ownedPreview, in DecodePreview preview)
+        {
+            Previews.Add((ownedPreview.Width, ownedPreview.Height));
+            ownedPreview.Dispose();
+        }
+    }
+
+    [Fact]
+    public void ProgressiveJpegPublishesItsFirstScanBeforeTheFullDecode()
+    {
+        // Data/progressive.jpg: a 64x48 Skia JPEG made progressive with jpegtran (Skia writes baseline only).
+        byte[] jpeg = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "progressive.jpg"));
+        var skia = new SkiaDecoder(minPixelsForPreview: 0);
+        Assert.True(skia.TryPlan(jpeg, new DecodeRequest(0, 0), out DecodePlan plan));
+        var sink = new PreviewSink();
+        using PixelBuffer full = skia.DecodeProgressive(jpeg, plan, _pool, sink, default).Buffer!;
+        Assert.Equal([(64, 48)], sink.Previews);
+    }
+
     [Fact]
     public void WebPSizeComesFromTheCanvasHeaderWhenSkiaCannotOpenIt()
     {

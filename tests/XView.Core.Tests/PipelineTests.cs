@@ -119,6 +119,7 @@ public sealed class PipelineTests
         sources.Register(new FolderPageSourceFactory(), priority: 10);
         var decoders = new DecoderRegistry();
         decoders.Register(new PngDecoder(), priority: 110);
+        decoders.Register(new SkiaDecoder(), priority: 100);
 
         OpenResult opened = await sources.OpenAsync(new BookIdAllocator().Next(), path, new OpenOptions(), CancellationToken.None);
         Assert.True(opened.IsSuccess, opened.Detail);

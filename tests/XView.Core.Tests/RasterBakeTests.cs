@@ -1,0 +1,50 @@
+using SkiaSharp;
+using XView.Core.Codecs;
+using XView.Core.Geo;
+using XView.Core.Raster;
+
+namespace XView.Core.Tests;
+
+public sealed partial class RasterTests
+{
+    [Fact]
+    public void Bakes_a_png_into_a_tiled_pyramid_that_reopens_with_its_geo()
+    {
+        string png = Path.Combine(_folder, "picture.png");
+        using (var bitmap = new SKBitmap(Width, Height))
+        {
+            for (int y = 0; y < Height; y++)
+            {
+                for (int x = 0; x < Width; x++)
+                {
+                    var (r, g, b) = Pattern(x, y);
+                    bitmap.SetPixel(x, y, new SKColor(r, g, b));
+                }
+            }
+
+            using SKData encoded = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            File.WriteAllBytes(png, encoded.ToArray());
+        }
+
+        string baked = Path.Combine(_folder, "baked.tif");
+        var geo = GeoReference.FromScaleAndTiePoint(0.001, 0.001, 0, 0, 10, 50, GeoCrs.Wgs84, true);
+        var progress = new RowProgress();
+        BakeResult result = RasterBakeSource.Bake(png, new SkiaDecoder(), in geo, baked, _pool, progress, default);
+        Assert.True(result.IsSuccess, result.Detail);
+        Assert.Equal((Height, Height), progress.Last);
+        Assert.Equal(geo, GeoTiffFile.Read(baked));
+
+        using IRasterReader reader = RasterReaderFactory.Open(baked, new DecoderRegistry()).Reader!;
+        Assert.Equal(2, reader.Levels.Count);
+        Assert.All(reader.Levels.Levels, level => Assert.Equal(RasterLevelOrigin.Directory, level.Origin));
+        AssertRegion(reader, 0, new RasterRegion(0, 0, Width, Height), step: 1, tolerance: 12);
+        AssertRegion(reader, 1, new RasterRegion(0, 0, Width / 2, Height / 2), step: 2, tolerance: 12);
+    }
+
+    private sealed class RowProgress : IBakeProgress
+    {
+        public (int Done, int Total) Last { get; private set; }
+
+        public void Report(int rowsDone, int rowsTotal) => Last = (rowsDone, rowsTotal);
+    }
+}

@@ -46,17 +46,9 @@ public static class TiffPyramidBaker
         {
             result = BakeLevels(data, decoder, in plan, in geo, destination, pool, progress, levels, tables, ct);
         }
-        catch (OperationCanceledException)
+        catch (Exception error) when (TiffTileRecompressor.WriteFailure(error) is { } failed)
         {
-            result = BakeResult.Fail(BakeError.Canceled);
-        }
-        catch (IOException error)
-        {
-            result = BakeResult.Fail(BakeError.WriteFailed, error.Message);
-        }
-        catch (UnauthorizedAccessException error)
-        {
-            result = BakeResult.Fail(BakeError.WriteFailed, error.Message);
+            result = failed;
         }
 
         if (!result.IsSuccess)

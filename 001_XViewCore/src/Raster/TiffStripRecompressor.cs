@@ -32,17 +32,9 @@ public static class TiffStripRecompressor
         {
             result = WriteAll(source, destination, quality, in geo, in shape, progress, ct);
         }
-        catch (OperationCanceledException)
+        catch (Exception error) when (TiffTileRecompressor.WriteFailure(error) is { } failed)
         {
-            result = BakeResult.Fail(BakeError.Canceled);
-        }
-        catch (IOException error)
-        {
-            result = BakeResult.Fail(BakeError.WriteFailed, error.Message);
-        }
-        catch (UnauthorizedAccessException error)
-        {
-            result = BakeResult.Fail(BakeError.WriteFailed, error.Message);
+            result = failed;
         }
 
         if (!result.IsSuccess)

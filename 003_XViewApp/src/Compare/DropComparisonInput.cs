@@ -9,6 +9,7 @@ namespace XView.App.Compare;
 public static class DropComparisonInput
 {
     public static bool Allows(InputCommand action) =>
-        action is InputCommand.Close or InputCommand.CopyPath or InputCommand.Open or InputCommand.Reopen
+        // Escape is how the cascade closes the comparison (EscapeStep.CloseDropComparison).
+        action is InputCommand.CloseFile or InputCommand.OpenFile or InputCommand.Escape
             or InputCommand.ShowShortcutHelp;
 }

@@ -116,3 +116,22 @@ internal static class FilingUndoStore
         catch (UnauthorizedAccessException) { return Array.Empty<FilingUndoRecord>(); }
     }
 }
+
+/// <summary>One journal line: where a book was and where filing put it.</summary>
+internal sealed class FilingUndoRecord
+{
+    public string? OriginalPath { get; set; }
+    public string? FiledPath { get; set; }
+}
+
+/// <summary>The journal file: a version and the records, oldest first.</summary>
+internal sealed class FilingUndoDocument
+{
+    public int Version { get; set; }
+    public List<FilingUndoRecord> Entries { get; set; } = new();
+}
+
+/// <summary>Camel case like settings.json beside it.</summary>
+[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(FilingUndoDocument))]
+internal sealed partial class FilingUndoJsonContext : JsonSerializerContext;

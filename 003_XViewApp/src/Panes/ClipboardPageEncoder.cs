@@ -1,6 +1,5 @@
 using SkiaSharp;
 using XView.Abstractions;
-using XView.Core.Pipeline;
 
 namespace XView.App.Panes;
 
@@ -9,7 +8,7 @@ namespace XView.App.Panes;
 /// </summary>
 internal static class ClipboardPageEncoder
 {
-    public static byte[]? TryEncode(PageProvider provider, int pageIndex)
+    public static byte[]? TryEncode(IPageProvider provider, int pageIndex)
     {
         ArgumentNullException.ThrowIfNull(provider);
         // The unsigned comparison rejects negative indexes and indexes past the end in one test.
@@ -26,9 +25,8 @@ internal static class ClipboardPageEncoder
 
         PageDimensions size = sizes[0].Size;
         // Export quality is asked for, so the copy is not limited to the on-screen resolution.
-        PageQuality quality = provider.SnapQuality(pageIndex, size.Width, size.Height, forExport: true);
-        // The provider may change quality to the level it can actually lease.
-        if (!provider.TryLease(pageIndex, ref quality, out PixelLease lease))
+        PageQuality quality = provider.SnapQuality(pageIndex, size.Width, size.Height, requireLoad: true);
+        if (!provider.TryLease(pageIndex, in quality, out PixelLease lease))
         {
             return null;
         }

@@ -29,10 +29,10 @@ internal static class BookCommandApplier
             case RenderCommandKind.StepBy: BookNavigator.Step(book, (int)command.X); break;
             // Only the sign of X matters here; zero or negative jumps backward.
             case RenderCommandKind.PageJump: BookNavigator.JumpPages(book, forward: command.X > 0f); break;
-            case RenderCommandKind.First: BookNavigator.GoTo(book, 0, NavigationIntent.Restore); break;
-            case RenderCommandKind.Last: BookNavigator.GoTo(book, book.PageCount - 1, NavigationIntent.Restore); break;
+            case RenderCommandKind.First: BookNavigator.GoTo(book, 0, NavigationIntent.Jump); break;
+            case RenderCommandKind.Last: BookNavigator.GoTo(book, book.PageCount - 1, NavigationIntent.Jump); break;
             // Out-of-range page numbers are clamped by GoTo to the first or last page.
-            case RenderCommandKind.GoToPage: BookNavigator.GoTo(book, (int)command.X, NavigationIntent.Restore); break;
+            case RenderCommandKind.GoToPage: BookNavigator.GoTo(book, (int)command.X, NavigationIntent.Jump); break;
             case RenderCommandKind.ScrollBy: BookNavigator.Wheel(book, command.X); break;
             default: return false;
         }
@@ -57,7 +57,7 @@ internal static class BookCommandApplier
                 book.ModeKind = (ViewModeKind)(int)command.X;
                 // Re-running GoTo on the same index lets the new mode realign the position, for
                 // example onto a spread pair or a strip offset.
-                BookNavigator.GoTo(book, book.CurrentIndex, NavigationIntent.Restore);
+                BookNavigator.GoTo(book, book.CurrentIndex, NavigationIntent.Jump);
                 break;
             case RenderCommandKind.ToggleReadingDirection:
                 book.Direction = book.Direction == ReadingDirection.RightToLeft
@@ -87,14 +87,14 @@ internal static class BookCommandApplier
     }
 
     /// <summary>
-    /// Cycles OriginalSize, FitToWidth, FitToHeight, Box, then back; any other mode restarts at
-    /// OriginalSize.
+    /// Cycles Original, FitWidth, FitHeight, FitScreen, then back; any other mode restarts at
+    /// Original.
     /// </summary>
     private static FitMode NextFit(FitMode mode) => mode switch
     {
-        FitMode.OriginalSize => FitMode.FitToWidth,
-        FitMode.FitToWidth => FitMode.FitToHeight,
-        FitMode.FitToHeight => FitMode.Box,
-        _ => FitMode.OriginalSize,
+        FitMode.Original => FitMode.FitWidth,
+        FitMode.FitWidth => FitMode.FitHeight,
+        FitMode.FitHeight => FitMode.FitScreen,
+        _ => FitMode.Original,
     };
 }

@@ -32,7 +32,7 @@ internal static class BookNavigator
             ? NextPairIndex(book, delta)
             : book.CurrentIndex + delta;
         // The target may fall outside the book; GoTo clamps it to the first or last page.
-        GoTo(book, target, delta > 0 ? NavigationIntent.NextPage : NavigationIntent.PreviousPage);
+        GoTo(book, target, delta > 0 ? NavigationIntent.StepForward : NavigationIntent.StepBackward);
     }
 
     /// <summary>큰 이동 — 건너뛸 쪽은 <see cref="PageJumpTarget"/>이 정한다.</summary>
@@ -42,7 +42,7 @@ internal static class BookNavigator
         if (book.PageCount <= 0) return;
 
         int target = PageJumpTarget.Resolve(book.CurrentIndex, book.PageCount, forward);
-        GoTo(book, target, forward ? NavigationIntent.NextPage : NavigationIntent.PreviousPage);
+        GoTo(book, target, forward ? NavigationIntent.StepForward : NavigationIntent.StepBackward);
     }
 
     /// <summary>쪽으로 직접 옮긴다(처음·끝·이어 보기).</summary>
@@ -74,7 +74,7 @@ internal static class BookNavigator
             float zoom = book.Viewport.Transform.Zoom > 0f ? book.Viewport.Transform.Zoom : 1f;
             // A zero or negative zoom is treated as 1 so the division stays finite.
             book.Webtoon.ScrollBy(dipDelta / zoom);
-            book.Intent = NavigationIntent.FreePan;
+            book.Intent = NavigationIntent.Scroll;
             return;
         }
 
@@ -90,7 +90,7 @@ internal static class BookNavigator
             return;
         }
 
-        book.Intent = NavigationIntent.FreePan;
+        book.Intent = NavigationIntent.Scroll;
     }
 
     /// <summary>마우스 휠 눈금만큼 옮긴다.</summary>
@@ -111,7 +111,7 @@ internal static class BookNavigator
         // One step moves one viewport height in content units: 2 steps at zoom 2 in a 1000 DIP
         // view scroll 1000 content units.
         book.Webtoon.ScrollBy(delta * book.Viewport.ViewportDipHeight / zoom);
-        book.Intent = delta > 0 ? NavigationIntent.NextPage : NavigationIntent.PreviousPage;
+        book.Intent = delta > 0 ? NavigationIntent.StepForward : NavigationIntent.StepBackward;
     }
 
     /// <summary>묶음 보기에서 <paramref name="delta"/> 짝만큼 옮긴 쪽 위치.</summary>

@@ -112,7 +112,7 @@ internal sealed class BookStage : IRenderStage
         switch (command.Kind)
         {
             case RenderCommandKind.CloseBook:
-            case RenderCommandKind.ReopenBook:
+            case RenderCommandKind.SurrenderBook:
                 // 맡은 책과 기다리던 책을 모두 내려놓는다.
                 TakeDown();
                 break;
@@ -155,9 +155,8 @@ internal sealed class BookStage : IRenderStage
 
         int layoutCount = FrameComposer.Compose(book, _layouts, _velocity.Measure(book.CurrentIndex), out var window);
         _lastWindow = window;
-        var framed = appearance;
-        framed.Orientation = book.Viewport.Orientation;
-        book.Renderer.DrawFrame(_layouts.AsSpan(0, layoutCount), ref window, ref framed);
+        var framed = appearance with { Orientation = book.Viewport.Orientation };
+        book.Renderer.DrawFrame(_layouts.AsSpan(0, layoutCount), in window, in framed);
 
         // Settled only when something was laid out and no page is still a placeholder.
         bool settled = layoutCount > 0 && book.Renderer.PlaceholderPages == 0;

@@ -79,7 +79,7 @@ internal sealed class BookTransition
             var window = new PageWindow(first, first, first, direction,
                 targetPixelWidth, targetPixelHeight,
                 pageVelocity: 0, firstVisibleOffset: 0,
-                intent: NavigationIntent.Restore);
+                intent: NavigationIntent.Jump);
             // The first page is prioritised on every poll so it loads before anything else.
             provider.Prioritize(ref window);
 
@@ -92,7 +92,7 @@ internal sealed class BookTransition
 
             // Ready as soon as the first page has started decoding its header, before it is fully
             // painted.
-            if ((state & PageState.HeaderStarted) != 0)
+            if ((state & PageState.SizeKnown) != 0)
                 return BookSwapDecision.Ready;
         }
 

@@ -1,3 +1,4 @@
+using XView.Abstractions;
 using XView.Render.Layout;
 
 namespace XView.App.Rendering;
@@ -37,8 +38,7 @@ internal static partial class FrameComposer
         var view = new ViewLayoutContext(sizes, 0,
             viewportWidth, viewportHeight,
             book.Viewport.Transform, orientation, book.Direction, anchor);
-        float contentWidth = 0f, contentHeight = 0f;
-        mode.MeasureContent(ref view, ref contentWidth, ref contentHeight);
+        mode.MeasureContent(in view, out float contentWidth, out float contentHeight);
 
         // 잰 본문 크기를 보기 틀에 알리고, 바뀐 변환으로 배치한다.
         book.Viewport.SetContentSize(contentWidth, contentHeight);
@@ -46,8 +46,7 @@ internal static partial class FrameComposer
         var layoutView = new ViewLayoutContext(sizes, 0,
             viewportWidth, viewportHeight,
             book.Viewport.Transform, orientation, book.Direction, anchor);
-        VisibleRange visibleRange = default;
-        int layoutCount = mode.Layout(ref layoutView, layouts, ref visibleRange);
+        int layoutCount = mode.Layout(in layoutView, layouts, out VisibleRange visibleRange);
 
         // 보기 모드가 정한 지금 쪽을 책에 돌려준다.
         if (visibleRange.CurrentIndex >= 0)
@@ -65,5 +64,24 @@ internal static partial class FrameComposer
             intent: book.Intent);
 
         return layoutCount;
+    }
+
+    /// <summary>연결 보기 띠의 공통 폭: 크기를 아는 쪽 가운데 가장 넓은 쪽의 폭.</summary>
+    /// <remarks>
+    /// The widest page keeps its pixels at width fit, narrower pages are scaled up to it. Pages
+    /// whose size is still unknown carry no width yet and are skipped; with none known the strip
+    /// is one unit wide (Sync floors it there as well).
+    /// </remarks>
+    private static float StripWidthOf(ReadOnlySpan<PageSizeInfo> sizes)
+    {
+        float widest = 1f;
+        foreach (ref readonly var info in sizes)
+        {
+            if (info.Confidence == PageSizeConfidence.Unknown) continue;
+            SinglePageViewMode.MeasurePage(in info, out float width, out _);
+            widest = MathF.Max(widest, width);
+        }
+
+        return widest;
     }
 }

@@ -38,7 +38,7 @@ public readonly record struct FrameStatus(
     /// <summary>The state before any frame has carried a book: every field at its
     /// quiet value.</summary>
     public static FrameStatus Empty { get; }
-        = new(string.Empty, 0, 0, ViewModeKind.SinglePage, FitMode.FitToPage,
+        = new(string.Empty, 0, 0, ViewModeKind.Single, FitMode.FitScreen,
             ReadingDirection.LeftToRight, 100, 0, false);
 
     /// <summary>

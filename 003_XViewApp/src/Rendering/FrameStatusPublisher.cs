@@ -137,7 +137,7 @@ internal sealed class FrameStatusPublisher
 
     /// <summary>The book as a whole, or its current page, is flagged unreadable.</summary>
     private static bool IsUnreadable(BookView book)
-        => book.Provider.Readiness.State == BookReadyState.Unreadable
+        => book.Provider.Readiness.State == BookReadyState.Failed
             || (book.PageCount > 0
-                && (book.Provider.GetPageState(book.CurrentIndex) & PageState.Unreadable) != 0);
+                && (book.Provider.GetPageState(book.CurrentIndex) & PageState.Failed) != 0);
 }

@@ -78,14 +78,14 @@ internal static class RasterCommandApplier
     }
 
     /// <summary>
-    /// Cycles Custom, Width, Height, Page and back to Custom; any other mode restarts at Custom.
+    /// Cycles Free, FitWidth, FitHeight, FitScreen and back to Free; any other mode restarts at Free.
     /// </summary>
     private static FitMode NextFit(FitMode mode) =>
         mode switch
         {
-            FitMode.Custom => FitMode.Width,
-            FitMode.Width => FitMode.Height,
-            FitMode.Height => FitMode.Page,
-            _ => FitMode.Custom,
+            FitMode.Free => FitMode.FitWidth,
+            FitMode.FitWidth => FitMode.FitHeight,
+            FitMode.FitHeight => FitMode.FitScreen,
+            _ => FitMode.Free,
         };
 }

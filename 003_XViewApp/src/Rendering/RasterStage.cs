@@ -100,8 +100,8 @@ internal sealed class RasterStage : IRenderStage
     {
         switch (command.Kind)
         {
-            case RenderCommandKind.SwapPage:
-            case RenderCommandKind.UnloadPages:
+            case RenderCommandKind.SurrenderBook:
+            case RenderCommandKind.CloseBook:
                 TakeDown();
                 return;
             default:
@@ -131,7 +131,7 @@ internal sealed class RasterStage : IRenderStage
         // so the held frame stays on screen until the first region arrives or the deadline passes.
         if (!HasPixels && _error == RasterError.None && IsWaitingBehindHeldFrame())
         {
-            return new FrameOutcome(drew: false, hadContent: false, needsFrame: true, _pacer.NextBackoff(1));
+            return new FrameOutcome(Presented: false, PaintedContent: false, NeedsAnotherFrame: true, _pacer.NextBackoff(1));
         }
 
         var hadContent = HasPixels;
@@ -145,7 +145,7 @@ internal sealed class RasterStage : IRenderStage
         }
 
         var backoff = _pacer.NextBackoff(pending);
-        return new FrameOutcome(drew: true, hadContent, needsFrame: backoff > 0, backoff);
+        return new FrameOutcome(Presented: true, hadContent, NeedsAnotherFrame: backoff > 0, backoff);
     }
 
     public void Publish(FrameStatusPublisher publisher, bool isDeviceLost, double frameMilliseconds)
@@ -160,11 +160,11 @@ internal sealed class RasterStage : IRenderStage
 
         var status = new FrameStatus(
             view.Title,
-            PageIndex: 0,
+            CurrentIndex: 0,
             PageCount: 0,
-            ViewMode: ViewModeKind.Single,
-            FitMode: view.Viewport.FitMode,
-            Reading: ReadingDirection.LeftToRight,
+            Mode: ViewModeKind.Single,
+            Fit: view.Viewport.FitMode,
+            Direction: ReadingDirection.LeftToRight,
             ZoomPercent: FrameStatusPublisher.ZoomPercentOf(view.Viewport.Transform.Zoom, view.Viewport.DpiScale),
             FrameMilliseconds: frameMilliseconds,
             IsDeviceLost: isDeviceLost)
@@ -535,7 +535,7 @@ internal sealed class RasterStage : IRenderStage
         catch (Exception exception)
         {
             _onFailure(exception);
-            result = RasterReadResult.Fail(RasterError.Decode, exception.Message);
+            result = RasterReadResult.Fail(RasterError.Unreadable, exception.Message);
         }
 
         Offer(view, result, plan, isOverview, default);
@@ -593,7 +593,7 @@ internal sealed class RasterStage : IRenderStage
         else if (_error != RasterError.None)
         {
             var bounds = new RectF(0, 0, surface.DipWidth, surface.DipHeight);
-            _backend.DrawPlaceholder(ref bounds, PlaceholderKind.Unavailable);
+            _backend.DrawPlaceholder(ref bounds, PlaceholderKind.Error);
         }
 
         _backend.EndFrame();

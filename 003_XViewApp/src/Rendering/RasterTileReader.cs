@@ -69,7 +69,7 @@ internal sealed class RasterTileReader : IAsyncDisposable
     /// <summary>decodes one page region at a time on the thread pool</summary>
     /// <remarks>
     /// the task itself is not cancellable; `DisposeAsync` cancels the read token, and a read that finds
-    /// the reader closed returns `ReaderDisposed` instead of throwing.
+    /// the reader closed returns `Canceled` instead of throwing.
     /// </remarks>
     public Task<RasterReadResult> ReadAsync(int levelIndex, RasterRegion region, IRasterPreviewSink? preview = null)
         => Task.Run(() => ReadCoreAsync(levelIndex, region, preview), CancellationToken.None);
@@ -78,7 +78,7 @@ internal sealed class RasterTileReader : IAsyncDisposable
     {
         if (_closing.IsCancellationRequested)
         {
-            return RasterReadResult.Fail(RasterError.ReaderDisposed, null);
+            return RasterReadResult.Fail(RasterError.Canceled, null);
         }
 
         await _gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
@@ -86,7 +86,7 @@ internal sealed class RasterTileReader : IAsyncDisposable
         {
             if (_closing.IsCancellationRequested)
             {
-                return RasterReadResult.Fail(RasterError.ReaderDisposed, null);
+                return RasterReadResult.Fail(RasterError.Canceled, null);
             }
 
             try
@@ -97,7 +97,7 @@ internal sealed class RasterTileReader : IAsyncDisposable
             }
             catch (ObjectDisposedException)
             {
-                return RasterReadResult.Fail(RasterError.ReaderDisposed, null);
+                return RasterReadResult.Fail(RasterError.Canceled, null);
             }
         }
         finally

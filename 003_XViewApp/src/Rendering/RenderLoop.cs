@@ -9,7 +9,6 @@ using XView.Render.Backend;
 using XView.Render.Backend.Win2D;
 using XView.Render.Frames;
 using XView.Render.Layout;
-using XView.Render.Raster;
 using XView.Render.Viewport;
 
 namespace XView.App.Rendering;
@@ -65,7 +64,7 @@ public sealed class RenderLoop : IAsyncDisposable
     private float _dipWidth = 1f;
     private float _dipHeight = 1f;
     private float _dpiScale = 1f;
-    private InterpolationQuality _interpolation = InterpolationQuality.Balanced;
+    private InterpolationQuality _interpolation = InterpolationQuality.Linear;
     private PageBrightness _brightness = PageBrightness.Neutral;
 
     private bool _running;
@@ -320,8 +319,8 @@ public sealed class RenderLoop : IAsyncDisposable
                 break;
             case RenderCommandKind.SetInterpolation:
                 InterpolationQuality requested = (InterpolationQuality)(int)command.X;
-                // Values from a float that are not defined enum members fall back to Balanced.
-                _interpolation = Enum.IsDefined(requested) ? requested : InterpolationQuality.Balanced;
+                // Values from a float that are not defined enum members fall back to Linear.
+                _interpolation = Enum.IsDefined(requested) ? requested : InterpolationQuality.Linear;
                 break;
             case RenderCommandKind.SetBrightness:
                 _brightness = PageBrightness.Of(command.X);

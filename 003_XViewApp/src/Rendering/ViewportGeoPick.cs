@@ -22,11 +22,11 @@ internal static class ViewportGeoPick
             return GeoPickResult.NoGeoreference;
         }
 
-        // Unset reports that no cursor has been seen. Every other state that is not OnSurface
+        // Unreadable reports that no cursor has been seen. Every other state that is not OnSurface
         // reports a missing pointer.
         switch (cursor)
         {
-            case ViewportCursorState.Unset:
+            case ViewportCursorState.Unreadable:
                 return GeoPickResult.NoCursor;
 
             // Only OnSurface gets past this switch.

@@ -470,6 +470,41 @@ namespace XView.App
             ForgetFiledBook(path);
             await AdvanceAfterFilingAsync(path, message, restoreFilter: false, rememberAsLast: true).ConfigureAwait(true);
         }
+        /// <summary>
+        /// After the book left its folder (filed or deleted): opens the sibling paging would have
+        /// opened, or closes when none is left, then shows <paramref name="message"/>.
+        /// </summary>
+        /// <param name="restoreFilter">Resolve the image filter of the sibling at once rather than when its open lands.</param>
+        /// <param name="rememberAsLast">Record the sibling as the last book at once, so a restart right now does not look for the removed one.</param>
+        private async Task AdvanceAfterFilingAsync(string removed, string message, bool restoreFilter, bool rememberAsLast)
+        {
+            // Read from the listing that still names the removed book; only then is it dropped.
+            var sibling = await SiblingAfterRemovalPathAsync(removed, usePreviousAtEnd: true).ConfigureAwait(true);
+            InvalidateNeighbors();
+            if (sibling is null)
+            {
+                CloseBook();
+                DropHeldFrame();
+            }
+            else
+            {
+                if (restoreFilter) _filter?.OpenBook(sibling);
+                if (rememberAsLast) RememberBook(sibling);
+                BeginOpen(sibling, OpenOrigin.Internal, reportOpening: false);
+            }
+            Toast.Post(message);
+        }
+        /// <summary>Drops a book that is no longer there from the recent list and the last book.</summary>
+        private void ForgetFiledBook(string path)
+        {
+            var history = _settings.History;
+            var recent = (history.RecentBooks ?? []).Where(book =>
+                !string.Equals(book.Path, path, StringComparison.OrdinalIgnoreCase)).ToArray();
+            bool wasLast = string.Equals(history.LastBookPath, path, StringComparison.OrdinalIgnoreCase);
+            _settings = _settings with { History = history with { RecentBooks = recent, LastBookPath = wasLast ? null : history.LastBookPath } };
+            _shellState.RecentBooks = _settings.History.RecentBooks;
+            RequestSave();
+        }
         /// <summary>삭제 확인 창.</summary>
         private async Task<bool> ConfirmDeleteAsync(string path, BookDeleteMode mode, bool canRecycle, RecycleCheck recycle)
         {
@@ -715,6 +750,8 @@ namespace XView.App
         void IFolderListCommands.FindDuplicates() => _ = FindDuplicatesAsync();
         private void BeginAutomaticDuplicateScan(BookNeighborhood list)
         {
+            // BookNeighborhood.Empty names no folder; the scanner refuses an empty path.
+            if (string.IsNullOrEmpty(list.DirectoryPath)) return;
             // An automatic scan of the same folder is not repeated; failed or skipped scans reset
             // the marker so the folder can be scanned again later.
             if (string.Equals(
@@ -800,7 +837,7 @@ namespace XView.App
         }
         private async Task FindDuplicatesAsync()
         {
-            if (_folderList is not { } list)
+            if (_folderList is not { } list || string.IsNullOrEmpty(list.DirectoryPath))
             {
                 Notify("먼저 책을 하나 열어야 그 폴더를 검사할 수 있습니다.");
                 return;

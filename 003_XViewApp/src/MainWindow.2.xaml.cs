@@ -61,6 +61,17 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         DiagnosticLog.Write("recompress-done", $"to={System.IO.Path.GetFileName(destination)} bytes={size}");
     }
 
+    /// <summary>A free name beside the source for the job's quality, or null when there is none.</summary>
+    private static string? ChooseRecompressDestination(BackgroundRecompressJob job) =>
+        RecompressNaming.Choose(job.Path, job.Quality, File.Exists);
+
+    /// <summary>The source's georeference, carried into the new file.</summary>
+    private static GeoReference ReadRecompressGeoReference(BackgroundRecompressJob job) => GeoTiffFile.Read(job.Path);
+
+    private static BakeResult RecompressToDestination(BackgroundRecompressJob job, string destination, GeoReference geo,
+        IProgress<RecompressProgress> progress, CancellationToken ct) =>
+        RecompressWriter.Write(job.Path, destination, job.Quality, in geo, progress, ct);
+
     /// <summary>Resolves the report product key once and builds the report client in the background.</summary>
     private void InitializeReporting()
     {

@@ -269,6 +269,8 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
     private void BeginUndoFiling() => _ = UndoFilingAsync();
 
+    private void ReportFilingProgress(Core.Filing.FilingProgress progress) => ViewModel.Report(FilingText.Describe(in progress));
+
     /// <summary>Loads the saved log into the filer unless filings were already recorded in this session.
     /// Either way the log counts as restored afterwards, so saving it is allowed.</summary>
     private async Task RestoreUndoLogAsync()

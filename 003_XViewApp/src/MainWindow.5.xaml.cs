@@ -266,6 +266,35 @@ public sealed partial class MainWindow
         }
     }
 
+    /// <summary>Reports a queued recompress on its queue row in whole percents.</summary>
+    private sealed class QueuedRecompressNotice
+    {
+        private readonly MainWindow _owner;
+        private readonly long _id;
+        private readonly int _quality;
+        private int _lastPercent = -1;
+
+        public QueuedRecompressNotice(MainWindow owner, long id, int quality)
+        {
+            _owner = owner;
+            _id = id;
+            _quality = quality;
+        }
+
+        /// <summary>Runs on the UI thread: the Progress that calls it was made there.</summary>
+        public void Report(XView.Core.Raster.RecompressProgress progress)
+        {
+            int percent = RecompressPercent(progress);
+            if (percent == _lastPercent) return;
+            _lastPercent = percent;
+            _owner.UpscaleQueue.Update(_id, $"다시 압축 중 {percent}% · {RecompressQualityText(_quality)}", percent, false);
+        }
+    }
+
+    /// <summary>Tiles written out of all tiles, 0 while the total is still unknown.</summary>
+    private static int RecompressPercent(XView.Core.Raster.RecompressProgress progress) =>
+        progress.TilesTotal <= 0 ? 0 : (int)Math.Clamp(progress.TilesDone * 100L / progress.TilesTotal, 0L, 100L);
+
     private readonly record struct ComparisonBitmap(SoftwareBitmapSource Source, uint PixelWidth, uint PixelHeight);
 
     private readonly partial record struct ComparisonSurface(uint LeftWidth, uint LeftHeight, uint RightWidth, uint RightHeight);

@@ -106,25 +106,11 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         }
     }
 
-    private async Task CopyCurrentImageToClipboardAsync(PageProvider provider, int pageIndex)
+    /// <summary>Puts encoded image bytes on the clipboard as a bitmap; runs on the UI thread.</summary>
+    private async void CopyBytesAsPng(byte[] bytes)
     {
         try
         {
-            // Reading the archive runs off the UI thread; ConfigureAwait(true) returns to it
-            // because the clipboard and Notify need the UI thread. Cancellation on window close is
-            // swallowed silently below.
-            byte[]? bytes = await Task.Run(
-                () => provider.TryReadArchiveBytes(pageIndex),
-                _closing.Token)
-                .ConfigureAwait(true);
-            // Null means the page is not yet readable from the archive, so the user is told
-            // instead of getting an empty clipboard.
-            if (bytes is null)
-            {
-                Notify("현재 이미지가 아직 준비되지 않아 복사하지 못했습니다.");
-                return;
-            }
-
             // The stream is not disposed here: the clipboard reads it lazily, so it is kept in
             // _clipboardImageStream until the next copy replaces it.
             var stream = new InMemoryRandomAccessStream();
@@ -152,9 +138,6 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             // exits.
             Clipboard.Flush();
             Notify("현재 이미지를 클립보드에 복사했습니다.");
-        }
-        catch (OperationCanceledException)
-        {
         }
         catch (Exception exception) when (
             exception is COMException or InvalidOperationException)
@@ -234,7 +217,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         Notify($"AI 결과를 새 파일로 저장했습니다: {destination.Path}");
     }
 
-    private async Task MoveNeighborAsync(bool forward)
+    private async Task OpenSiblingAsync(bool forward)
     {
         // A pending batch queue takes priority over folder neighbours, but only when moving
         // forward; going back always uses the folder list.
@@ -246,7 +229,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             // open fails later.
             _batchDone++;
             UpdateBatchBar();
-            BeginOpen(target, OpenOrigin.Internal, isDirty: true);
+            BeginOpen(target, OpenOrigin.Internal);
             return;
         }
 
@@ -273,7 +256,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
                 ShowEdgeNotice(forward ? "파일 끝" : "파일 처음");
                 return;
             }
-            BeginOpen(target, OpenOrigin.Internal, isDirty: true);
+            BeginOpen(target, OpenOrigin.Internal);
         }
         catch (OperationCanceledException)
         {

@@ -130,4 +130,10 @@ public sealed partial class MainWindow
     {
         _loop?.Post(command);
     }
+
+    /// <summary>Lets the picture kept up across a close go, once no book follows it.</summary>
+    private void DropHeldFrame() => Post(new Rendering.RenderCommand(Rendering.RenderCommandKind.DropHeldFrame));
+
+    /// <summary>The book the render loop holds; disposing it closes the book and waits until its file is free.</summary>
+    private IAsyncDisposable? TakeOpenBook() => _loop is null ? null : new Rendering.RenderLoopBookHandle(_loop);
 }

@@ -578,6 +578,37 @@ public sealed partial class MainWindow
         await WriteAsync(path, destination, dialog.SelectedQuality, job.Geo, ct).ConfigureAwait(true);
     }
 
+    /// <summary>What the survey found: the estimate, a free name per quality, the free disk space (-1 unknown) and the georeference.</summary>
+    private sealed record RecompressJob(RecompressPreview Preview, IReadOnlyDictionary<int, string> Destinations, long FreeBytes, GeoReference Geo);
+
+    /// <summary>Writes the chosen quality off the UI thread with its progress on the status line.</summary>
+    private async Task WriteAsync(string path, string destination, int quality, GeoReference geo, CancellationToken ct)
+    {
+        int shown = -1;
+        Progress<RecompressProgress> progress = new(step =>
+        {
+            int percent = RecompressPercent(step);
+            if (percent == shown) return;
+            shown = percent;
+            Notify($"다시 압축 중 {percent}% · {RecompressQualityText(quality)}");
+        });
+        DiagnosticLog.Write("recompress-start", $"file={Path.GetFileName(path)} quality={quality} to={Path.GetFileName(destination)}");
+        BakeResult result = await Task.Run(() => RecompressWriter.Write(path, destination, quality, in geo, progress, ct), ct)
+            .ConfigureAwait(true);
+        // RecompressAsync words a stop, so a canceled write ends the way a canceled token does.
+        if (result.Error == BakeError.Canceled) throw new OperationCanceledException(ct);
+        if (!result.IsSuccess)
+        {
+            Notify($"다시 압축에 실패했습니다 ({result.Error}): {result.Detail}");
+            DiagnosticLog.Write("recompress-failed", $"error={result.Error} detail={result.Detail}");
+            return;
+        }
+
+        long size = new FileInfo(destination).Length;
+        Notify(RecompressText.DescribeDone(destination, size));
+        DiagnosticLog.Write("recompress-done", $"to={Path.GetFileName(destination)} bytes={size}");
+    }
+
     private void RememberRecompressQuality(int quality)
     {
         _settings = _settings with { Recompress = _settings.Recompress with { LastQuality = quality } };

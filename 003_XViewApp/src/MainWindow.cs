@@ -9,6 +9,7 @@ using WinRT.Interop;
 using XView.Abstractions;
 using XView.App.Automation;
 using XView.App.Composition;
+using XView.Core.Filing;
 using XView.Core.Library;
 using XView.Core.Pipeline;
 using XView.App.Compare;
@@ -21,6 +22,7 @@ using XView.App.Input;
 using XView.App.Local1px;
 using XView.App.Menu;
 using XView.App.Overlays;
+using XView.App.Panes;
 using XView.App.Reading;
 using XView.App.Rendering;
 using XView.App.Settings;
@@ -473,6 +475,59 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     /// </summary>
     public void FileToSlot(int slotNumber) =>
         BeginFileCurrentBook(SlotFolder(slotNumber));
+
+    /// <summary>The folder of slot <paramref name="slotNumber"/> (1–4), or null when it is empty.</summary>
+    private string? SlotFolder(int slotNumber)
+    {
+        var slots = _settings.Filing.Slots ?? [];
+        return slotNumber >= 1 && slotNumber <= slots.Count && !string.IsNullOrWhiteSpace(slots[slotNumber - 1].Folder)
+            ? slots[slotNumber - 1].Folder
+            : null;
+    }
+
+    private void BeginFileCurrentBook(string? destinationFolder) => _ = FileCurrentBookAsync(destinationFolder);
+
+    private async Task FileCurrentBookAsync(string? destinationFolder)
+    {
+        var path = _displayedFile.Path ?? _currentBookPath;
+        if (path is null) { Notify("열린 책이 없습니다."); return; }
+        if (destinationFolder is null) { Notify("이 슬롯에는 보낼 폴더가 없습니다. 설정에서 정해 주십시오."); return; }
+        var request = new FilingRequest
+        {
+            ArchivePath = path,
+            OpenBookPath = path,
+            DestinationFolder = destinationFolder,
+            Collision = _pending.Collision,
+            Verification = _pending.Verification,
+        };
+        FilingResult result;
+        // The filer closes the open book (TakeOpenBook) before it moves the file.
+        try
+        {
+            result = await _filer.FileAwayAsync(request, TakeOpenBook(),
+                new Progress<FilingProgress>(ReportFilingProgress), _closing.Token).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException) { return; }
+        var message = FilingText.Describe(in result);
+        if (!result.IsFiled)
+        {
+            // The book was let go for the move that then failed, so it is shown again where it is.
+            if (result.BookWasClosed) BeginOpen(path, OpenOrigin.Internal, reportOpening: false);
+            Notify(message);
+            return;
+        }
+        await SaveUndoLogAsync().ConfigureAwait(true);
+        ForgetFiledBook(path);
+        if (_pending.AutoAdvanceAfterFiling)
+        {
+            await AdvanceAfterFilingAsync(path, message, restoreFilter: false, rememberAsLast: true).ConfigureAwait(true);
+            return;
+        }
+        // Without the step on, the reader stays with the book in its new folder.
+        InvalidateNeighbors();
+        BeginOpen(result.DestinationPath ?? path, OpenOrigin.Internal, reportOpening: false);
+        Notify(message);
+    }
 
     // --- recent files (APP_IA.md §5) -------------------------------------
 

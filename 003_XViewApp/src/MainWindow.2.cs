@@ -67,7 +67,7 @@ namespace XView.App
             var path = dropped.DroppedPath;
             HideUpscaleComparisonOverlay();
             InvalidateNeighbors();
-            BeginOpen(path, OpenOrigin.Internal, tryLegacyRecovery: true);
+            BeginOpen(path, OpenOrigin.Internal);
         }
         private int ComparisonLoadVersion => _upscaleComparisonLoadVersion;
         /// <summary>
@@ -633,7 +633,7 @@ namespace XView.App
                 && (_folderList = BookNeighborhood.FromSelectedPaths(paths))
                 is not null;
             // Only the first path is opened now; the rest go through the background batch.
-            BeginOpen(first, origin, tryLegacyRecovery: true);
+            BeginOpen(first, origin);
             if (plan.NeedsQueue && !selectedFolderView)
             {
                 BeginBatch(paths);

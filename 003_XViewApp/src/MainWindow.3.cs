@@ -121,7 +121,7 @@ namespace XView.App
                 };
                 var client = UpscaleEngineFactory.Create(choice.Engine, UpscaleHttp,
                     choice.Endpoint, choice.ApiKey);
-                var processingMode = choice.Engine == UpscaleEngine.LocalOnnx
+                var processingMode = choice.Engine == UpscaleEngineKind.Local
                     ? "차례로"
                     : "동시에";
                 progress.SetStatus(wholeArchive
@@ -138,7 +138,7 @@ namespace XView.App
                 // A local engine runs models one after another, so each run's sizing result can
                 // adjust the models still waiting. Remote engines start every model at once with
                 // Task.WhenAll, and the results keep the order of ModelIds.
-                var completed = choice.Engine == UpscaleEngine.LocalOnnx
+                var completed = choice.Engine == UpscaleEngineKind.Local
                     // Feed local NPU sizing back into the still-pending queue.
                     ? await RunSequentialUpscaleAsync().ConfigureAwait(true)
                     : await Task.WhenAll(choice.ModelIds
@@ -160,7 +160,7 @@ namespace XView.App
                 }
                 // Support is recorded only after retries, so the remembered support reflects each
                 // model's final outcome.
-                if (choice.Engine == UpscaleEngine.LocalOnnx)
+                if (choice.Engine == UpscaleEngineKind.Local)
                 {
                     RememberLocalModelSupport(completed);
                 }
@@ -221,6 +221,34 @@ namespace XView.App
                 Notify(canReplace
                     ? $"AI 결과 {results.Length}/{completed.Length}개를 만들었습니다.{summary}"
                     : $"AI 결과 {results.Length}/{completed.Length}개를 만들었습니다. 이 형식은 원본 제자리 교체를 지원하지 않습니다.{summary}");
+
+                // Each model writes its own result file in this run's work directory. Its first
+                // progress report marks it as started, which the failure text reads.
+                async Task<(string ModelId, UpscaleResult Result)> RunOneAsync(string id)
+                {
+                    var resultPath = UpscalePaths.ResultPath(workDirectory, wholeArchive, options.OutputFormat, id);
+                    var modelProgress = new Progress<UpscaleProgress>(update =>
+                    {
+                        modelProcessingStarted[id] = true;
+                        progress.SetModelProgress(id, update.Percent, update.Message);
+                    });
+                    var request = options with { ModelId = id };
+                    var result = wholeArchive
+                        ? await client.UpscaleArchiveAsync(sourcePath, resultPath, request, cancellationToken, modelProgress).ConfigureAwait(true)
+                        : await client.UpscaleImageAsync(sourcePath, resultPath, request, cancellationToken, modelProgress).ConfigureAwait(true);
+                    progress.CompleteModel(id);
+                    return (id, result);
+                }
+
+                async Task<(string ModelId, UpscaleResult Result)[]> RunSequentialUpscaleAsync()
+                {
+                    var runs = new List<(string ModelId, UpscaleResult Result)>(choice.ModelIds.Count);
+                    foreach (var id in choice.ModelIds)
+                    {
+                        runs.Add(await RunOneAsync(id).ConfigureAwait(true));
+                    }
+                    return runs.ToArray();
+                }
             }
             finally
             {

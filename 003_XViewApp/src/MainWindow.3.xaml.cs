@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
         // Sibling mode never touches the original. An empty note means the result was placed
         // beside it by choice, not as a fallback.
-        if (job.Mode == TranslateDestinationMode.Sibling)
+        if (job.Mode == TranslateSaveMode.NewFile)
         {
             return await Task.Run(() => PlaceBesideOrDiscard(original, staging, extension, string.Empty)).ConfigureAwait(true);
         }

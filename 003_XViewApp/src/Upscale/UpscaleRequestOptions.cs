@@ -1,7 +1,5 @@
 namespace XView.App.Upscale;
 
-using XView.Upscale;
-
 /// <summary>
 /// <para>
 /// What the user asked for on top of the model. The window hands over a plain
@@ -41,7 +39,7 @@ internal sealed record UpscaleRequestOptions
 
     internal required bool EnhanceTexture { get; init; }
 
-    internal required double FaceFidelity { get; init; } = 0.75;
+    internal double FaceFidelity { get; init; } = 0.75;
 
-    internal required double TextureStrength { get; init; } = 0.65;
+    internal double TextureStrength { get; init; } = 0.65;
 }

@@ -1,7 +1,5 @@
 namespace XView.App.Upscale;
 
-using XView.Upscale;
-
 /// <summary>
 /// Human-facing captions for an upscale result, in one place so the selector and the
 /// caption beside the image can never disagree about what a model is called.

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using XView.Abstractions;
 using XView.Core.Sources;
 using SharpCompress.Common;
+using SkiaSharp;
 
 namespace XView.App.Upscale;
 
@@ -175,6 +176,42 @@ internal static class ZipUpscaleWorkspace
 			// Without this, a truncated zip would remain at the output path looking like a
 			// finished book.
 			DeleteQuietly(outputArchivePath);
+			reason = ex.Message;
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// Converts the engine's PNG at OutputPath into the chosen format at FinalPath, at the given
+	/// quality (50–100). Only items whose NeedsReencode is true need this.
+	/// </summary>
+	internal static bool TryReencode(ZipUpscaleItem item, int quality, out string? reason)
+	{
+		ArgumentNullException.ThrowIfNull(item);
+		reason = null;
+		var format = string.Equals(Path.GetExtension(item.FinalPath), ".webp", StringComparison.OrdinalIgnoreCase)
+			? SKEncodedImageFormat.Webp
+			: SKEncodedImageFormat.Jpeg;
+		try
+		{
+			using var bitmap = SKBitmap.Decode(item.OutputPath);
+			if (bitmap is null)
+			{
+				reason = "'" + item.EntryName + "' 의 업스케일 결과를 읽지 못했습니다.";
+				return false;
+			}
+			using (var output = File.Create(item.FinalPath))
+			{
+				if (bitmap.Encode(output, format, quality))
+					return true;
+			}
+			DeleteQuietly(item.FinalPath);
+			reason = "'" + item.EntryName + "' 를 " + format + " 로 바꾸지 못했습니다.";
+			return false;
+		}
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+		{
+			DeleteQuietly(item.FinalPath);
 			reason = ex.Message;
 			return false;
 		}

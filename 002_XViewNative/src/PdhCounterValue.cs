@@ -6,15 +6,15 @@ namespace XView.Native;
 /// Layout must match the native PDH counter value.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-internal struct PdhCounterValue
+public struct PdhCounterValue
 {
-    internal uint Status;
-    internal double Double;
+    public uint Status;
+    public double Double;
 }
 
 [StructLayout(LayoutKind.Sequential)]
-internal struct PdhCounterValueItem
+public struct PdhCounterValueItem
 {
-    internal nint Name;
-    internal PdhCounterValue Value;
+    public nint Name;
+    public PdhCounterValue Value;
 }

@@ -31,12 +31,12 @@ internal static class DeleteText
         // Unknown error values fall through to a generic message instead of throwing.
         string cause = result.Error switch
         {
-            BookDeleteError.NoOpenBook => "열린 책이 없습니다.",
-            BookDeleteError.NotNamed => "지우지 않았습니다. 파일은 그대로입니다.",
-            BookDeleteError.Missing => "그 자리에 파일이 없습니다.",
-            BookDeleteError.Busy => "다른 프로그램이 파일을 잡고 있어 지우지 못했습니다.",
-            BookDeleteError.Denied => "권한이 없어 지우지 못했습니다.",
-            BookDeleteError.Recycle => "휴지통에 넣을 수 없어 지우지 않았습니다. " + RecycleText.Describe(result.Recycle),
+            BookDeleteError.NoBook => "열린 책이 없습니다.",
+            BookDeleteError.Canceled => "지우지 않았습니다. 파일은 그대로입니다.",
+            BookDeleteError.NotFound => "그 자리에 파일이 없습니다.",
+            BookDeleteError.Locked => "다른 프로그램이 파일을 잡고 있어 지우지 못했습니다.",
+            BookDeleteError.AccessDenied => "권한이 없어 지우지 못했습니다.",
+            BookDeleteError.WouldBePermanent => "휴지통에 넣을 수 없어 지우지 않았습니다. " + RecycleText.Describe(result.Recycle),
             _ => "지우지 못했습니다.",
         };
         return cause;

@@ -15,10 +15,10 @@ internal static class DuplicateText
 	{
 		string result = error switch
 		{
-			CoreDuplicates.DuplicateScanError.RootNotDirectory => "폴더 경로가 올바르지 않습니다.",
-			CoreDuplicates.DuplicateScanError.RootNotFound => "그 폴더가 이제 없습니다.",
-			CoreDuplicates.DuplicateScanError.RootAccessDenied => "권한이 없어 폴더를 읽지 못했습니다.",
-			CoreDuplicates.DuplicateScanError.RootUnreadable => "폴더를 읽는 중 오류가 났습니다. 네트워크 드라이브면 연결을 확인하세요.",
+			CoreDuplicates.DuplicateScanError.InvalidPath => "폴더 경로가 올바르지 않습니다.",
+			CoreDuplicates.DuplicateScanError.DirectoryNotFound => "그 폴더가 이제 없습니다.",
+			CoreDuplicates.DuplicateScanError.AccessDenied => "권한이 없어 폴더를 읽지 못했습니다.",
+			CoreDuplicates.DuplicateScanError.IoFailure => "폴더를 읽는 중 오류가 났습니다. 네트워크 드라이브면 연결을 확인하세요.",
 			_ => "중복 검사를 마치지 못했습니다.",
 		};
 
@@ -26,16 +26,16 @@ internal static class DuplicateText
 	}
 
 	/// <summary>
-	/// Reading counts bytes, so Done and Total go through ByteText; every other phase counts files
+	/// Hashing counts bytes, so Done and Total go through ByteText; every other phase counts files
 	/// and prints them raw, as in "3/10".
 	/// </summary>
 	internal static string Describe(in CoreDuplicates.DuplicateScanProgress progress)
 	{
 		string result = progress.Phase switch
 		{
-			CoreDuplicates.DuplicateScanPhase.Enumerating => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 아카이브 {progress.Total}개를 찾았습니다"),
-			CoreDuplicates.DuplicateScanPhase.Grouping => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 후보 거르는 중 {progress.Done}/{progress.Total}"),
-			CoreDuplicates.DuplicateScanPhase.Reading => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 내용 읽는 중 {ByteText.Describe(progress.Done)} / {ByteText.Describe(progress.Total)}"),
+			CoreDuplicates.DuplicateScanPhase.Listing => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 아카이브 {progress.Total}개를 찾았습니다"),
+			CoreDuplicates.DuplicateScanPhase.Screening => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 후보 거르는 중 {progress.Done}/{progress.Total}"),
+			CoreDuplicates.DuplicateScanPhase.Hashing => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 내용 읽는 중 {ByteText.Describe(progress.Done)} / {ByteText.Describe(progress.Total)}"),
 			CoreDuplicates.DuplicateScanPhase.Verifying => string.Create(CultureInfo.CurrentCulture, $"중복 정리: 지우기 전 대조 중 {progress.Done}/{progress.Total}"),
 			_ => string.Create(CultureInfo.CurrentCulture, $"중복 정리: {progress.Done}/{progress.Total} 처리했습니다"),
 		};
@@ -63,7 +63,7 @@ internal static class DuplicateText
 	internal static string Describe(CoreDuplicates.DuplicateSweepResult result)
 	{
 		ArgumentNullException.ThrowIfNull(result, "result");
-		string text = Describe(result.DeletedCount, result.WasRecycled, result.FreedBytes, result.EvictedOlderItems);
+		string text = Describe(result.Removed.Count, result.ToTrash, result.BytesFreed, result.EvictedOlderItems);
 		// Only the first failure is named with its reason; the rest show up in the count alone,
 		// which keeps the line to one sentence.
 		if (result.Failures.Count == 0)
@@ -71,7 +71,7 @@ internal static class DuplicateText
 			return text;
 		}
 		CoreDuplicates.DuplicateSweepFailure duplicateSweepFailure = result.Failures[0];
-		return string.Create(CultureInfo.CurrentCulture, $"{text} {result.Failures.Count}개는 남겨 두었습니다 — \"{duplicateSweepFailure.FileName}\": {Describe(duplicateSweepFailure.Error)}");
+		return string.Create(CultureInfo.CurrentCulture, $"{text} {result.Failures.Count}개는 남겨 두었습니다 — \"{duplicateSweepFailure.RemoveName}\": {Describe(duplicateSweepFailure.Error)}");
 	}
 
 	private static string Describe(int deleted, bool recycled, long freed, bool evicted)
@@ -96,11 +96,11 @@ internal static class DuplicateText
 	{
 		string result = error switch
 		{
-			CoreDuplicates.DuplicateSweepError.Changed => "검사 뒤에 내용이 달라져서 지우지 않았습니다",
+			CoreDuplicates.DuplicateSweepError.ContentDiffers => "검사 뒤에 내용이 달라져서 지우지 않았습니다",
 			CoreDuplicates.DuplicateSweepError.NotFound => "그 자리에 파일이 없습니다",
 			CoreDuplicates.DuplicateSweepError.Locked => "다른 프로그램이 파일을 잡고 있습니다",
 			CoreDuplicates.DuplicateSweepError.AccessDenied => "권한이 없습니다",
-			CoreDuplicates.DuplicateSweepError.RecycleBinFull => "휴지통이 가득 차 지우지 않았습니다(영구 삭제가 될 뻔했습니다)",
+			CoreDuplicates.DuplicateSweepError.WouldBePermanent => "휴지통이 가득 차 지우지 않았습니다(영구 삭제가 될 뻔했습니다)",
 			_ => "지우기가 실패했습니다",
 		};
 

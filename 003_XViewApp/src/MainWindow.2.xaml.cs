@@ -459,8 +459,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         if (startupBookPath is null) return;
         ViewModel.Report("여는 중: " + startupBookPath);
         OpenOrigin origin = string.IsNullOrWhiteSpace(_startupPath)
-            ? OpenOrigin.RestoreLast
-            : OpenOrigin.CommandLine;
+            ? OpenOrigin.SessionRestore
+            : OpenOrigin.FileAssociation;
         OpenDiagnosticLog.Requested(origin, startupBookPath, _startupOpenRequestId);
         // The last argument is true only for a restored last book, not a command-line open.
         _ = AdoptAsync(startupBookPath, origin, _startupOpenRequestId, early, string.IsNullOrWhiteSpace(_startupPath));

@@ -8,5 +8,5 @@ internal static class OpenFailureViewPolicy
     /// <summary>
     /// Every other error leaves the current book on screen.
     /// </summary>
-    internal static bool ClearsCurrent(OpenError error) => error == OpenError.FormatUnsupported;
+    internal static bool ClearsCurrent(OpenError error) => error == OpenError.UnsupportedFormat;
 }

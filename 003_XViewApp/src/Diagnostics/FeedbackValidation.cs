@@ -42,7 +42,7 @@ internal readonly record struct FeedbackSubmission(
 
 		// The critical-launch flag matters only when a log is included; otherwise it is ignored.
 		FeedbackUploadKind uploadKind = !includeLog ? FeedbackUploadKind.FeedbackOnly
-			: criticalLaunch ? FeedbackUploadKind.CriticalLaunchLog
+			: criticalLaunch ? FeedbackUploadKind.CriticalLog
 			: FeedbackUploadKind.DiagnosticLog;
 
 		// A submission needs at least one of text, a log or an image; with none of them there is

@@ -74,7 +74,7 @@ internal sealed partial class GpuEngineUsage : IDisposable
 		uint bytes = _bufferBytes;
 		// The first call may pass a null buffer with zero bytes; PDH then reports the size it
 		// needs through bytes.
-		uint status = Pdh.GetFormattedCounterArray(_counter, Format, ref bytes, out _, _buffer);
+		uint status = Pdh.GetFormattedCounterArray(_counter, Format, ref bytes, out uint count, _buffer);
 
 		// Retried only once; if the array grew again in the meantime, the status below returns
 		// null for this sample.
@@ -82,7 +82,7 @@ internal sealed partial class GpuEngineUsage : IDisposable
 		{
 			Grow(bytes);
 			bytes = _bufferBytes;
-			status = Pdh.GetFormattedCounterArray(_counter, Format, ref bytes, out _, _buffer);
+			status = Pdh.GetFormattedCounterArray(_counter, Format, ref bytes, out count, _buffer);
 		}
 
 		// No matching instances, for example before this process has used the GPU, counts as idle
@@ -93,7 +93,7 @@ internal sealed partial class GpuEngineUsage : IDisposable
 		if (status != Pdh.ERROR_SUCCESS || _buffer == 0)
 			return null;
 
-		return Fold(_buffer, _prefix);
+		return Fold(_buffer, count, _prefix);
 	}
 
 	/// <summary>Replaces the counter buffer with one of the requested size.</summary>

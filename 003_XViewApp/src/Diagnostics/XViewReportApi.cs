@@ -1,4 +1,4 @@
-using XLab.Report.Client;
+using ZalnoRel.Report.Client;
 
 namespace XView.App.Diagnostics;
 

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace XView.App.Settings;
 
 // Source-gen declaration for AppSettings. The App project owns the
-// records it serializes (see AppSettings.Legacy.cs).
+// records it serializes (see AppSettings.cs).
 [JsonSerializable(typeof(AppSettings))]
 [JsonSourceGenerationOptions(
     WriteIndented = true,

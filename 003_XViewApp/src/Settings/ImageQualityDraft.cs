@@ -28,7 +28,7 @@ public sealed class ImageQualityDraft : ObservableObject
 
     private static readonly ImageFilterLevel[] FilterValues =
     [
-        ImageFilterLevel.Off,
+        ImageFilterLevel.None,
         ImageFilterLevel.Soften,
         ImageFilterLevel.Sharpen,
         ImageFilterLevel.SoftenSharpen,
@@ -44,9 +44,9 @@ public sealed class ImageQualityDraft : ObservableObject
 
     private static readonly InterpolationQuality[] InterpolationValues =
     [
-        InterpolationQuality.Nearest,
-        InterpolationQuality.Bilinear,
-        InterpolationQuality.Bicubic,
+        InterpolationQuality.NearestNeighbor,
+        InterpolationQuality.Linear,
+        InterpolationQuality.Cubic,
         InterpolationQuality.HighQualityCubic,
     ];
 
@@ -126,7 +126,7 @@ public sealed class ImageQualityDraft : ObservableObject
     }
 
     /// <summary>True when the draft turns a computed filter on at all.</summary>
-    public bool IsFilterOn => FilterValues[_filterIndex] != ImageFilterLevel.Off;
+    public bool IsFilterOn => FilterValues[_filterIndex] != ImageFilterLevel.None;
 
     /// <summary>True when the draft's mode applies the 부드럽게 pass (Soften or
     /// SoftenSharpen), so its strength stop belongs in the dialog.</summary>

@@ -36,10 +36,10 @@ public static class SettingsNormalizer
         string endpoint = string.IsNullOrWhiteSpace(translate.Endpoint)
             ? "http://203.0.113.10:8777/api/v1"
             : translate.Endpoint.Trim().TrimEnd('/');
-        // Undefined enum values from a hand-edited file fall back to None.
+        // Undefined enum values from a hand-edited file fall back to NewFile.
         TranslateSaveMode saveMode = Enum.IsDefined(translate.SaveMode)
             ? translate.SaveMode
-            : TranslateSaveMode.None;
+            : TranslateSaveMode.NewFile;
 
         return translate with
         {
@@ -72,7 +72,7 @@ public static class SettingsNormalizer
         // Any scale other than 1, 2, 4 or 8 becomes 4; for example 3 becomes 4.
         int scale = upscale.Scale is 1 or 2 or 4 or 8 ? upscale.Scale : 4;
         UpscaleDecisionAction preferredDecisionAction =
-            Enum.IsDefined(upscale.PreferredDecisionAction) ? upscale.PreferredDecisionAction : UpscaleDecisionAction.None;
+            Enum.IsDefined(upscale.PreferredDecisionAction) ? upscale.PreferredDecisionAction : UpscaleDecisionAction.Apply;
 
         return upscale with
         {

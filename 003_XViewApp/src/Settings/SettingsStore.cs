@@ -47,8 +47,8 @@ public sealed class SettingsStore
         }
 
         SettingsLoadStatus status = primary.Error is null
-            ? SettingsLoadStatus.Defaults
-            : SettingsLoadStatus.DefaultsDueToError;
+            ? SettingsLoadStatus.NotFound
+            : SettingsLoadStatus.Recovered;
         // Defaults pass through the same normalizer as loaded files, so every path returns
         // normalized settings.
         return new SettingsLoadReport(SettingsNormalizer.Normalize(AppSettings.Default), status,

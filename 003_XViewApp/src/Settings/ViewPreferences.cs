@@ -51,7 +51,7 @@ public sealed record ViewPreferences
     /// Read leniently, like the other enum settings, so one bad value does not block the rest.
     /// </summary>
     [JsonConverter(typeof(LenientEnumConverter<FitMode>))]
-    public FitMode Fit { get; set; } = FitMode.Page;
+    public FitMode Fit { get; set; } = FitMode.FitScreen;
 
     /// <summary>
     /// Read leniently so a value written by another build does not stop loading.
@@ -107,7 +107,7 @@ public sealed record ViewPreferences
     /// Read leniently so an unknown sort key does not fail the load.
     /// </summary>
     [JsonConverter(typeof(LenientEnumConverter<BookListSortKey>))]
-    public BookListSortKey FolderListSort { get; set; } = BookListSortKey.Path;
+    public BookListSortKey FolderListSort { get; set; } = BookListSortKey.Name;
 
     /// <summary>
     /// When true, the order given by FolderListSort is reversed.

@@ -63,8 +63,8 @@ public static class WindowPlacementResolver
         // about to open on, and what the next load should compare against.
         double rescaledDpi = target.HasKnownScale ? target.DpiScale : saved.DpiScale;
 
-        // A minimized or hidden state would reopen the window straight back out of sight.
-        WindowShowState state = saved.State is WindowShowState.Minimized or WindowShowState.Hidden
+        // A minimized state would reopen the window straight back out of sight.
+        WindowShowState state = saved.State is WindowShowState.Minimized
             ? WindowShowState.Normal
             : saved.State;
 

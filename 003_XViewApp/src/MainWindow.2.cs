@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Document;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
@@ -27,35 +26,21 @@ using XView.App.Compare;
 using XView.App.Composition;
 using XView.App.Controls;
 using XView.App.Diagnostics;
+using XView.App.Dialogs;
 using XView.App.Display;
-using XView.App.Icons;
-using XView.App.Identity;
 using XView.App.Input;
 using XView.App.Menu;
-using XView.App.Notifications;
 using XView.App.Overlays;
 using XView.Core.Library;
-using XView.App.Scan;
 using XView.App.Settings;
 using XView.App.Upscale;
 using XView.App.Update;
 using XView.Core.Duplicates;
 using XView.Core.Filing;
-using XView.Core.History;
-using XView.Core.Images;
-using XView.Core.Pagination;
-using XView.Core.Runtime;
-using XView.Core.Duration;
 using XView.Core.Sources;
-using XView.Core.Updates;
-using XView.Core.Upscale;
-using XView.Core.Validation;
 using XView.Native;
-using NativeMethods = XView.Native.OpenFileNative;
 using Clipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
-using FileOpenPicker = XView.App.Picker.ExplorerFilePicker;
 using IOPath = System.IO.Path;
-using PageRange = XView.Core.Pagination.Range;
 namespace XView.App
 {
     public sealed partial class MainWindow
@@ -67,7 +52,7 @@ namespace XView.App
             var path = dropped.DroppedPath;
             HideUpscaleComparisonOverlay();
             InvalidateNeighbors();
-            BeginOpen(path, OpenOrigin.Internal, tryLegacyRecovery: true);
+            BeginOpen(path, OpenOrigin.Internal);
         }
         private int ComparisonLoadVersion => _upscaleComparisonLoadVersion;
         /// <summary>
@@ -125,43 +110,20 @@ namespace XView.App
                 : Visibility.Visible;
         }
         /// <summary>
-        /// Decodes off the UI thread (ConfigureAwait(false)), then copies the BGRA bytes straight
-        /// into a locked SoftwareBitmap buffer.
+        /// Pixels are decoded as premultiplied BGRA8, the format SoftwareBitmapSource accepts; other
+        /// formats make SetBitmapAsync fail.
         /// </summary>
-        private static async Task<ComparisonBitmap> LoadComparisonBitmapAsync(
-            string path)
+        private async Task<ComparisonBitmap> LoadComparisonBitmapAsync(string path)
         {
-            var pixels = await DecodeCanvasPixelsAsync(path)
-                .ConfigureAwait(false);
-            var bitmapSize = pixels.SizeInPixels;
-            SoftwareBitmapSource memorySource = new();
-            SoftwareBitmap bitmap;
-            unsafe
-            {
-                // checked casts turn a size that does not fit in int into an OverflowException
-                // instead of a wrapped, negative dimension.
-                bitmap = new SoftwareBitmap(
-                    BitmapPixelFormat.Bgra8,
-                    checked((int)bitmapSize.Width),
-                    checked((int)bitmapSize.Height),
-                    BitmapAlphaMode.Straight);
-                // The buffer lock and its reference are disposed at the end of this block, before
-                // SetBitmapAsync, which needs the bitmap unlocked.
-                using var target = bitmap.LockBuffer(
-                    BitmapBufferAccessMode.Write);
-                using var reference = target.CreateReference();
-                var access = (IMemoryBufferByteAccess)reference;
-                access.GetBuffer(out var data, out var capacity);
-                // The copy length is the buffer capacity; if the decoded span is longer than this,
-                // CopyTo throws rather than writing past the buffer.
-                var length = checked((int)capacity);
-                pixels.Bytes.Span.CopyTo(new Span<byte>(data, length));
-            }
-            await memorySource.SetBitmapAsync(bitmap);
-            return new ComparisonBitmap(
-                memorySource,
-                checked((uint)bitmapSize.Width),
-                checked((uint)bitmapSize.Height));
+            StorageFile file = await StorageFile.GetFileFromPathAsync(path);
+            using IRandomAccessStreamWithContentType source = await file.OpenReadAsync();
+            BitmapDecoder decoder = await BitmapDecoder.CreateAsync(source);
+            using SoftwareBitmap bitmap = await decoder.GetSoftwareBitmapAsync(
+                BitmapPixelFormat.Bgra8,
+                BitmapAlphaMode.Premultiplied);
+            var source2 = new SoftwareBitmapSource();
+            await source2.SetBitmapAsync(bitmap);
+            return new ComparisonBitmap(source2, decoder.PixelWidth, decoder.PixelHeight);
         }
         private void OnUpscaleCompareSizeChanged(
             object sender,
@@ -440,11 +402,11 @@ namespace XView.App
             if (path is null) { Notify("열린 책이 없습니다."); return; }
             var mode = _settings.Filing.DeleteMode;
             // 별칭 확인은 디스크를 건드린다. 바로 지우는 경로에서는 하지 않는다.
-            var recycle = mode == BookDeleteMode.Permanent ? default(RecycleCheck) : await Task.Run(() => _eraser.CheckRecycle(path),
+            var recycle = mode == BookDeleteMode.DeletePermanently ? default(RecycleCheck) : await Task.Run(() => _eraser.CheckRecycle(path),
                 _closing.Token).ConfigureAwait(true);
             // In permanent mode recycling is never attempted, so it counts as allowed and the
             // empty default RecycleCheck is never consulted.
-            var canRecycle = mode == BookDeleteMode.Permanent || recycle.CanRecycle;
+            var canRecycle = mode == BookDeleteMode.DeletePermanently || recycle.CanRecycle;
             // The confirmation dialog is shown only when the policy asks for it; otherwise the
             // deletion counts as confirmed.
             var confirmed = !BookDeletePolicy.NeedsConfirmation(mode, canRecycle) || await ConfirmDeleteAsync(path, mode, canRecycle, recycle);
@@ -477,7 +439,7 @@ namespace XView.App
             // Without a XamlRoot no dialog can be shown, and that counts as not confirmed, so
             // nothing is deleted.
             if (host is null) return false;
-            var permanent = mode == BookDeleteMode.Permanent;
+            var permanent = mode == BookDeleteMode.DeletePermanently;
             var dialog = new ContentDialog
             {
                 XamlRoot = host,
@@ -598,7 +560,7 @@ namespace XView.App
                 && (_folderList = BookNeighborhood.FromSelectedPaths(paths))
                 is not null;
             // Only the first path is opened now; the rest go through the background batch.
-            BeginOpen(first, origin, tryLegacyRecovery: true);
+            BeginOpen(first, origin);
             if (plan.NeedsQueue && !selectedFolderView)
             {
                 BeginBatch(paths);
@@ -838,6 +800,85 @@ namespace XView.App
             await ReviewAndSweepAsync(result, list.CurrentName)
                 .ConfigureAwait(true);
         }
+        /// <summary>
+        /// Lets the reader choose what goes (nothing is removed without this dialog), then sweeps
+        /// the chosen copies and refreshes the folder list around what is left.
+        /// </summary>
+        private async Task ReviewAndSweepAsync(DuplicateScanResult result, string currentName)
+        {
+            if (Content?.XamlRoot is not { } root) return;
+            var directory = result.DirectoryPath;
+            var dialog = new DuplicateReviewDialog(result, currentName, RecycleBinProbe.Probe(directory))
+            {
+                XamlRoot = root
+            };
+            if (await ModalDialog.ShowModalAsync(dialog).ConfigureAwait(true) != ContentDialogResult.Primary)
+            {
+                return;
+            }
+            var removals = dialog.SelectedRemovals();
+            if (removals.Count == 0) return;
+
+            // The sweep shares the scan's bar and its cancel button.
+            var sweep = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);
+            _duplicates = sweep;
+            ShowDuplicateBar("중복 정리: 지우는 중", indeterminate: false);
+            DuplicateSweepResult swept;
+            try
+            {
+                swept = await _sweeper.SweepAsync(
+                        directory,
+                        removals,
+                        !dialog.DeletePermanently,
+                        new Progress<DuplicateScanProgress>(ReportDuplicateProgress),
+                        sweep.Token)
+                    .ConfigureAwait(true);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            finally
+            {
+                _duplicates = null;
+                sweep.Dispose();
+                HideDuplicateBar();
+            }
+            Notify(DuplicateText.Describe(swept));
+            // The folder changed: the old result and its highlight no longer hold.
+            _duplicateResult = null;
+            _duplicateScanDirectory = null;
+            ViewerHost.ApplyFolderListDuplicates(Array.Empty<string>());
+            InvalidateNeighbors();
+            if (_currentBookPath is { } current)
+            {
+                await RefreshNeighborsAsync(current).ConfigureAwait(true);
+            }
+        }
+        private void ShowDuplicateBar(string text, bool indeterminate)
+        {
+            DuplicateBarText.Text = text;
+            DuplicateProgress.IsIndeterminate = indeterminate;
+            DuplicateProgress.Value = 0;
+            DuplicateBar.Visibility = Visibility.Visible;
+        }
+        private void HideDuplicateBar()
+        {
+            DuplicateBar.Visibility = Visibility.Collapsed;
+            DuplicateProgress.IsIndeterminate = false;
+        }
+        private void ReportDuplicateProgress(DuplicateScanProgress progress)
+        {
+            DuplicateBarText.Text = DuplicateText.Describe(in progress);
+            // A phase with no known total keeps the bar moving instead of standing at zero.
+            DuplicateProgress.IsIndeterminate = progress.Total <= 0;
+            if (progress.Total > 0)
+            {
+                DuplicateProgress.Value = Math.Clamp(progress.Done / (double)progress.Total, 0, 1);
+            }
+        }
+        private void OnCancelDuplicatesClick(object sender, RoutedEventArgs e)
+            => _duplicates?.Cancel();
         /// <summary>
         /// 폴더를 훑는 동안은 진행 막대를 보이고, 끝나면 치운다. 호출부는
         /// 결과만 본다.

@@ -61,6 +61,43 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         DiagnosticLog.Write("recompress-done", $"to={System.IO.Path.GetFileName(destination)} bytes={size}");
     }
 
+    /// <summary>A free name beside the file for the job's quality, or null when none is left.</summary>
+    private static string? ChooseRecompressDestination(BackgroundRecompressJob job) =>
+        RecompressNaming.Choose(job.Path, job.Quality, File.Exists);
+
+    /// <summary>The file's georeference, which the new file carries over.</summary>
+    private static GeoReference ReadRecompressGeoReference(BackgroundRecompressJob job) => GeoTiffFile.Read(job.Path);
+
+    private static BakeResult RecompressToDestination(BackgroundRecompressJob job, string destination, GeoReference geo,
+        IProgress<RecompressProgress> progress, CancellationToken ct) =>
+        RecompressWriter.Write(job.Path, destination, job.Quality, geo, progress, ct);
+
+    /// <summary>Shows a queued recompress's progress on its queue row, in whole percents.</summary>
+    private sealed class QueuedRecompressNotice
+    {
+        private readonly MainWindow _owner;
+        private readonly long _id;
+        private readonly int _quality;
+        private int _lastPercent = -1;
+
+        public QueuedRecompressNotice(MainWindow owner, long id, int quality)
+        {
+            _owner = owner;
+            _id = id;
+            _quality = quality;
+        }
+
+        /// <summary>Arrives on the UI thread: the Progress it is wrapped in was made there.</summary>
+        public void Report(RecompressProgress step)
+        {
+            if (step.TilesTotal <= 0) return;
+            int percent = (int)(step.TilesDone * 100L / step.TilesTotal);
+            if (percent == _lastPercent) return;
+            _lastPercent = percent;
+            _owner.UpscaleQueue.Update(_id, RecompressProgressText(_quality, percent), percent);
+        }
+    }
+
     /// <summary>Resolves the report product key once and builds the report client in the background.</summary>
     private void InitializeReporting()
     {
@@ -459,8 +496,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         if (startupBookPath is null) return;
         ViewModel.Report("여는 중: " + startupBookPath);
         OpenOrigin origin = string.IsNullOrWhiteSpace(_startupPath)
-            ? OpenOrigin.RestoreLast
-            : OpenOrigin.CommandLine;
+            ? OpenOrigin.SessionRestore
+            : OpenOrigin.FileAssociation;
         OpenDiagnosticLog.Requested(origin, startupBookPath, _startupOpenRequestId);
         // The last argument is true only for a restored last book, not a command-line open.
         _ = AdoptAsync(startupBookPath, origin, _startupOpenRequestId, early, string.IsNullOrWhiteSpace(_startupPath));

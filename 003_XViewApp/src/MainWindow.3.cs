@@ -50,9 +50,11 @@ namespace XView.App
             // displayed file instead.
             var originalPath = wholeArchive ? _currentBookPath! : displayedPath;
             var root = UpscalePaths.ResolveRoot(_settings.Upscale.WorkRoot);
-            var (workRootPrepared, workDirectory, workRootError) =
-                await Task.Run(() => UpscalePaths.TryCreateWorkDirectory(root), cancellationToken)
-                    .ConfigureAwait(true);
+            var (workRootPrepared, workDirectory, workRootError) = await Task.Run(() =>
+            {
+                var ok = UpscalePaths.TryCreateWorkDirectory(root, out var directory, out var detail);
+                return (ok, directory, detail);
+            }, cancellationToken).ConfigureAwait(true);
             // When the work directory cannot be created, the dialog stays open in its failure
             // state until the reader closes it. This is the same as the all-models-failed path
             // below.
@@ -121,7 +123,7 @@ namespace XView.App
                 };
                 var client = UpscaleEngineFactory.Create(choice.Engine, UpscaleHttp,
                     choice.Endpoint, choice.ApiKey);
-                var processingMode = choice.Engine == UpscaleEngine.LocalOnnx
+                var processingMode = choice.Engine == UpscaleEngineKind.Local
                     ? "차례로"
                     : "동시에";
                 progress.SetStatus(wholeArchive
@@ -135,10 +137,39 @@ namespace XView.App
                 Notify(wholeArchive
                     ? "ZIP 전체를 AI 업스케일하는 중… 도구 메뉴에서 다시 누르면 멈춥니다."
                     : "현재 이미지를 AI 업스케일하는 중… 도구 메뉴에서 다시 누르면 멈춥니다.");
+                // One model's run: its own result file and its own row in the progress dialog.
+                async Task<(string ModelId, UpscaleResult Result)> RunOneAsync(string modelId)
+                {
+                    modelProcessingStarted[modelId] = true;
+                    var outputPath = UpscalePaths.ResultPath(workDirectory, wholeArchive, options.OutputFormat, modelId);
+                    var modelProgress = new Progress<UpscaleProgress>(update =>
+                        progress.SetModelProgress(modelId, update.Percent,
+                            string.IsNullOrWhiteSpace(update.Message) ? update.Status : update.Message));
+                    var modelOptions = options with { ModelId = modelId };
+                    var result = wholeArchive
+                        ? await client.UpscaleArchiveAsync(sourcePath, outputPath, modelOptions,
+                            cancellationToken, modelProgress).ConfigureAwait(true)
+                        : await client.UpscaleImageAsync(sourcePath, outputPath, modelOptions,
+                            cancellationToken, modelProgress).ConfigureAwait(true);
+                    progress.CompleteModel(modelId);
+                    return (modelId, result);
+                }
+
+                // The local engine has one GPU to itself, so its models run one at a time, in order.
+                async Task<(string ModelId, UpscaleResult Result)[]> RunSequentialUpscaleAsync()
+                {
+                    var runs = new (string ModelId, UpscaleResult Result)[choice.ModelIds.Count];
+                    for (var index = 0; index < runs.Length; index++)
+                    {
+                        runs[index] = await RunOneAsync(choice.ModelIds[index]).ConfigureAwait(true);
+                    }
+                    return runs;
+                }
+
                 // A local engine runs models one after another, so each run's sizing result can
                 // adjust the models still waiting. Remote engines start every model at once with
                 // Task.WhenAll, and the results keep the order of ModelIds.
-                var completed = choice.Engine == UpscaleEngine.LocalOnnx
+                var completed = choice.Engine == UpscaleEngineKind.Local
                     // Feed local NPU sizing back into the still-pending queue.
                     ? await RunSequentialUpscaleAsync().ConfigureAwait(true)
                     : await Task.WhenAll(choice.ModelIds
@@ -160,7 +191,7 @@ namespace XView.App
                 }
                 // Support is recorded only after retries, so the remembered support reflects each
                 // model's final outcome.
-                if (choice.Engine == UpscaleEngine.LocalOnnx)
+                if (choice.Engine == UpscaleEngineKind.Local)
                 {
                     RememberLocalModelSupport(completed);
                 }

@@ -30,29 +30,16 @@ using XView.App.Controls;
 using XView.App.Input;
 using XView.App.Filing;
 using XView.App.Menu;
-using XView.App.Navigation;
 using XView.App.Overlays;
 using XView.App.Rendering;
-using XView.App.Screenshot;
 using XView.App.Settings;
-using XView.App.Texts;
-using XView.App.Theming;
 using XView.App.Translate;
 using XView.App.Update;
 using XView.App.Upscale;
 using XView.Core.Archives;
 using XView.Core.Filing;
-using XView.Core.Translate;
-using XView.Core.Update;
 using XView.Render.Filters;
-using XView.Render.Models;
 using XView.Render.Layout;
-using XView.Render.Multi;
-using XView.Render.Viewing;
-using XView.Render.Diagnostics;
-using XView.Render.Geometry;
-using XView.Native.DirectComposition;
-using XView.Native.DirectX;
 using Microsoft.Win32;
 
 namespace XView.App;
@@ -167,7 +154,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
         // Sibling mode never touches the original. An empty note means the result was placed
         // beside it by choice, not as a fallback.
-        if (job.Mode == TranslateDestinationMode.Sibling)
+        if (job.Mode == TranslateSaveMode.NewFile)
         {
             return await Task.Run(() => PlaceBesideOrDiscard(original, staging, extension, string.Empty)).ConfigureAwait(true);
         }
@@ -438,6 +425,43 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
     void IShellCommands.CancelUpscaleComparison() => BeginCancelUpscaleComparison();
 
+    /// <summary>Copies the AI result on display to a file the reader picks; the comparison stays open.</summary>
+    private async Task SaveUpscaleResultAsAsync()
+    {
+        UpscaleComparison? comparison = _upscaleComparison;
+        if (comparison?.SelectedResult is not { } selected)
+        {
+            Notify("먼저 저장할 AI 결과를 표시해 주세요.");
+            return;
+        }
+
+        var picker = new Windows.Storage.Pickers.FileSavePicker
+        {
+            SuggestedFileName =
+                $"{Path.GetFileNameWithoutExtension(comparison.OriginalPath)}" +
+                $"-upscaled-{selected.ModelId}"
+        };
+        string extension = Path.GetExtension(selected.Path);
+        // Only the result's own extension is offered, so the copied bytes always match the chosen
+        // file type.
+        picker.FileTypeChoices.Add("업스케일 결과", new List<string> { extension });
+        // A desktop window must give the picker its owner handle before it is shown, or the picker
+        // call fails.
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+
+        StorageFile? destination = await picker.PickSaveFileAsync();
+        if (destination is null)
+        {
+            return;
+        }
+
+        // Overwrite is allowed because the picker has already asked the user about replacing an
+        // existing file.
+        await Task.Run(() => File.Copy(selected.Path, destination.Path, overwrite: true), _closing.Token)
+            .ConfigureAwait(true);
+        Notify($"AI 결과를 새 파일로 저장했습니다: {destination.Path}");
+    }
+
     private void BeginShowUpscale() => _ = ObserveShowUpscaleAsync(ShowUpscaleAsync());
 
     private void BeginRunSavedUpscale() => _ = ObserveShowUpscaleAsync(RunSavedUpscaleAsync());
@@ -668,7 +692,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         // runs need a saved endpoint and key, and an incomplete configuration opens the dialog instead.
         if (kind == UpscaleEngineKind.Remote && (string.IsNullOrWhiteSpace(key) || uri is null))
         {
-            Notify("저장된 AI 설정이 없습니다. F11에서 서버와 API 키를 먼저 설정해 주세요.");
+            Notify($"저장된 AI 설정이 없습니다. {KeyMap.Describe(InputCommand.ShowUpscale)}에서 서버와 API 키를 먼저 설정해 주세요.");
             await ShowUpscaleAsync().ConfigureAwait(true);
             return;
         }
@@ -684,7 +708,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             kind,
             uri,
             key,
-            IsArchiveBook(_currentBookPath) ? UpscaleTarget.WholeArchive : UpscaleTarget.Page,
+            IsArchiveBook(_currentBookPath) ? UpscaleTarget.WholeArchive : UpscaleTarget.CurrentImage,
             models,
             new UpscaleRequestOptions
             {

@@ -167,6 +167,8 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     /// <summary>Routes menu and toolbar widgets to this window's state and command handlers.</summary>
     private void WireControls()
     {
+        TitleBar.Chrome = Chrome;
+        TitleBar.ViewModel = ViewModel;
         ViewerHost.Commands = this;
         ViewerHost.State = _viewerState;
         ViewerHost.FilingCommands = this;

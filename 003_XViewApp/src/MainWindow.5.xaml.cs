@@ -22,34 +22,6 @@ namespace XView.App;
 // The top-level window: renderer + menu + chrome + overlays, all on one page.
 public sealed partial class MainWindow
 {
-    private static readonly TimeSpan EdgeNoticeHold = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan EdgeNoticeFade = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan QualityLauncherHideDelay = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan OpenProgressTick = TimeSpan.FromMilliseconds(250);
-    private static readonly SlowOpenGate OpenProgressGate = SlowOpenGate.Default;
-
-    /// <summary>
-    /// No overall timeout; only connecting is limited to 10 seconds, so long responses are not cut
-    /// off.
-    /// </summary>
-    private static readonly HttpClient TranslateHttp =
-        new(new SocketsHttpHandler { ConnectTimeout = TimeSpan.FromSeconds(10) })
-        {
-            Timeout = System.Threading.Timeout.InfiniteTimeSpan,
-        };
-
-    private static readonly TimeSpan UpdateCheckDelay = TimeSpan.FromSeconds(8);
-
-    /// <summary>
-    /// No timeout, so long upscale requests are not cut off by the client.
-    /// </summary>
-    private static readonly HttpClient UpscaleHttp = new()
-    {
-        Timeout = System.Threading.Timeout.InfiniteTimeSpan,
-    };
-
-    private static readonly GridLength NoTitleBarRow = new(0);
-
     // Measure the panel, convert to device pixels, post a Resize command.
     private void PostResize()
     {

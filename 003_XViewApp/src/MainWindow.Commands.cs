@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Windows.ApplicationModel.DynamicDependency;
 using SkiaSharp;
 using WinRT.Interop;
-using XView.App.Collection;
 using XView.App.Compare;
 using XView.App.Controls;
 using XView.App.Dialogs;
@@ -18,28 +17,12 @@ using XView.App.Diagnostics;
 using XView.App.Display;
 using XView.App.Input;
 using XView.App.Rendering;
-using XView.App.Session;
 using XView.App.Upscale;
 using XView.App.ViewModels;
-using XView.App.Windowing;
-using XView.Core.Decode;
-using XView.Core.Drawing;
-using XView.Core.Environment;
 using XView.Core.Geo;
-using XView.Core.Metadata;
-using XView.Core.Origin;
 using XView.Core.Raster;
-using XView.Core.Settings;
-using XView.Core.Text;
-using XView.Core.Translate;
-using XView.Core.Translate.Excel;
-using XView.Core.Writing;
 using XView.Native;
 using XView.Render;
-using XView.Render.Interop;
-using XView.Render.Vector;
-using XView.Render.Vector.Skia;
-using XView.Core.Graphics;
 
 namespace XView.App;
 
@@ -82,9 +65,132 @@ public sealed partial class MainWindow
     /// minimized and close callbacks are wired only once.
     /// </summary>
     private Input.EscapeHoldWatch EscapeHold => _escapeHold ??= new Input.EscapeHoldWatch(
-        physicalDown: () => Input.PhysicalKeys.IsEscapeDown,
-        minimized: () => Chrome.IsMinimized,
-        close: Chrome.CloseWindow);
+        isKeyStillDown: () => Input.PhysicalKeys.IsEscapeDown,
+        isWindowStillMinimized: () => Chrome.IsMinimized,
+        quit: Chrome.CloseWindow);
+
+    /// <summary>
+    /// The window's key handler: a tunnelling PreviewKeyDown on Root, so it sees each key before
+    /// any focused control. A dialog or a text box keeps its keys; an open comparison answers Enter
+    /// and Delete itself; everything else goes through the key table.
+    /// </summary>
+    private void OnKeyDown(object sender, KeyRoutedEventArgs e)
+    {
+        if (Input.ModalGate.IsOpen || IsTextInputFocused())
+        {
+            return;
+        }
+
+        Input.KeyModifiers modifiers = Input.ModifierState.Current();
+        bool repeat = e.KeyStatus.WasKeyDown;
+        if (!repeat && modifiers == Input.KeyModifiers.None
+            && (e.Key == Windows.System.VirtualKey.Enter && TryInvokePreferredUpscaleDecision()
+                || e.Key == Windows.System.VirtualKey.Delete && TryBeginDeleteSelectedUpscaleResult()))
+        {
+            e.Handled = true;
+            return;
+        }
+
+        if (!Input.KeyMap.TryResolve(new Input.KeyGesture(e.Key, modifiers), out Input.InputCommand action))
+        {
+            return;
+        }
+
+        // The help sheet swallows every other key itself; only closing it gets through.
+        if (HelpOverlay.IsOpen && action is not (Input.InputCommand.Escape or Input.InputCommand.ShowShortcutHelp))
+        {
+            return;
+        }
+
+        e.Handled = true;
+        // The arrow keys follow the reading direction: in a right-to-left book the left arrow
+        // turns forward.
+        if (e.Key is Windows.System.VirtualKey.Left or Windows.System.VirtualKey.Right
+            && action is Input.InputCommand.NextPage or Input.InputCommand.PreviousPage)
+        {
+            action = BookNavigator.StepForKey(e.Key == Windows.System.VirtualKey.Right, _direction) > 0
+                ? Input.InputCommand.NextPage
+                : Input.InputCommand.PreviousPage;
+        }
+
+        if (repeat && !Input.InputCommandCatalog.RepeatsWhenHeld(action))
+        {
+            return;
+        }
+
+        // A held page key waits for each page to show before it steps again.
+        if (IsPageStep(action) && !_repeat.TryAccept(repeat))
+        {
+            return;
+        }
+
+        if (IsDropComparisonOpen && !DropComparisonInput.Allows(action))
+        {
+            return;
+        }
+
+        if (UpscaleNavigationIntent.TryResolve(action, out bool forward)
+            && TryMoveUpscaleComparison(forward, $"key:{action}"))
+        {
+            return;
+        }
+
+        Execute(action);
+    }
+
+    /// <summary>Commands that turn pages; scrolling within a page is not paced.</summary>
+    private static bool IsPageStep(Input.InputCommand action) => action is Input.InputCommand.NextPage
+        or Input.InputCommand.PreviousPage or Input.InputCommand.JumpForward or Input.InputCommand.JumpBackward;
+
+    private bool IsTextInputFocused() =>
+        Content?.XamlRoot is { } root
+        && FocusManager.GetFocusedElement(root) is Microsoft.UI.Xaml.Controls.TextBox
+            or Microsoft.UI.Xaml.Controls.PasswordBox
+            or Microsoft.UI.Xaml.Controls.RichEditBox
+            or Microsoft.UI.Xaml.Controls.AutoSuggestBox;
+
+    /// <summary>
+    /// Runs one command from the key table or a mouse button. Render commands go to the render
+    /// loop; the rest are the same shell actions the menus and the toolbar call.
+    /// </summary>
+    private void Execute(Input.InputCommand action)
+    {
+        switch (action)
+        {
+            // Closing also forgets the book's path, which the render loop alone cannot do.
+            case Input.InputCommand.CloseFile: CloseBook(); return;
+            case Input.InputCommand.OpenFile: OpenFile(); return;
+            case Input.InputCommand.NextFile: OpenNextFile(); return;
+            case Input.InputCommand.PreviousFile: OpenPreviousFile(); return;
+            case Input.InputCommand.FileCurrentBook: FileCurrentBook(); return;
+            case Input.InputCommand.FileToSlot1: FileToSlot(1); return;
+            case Input.InputCommand.FileToSlot2: FileToSlot(2); return;
+            case Input.InputCommand.FileToSlot3: FileToSlot(3); return;
+            case Input.InputCommand.FileToSlot4: FileToSlot(4); return;
+            case Input.InputCommand.DeleteCurrentBook: BeginDeleteCurrentBook(); return;
+            case Input.InputCommand.UndoFiling: BeginUndoFiling(); return;
+            case Input.InputCommand.CopyCurrentImage: CopyCurrentImage(); return;
+            case Input.InputCommand.ShowUpscale: BeginShowUpscale(); return;
+            case Input.InputCommand.RunUpscale: BeginRunSavedUpscale(); return;
+            case Input.InputCommand.QueueRecompress: BeginQueueRecompress(); return;
+            case Input.InputCommand.QueueTranslate: BeginQueueTranslate(); return;
+            case Input.InputCommand.BrightnessDown: AdjustBrightness(-1); return;
+            case Input.InputCommand.BrightnessUp: AdjustBrightness(+1); return;
+            case Input.InputCommand.ToggleFullscreen: ToggleFullScreen(); return;
+            case Input.InputCommand.CycleWindowMode: Chrome.CycleWindowMode(); return;
+            case Input.InputCommand.Escape: ApplyEscape(); return;
+            case Input.InputCommand.ToggleAlwaysOnTop: ToggleAlwaysOnTop(); return;
+            case Input.InputCommand.RotateMonitorClockwise: RotateCurrentMonitorClockwise(); return;
+            case Input.InputCommand.ShowScreenMirroring: BeginShowScreenMirroring(); return;
+            case Input.InputCommand.ToggleFolderList: ToggleFolderList(); return;
+            case Input.InputCommand.ShowShortcutHelp: ShowShortcutHelp(); return;
+        }
+
+        if (Input.InputCommandCatalog.GoesToRender(action))
+        {
+            PostMapped(action);
+        }
+    }
 
     private void PostMapped(Input.InputCommand action)
     {
@@ -105,9 +211,10 @@ public sealed partial class MainWindow
 
         // Every view-changing command asks for the zoom notice before posting, so the on-screen
         // scale is refreshed even when the mapping writes no render command.
-        if (action is Input.InputCommand.ZoomIn or Input.InputCommand.ZoomOut or Input.InputCommand.Fit
-            or Input.InputCommand.ActualSize or Input.InputCommand.RotateLeft or Input.InputCommand.RotateRight
-            or Input.InputCommand.ToggleMirror)
+        if (action is Input.InputCommand.ZoomIn or Input.InputCommand.ZoomOut or Input.InputCommand.FitWindow
+            or Input.InputCommand.FitWidth or Input.InputCommand.FitHeight or Input.InputCommand.CycleFit
+            or Input.InputCommand.OriginalSize or Input.InputCommand.RotateCounterClockwise
+            or Input.InputCommand.RotateClockwise)
         {
             RequestZoomNotice();
         }

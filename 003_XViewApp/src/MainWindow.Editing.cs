@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using WinRT.Interop;
 using XView.App.Batch;
-using XView.App.Collection;
 using XView.App.Compare;
 using XView.App.Controls;
 using XView.App.Diagnostics;
@@ -25,16 +24,9 @@ using XView.App.Input;
 using XView.App.Menu;
 using XView.App.Overlays;
 using XView.App.Rendering;
-using XView.App.Session;
 using XView.App.Upscale;
-using XView.Core.Decode;
 using XView.Core.Geo;
-using XView.Core.Metadata;
 using XView.Core.Raster;
-using XView.Core.Translate;
-using XView.Core.Translate.Excel;
-using XView.Render.Interop;
-using XView.Core.Graphics;
 
 namespace XView.App;
 
@@ -56,6 +48,122 @@ public sealed partial class MainWindow
         // Deferred to the dispatcher so focus returns after the drop-down has finished closing,
         // not while it still holds focus.
         DispatcherQueue.TryEnqueue(() => Root.Focus(FocusState.Programmatic));
+    }
+
+    /// <summary>
+    /// Writes the panel's values into the open CBZ/ZIP, so they travel with the file. The book
+    /// holds its archive open, so it is let go first and opened again at the same page.
+    /// </summary>
+    private void OnImageQualitySaveToFileRequested(object? sender, EventArgs e) => _ = SaveImagePreferencesToFileAsync();
+
+    private async Task SaveImagePreferencesToFileAsync()
+    {
+        if (_savingImagePreferences)
+        {
+            return;
+        }
+
+        string? path = _currentBookPath;
+        if (path is null || !XView.App.Settings.ArchiveImagePreferences.Supports(path))
+        {
+            Notify("CBZ/ZIP 파일에서만 파일 자체에 저장할 수 있습니다.");
+            return;
+        }
+
+        XView.App.Settings.ImagePreferences image = QualityPanel.Current;
+        int page = _lastStatus.CurrentIndex;
+        _savingImagePreferences = true;
+        try
+        {
+            if (TakeOpenBook() is { } book)
+            {
+                await book.DisposeAsync().ConfigureAwait(true);
+            }
+
+            try
+            {
+                await Task.Run(() => XView.App.Settings.ArchiveImagePreferences.Write(path, image), _closing.Token)
+                    .ConfigureAwait(true);
+                _bookImagePreferences = image;
+                Notify("화질 설정을 파일 안에 저장했습니다. 다른 컴퓨터에서 열어도 그대로입니다.");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                Notify("화질 설정을 파일에 저장하지 못했습니다: " + ex.Message);
+            }
+
+            // Reopened whether or not the write worked, since the render loop has let go of the
+            // book; OnFirstPagePainted returns to the page.
+            _reopenPageAfterImageSave = page;
+            BeginOpen(path, OpenOrigin.Internal, reportOpening: false);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        finally
+        {
+            _savingImagePreferences = false;
+        }
+    }
+
+    /// <summary>The quality launcher appears near the left or right edge of the view and hides again after a pause.</summary>
+    private void InitializeImageQualityLauncher()
+    {
+        _qualityLauncherHideTimer.Tick += OnQualityLauncherHideTick;
+    }
+
+    /// <summary>
+    /// Shows the launcher while the pointer is within <see cref="QualityLauncherProximity"/> of
+    /// either edge of the view, on that edge; elsewhere it starts the hide delay.
+    /// </summary>
+    private void ObserveImageQualityLauncher(Windows.Foundation.Point position)
+    {
+        double width = Viewport.ActualWidth;
+        bool inside = position.X >= 0 && position.X <= width && position.Y >= 0 && position.Y <= Viewport.ActualHeight;
+        bool nearLeft = position.X <= QualityLauncherProximity;
+        bool nearRight = position.X >= width - QualityLauncherProximity;
+        // Nothing to adjust without a picture, and the open panel or a comparison has no use for it.
+        if (inside && (nearLeft || nearRight) && _lastStatus.HasContent && !QualityPanel.IsOpen
+            && UpscaleCompareOverlay.Visibility != Visibility.Visible)
+        {
+            _qualityLauncherHideTimer.Stop();
+            QualityLauncherButton.HorizontalAlignment = nearLeft ? HorizontalAlignment.Left : HorizontalAlignment.Right;
+            QualityLauncherButton.Visibility = Visibility.Visible;
+            return;
+        }
+
+        if (QualityLauncherButton.Visibility == Visibility.Visible && !_qualityLauncherHideTimer.IsEnabled)
+        {
+            _qualityLauncherHideTimer.Start();
+        }
+    }
+
+    private void OnQualityLauncherHideTick(object? sender, object e)
+    {
+        _qualityLauncherHideTimer.Stop();
+        QualityLauncherButton.Visibility = Visibility.Collapsed;
+    }
+
+    private void OnQualityLauncherClick(object sender, RoutedEventArgs e)
+    {
+        _qualityLauncherHideTimer.Stop();
+        QualityLauncherButton.Visibility = Visibility.Collapsed;
+        ShowImageQuality();
+    }
+
+    /// <summary>
+    /// A double-click on the picture runs what the mouse table gives it (full screen).
+    /// </summary>
+    private void OnViewportDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
+    {
+        if (ModalGate.IsOpen || !IsViewportPress(e.OriginalSource as DependencyObject)
+            || !MouseBindings.TryResolveButton(MouseButton.Left, ModifierState.Current(), isDoubleClick: true, out Input.InputCommand action))
+        {
+            return;
+        }
+
+        e.Handled = true;
+        Execute(action);
     }
 
     private void OnPointerWheel(object sender, PointerRoutedEventArgs e)
@@ -324,6 +432,7 @@ public sealed partial class MainWindow
         Root.PointerExited += OnPointerExited;
         Root.AddHandler(UIElement.PointerMovedEvent, new PointerEventHandler(OnPointerMoved), true);
         Root.PointerWheelChanged += OnPointerWheel;
+        Root.DoubleTapped += OnViewportDoubleTapped;
         Root.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(OnPointerReleased), true);
         Root.AddHandler(UIElement.PointerCaptureLostEvent, new PointerEventHandler(OnPointerCaptureLost), true);
         // A cancelled pointer ends the pan just as losing capture does.
@@ -396,6 +505,32 @@ public sealed partial class MainWindow
 
         DiagnosticLog.Write("screen-mirroring", $"opened={opened} {string.Join(' ', trail)}");
         Notify(WirelessDisplayText.Describe(opened, KeyMap.Describe(InputCommand.ToggleFullscreen)));
+    }
+
+    private async Task<(bool Opened, string Detail)> TryOpenWirelessDisplaySurfaceAsync(WirelessDisplaySurface surface)
+    {
+        var uri = WirelessDisplayRoute.UriFor(surface);
+        try
+        {
+            // Asking first separates "no handler for this URI" from a launch that ran and returned
+            // false, and the detail string records which case happened.
+            Windows.System.LaunchQuerySupportStatus support = await Windows.System.Launcher.QueryUriSupportAsync(
+                uri,
+                Windows.System.LaunchQuerySupportType.Uri);
+            if (support != Windows.System.LaunchQuerySupportStatus.Available)
+            {
+                return (false, $"unsupported:{support}");
+            }
+
+            bool opened = await Windows.System.Launcher.LaunchUriAsync(uri);
+            return (opened, opened ? "opened" : "launch-false");
+        }
+        catch (COMException exception)
+        {
+            // HResult is printed as eight hex digits, e.g. 0x80004005, to match how Windows error
+            // codes are usually written.
+            return (false, $"com-error:0x{exception.HResult:X8}");
+        }
     }
 
     private void UpdateOpenProgress(bool hasNothingToShow)
@@ -584,6 +719,51 @@ public sealed partial class MainWindow
         RequestSave();
     }
 
+    /// <summary>
+    /// Writes the recompressed file off the UI thread, with the progress in whole percents. A
+    /// cancel surfaces as <see cref="OperationCanceledException"/>, which the caller words.
+    /// </summary>
+    private async Task WriteAsync(string path, string destination, int quality, GeoReference geo, CancellationToken ct)
+    {
+        int lastPercent = -1;
+        var progress = new Progress<RecompressProgress>(step =>
+        {
+            if (step.TilesTotal <= 0) return;
+            int percent = (int)(step.TilesDone * 100L / step.TilesTotal);
+            if (percent == lastPercent) return;
+            lastPercent = percent;
+            Notify(RecompressProgressText(quality, percent));
+        });
+        DiagnosticLog.Write("recompress-start", $"file={Path.GetFileName(path)} quality={quality} to={Path.GetFileName(destination)}");
+        BakeResult result = await Task.Run(
+            () => RecompressWriter.Write(path, destination, quality, geo, progress, ct), ct).ConfigureAwait(true);
+        if (result.Error == BakeError.Canceled)
+        {
+            throw new OperationCanceledException(ct);
+        }
+
+        if (!result.IsSuccess)
+        {
+            Notify($"다시 압축에 실패했습니다 ({result.Error}): {result.Detail}");
+            DiagnosticLog.Write("recompress-failed", $"error={result.Error} detail={result.Detail}");
+            return;
+        }
+
+        long size = await Task.Run(() => new FileInfo(destination).Length, CancellationToken.None).ConfigureAwait(true);
+        Notify(RecompressText.DescribeDone(destination, size));
+        DiagnosticLog.Write("recompress-done", $"to={Path.GetFileName(destination)} bytes={size}");
+    }
+
+    private static string RecompressProgressText(int quality, int percent) =>
+        $"다시 압축 중 · {RecompressQualityText(quality)} · {percent}%";
+
+    /// <summary>What the survey found: the estimates, a free name per quality, the room on the volume, the georeference.</summary>
+    private sealed record RecompressJob(
+        RecompressPreview Preview,
+        IReadOnlyDictionary<int, string> Destinations,
+        long FreeBytes,
+        GeoReference Geo);
+
     private static RecompressJob Survey(string path, CancellationToken ct)
     {
         // Random.Shared.NextDouble() gives a value in [0, 1), which is passed to the estimator.
@@ -716,7 +896,7 @@ public sealed partial class MainWindow
         {
             // 이 단축키가 넣을 품질을 정하는 곳이 다시 압축 도구뿐이므로,
             // 한 번도 고른 적 없으면 도구로 가라고 적는다.
-            Notify("다시 압축 품질을 아직 고른 적이 없습니다. 먼저 ‘다시 압축…’ 을 한 번 실행해 품질을 고르면, 그다음부터 F11 이 그 품질로 대기열에 넣습니다.");
+            Notify($"다시 압축 품질을 아직 고른 적이 없습니다. 먼저 ‘다시 압축…’ 을 한 번 실행해 품질을 고르면, 그다음부터 {KeyMap.Describe(InputCommand.QueueRecompress)} 이 그 품질로 대기열에 넣습니다.");
             return;
         }
 

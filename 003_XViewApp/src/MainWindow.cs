@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using Windows.Graphics;
 using WinRT.Interop;
 using XView.Abstractions;
-using XView.App.Automation;
 using XView.App.Composition;
 using XView.Core.Library;
 using XView.Core.Pipeline;
@@ -15,29 +14,19 @@ using XView.App.Compare;
 using XView.App.Controls;
 using XView.App.Diagnostics;
 using XView.App.Dialogs;
-using XView.App.Golden;
-using XView.App.Hardware;
 using XView.App.Input;
-using XView.App.Local1px;
 using XView.App.Menu;
 using XView.App.Overlays;
-using XView.App.Reading;
+using XView.App.Panes;
 using XView.App.Rendering;
 using XView.App.Settings;
-using XView.App.Toasts;
 using XView.App.Translate;
 using XView.App.Update;
 using XView.App.Upscale;
 using XView.Core.Geo;
 using XView.Core.Raster;
-using XView.Core.Timeline;
-using XView.App.Backgrounds;
 using WinSize = Windows.Foundation.Size;
-using XView.Native.Hits;
-using XView.Native.Preferences;
-using XView.Native.Raster;
 using XView.Render.Layout;
-using XView.Render.Paper;
 using XView.Render.Viewport;
 
 namespace XView.App;
@@ -124,7 +113,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             // mark.
             if (FolderListPresentation.Resolve(listing.Count, listing.Entries.Count,
                     !string.IsNullOrWhiteSpace(_settings.View.FolderListFilter), listing.OmittedCount) ==
-                FolderListPresentation.State.NoMatches)
+                FolderListShowing.EmptyWithReason)
             {
                 ViewerHost.ClearFolderPosition();
                 _hasPreviousFile = false;
@@ -184,6 +173,177 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     }
 
     /// <summary>
+    /// Next/previous file. A queued batch supplies the next book before the folder does; going back
+    /// always walks the folder. Past either end of the folder the edge notice says so.
+    /// </summary>
+    private async Task OpenSiblingAsync(bool forward)
+    {
+        // A pending batch queue takes priority over folder neighbours, but only when moving
+        // forward; going back always uses the folder list.
+        if (forward && _queue.Count > 0)
+        {
+            string target = _queue[0];
+            _queue.RemoveAt(0);
+            // The batch counter and bar are updated before opening, so progress shows even if the
+            // open fails later.
+            _batchDone++;
+            UpdateBatchBar();
+            BeginOpen(target, OpenOrigin.Internal);
+            return;
+        }
+
+        string? currentBookPath = _currentBookPath;
+        if (currentBookPath is null)
+        {
+            Notify("먼저 책을 하나 열어야 이웃 파일로 넘어갈 수 있습니다.");
+            return;
+        }
+
+        try
+        {
+            var neighborhood = await FolderListAsync(currentBookPath).ConfigureAwait(true);
+            if (neighborhood is null)
+            {
+                Notify("같은 폴더의 책 목록을 읽지 못했습니다.");
+                return;
+            }
+            // Target is checked for null too, because a successful TryGet may still yield no path;
+            // both cases show the edge notice.
+            if (!(forward ? neighborhood.TryGetNext(out string? target) : neighborhood.TryGetPrevious(out target)) ||
+                target is null)
+            {
+                ShowEdgeNotice(forward ? "파일 끝" : "파일 처음");
+                return;
+            }
+            BeginOpen(target, OpenOrigin.Internal);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Shows the warm listing in the folder panel and derives the previous/next-file state from it.
+    /// </summary>
+    private void PublishFolderList()
+    {
+        if (_folderList is not { } list) return;
+        BookListArrangement arrangement = CurrentArrangement(list.DirectoryPath);
+        ViewerHost.ShowFolderPosition(list.DirectoryPath, list.Names, list.CurrentIndex, list.Entries.Count,
+            list.OmittedCount);
+        ViewerHost.ApplyFolderListArrangement(arrangement.Sort, arrangement.Descending, arrangement.Hidden.Count > 0);
+        _hasPreviousFile = list.HasPrevious;
+        // The queue can still supply a next book when the folder gives none.
+        _hasNextFile = list.HasNext || _queue.Count > 0;
+        PublishViewerStatus();
+        StartupTrace.MarkOnce("folder-list-published", ref _folderListMarked);
+        BeginAutomaticDuplicateScan(list);
+    }
+
+    /// <summary>The file kinds the folder panel lists, from the view settings.</summary>
+    private FolderListExtensions CurrentFolderListExtensions() =>
+        FolderListExtensions.Parse(_settings.View.FolderListUncheckedExtensions, _settings.View.FolderListCustomExtensions);
+
+    /// <summary>The folder's remembered order and hidden names; a folder never arranged gets the saved sort.</summary>
+    private BookListArrangement CurrentArrangement(string directoryPath) =>
+        _arrangements.Get(directoryPath, _settings.View.FolderListSort, _settings.View.FolderListSortDescending);
+
+    /// <summary>
+    /// A folder-page book turns its pages through the files of one folder, so the marker in the file
+    /// list follows the page on screen.
+    /// </summary>
+    private void FollowFolderPageInFileList(in FrameStatus status)
+    {
+        if (_folderPagePaths?.AtOrNull(status.CurrentIndex) is not { } pagePath) return;
+        if (_folderList is not { } list || !list.Covers(pagePath)) return;
+        _folderList = list.WithCurrent(pagePath);
+        PublishFolderList();
+    }
+
+    /// <summary>
+    /// Re-applies the folder's arrangement (changed first, when a change is given and remembered)
+    /// and the name filter to the warm listing, then shows it. No trip through the library.
+    /// </summary>
+    private void RearrangeFolderList(Func<BookListArrangement, BookListArrangement>? change)
+    {
+        if (_folderList is not { } list) return;
+        string directory = list.DirectoryPath;
+        BookListArrangement arrangement = CurrentArrangement(directory);
+        if (change is not null)
+        {
+            arrangement = change(arrangement);
+            _arrangements.Remember(directory, arrangement);
+        }
+        _folderList = list.WithArrangement(arrangement).WithNameFilter(_settings.View.FolderListFilter);
+        PublishFolderList();
+    }
+
+    /// <summary>Shows or hides the folder panel; with no folder to show, says so.</summary>
+    public void ToggleFolderList()
+    {
+        if (!ViewerHost.ToggleFolderList()) Notify("먼저 책을 하나 열어야 폴더 목록을 볼 수 있습니다.");
+    }
+
+    // --- IFolderListCommands: the panel has already applied its own change; these keep it ---
+
+    void IFolderListCommands.OpenBook(string path) => BeginOpen(path, OpenOrigin.Internal);
+
+    void IFolderListCommands.SetFolderListPinned(bool pinned)
+    {
+        ViewerHost.IsFolderListPinned = pinned;
+        RequestViewPreferenceSave();
+    }
+
+    void IFolderListCommands.SetFolderListWidth(double width)
+    {
+        _settings = _settings with { View = _settings.View with { FolderListWidth = width } };
+        RequestSave();
+    }
+
+    void IFolderListCommands.SetFolderListDock(bool right)
+    {
+        ViewerHost.IsFolderListDockedRight = right;
+        RequestViewPreferenceSave();
+    }
+
+    void IFolderListCommands.SetFolderListOpacity(double opacity)
+    {
+        _settings = _settings with { View = _settings.View with { FolderListOpacity = opacity } };
+        RequestSave();
+    }
+
+    void IFolderListCommands.SetFolderListFilter(string expression)
+    {
+        _settings = _settings with { View = _settings.View with { FolderListFilter = expression ?? string.Empty } };
+        RearrangeFolderList(null);
+        RequestSave();
+    }
+
+    void IFolderListCommands.SortFolderList(BookListSortKey key, bool descending)
+    {
+        // The chosen sort is also the one a folder never arranged before starts with.
+        _settings = _settings with
+        {
+            View = _settings.View with { FolderListSort = key, FolderListSortDescending = descending }
+        };
+        RearrangeFolderList(arrangement => arrangement.WithSort(key, descending));
+        RequestSave();
+    }
+
+    void IFolderListCommands.HideFromFolderList(string name) =>
+        RearrangeFolderList(arrangement => arrangement.WithHidden(name));
+
+    void IFolderListCommands.RestoreFolderList() =>
+        RearrangeFolderList(arrangement => arrangement.WithAllVisible());
+
+    void IFolderListCommands.ReorderFolderList(int fromIndex, int toIndex)
+    {
+        if (_folderList is not { } list) return;
+        IReadOnlyList<string> shown = list.Names;
+        RearrangeFolderList(arrangement => arrangement.WithMoved(shown, fromIndex, toIndex));
+    }
+
+    /// <summary>
     /// Copies the page on screen — for a comic, the current page image, which is what "this image"
     /// means while one is open. The encode and the clipboard are both off the render thread.
     /// </summary>
@@ -213,9 +373,8 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
     private async Task CopyRasterImageAsync(string path)
     {
-        var result = await Task.Run(() => FaithfulImageClipboard.Encode(path)).ConfigureAwait(true);
-        if (!result.IsSuccess) { Notify(result.Failure!); return; }
-        CopyBytesAsPng(result.Bytes!);
+        // The file itself goes on the clipboard, so nothing is decoded or re-encoded here.
+        await CopyPathToClipboardAsync(path).ConfigureAwait(true);
     }
 
     private async Task CopyCurrentImageAsync(PageProvider provider, int pageIndex)
@@ -223,8 +382,73 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         var encoded = await Task.Run(() => ClipboardPageEncoder.TryEncode(provider, pageIndex))
             .ConfigureAwait(true);
         // A null encode means the page has not decoded yet; nothing is put on the clipboard.
-        if (encoded is { } bytes) { CopyBytesAsPng(bytes); return; }
+        if (encoded is { } bytes) { await CopyBytesAsPng(bytes).ConfigureAwait(true); return; }
         Notify("지금 쪽이 아직 준비되지 않아 복사할 수 없습니다.");
+    }
+
+    /// <summary>
+    /// Puts encoded image bytes on the clipboard as a bitmap and reports the outcome.
+    /// </summary>
+    private async Task CopyBytesAsPng(byte[] bytes)
+    {
+        try
+        {
+            // The stream is not disposed here: the clipboard reads it lazily, so it is kept in
+            // _clipboardImageStream until the next copy replaces it.
+            var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+            using (var writer = new Windows.Storage.Streams.DataWriter(stream))
+            {
+                writer.WriteBytes(bytes);
+                await writer.StoreAsync();
+                await writer.FlushAsync();
+                // Detaching keeps the stream open when the writer is disposed; without it,
+                // disposing the writer would close the stream the clipboard still needs.
+                writer.DetachStream();
+            }
+
+            // The writer leaves the position at the end, so the stream is rewound or the clipboard
+            // would read zero bytes.
+            stream.Seek(0);
+            var package = new Windows.ApplicationModel.DataTransfer.DataPackage
+                { RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy };
+            package.SetBitmap(Windows.Storage.Streams.RandomAccessStreamReference.CreateFromStream(stream));
+            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+            // The previous copy's stream is released only after the new package is set, so the
+            // clipboard never points at a disposed stream.
+            _clipboardImageStream?.Dispose();
+            _clipboardImageStream = stream;
+            // Flush hands the data to the system clipboard so it remains available after this app
+            // exits.
+            Windows.ApplicationModel.DataTransfer.Clipboard.Flush();
+            Notify("현재 이미지를 클립보드에 복사했습니다.");
+        }
+        catch (Exception exception) when (exception is COMException or InvalidOperationException)
+        {
+            Notify($"현재 이미지를 복사하지 못했습니다: {exception.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Puts the image file itself on the clipboard.
+    /// </summary>
+    private async Task CopyPathToClipboardAsync(string path)
+    {
+        try
+        {
+            var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
+            var package = new Windows.ApplicationModel.DataTransfer.DataPackage
+                { RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy };
+            package.SetBitmap(Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(file));
+            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+            Windows.ApplicationModel.DataTransfer.Clipboard.Flush();
+            Notify("현재 이미지를 클립보드에 복사했습니다.");
+        }
+        catch (Exception exception)
+            when (exception is COMException or InvalidOperationException
+                or UnauthorizedAccessException or IOException)
+        {
+            Notify($"현재 이미지를 복사하지 못했습니다: {exception.Message}");
+        }
     }
 
     /// <summary>
@@ -254,6 +478,87 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     public void CopyBookFullPath()
     {
         if (_currentBookPath is { } path) Copy(path, "전체 경로를");
+    }
+
+    // --- coordinates of a georeferenced image (context menu) ---------------
+
+    /// <summary>Win32 POINT, for GetCursorPos and ScreenToClient.</summary>
+    private struct CursorPoint
+    {
+        public int X;
+        public int Y;
+    }
+
+    [LibraryImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool GetCursorPos(out CursorPoint point);
+
+    [LibraryImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool ScreenToClient(nint window, ref CursorPoint point);
+
+    /// <summary>
+    /// The coordinate under the pointer where the context menu opened, or why there is none. Null
+    /// when the image carries no georeference, which hides the menu's coordinate section.
+    /// </summary>
+    public string? DescribeCoordinateLine(out bool isAnswer)
+    {
+        _menuGeoPoint = null;
+        GeoReference geo = _currentGeo ?? GeoReference.None;
+        ViewportCursorState cursor = LocateCursor(out double viewX, out double viewY);
+        ViewportPlacement placement = ViewportPlacement.None;
+        _loop?.Readout.TryRead(out placement);
+        GeoPickResult result = ViewportGeoPick.Locate(in geo, cursor, in placement, viewX, viewY, out GeoPoint point);
+        // Kept for the copy and map items, which act on the point the menu showed.
+        if (result == GeoPickResult.Located) _menuGeoPoint = point;
+        return ViewportCoordinateLine.Describe(in geo, result, in point, out isAnswer);
+    }
+
+    public void CopyGeoCoordinate()
+    {
+        if (_menuGeoPoint is { } point) Copy(GeoText.Coordinate(point), "좌표를");
+    }
+
+    public void OpenGeoInMap(GeoMapService service)
+    {
+        if (_menuGeoPoint is not { } point) return;
+        // The map pin is named after the file shown; without one, after the coordinate itself.
+        string label = Path.GetFileName(_displayedFile.Path ?? _currentBookPath) is { Length: > 0 } name
+            ? name
+            : GeoText.Coordinate(point);
+        _ = OpenPageMapAsync(GeoText.MapUrl(service, point, label));
+    }
+
+    /// <summary>Where the mouse is over the swap panel, in its device-independent pixels.</summary>
+    private ViewportCursorState LocateCursor(out double viewX, out double viewY)
+    {
+        viewX = 0;
+        viewY = 0;
+        if (SwapPanel.XamlRoot is not { } root || !GetCursorPos(out CursorPoint cursor)
+            || !ScreenToClient(WindowNative.GetWindowHandle(this), ref cursor))
+        {
+            return ViewportCursorState.Unreadable;
+        }
+
+        var origin = SwapPanel.TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(0, 0));
+        return ViewportCursorPick.Locate(cursor.X, cursor.Y, root.RasterizationScale,
+            origin.X, origin.Y, SwapPanel.ActualWidth, SwapPanel.ActualHeight, out viewX, out viewY);
+    }
+
+    private async Task OpenPageMapAsync(string url)
+    {
+        try
+        {
+            bool opened = await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
+            if (!opened)
+            {
+                Notify($"지도를 열지 못했습니다: {url}");
+            }
+        }
+        catch (UriFormatException exception)
+        {
+            Notify($"지도 주소를 만들지 못했습니다: {exception.Message}");
+        }
     }
 
     /// <summary>
@@ -369,9 +674,9 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     /// <summary>
     /// Previous/next file are deliberately not Ctrl+PageUp/Down: Ctrl+PageUp/Down stays page navigation.
     /// </summary>
-    public void OpenPreviousFile() => BeginOpenSibling(toward: false);
+    public void OpenPreviousFile() => BeginOpenSibling(forward: false);
 
-    public void OpenNextFile() => BeginOpenSibling(toward: true);
+    public void OpenNextFile() => BeginOpenSibling(forward: true);
 
     // --- IViewerCommands -------------------------------------------------
     //
@@ -388,13 +693,13 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     {
         // The comparison consumes the key when it is open; only otherwise does the command reach
         // the render thread.
-        if (!TryMoveUpscaleComparison(toward: false, "toolbar:previous-page"))
+        if (!TryMoveUpscaleComparison(forward: false, "toolbar:previous-page"))
         Post(new RenderCommand(RenderCommandKind.Previous));
     }
 
     public void GoToNextPage()
     {
-        if (!TryMoveUpscaleComparison(toward: true, "toolbar:next-page"))
+        if (!TryMoveUpscaleComparison(forward: true, "toolbar:next-page"))
         Post(new RenderCommand(RenderCommandKind.Next));
     }
 
@@ -473,6 +778,134 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     /// </summary>
     public void FileToSlot(int slotNumber) =>
         BeginFileCurrentBook(SlotFolder(slotNumber));
+
+    /// <summary>The folder set for slot <paramref name="slotNumber"/> (1–4), or null when none is.</summary>
+    private string? SlotFolder(int slotNumber)
+    {
+        IReadOnlyList<FilingSlot> slots = _settings.Filing.Slots ?? [];
+        return slotNumber >= 1 && slotNumber <= slots.Count && !string.IsNullOrWhiteSpace(slots[slotNumber - 1].Folder)
+            ? slots[slotNumber - 1].Folder
+            : null;
+    }
+
+    private void BeginFileCurrentBook(string? destinationFolder) => _ = FileCurrentBookAsync(destinationFolder);
+
+    /// <summary>
+    /// Hands the open book to the filer, which closes it and moves its file. An empty slot is one of
+    /// the refusals the filer words itself.
+    /// </summary>
+    private async Task FileCurrentBookAsync(string? destinationFolder)
+    {
+        if (_currentBookPath is not { } path)
+        {
+            Notify("열린 책이 없습니다.");
+            return;
+        }
+
+        var request = new XView.Core.Filing.FilingRequest
+        {
+            ArchivePath = path,
+            OpenBookPath = path,
+            DestinationFolder = destinationFolder ?? string.Empty,
+            Collision = _pending.Collision,
+            Verification = _pending.Verification,
+        };
+        XView.Core.Filing.FilingResult result;
+        try
+        {
+            result = await _filer.FileAwayAsync(request, TakeOpenBook(),
+                new Progress<XView.Core.Filing.FilingProgress>(ReportFilingProgress), _closing.Token).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        string message = FilingText.Describe(in result);
+        if (!result.IsFiled)
+        {
+            // The book was let go before the move failed; it is opened again where it still is.
+            if (result.BookWasClosed) BeginOpen(path, OpenOrigin.Internal, reportOpening: false);
+            Notify(message);
+            return;
+        }
+
+        ForgetFiledBook(path);
+        await SaveUndoLogAsync().ConfigureAwait(true);
+        if (_pending.AutoAdvanceAfterFiling)
+        {
+            await AdvanceAfterFilingAsync(path, message, restoreFilter: true, rememberAsLast: false).ConfigureAwait(true);
+            return;
+        }
+
+        // Not moving on: the book is gone from here, so the view closes.
+        CloseBook();
+        InvalidateNeighbors();
+        Notify(message);
+    }
+
+    private void ReportFilingProgress(XView.Core.Filing.FilingProgress progress) =>
+        ViewModel.Report(FilingText.Describe(in progress));
+
+    /// <summary>
+    /// After the open book left its folder (filed or deleted): opens the book paging would have
+    /// opened next, or closes the view when none is left, then posts the message.
+    /// </summary>
+    /// <param name="restoreFilter">The image filter goes back to the global setting when no book
+    /// follows; a caller that already reset it passes false.</param>
+    /// <param name="rememberAsLast">The book that follows is recorded as the last book at once, so
+    /// a restart before it finishes opening does not look for the removed one.</param>
+    private async Task AdvanceAfterFilingAsync(string removed, string message, bool restoreFilter, bool rememberAsLast)
+    {
+        // The sibling is read from the listing taken before the removal, which still places it.
+        string? next = await SiblingAfterRemovalPathAsync(removed, usePreviousAtEnd: true).ConfigureAwait(true);
+        InvalidateNeighbors();
+        if (next is not null)
+        {
+            if (rememberAsLast) RememberBook(next);
+            BeginOpen(next, OpenOrigin.Internal, reportOpening: false);
+        }
+        else
+        {
+            CloseBook();
+            ViewerHost.ClearFolderPosition();
+            if (restoreFilter) _filter?.OpenBook((string?)null);
+        }
+
+        Toast.Post(message);
+    }
+
+    /// <summary>
+    /// Drops a book that is no longer where it was from the reading history, so neither the recent
+    /// list nor a restored session opens a missing file.
+    /// </summary>
+    private void ForgetFiledBook(string path)
+    {
+        ReadingHistory history = _settings.History;
+        _settings = _settings with
+        {
+            History = history with
+            {
+                LastBookPath = string.Equals(history.LastBookPath, path, StringComparison.OrdinalIgnoreCase)
+                    ? null
+                    : history.LastBookPath,
+                RecentBooks = history.RecentBooks
+                    .Where(book => !string.Equals(book.Path, path, StringComparison.OrdinalIgnoreCase))
+                    .ToArray(),
+            },
+        };
+        _shellState.RecentBooks = _settings.History.RecentBooks;
+        RequestSave();
+    }
+
+    /// <summary>Lets go of the frame kept on screen while a book was being replaced.</summary>
+    private void DropHeldFrame() => Post(new RenderCommand(RenderCommandKind.DropHeldFrame));
+
+    /// <summary>
+    /// The open book as something to dispose: disposing it makes the render loop release the book
+    /// and its file. Null before the render loop exists.
+    /// </summary>
+    private IAsyncDisposable? TakeOpenBook() => _loop is null ? null : new RenderLoopBookHandle(_loop);
 
     // --- recent files (APP_IA.md §5) -------------------------------------
 
@@ -801,7 +1234,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             // open the same way.
             _upscaleSplitRatio = 0.5;
             ResetUpscaleZoom();
-            ShowComparisonDecisionPanel(save: false);
+            ShowComparisonDecisionPanel(upscale: false);
 
             // The generation ties this load to this request, so a slower earlier load cannot paint
             // over a newer comparison.

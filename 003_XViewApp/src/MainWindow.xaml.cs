@@ -47,12 +47,15 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 {
     private const string UpdateFeedAddress = "https://updates.example/xview/";
     private static readonly TimeSpan UpdateCheckDelay = TimeSpan.FromSeconds(5);
+    /// <summary>
+    /// No timeout, so long upscale requests are not cut off by the client.
+    /// </summary>
     private static readonly HttpClient UpscaleHttp = new(new SocketsHttpHandler
     {
         AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Brotli
     })
     {
-        Timeout = TimeSpan.FromMinutes(10)
+        Timeout = System.Threading.Timeout.InfiniteTimeSpan
     };
 
     private readonly AppServices _services;
@@ -76,7 +79,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     private int _neighborsMarked;
     private int _folderListMarked;
     private string? _currentBookPath;
-    private BookNeighborhood _folderList = BookNeighborhood.Empty;
+    private BookNeighborhood? _folderList;
     private FolderPagePaths? _folderPagePaths;
     /// <summary>
     /// The book title — set only for a folder-page book.
@@ -112,11 +115,15 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     private bool _panning;
     private EscapeHoldWatch _escapeHold;
     private static readonly TimeSpan OpenProgressTick = TimeSpan.FromMilliseconds(250);
-    private static readonly SlowOpenGate OpenProgressGate = new();
+    private static readonly SlowOpenGate OpenProgressGate = SlowOpenGate.Default;
     private Microsoft.UI.Xaml.DispatcherTimer _openProgressTimer;
     private long _openProgressStartedAt;
     private bool _openProgressWaiting;
-    private static readonly System.Net.Http.HttpClient TranslateHttp = new(new SocketsHttpHandler { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Brotli }) { Timeout = System.TimeSpan.FromMinutes(5) };
+    /// <summary>
+    /// No overall timeout; only connecting is limited to 10 seconds, so long responses are not cut
+    /// off.
+    /// </summary>
+    private static readonly System.Net.Http.HttpClient TranslateHttp = new(new SocketsHttpHandler { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Brotli, ConnectTimeout = TimeSpan.FromSeconds(10) }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     private bool _translateQueueRunning;
     private CancellationTokenSource? _recompressing;
     private bool _recompressQueueRunning;
@@ -393,7 +400,8 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         }
     }
 
-    private void BeginOpen(string path, OpenOrigin origin = OpenOrigin.Internal, bool reportOpening = true)
+    private void BeginOpen(string path, OpenOrigin origin = OpenOrigin.Internal, bool reportOpening = true,
+        bool quietWhenMissing = false)
     {
         // Each open gets a fresh request id; results that come back with an older id are discarded
         // in DiscardIfStaleAsync.
@@ -407,7 +415,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         }
 
         Task<BookOpenResult> opening = StartupBookOpen.BeginAsync(_opener, path, BookPathExists, _closing.Token);
-        _ = AdoptAsync(path, origin, requestId, opening, false);
+        _ = AdoptAsync(path, origin, requestId, opening, quietWhenMissing);
     }
 
     private async Task AdoptAsync(string path, OpenOrigin origin, long requestId, Task<BookOpenResult> opening, bool quietWhenMissing)

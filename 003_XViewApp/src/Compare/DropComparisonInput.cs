@@ -9,6 +9,6 @@ namespace XView.App.Compare;
 public static class DropComparisonInput
 {
     public static bool Allows(InputCommand action) =>
-        action is InputCommand.Close or InputCommand.CopyPath or InputCommand.Open or InputCommand.Reopen
+        action is InputCommand.CloseFile or InputCommand.OpenFile or InputCommand.Escape
             or InputCommand.ShowShortcutHelp;
 }

@@ -80,7 +80,7 @@ public sealed class ViewerState : ObservableObject
 
     public double PagePosition => HasBook ? _status.CurrentPage : 0;
 
-    public bool IsSinglePage => _status.Mode == ViewModeKind.SinglePage;
+    public bool IsSinglePage => _status.Mode == ViewModeKind.Single;
 
     /// <summary>
     /// Spread is split by direction so left-to-right and right-to-left each map to their own
@@ -92,15 +92,15 @@ public sealed class ViewerState : ObservableObject
     public bool IsSpreadRightToLeft => _status.Mode == ViewModeKind.Spread
         && _status.Direction == ReadingDirection.RightToLeft;
 
-    public bool IsContinuous => _status.Mode == ViewModeKind.Continuous;
+    public bool IsContinuous => _status.Mode == ViewModeKind.Webtoon;
 
-    public bool IsFitWindow => _status.Fit == Render.Viewport.FitMode.FitViewport;
+    public bool IsFitWindow => _status.Fit == Render.Viewport.FitMode.FitScreen;
 
     public bool IsFitWidth => _status.Fit == Render.Viewport.FitMode.FitWidth;
 
     public bool IsFitHeight => _status.Fit == Render.Viewport.FitMode.FitHeight;
 
-    public bool IsOriginalSize => _status.Fit == Render.Viewport.FitMode.OriginalPixels;
+    public bool IsOriginalSize => _status.Fit == Render.Viewport.FitMode.Original;
 
     public string PageText => HasBook ? $"{_status.CurrentPage} / {_status.PageCount}" : "— / —";
 
@@ -119,7 +119,7 @@ public sealed class ViewerState : ObservableObject
         : _status.Mode switch
         {
             ViewModeKind.Spread => IsSpreadRightToLeft ? "두 쪽 · 오른쪽부터" : "두 쪽",
-            ViewModeKind.Continuous => "연속 세로",
+            ViewModeKind.Webtoon => "연속 세로",
             _ => "낱쪽"
         };
 

@@ -100,25 +100,25 @@ public sealed partial class ViewerToolBar : UserControl
     private void OnContinuousClick(object sender, RoutedEventArgs e)
     {
         Recheck(sender);
-        _commands?.SetViewMode(ViewModeKind.Continuous, ReadingDirection.Vertical);
+        _commands?.SetViewMode(ViewModeKind.Webtoon, ReadingDirection.TopToBottom);
     }
 
     private void OnFitWindowClick(object sender, RoutedEventArgs e)
     {
         Recheck(sender);
-        _commands?.SetFitMode(FitMode.FitToWindow);
+        _commands?.SetFitMode(FitMode.FitScreen);
     }
 
     private void OnFitWidthClick(object sender, RoutedEventArgs e)
     {
         Recheck(sender);
-        _commands?.SetFitMode(FitMode.FitToWidth);
+        _commands?.SetFitMode(FitMode.FitWidth);
     }
 
     private void OnFitHeightClick(object sender, RoutedEventArgs e)
     {
         Recheck(sender);
-        _commands?.SetFitMode(FitMode.FitToHeight);
+        _commands?.SetFitMode(FitMode.FitHeight);
     }
 
     private void OnOriginalSizeClick(object sender, RoutedEventArgs e)

@@ -8,9 +8,9 @@ namespace XView.App.Dialogs;
 internal static class DeleteConfirmDefault
 {
     /// <summary>
-    /// Enter confirms — unless the mode is <see cref="BookDeleteMode.File"/>, or the
+    /// Enter confirms — unless the mode is <see cref="BookDeleteMode.DeletePermanently"/>, or the
     /// Recycle Bin is unreachable.
     /// </summary>
     internal static bool EnterConfirms(BookDeleteMode mode, bool canRecycle = true) =>
-        canRecycle && mode != BookDeleteMode.File;
+        canRecycle && mode != BookDeleteMode.DeletePermanently;
 }

@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using XView.Native;
 using XView.Core.Duplicates;
+using XView.Core.Filing;
 
 /// <summary>
 /// Picks which duplicate archives to remove, grouped by content.
@@ -167,6 +168,37 @@ public sealed partial class DuplicateReviewDialog : ContentDialog {
         PrimaryButtonText = $"고른 {picked}개 지우기";
         IsPrimaryButtonEnabled = picked > 0;
         UpdateModeNotice();
+    }
+
+    /// <summary>
+    /// Says where the picked files go: erased outright, or into the Recycle Bin — and whether the
+    /// bin can take them all, or will push out older items to make room.
+    /// </summary>
+    private void UpdateModeNotice() {
+        if (DeletePermanently) {
+            ModeNotice.Text = "고른 파일을 휴지통을 거치지 않고 지웁니다. 되돌릴 수 없습니다.";
+            return;
+        }
+
+        long picked = 0;
+        for (var index = 0; index < _candidates.Count; index++) {
+            if (_candidates[index].Row.IsSelected) {
+                picked += _candidates[index].SizeBytes;
+            }
+        }
+
+        var check = RecycleBinCapacity.Evaluate(
+            picked, _volume.MaxCapacityBytes, _volume.UsedBytes, _volume.RecyclingDisabled, _volume.VolumeRecycles);
+        if (!check.CanRecycle) {
+            ModeNotice.Text = RecycleText.Describe(in check)
+                            + " 휴지통에 넣을 수 없는 파일은 지우지 않고 남겨 둡니다.";
+            return;
+        }
+
+        ModeNotice.Text = RecycleBinCapacity.PlanEvictsOlderItems(
+                picked, _volume.MaxCapacityBytes, _volume.UsedBytes, _volume.RecyclingDisabled, _volume.VolumeRecycles)
+            ? RecycleText.Describe(in check)
+            : "고른 파일은 휴지통으로 갑니다. 나중에 되살릴 수 있습니다.";
     }
 
     private sealed record Candidate(DuplicateReviewRow Row, string KeepName, long SizeBytes);

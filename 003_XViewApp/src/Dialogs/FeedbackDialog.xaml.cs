@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT.Interop;
 using XView.App.Diagnostics;
-using ZalnoRel.Report.Client;
 
 namespace XView.App.Dialogs;
 
@@ -94,6 +93,74 @@ public sealed partial class FeedbackDialog : ContentDialog
     private void OnSendClick(object sender, RoutedEventArgs e) => _ = SendAsync();
 
     private void OnSelectImagesClick(object sender, RoutedEventArgs e) => _ = SelectImagesAsync();
+
+    /// <summary>
+    /// Checks the draft, then uploads it the way its kind asks: the message alone, with the
+    /// diagnostic log, or with the critical log. The receipt number is kept for copying.
+    /// </summary>
+    private async Task SendAsync()
+    {
+        if (_sending is not null || _apiTask is null)
+        {
+            return;
+        }
+
+        var submission = FeedbackSubmission.Create(
+            MessageBox.Text, IncludeLogCheckBox.IsChecked == true, _criticalLaunch, _attachment is not null, _images.Count);
+        if (!submission.IsValid)
+        {
+            StatusText.Text = submission.Error ?? string.Empty;
+            return;
+        }
+
+        var sending = new CancellationTokenSource();
+        _sending = sending;
+        SendButton.IsEnabled = false;
+        SelectImagesButton.IsEnabled = false;
+        RefreshImagesText();
+        Progress.IsActive = true;
+        StatusText.Text = "보내는 중…";
+        var sent = false;
+        try
+        {
+            var api = await _apiTask.ConfigureAwait(true);
+            IReadOnlyList<string>? images = _images.Count == 0 ? null : _images.Select(image => image.Path).ToArray();
+            var upload = submission.UploadKind switch
+            {
+                FeedbackUploadKind.CriticalLog => api.UploadCriticalLogAsync(submission.UserMessage, images, sending.Token),
+                FeedbackUploadKind.DiagnosticLog when _attachment is { } log =>
+                    api.UploadLogAsync(log.Path, submission.UserMessage, images, sending.Token),
+                _ => api.UploadFeedbackAsync(submission.UserMessage ?? string.Empty, images, sending.Token),
+            };
+            var result = await upload.ConfigureAwait(true);
+            _receiptId = result.ReceiptId;
+            sent = true;
+            StatusText.Text = "보냈습니다. 고맙습니다. 접수 번호: " + _receiptId;
+            CopyReceiptButton.Visibility = Visibility.Visible;
+        }
+        catch (OperationCanceledException)
+        {
+            StatusText.Text = "전송을 멈췄습니다.";
+        }
+        catch (Exception error) when (error is HttpRequestException or IOException or UnauthorizedAccessException
+                                          or ArgumentException)
+        {
+            StatusText.Text = DescribeFailure(error);
+        }
+        finally
+        {
+            Progress.IsActive = false;
+            if (ReferenceEquals(_sending, sending))
+            {
+                _sending = null;
+            }
+            sending.Dispose();
+            // A draft that went through is not offered again, so it cannot be sent twice.
+            SendButton.IsEnabled = !sent;
+            SelectImagesButton.IsEnabled = !sent;
+            RefreshImagesText();
+        }
+    }
 
     private async Task SelectImagesAsync()
     {

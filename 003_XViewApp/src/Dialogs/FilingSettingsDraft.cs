@@ -14,14 +14,14 @@ public sealed class FilingSettingsDraft : ObservableObject
     private static readonly string[] CollisionLabelList =
         ["번호를 붙여 옮김 (권장)", "옮기지 않고 건너뜀", "옮기지 않고 물어봄"];
     private static readonly CollisionPolicy[] CollisionValues =
-        [CollisionPolicy.KeepBoth, CollisionPolicy.Skip, CollisionPolicy.Ask];
+        [CollisionPolicy.AutoSuffix, CollisionPolicy.Skip, CollisionPolicy.Report];
     private static readonly string[] VerificationLabelList = ["내용까지 확인 (권장, SHA-256)", "길이만 확인 (빠름)"];
     private static readonly FilingVerification[] VerificationValues =
-        [FilingVerification.ContentHash, FilingVerification.SizeOnly];
+        [FilingVerification.Content, FilingVerification.Length];
     private static readonly string[] DeleteModeLabelList =
         ["휴지통으로 보냄 (묻지 않음)", "휴지통으로 보냄 (확인 후, 권장)", "⚠ 완전히 지움 — 되돌릴 수 없음"];
     private static readonly BookDeleteMode[] DeleteModeValues =
-        [BookDeleteMode.MoveToTrash, BookDeleteMode.MoveToTrashAndAsk, BookDeleteMode.DeletePermanently];
+        [BookDeleteMode.RecycleSilently, BookDeleteMode.RecycleAfterConfirm, BookDeleteMode.DeletePermanently];
     private static readonly InputCommand[] SlotCommands =
         [InputCommand.FileToSlot1, InputCommand.FileToSlot2, InputCommand.FileToSlot3, InputCommand.FileToSlot4];
     private readonly FilingSlotDraft[] _slots;

@@ -24,7 +24,7 @@ public sealed class ViewSettingsDraft : ObservableObject
         ViewModeKind.Single,
         ViewModeKind.Spread,
         ViewModeKind.Spread,
-        ViewModeKind.ContinuousScroll
+        ViewModeKind.Webtoon
     ];
 
     /// <summary>
@@ -46,11 +46,11 @@ public sealed class ViewSettingsDraft : ObservableObject
 
     private static readonly FitMode[] FitValues =
     [
-        FitMode.HybridShrink,
+        FitMode.FitScreen,
         FitMode.FitWidth,
         FitMode.FitHeight,
-        FitMode.Actual,
-        FitMode.Cover
+        FitMode.Original,
+        FitMode.FillWindow
     ];
 
     private int _modeIndex;
@@ -317,7 +317,7 @@ public sealed class ViewSettingsDraft : ObservableObject
     private static int IndexOfMode(ViewModeKind mode, ReadingDirection direction) => mode switch
     {
         ViewModeKind.Spread => direction == ReadingDirection.RightToLeft ? 2 : 1,
-        ViewModeKind.ContinuousScroll => 3,
+        ViewModeKind.Webtoon => 3,
         _ => 0
     };
 }

@@ -25,7 +25,7 @@ public interface IShellCommands
     /// subbook, or a virtual page — drawn so a subbook does not read as where the
     /// picture was taken (*P-053-4*); and honest emptiness.
     /// </summary>
-    string DescribeCoordinateLine(out bool isAnswer);
+    string? DescribeCoordinateLine(out bool isAnswer);
 
     /// <summary>
     /// Puts the location the line above shows on the clipboard. Only offers when

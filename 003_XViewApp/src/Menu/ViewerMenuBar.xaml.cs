@@ -97,13 +97,13 @@ public sealed partial class ViewerMenuBar : UserControl
     /// Fill has no State flag like the other fit modes, so its check mark is derived here from
     /// Status.Fit. With no state it is false.
     /// </summary>
-    public bool IsFillWindow => _state is not null && _state.Status.Fit == FitMode.Fill;
+    public bool IsFillWindow => _state is not null && _state.Status.Fit == FitMode.FillWindow;
 
     /// <summary>
-    /// Falls back to Right when no state is set, so OnSinglePage always has a direction to pass.
+    /// Falls back to LeftToRight when no state is set, so OnSinglePage always has a direction to pass.
     /// </summary>
     private ReadingDirection CurrentDirection =>
-        _state is null ? ReadingDirection.Right : _state.Status.Direction;
+        _state is null ? ReadingDirection.LeftToRight : _state.Status.Direction;
 
     public ViewerMenuBar()
     {
@@ -186,22 +186,22 @@ public sealed partial class ViewerMenuBar : UserControl
 
     private void OnSpread(object sender, RoutedEventArgs e)
     {
-        _commands?.SetViewMode(ViewModeKind.Spread, ReadingDirection.Right);
+        _commands?.SetViewMode(ViewModeKind.Spread, ReadingDirection.LeftToRight);
     }
 
     private void OnSpreadRightToLeft(object sender, RoutedEventArgs e)
     {
-        _commands?.SetViewMode(ViewModeKind.Spread, ReadingDirection.Left);
+        _commands?.SetViewMode(ViewModeKind.Spread, ReadingDirection.RightToLeft);
     }
 
     private void OnContinuous(object sender, RoutedEventArgs e)
     {
-        _commands?.SetViewMode(ViewModeKind.Continuous, ReadingDirection.Vertical);
+        _commands?.SetViewMode(ViewModeKind.Webtoon, ReadingDirection.TopToBottom);
     }
 
     private void OnFitWindow(object sender, RoutedEventArgs e)
     {
-        _commands?.SetFitMode(FitMode.Fit);
+        _commands?.SetFitMode(FitMode.FitScreen);
     }
 
     private void OnFitWidth(object sender, RoutedEventArgs e)
@@ -221,7 +221,7 @@ public sealed partial class ViewerMenuBar : UserControl
 
     private void OnFillWindow(object sender, RoutedEventArgs e)
     {
-        _commands?.SetFitMode(FitMode.Fill);
+        _commands?.SetFitMode(FitMode.FillWindow);
     }
 
     private void OnZoomIn(object sender, RoutedEventArgs e)

@@ -85,15 +85,15 @@ namespace XView.App.Menu
             _commands?.SetViewMode(ViewModeKind.Spread, ReadingDirection.RightToLeft);
 
         private void OnContinuous(object sender, RoutedEventArgs e) =>
-            _commands?.SetViewMode(ViewModeKind.Continuous, ReadingDirection.Continuous);
+            _commands?.SetViewMode(ViewModeKind.Webtoon, ReadingDirection.TopToBottom);
 
-        private void OnFitWindow(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.Window);
+        private void OnFitWindow(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.FitScreen);
 
-        private void OnFitWidth(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.Width);
+        private void OnFitWidth(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.FitWidth);
 
-        private void OnFitHeight(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.Height);
+        private void OnFitHeight(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.FitHeight);
 
-        private void OnOriginalSize(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.OriginalSize);
+        private void OnOriginalSize(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.Original);
 
         private void OnFillWindow(object sender, RoutedEventArgs e) => _commands?.SetFitMode(FitMode.FillWindow);
 

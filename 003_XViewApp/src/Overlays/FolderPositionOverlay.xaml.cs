@@ -360,8 +360,8 @@ public sealed partial class FolderPositionOverlay : UserControl
 
         SortNameAscendingItem.IsChecked = !_sortDescending && _sort == BookListSortKey.Name;
         SortNameDescendingItem.IsChecked = _sortDescending && _sort == BookListSortKey.Name;
-        SortDateAscendingItem.IsChecked = !_sortDescending && _sort == BookListSortKey.LastModified;
-        SortDateDescendingItem.IsChecked = _sortDescending && _sort == BookListSortKey.LastModified;
+        SortDateAscendingItem.IsChecked = !_sortDescending && _sort == BookListSortKey.Date;
+        SortDateDescendingItem.IsChecked = _sortDescending && _sort == BookListSortKey.Date;
         SortSizeAscendingItem.IsChecked = !_sortDescending && _sort == BookListSortKey.Size;
         SortSizeDescendingItem.IsChecked = _sortDescending && _sort == BookListSortKey.Size;
         SortManualItem.IsChecked = _sort == BookListSortKey.Manual;
@@ -381,8 +381,8 @@ public sealed partial class FolderPositionOverlay : UserControl
 
     private void OnSortNameAscending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.Name, false);
     private void OnSortNameDescending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.Name, true);
-    private void OnSortDateAscending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.LastModified, false);
-    private void OnSortDateDescending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.LastModified, true);
+    private void OnSortDateAscending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.Date, false);
+    private void OnSortDateDescending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.Date, true);
     private void OnSortSizeAscending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.Size, false);
     private void OnSortSizeDescending(object sender, RoutedEventArgs e) => Commands?.SortFolderList(BookListSortKey.Size, true);
 

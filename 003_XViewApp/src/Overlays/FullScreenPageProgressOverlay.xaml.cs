@@ -52,7 +52,7 @@ public sealed partial class FullScreenPageProgressOverlay : UserControl
         // Fit mode takes precedence over a navigation: the bar stays pinned at full opacity, and
         // any running hold or fade is cancelled first.
         if (current.IsFullScreen && !current.IsBusy && current.PageCount > 0
-            && current.Mode == XView.Render.Layout.ViewModeKind.Fit)
+            && current.Fit == XView.Render.Viewport.FitMode.FitScreen)
         {
             _fade.Dismiss();
             PageProgress.Visibility = Visibility.Visible;
@@ -93,7 +93,7 @@ public sealed partial class FullScreenPageProgressOverlay : UserControl
         ApplyPlacement();
 
         if (current.IsFullScreen && !current.IsBusy && current.PageCount > 0
-            && current.Mode == XView.Render.Layout.ViewModeKind.Fit)
+            && current.Fit == XView.Render.Viewport.FitMode.FitScreen)
         {
             PageProgress.Visibility = Visibility.Visible;
             PageProgress.Opacity = 1;

@@ -29,7 +29,7 @@ public sealed partial class ImageQualityPanel : UserControl
                 Tag = index,
             };
             item.Tapped += OnFilterItemTapped;
-            _ = FilterComboBox.Items.Add(item);
+            FilterComboBox.Items.Add(item);
         }
         DiagnosticLog.Write("filter-items", $"count={FilterComboBox.Items.Count}");
         _values.PropertyChanged += OnValueChanged;

@@ -11,9 +11,9 @@ internal readonly record struct RotatedEdgeProgressPlacement(double Length, doub
     /// </summary>
     public static RotatedEdgeProgressPlacement Resolve(double width, double height, QuarterTurn turn) => turn switch
     {
-        QuarterTurn.Right => new RotatedEdgeProgressPlacement(height, width, 0, 90),
-        QuarterTurn.Half => new RotatedEdgeProgressPlacement(width, width, height, 180),
-        QuarterTurn.ThreeQuarter => new RotatedEdgeProgressPlacement(height, 0, height, 270),
+        QuarterTurn.Clockwise90 => new RotatedEdgeProgressPlacement(height, width, 0, 90),
+        QuarterTurn.Half180 => new RotatedEdgeProgressPlacement(width, width, height, 180),
+        QuarterTurn.Clockwise270 => new RotatedEdgeProgressPlacement(height, 0, height, 270),
         _ => new RotatedEdgeProgressPlacement(width, 0, 0, 0),
     };
 }

@@ -50,9 +50,11 @@ namespace XView.App
             // displayed file instead.
             var originalPath = wholeArchive ? _currentBookPath! : displayedPath;
             var root = UpscalePaths.ResolveRoot(_settings.Upscale.WorkRoot);
-            var (workRootPrepared, workDirectory, workRootError) =
-                await Task.Run(() => UpscalePaths.TryCreateWorkDirectory(root), cancellationToken)
-                    .ConfigureAwait(true);
+            var (workRootPrepared, workDirectory, workRootError) = await Task.Run(() =>
+            {
+                var ok = UpscalePaths.TryCreateWorkDirectory(root, out var directory, out var detail);
+                return (ok, directory, detail);
+            }, cancellationToken).ConfigureAwait(true);
             // When the work directory cannot be created, the dialog stays open in its failure
             // state until the reader closes it. This is the same as the all-models-failed path
             // below.

@@ -22,34 +22,6 @@ namespace XView.App;
 // The top-level window: renderer + menu + chrome + overlays, all on one page.
 public sealed partial class MainWindow
 {
-    private static readonly TimeSpan EdgeNoticeHold = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan EdgeNoticeFade = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan QualityLauncherHideDelay = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan OpenProgressTick = TimeSpan.FromMilliseconds(250);
-    private static readonly SlowOpenGate OpenProgressGate = SlowOpenGate.Default;
-
-    /// <summary>
-    /// No overall timeout; only connecting is limited to 10 seconds, so long responses are not cut
-    /// off.
-    /// </summary>
-    private static readonly HttpClient TranslateHttp =
-        new(new SocketsHttpHandler { ConnectTimeout = TimeSpan.FromSeconds(10) })
-        {
-            Timeout = System.Threading.Timeout.InfiniteTimeSpan,
-        };
-
-    private static readonly TimeSpan UpdateCheckDelay = TimeSpan.FromSeconds(8);
-
-    /// <summary>
-    /// No timeout, so long upscale requests are not cut off by the client.
-    /// </summary>
-    private static readonly HttpClient UpscaleHttp = new()
-    {
-        Timeout = System.Threading.Timeout.InfiniteTimeSpan,
-    };
-
-    private static readonly GridLength NoTitleBarRow = new(0);
-
     // Measure the panel, convert to device pixels, post a Resize command.
     private void PostResize()
     {
@@ -265,35 +237,6 @@ public sealed partial class MainWindow
             owner.DispatcherQueue.TryEnqueue(() => owner.Notify(message));
         }
     }
-
-    /// <summary>Reports a queued recompress on its queue row in whole percents.</summary>
-    private sealed class QueuedRecompressNotice
-    {
-        private readonly MainWindow _owner;
-        private readonly long _id;
-        private readonly int _quality;
-        private int _lastPercent = -1;
-
-        public QueuedRecompressNotice(MainWindow owner, long id, int quality)
-        {
-            _owner = owner;
-            _id = id;
-            _quality = quality;
-        }
-
-        /// <summary>Runs on the UI thread: the Progress that calls it was made there.</summary>
-        public void Report(XView.Core.Raster.RecompressProgress progress)
-        {
-            int percent = RecompressPercent(progress);
-            if (percent == _lastPercent) return;
-            _lastPercent = percent;
-            _owner.UpscaleQueue.Update(_id, $"다시 압축 중 {percent}% · {RecompressQualityText(_quality)}", percent, false);
-        }
-    }
-
-    /// <summary>Tiles written out of all tiles, 0 while the total is still unknown.</summary>
-    private static int RecompressPercent(XView.Core.Raster.RecompressProgress progress) =>
-        progress.TilesTotal <= 0 ? 0 : (int)Math.Clamp(progress.TilesDone * 100L / progress.TilesTotal, 0L, 100L);
 
     private readonly record struct ComparisonBitmap(SoftwareBitmapSource Source, uint PixelWidth, uint PixelHeight);
 

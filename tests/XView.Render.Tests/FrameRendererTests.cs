@@ -103,7 +103,7 @@ public class FrameRendererTests
         public List<int> Prioritized { get; } = [];
 
         public PageState GetPageState(int index) => States[index];
-        public PageQuality SnapQuality(int index, int desiredWidth, int desiredHeight, bool requireLoad) =>
+        public PageQuality SnapQuality(int index, int desiredWidth, int desiredHeight, bool allowLowerQuality) =>
             new(SnapWidth, 150, true);
         public bool TryLease(int index, in PageQuality quality, out PixelLease lease)
         {

@@ -9,7 +9,6 @@ namespace XView.App.Compare;
 public static class DropComparisonInput
 {
     public static bool Allows(InputCommand action) =>
-        // Escape is how the cascade closes the comparison (EscapeStep.CloseDropComparison).
         action is InputCommand.CloseFile or InputCommand.OpenFile or InputCommand.Escape
             or InputCommand.ShowShortcutHelp;
 }

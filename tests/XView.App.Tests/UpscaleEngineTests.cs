@@ -1,24 +1,27 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
+using Microsoft.AspNetCore.Builder;
 using SkiaSharp;
 using XView.App.Upscale;
+using XView.Stubs.UpscaleServer;
 
 namespace XView.App.Tests;
 
 /// <summary>
-/// The local engine runs a fake engine script written by each test (same command line, progress
-/// lines on stderr, copies its input to its output); the server engine talks to a small listener
-/// on 127.0.0.1.
+/// The engines the App creates through <see cref="UpscaleEngineFactory"/>: the local one runs the
+/// engine stand-in (stubs/UpscaleEngine) that the build places in the Upscale folder beside the
+/// tests, the server one talks to the upscale server stand-in on 127.0.0.1.
 /// </summary>
 public sealed class UpscaleEngineTests : IDisposable
 {
-    private const string OutOfMemory = "[0 Intel(R) UHD Graphics]  vkAllocateMemory failed 4";
+    private const string TileLimit = "XVIEW_UPSCALE_STANDIN_TILE_LIMIT";
 
     private readonly string _root = Directory.CreateTempSubdirectory("xview-upscale-").FullName;
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(TileLimit, null);
+        Directory.Delete(_root, recursive: true);
+    }
 
     private static UpscaleRequestOptions Options(string model, int scale, string format) => new()
     {
@@ -32,188 +35,115 @@ public sealed class UpscaleEngineTests : IDisposable
         EnhanceTexture = false,
     };
 
-    private static byte[] Png(SKColor color)
+    private static IUpscaleEngine Local() =>
+        UpscaleEngineFactory.Create(UpscaleEngineKind.Local, new HttpClient(), new Uri("http://127.0.0.1/"), "");
+
+    private string Page(int width, int height, string name = "page.png")
     {
-        using var bitmap = new SKBitmap(6, 4);
-        bitmap.Erase(color);
+        using var bitmap = new SKBitmap(width, height);
+        bitmap.Erase(SKColors.Red);
         using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-        return data.ToArray();
+        var path = Path.Combine(_root, name);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
     }
 
-    /// <summary>An engine folder with the animevideo x2 model and a script standing for the executable.</summary>
-    private LocalUpscaleEngine Engine(string body)
+    private static SKSizeI SizeOf(Stream encoded)
     {
-        var folder = Path.Combine(_root, "app", "Upscale");
-        Directory.CreateDirectory(Path.Combine(folder, "models"));
-        File.WriteAllText(Path.Combine(folder, "models", "realesr-animevideov3-x2.bin"), "");
-        File.WriteAllText(Path.Combine(folder, "models", "realesr-animevideov3-x2.param"), "");
-        var script = Path.Combine(folder, "realesrgan-ncnn-vulkan.exe");
-        File.WriteAllText(script, "#!/bin/sh\necho \"$*\" >> \"$0.log\"\n"
-            + "while [ $# -gt 1 ]; do case \"$1\" in -i) in=\"$2\";; -o) out=\"$2\";; -t) tile=\"$2\";; esac; shift 2; done\n"
-            + body.Replace("\r", "") + "\n");
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return new LocalUpscaleEngine(new LocalEngineLayout(Path.Combine(_root, "app")));
+        using var codec = SKCodec.Create(encoded);
+        return codec.Info.Size;
     }
-
-    private string[] Calls() => File.ReadAllLines(Path.Combine(_root, "app", "Upscale", "realesrgan-ncnn-vulkan.exe.log"));
 
     [Fact]
-    public async Task LocalEngineRetriesASmallerTileOnlyWhenTheDeviceRunsOutOfMemory()
+    public async Task LocalEngineMakesTheImageScaleTimesBigger()
     {
-        var engine = Engine($"[ -z \"$tile\" ] && {{ echo '{OutOfMemory}' >&2; exit 255; }}\n"
-                            + "echo '25.00%' >&2; echo '100.00%' >&2; cp \"$in\" \"$out\"");
-        var source = Path.Combine(_root, "page.png");
-        File.WriteAllBytes(source, Png(SKColors.Red));
-        var output = Path.Combine(_root, "upscaled-realesr-animevideov3.png");
+        var output = Path.Combine(_root, "upscaled.png");
         var seen = new List<double>();
 
-        var result = await engine.UpscaleImageAsync(source, output, Options("realesr-animevideov3", 2, "png"),
+        var result = await Local().UpscaleImageAsync(Page(30, 20), output, Options("realesr-animevideov3", 3, "png"),
             CancellationToken.None, new SyncProgress<UpscaleProgress>(update => seen.Add(update.Percent)));
 
         Assert.True(result.IsSuccess, result.Detail);
-        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(output));
-        Assert.Equal([25d, 100d], seen);
-        var calls = Calls();
-        Assert.Equal(2, calls.Length);
-        Assert.DoesNotContain("-t", calls[0]);
-        Assert.Contains("-t 256", calls[1]);
-        Assert.Contains("-s 2", calls[1]);
+        Assert.Equal(new SKSizeI(90, 60), SizeOf(File.OpenRead(output)));
+        Assert.Equal([100d], seen);
     }
 
     [Fact]
-    public async Task LocalEngineDoesNotRetryOtherFailures()
+    public async Task TileLadderRetriesSmallerTilesOnlyWhenTheDeviceRunsOutOfMemory()
     {
-        var engine = Engine("echo 'decode image failed' >&2; exit 3");
-        var source = Path.Combine(_root, "page.png");
-        File.WriteAllBytes(source, Png(SKColors.Red));
+        // Automatic and 256 are refused; 128 fits, so the 300x200 page goes as 3x2 tiles.
+        Environment.SetEnvironmentVariable(TileLimit, "200");
+        var seen = new List<double>();
+        var result = await Local().UpscaleImageAsync(Page(300, 200), Path.Combine(_root, "out.png"),
+            Options("realesr-animevideov3", 2, "png"), CancellationToken.None,
+            new SyncProgress<UpscaleProgress>(update => seen.Add(update.Percent)));
+        Assert.True(result.IsSuccess, result.Detail);
+        Assert.Equal(6, seen.Count);
 
-        var result = await engine.UpscaleImageAsync(source, Path.Combine(_root, "out.png"),
+        Environment.SetEnvironmentVariable(TileLimit, "32");
+        var refused = await Local().UpscaleImageAsync(Page(30, 20), Path.Combine(_root, "out.png"),
             Options("realesr-animevideov3", 2, "png"), CancellationToken.None);
+        Assert.Equal(UpscaleError.ModelRejectedByGpu, refused.Error);
+        Assert.EndsWith("(시도한 타일: 자동, 256, 128, 64)", refused.Detail);
+        Assert.False(File.Exists(Path.Combine(_root, "out.png")));
 
-        Assert.Equal(UpscaleError.EngineFailed, result.Error);
-        Assert.Contains("decode image failed", result.Detail);
-        Assert.Single(Calls());
+        // A page the engine cannot read is no device refusal: one attempt, no ladder.
+        File.WriteAllText(Path.Combine(_root, "broken.png"), "not an image");
+        var failed = await Local().UpscaleImageAsync(Path.Combine(_root, "broken.png"), Path.Combine(_root, "out.png"),
+            Options("realesr-animevideov3", 2, "png"), CancellationToken.None);
+        Assert.Equal(UpscaleError.EngineFailed, failed.Error);
+        Assert.Contains("decode image", failed.Detail);
+        Assert.DoesNotContain("시도한 타일", failed.Detail);
     }
 
     [Fact]
     public async Task LocalEngineRebuildsABookInOrderAndItIsPlacedBesideTheOriginal()
     {
-        var engine = Engine("echo '50.00%' >&2; cp \"$in\" \"$out\"");
         var book = Path.Combine(_root, "book.cbz");
         using (var zip = ZipFile.Open(book, ZipArchiveMode.Create))
         {
-            foreach (var (name, bytes) in new[] { ("b/002.png", Png(SKColors.Blue)), ("notes.txt", "hi"u8.ToArray()), ("a/001.png", Png(SKColors.Green)) })
-            {
-                using var entry = zip.CreateEntry(name).Open();
-                entry.Write(bytes);
-            }
+            zip.CreateEntryFromFile(Page(8, 6, "2.png"), "b/002.png");
+            zip.CreateEntry("notes.txt");
+            zip.CreateEntryFromFile(Page(4, 4, "1.png"), "a/001.png");
         }
 
         var output = Path.Combine(_root, "work", "upscaled-realesr-animevideov3.zip");
         Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-        var result = await engine.UpscaleArchiveAsync(book, output, Options("realesr-animevideov3", 2, "jpg"), CancellationToken.None);
+        var result = await Local().UpscaleArchiveAsync(book, output, Options("realesr-animevideov3", 2, "jpg"), CancellationToken.None);
         Assert.True(result.IsSuccess, result.Detail);
 
         var placed = UpscaleArchivePlacement.Place(book, output);
         Assert.Equal(Path.Combine(_root, "book_upscaled.cbz"), placed.FinalPath);
         using var rebuilt = ZipFile.OpenRead(placed.FinalPath!);
         Assert.Equal(["b/002.jpg", "notes.txt", "a/001.jpg"], rebuilt.Entries.Select(entry => entry.FullName));
-        using var page = rebuilt.Entries[0].Open();
-        Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(new MemoryStream(ReadAll(page))).EncodedFormat);
+        using var page = new MemoryStream();
+        rebuilt.Entries[0].Open().CopyTo(page);
+        page.Position = 0;
+        Assert.Equal(new SKSizeI(16, 12), SizeOf(page));
         Assert.Equal(["upscaled-realesr-animevideov3.zip"], Directory.GetFileSystemEntries(Path.Combine(_root, "work")).Select(Path.GetFileName));
     }
 
     [Fact]
-    public async Task ServerEngineUploadsPollsAndDownloads()
+    public async Task ServerEngineUpscalesAtTheStandInAndItsRefusalsCarryTheHttpCode()
     {
-        var requests = new List<string>();
-        await using var server = Listener.Start(async context =>
-        {
-            var request = context.Request;
-            var body = new StreamReader(request.InputStream).ReadToEnd();
-            lock (requests) requests.Add($"{request.HttpMethod} {request.Url!.AbsolutePath} {request.Headers["Authorization"]} {body}");
-            var (code, reply) = request.Url.AbsolutePath switch
-            {
-                "/v1/jobs" => (200, "{\"id\":\"7\"}"),
-                "/v1/jobs/7" => (200, "{\"status\":\"done\",\"percent\":100,\"completed_items\":1,\"total_items\":1}"),
-                "/v1/jobs/7/result" => (200, "upscaled bytes"),
-                _ => (404, ""),
-            };
-            await context.Reply(code, reply);
-        });
-        var source = Path.Combine(_root, "page.png");
-        File.WriteAllBytes(source, Png(SKColors.Red));
+        await using var server = UpscaleStandIn.Create("http://127.0.0.1:0", "secret", ["remacri"]);
+        await server.StartAsync();
+        var endpoint = new Uri(server.Urls.Single());
+        using var http = new HttpClient();
         var output = Path.Combine(_root, "out.png");
-        var engine = UpscaleEngineFactory.Create(UpscaleEngineKind.Remote, new HttpClient(), new Uri(server.Address, "v1/"), "secret");
 
-        var result = await engine.UpscaleImageAsync(source, output, Options("remacri", 4, "png"), CancellationToken.None);
+        var models = await new UpscaleModelCatalogClient(http).ListAsync(endpoint, "secret");
+        var result = await UpscaleEngineFactory.Create(UpscaleEngineKind.Remote, http, endpoint, "secret")
+            .UpscaleImageAsync(Page(30, 20), output, Options(models.Single().Id, 4, "png"), CancellationToken.None);
 
         Assert.True(result.IsSuccess, result.Detail);
-        Assert.Equal("upscaled bytes", File.ReadAllText(output));
-        Assert.StartsWith("POST /v1/jobs Bearer secret", requests[0]);
-        Assert.Contains("name=model", requests[0]);
-        Assert.Contains("remacri", requests[0]);
-    }
+        Assert.Equal(new SKSizeI(120, 80), SizeOf(File.OpenRead(output)));
 
-    [Fact]
-    public async Task ServerRejectionDetailStartsWithTheHttpCode()
-    {
-        await using var server = Listener.Start(context => context.Reply(429, "busy"));
-        var source = Path.Combine(_root, "page.png");
-        File.WriteAllBytes(source, Png(SKColors.Red));
-
-        var result = await new RemoteUpscaleEngine(new HttpClient(), server.Address, "")
-            .UpscaleImageAsync(source, Path.Combine(_root, "out.png"), Options("remacri", 4, "png"), CancellationToken.None);
-
-        Assert.Equal(UpscaleError.ServerRejected, result.Error);
-        Assert.StartsWith("HTTP 429 ", result.Detail);
-        Assert.EndsWith("busy", result.Detail);
-    }
-
-    private static byte[] ReadAll(Stream stream)
-    {
-        using var copy = new MemoryStream();
-        stream.CopyTo(copy);
-        return copy.ToArray();
-    }
-
-    /// <summary>An HttpListener on a free 127.0.0.1 port that hands each request to the test.</summary>
-    private sealed class Listener : IAsyncDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private readonly Task _loop;
-
-        private Listener(Func<HttpListenerContext, Task> handle)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Address = new Uri($"http://127.0.0.1:{port}/");
-            _listener.Prefixes.Add(Address.AbsoluteUri);
-            _listener.Start();
-            _loop = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = await _listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-                    await handle(context);
-                }
-            });
-        }
-
-        internal Uri Address { get; }
-
-        internal static Listener Start(Func<HttpListenerContext, Task> handle) => new(handle);
-
-        public async ValueTask DisposeAsync()
-        {
-            _listener.Stop();
-            await _loop;
-            _listener.Close();
-        }
+        var refused = await new RemoteUpscaleEngine(http, endpoint, "wrong")
+            .UpscaleImageAsync(Page(30, 20), output, Options("remacri", 4, "png"), CancellationToken.None);
+        Assert.Equal(UpscaleError.ServerRejected, refused.Error);
+        Assert.StartsWith("HTTP 401 ", refused.Detail);
+        await Assert.ThrowsAsync<HttpRequestException>(() => new UpscaleModelCatalogClient(http).ListAsync(endpoint, "wrong"));
     }
 }
 
@@ -221,17 +151,4 @@ public sealed class UpscaleEngineTests : IDisposable
 internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
 {
     public void Report(T value) => report(value);
-}
-
-internal static class ListenerReply
-{
-    internal static async Task Reply(this HttpListenerContext context, int code, string body)
-    {
-        // The request is read to its end first, so a refusal is not taken for a broken connection.
-        await context.Request.InputStream.CopyToAsync(Stream.Null);
-        context.Response.StatusCode = code;
-        var bytes = Encoding.UTF8.GetBytes(body);
-        await context.Response.OutputStream.WriteAsync(bytes);
-        context.Response.Close();
-    }
 }

@@ -22,7 +22,8 @@ public static class KeyMap
     /// <summary>
     /// Rows in catalog order; within a command the first row is its primary gesture. Page
     /// navigation keeps Ctrl+PageUp/PageDown, so previous/next file live on the bracket keys.
-    /// Full screen takes F11, so the upscale and recompress commands sit elsewhere.
+    /// Full screen takes F11, so the upscale and recompress commands sit elsewhere. F12, F (fit) and
+    /// R (reading direction) are the keys the upscale dialog and the empty window's hint name.
     /// </summary>
     private static readonly KeyBinding[] Table =
     [
@@ -57,6 +58,7 @@ public static class KeyMap
         new(new(VirtualKey.Delete, None), InputCommand.DeleteCurrentBook),
         new(new(VirtualKey.C, Ctrl), InputCommand.CopyCurrentImage),
         new(new(VirtualKey.U, Ctrl), InputCommand.ShowUpscale),
+        new(new(VirtualKey.F12, None), InputCommand.RunUpscale),
         new(new(VirtualKey.U, CtrlShift), InputCommand.RunUpscale),
         new(new(VirtualKey.F8, None), InputCommand.QueueRecompress),
         new(new(VirtualKey.T, Ctrl), InputCommand.QueueTranslate),
@@ -66,6 +68,7 @@ public static class KeyMap
         new(new(VirtualKey.Number2, None), InputCommand.ViewSpread),
         new(new(VirtualKey.Number3, None), InputCommand.ViewSpreadRightToLeft),
         new(new(VirtualKey.Number4, None), InputCommand.ViewContinuous),
+        new(new(VirtualKey.R, None), InputCommand.ToggleReadingDirection),
         new(new(OemKeys.Backslash, None), InputCommand.ToggleReadingDirection),
 
         new(new(VirtualKey.Number0, Ctrl), InputCommand.FitWindow),
@@ -74,6 +77,7 @@ public static class KeyMap
         new(new(VirtualKey.H, None), InputCommand.FitHeight),
         new(new(VirtualKey.Number0, None), InputCommand.OriginalSize),
         new(new(VirtualKey.Divide, None), InputCommand.OriginalSize),
+        new(new(VirtualKey.F, None), InputCommand.CycleFit),
         new(new(OemKeys.Grave, None), InputCommand.CycleFit),
         new(new(OemKeys.Plus, None), InputCommand.ZoomIn),
         new(new(OemKeys.Plus, Shift), InputCommand.ZoomIn),
@@ -81,8 +85,8 @@ public static class KeyMap
         new(new(OemKeys.Minus, None), InputCommand.ZoomOut),
         new(new(VirtualKey.Subtract, None), InputCommand.ZoomOut),
 
-        new(new(VirtualKey.R, None), InputCommand.RotateClockwise),
-        new(new(VirtualKey.R, Shift), InputCommand.RotateCounterClockwise),
+        new(new(OemKeys.CloseBracket, Ctrl), InputCommand.RotateClockwise),
+        new(new(OemKeys.OpenBracket, Ctrl), InputCommand.RotateCounterClockwise),
         new(new(VirtualKey.R, Ctrl), InputCommand.RotateHalfTurn),
         new(new(VirtualKey.R, CtrlShift), InputCommand.ResetRotation),
         new(new(VirtualKey.R, CtrlAlt), InputCommand.RotateMonitorClockwise),
@@ -91,7 +95,6 @@ public static class KeyMap
         new(new(VirtualKey.B, None), InputCommand.BrightnessUp),
 
         new(new(VirtualKey.F11, None), InputCommand.ToggleFullscreen),
-        new(new(VirtualKey.F, None), InputCommand.ToggleFullscreen),
         new(new(VirtualKey.F11, Shift), InputCommand.CycleWindowMode),
         new(new(VirtualKey.Escape, None), InputCommand.Escape),
         new(new(VirtualKey.T, CtrlShift), InputCommand.ToggleAlwaysOnTop),

@@ -49,35 +49,7 @@ public partial class App : Application
         StartupTrace.Mark("launched");
         // Fire and forget: launch work is async, and OnLaunched must return without waiting for
         // settings to load.
-        _ = ObserveLaunchAsync(LaunchAsync());
-    }
-
-    /// <summary>
-    /// A launch that fails before its window exists would leave a process with no window holding
-    /// the single-instance gate, so later launches would hand their paths to nothing. The failure
-    /// is recorded as a critical log for the next launch, and a launch left without a window exits.
-    /// </summary>
-    private async Task ObserveLaunchAsync(Task launch)
-    {
-        try
-        {
-            await launch;
-        }
-        catch (Exception failure)
-        {
-            try
-            {
-                CriticalLogFile.TryWrite(XViewReportApi.CriticalLogPath, "App.LaunchAsync", failure);
-            }
-            catch (Exception logging) when (logging is IOException or UnauthorizedAccessException)
-            {
-            }
-
-            if (_window is null)
-            {
-                Exit();
-            }
-        }
+        _ = LaunchAsync();
     }
 
     private async Task LaunchAsync()

@@ -139,6 +139,9 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         // sits before focused template buttons, preventing OK/Cancel or checkbox
         // activation from seeing the same Space and firing a second shell command.
         Root.AddHandler(UIElement.PreviewKeyDownEvent, new KeyEventHandler(OnKeyDown), true);
+        // WinUI raises DragOver and Drop only on an element that allows drops; without this no
+        // file dropped on the window ever reaches OnDrop.
+        Root.AllowDrop = true;
         Root.DragOver += OnDragOver;
         Root.Drop += OnDrop;
         WirePointerInput();

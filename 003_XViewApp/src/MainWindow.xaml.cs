@@ -339,7 +339,9 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
                 // that never needed a bake stay silent.
                 if (progress.Started)
                 {
-                    Notify("고화질 준비에 실패했습니다. 확대 화질은 지금 그대로입니다.");
+                    // The awaits above resume off the UI thread, and the toast may only be touched
+                    // on it, so the notice goes through the dispatcher as BakeNotice's do.
+                    _dispatcher.Post(() => Notify("고화질 준비에 실패했습니다. 확대 화질은 지금 그대로입니다."));
                 }
                 return;
             }
@@ -358,7 +360,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
                 return;
             }
 
-            Notify("고화질 준비 완료 — 이제 확대하면 원본 화질로 보입니다.");
+            _dispatcher.Post(() => Notify("고화질 준비 완료 — 이제 확대하면 원본 화질로 보입니다."));
             // Sweep runs with no token so the cleanup still finishes after a later cancel.
             await Task.Run(() => _bakery.Sweep(), CancellationToken.None).ConfigureAwait(false);
         }

@@ -376,6 +376,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         _pending.UndoDepth = value.UndoDepth;
         _pending.AutoAdvanceAfterFiling = value.AutoAdvanceAfterFiling;
         _shellState.RecentBooks = _settings.History.RecentBooks;
+        // The slot buttons show the folders FileToSlot now files into; the bar is built only at
+        // start otherwise, so edited slots would keep their old labels until the next launch.
+        ViewerHost.ApplyFilingSlots(_settings.Filing);
         // Re-running the startup preferences reapplies render modes, chrome state, image
         // preferences and the cache sweeps from the new settings.
         ApplyStartupPreferences();

@@ -57,6 +57,8 @@ public static class KeyMap
         new(new(VirtualKey.Delete, None), InputCommand.DeleteCurrentBook),
         new(new(VirtualKey.C, Ctrl), InputCommand.CopyCurrentImage),
         new(new(VirtualKey.U, Ctrl), InputCommand.ShowUpscale),
+        // F12 first: the upscale dialog tells the reader each F12 press queues the saved run.
+        new(new(VirtualKey.F12, None), InputCommand.RunUpscale),
         new(new(VirtualKey.U, CtrlShift), InputCommand.RunUpscale),
         new(new(VirtualKey.F8, None), InputCommand.QueueRecompress),
         new(new(VirtualKey.T, Ctrl), InputCommand.QueueTranslate),

@@ -11,6 +11,7 @@ using XView.App.Overlays;
 using XView.App.Rendering;
 using XView.App.Settings;
 using XView.App.Upscale;
+using XView.Core.Filing;
 using XView.Core.Geo;
 using XView.Core.Raster;
 using XView.Render.Backend;
@@ -207,6 +208,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         Post(command);
         command = new RenderCommand(RenderCommandKind.SetFitMode, (int)view.Fit);
         Post(command);
+        command = new RenderCommand(RenderCommandKind.SetShrinkOversizedOnly, _pending.ShrinkOversizedOnly ? 1f : 0f);
+        Post(command);
         Chrome.SetAlwaysOnTop(view.AlwaysOnTop);
         _viewerState.IsToolBarPinned = view.ToolbarPinned;
         TitleBar.SetMenuPinned(_viewerState.IsToolBarPinned);
@@ -248,12 +251,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
     /// </summary>
     private void AdjustBrightness(int steps)
     {
-        ImagePreferences current = _settings.Image ?? new ImagePreferences();
+        ImagePreferences current = _bookImagePreferences ?? _settings.Image ?? new ImagePreferences();
         PageBrightness stepped = PageBrightness.Of(current.Brightness).Shift(steps);
         ApplyImageQuality(current with { Brightness = stepped.Factor });
-        // Refreshed from the stored preferences, not from the stepped value; when a book has its
-        // own preferences this shows the persisted default.
-        QualityPanel.Refresh(_settings.Image ?? new ImagePreferences());
+        QualityPanel.Refresh(_bookImagePreferences ?? _settings.Image ?? new ImagePreferences());
     }
 
     /// <summary>
@@ -375,6 +376,14 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         _pending.Verification = value.Verification;
         _pending.UndoDepth = value.UndoDepth;
         _pending.AutoAdvanceAfterFiling = value.AutoAdvanceAfterFiling;
+        _settings = _settings with { Pending = _pending with { } };
+        if (_filer.Undo.Depth != _pending.UndoDepth)
+        {
+            // A log's depth is fixed when it is made, so a new log takes over the kept entries.
+            FilingUndoLog undo = new FilingUndoLog(_pending.UndoDepth);
+            undo.Restore(_filer.Undo.Snapshot());
+            _filer = new ArchiveFiler(undo);
+        }
         _shellState.RecentBooks = _settings.History.RecentBooks;
         // The slot buttons show the folders FileToSlot now files into; the bar is built only at
         // start otherwise, so edited slots would keep their old labels until the next launch.

@@ -97,7 +97,8 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         Chrome = new WindowChromeController(this);
         _startupPaths = startupPaths.ToArray();
         _startupPath = _startupPaths.Length == 0 ? null : _startupPaths[0];
-        _pending = new PendingSettings();
+        // A copy, since the dialog's values are written into it; the loaded document may share its section.
+        _pending = report.Settings.Pending with { };
         _services = new AppServices(PixelBudgetPolicy.Resolve(_pending.PixelBudgetMegabytes));
         _bakery = new RasterBakeService(_services);
         _opener = new BookOpener(_services, _bakery);

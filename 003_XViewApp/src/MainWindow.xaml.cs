@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     private CancellationTokenSource _duplicates;
     private DuplicateScanResult _duplicateResult;
     private string _duplicateScanDirectory;
-    private readonly ArchiveFiler _filer;
+    private ArchiveFiler _filer;
     private GeoReference? _currentGeo;
     private GeoPoint? _menuGeoPoint;
     private ImagePreferences? _bookImagePreferences;

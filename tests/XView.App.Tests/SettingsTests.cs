@@ -24,7 +24,8 @@ public sealed class SettingsTests : IDisposable
         var settings = missing.Settings with
         {
             View = missing.Settings.View with { ViewMode = ViewModeKind.Webtoon, ZoomStep = 1.5 },
-            Upscale = missing.Settings.Upscale with { Endpoint = "http://127.0.0.1:8000" },
+            Upscale = missing.Settings.Upscale with { Endpoint = "http://127.0.0.1:8000", Scale = 3 },
+            Pending = missing.Settings.Pending with { UndoDepth = 5, RestoreWindowPlacement = false },
             Filing = missing.Settings.Filing with { Slots = [new FilingSlot { Folder = "/books/done", Label = "done" }] },
         };
         await Store().SaveAsync(settings, CancellationToken.None);
@@ -34,6 +35,10 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(ViewModeKind.Webtoon, loaded.Settings.View.ViewMode);
         Assert.Equal(1.5, loaded.Settings.View.ZoomStep);
         Assert.Equal("http://127.0.0.1:8000", loaded.Settings.Upscale.Endpoint);
+        Assert.Equal(3, loaded.Settings.Upscale.Scale);
+        // The settings dialog's values outside the sections come back at the next start.
+        Assert.Equal(5, loaded.Settings.Pending.UndoDepth);
+        Assert.False(loaded.Settings.Pending.RestoreWindowPlacement);
         // The normalizer fills the four slots whatever the file holds.
         Assert.Equal(["/books/done", "", "", ""], loaded.Settings.Filing.Slots.Select(slot => slot.Folder));
         Assert.Equal(File.ReadAllBytes(FilePath), File.ReadAllBytes(LastGoodBackup.PathFor(FilePath)));

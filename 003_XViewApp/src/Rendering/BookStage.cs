@@ -50,6 +50,9 @@ internal sealed class BookStage : IRenderStage
     // 돌린 방향은 책을 옮겨도 살아남는다.
     private UserOrientation _orientation = UserOrientation.None;
 
+    // 과대 확대 억제도 설정이 바꿀 때까지 모든 책에 남는다.
+    private bool _shrinkOversizedOnly;
+
     /// <summary>책이 그려지는 동안 그림의 한계를 둔다.</summary>
     /// <remarks>
     /// <paramref name="onFailure"/>는 떠난 책을 닫다 실패하면 불린다 — <see cref="BookRetirement"/>의 장애 보고다.
@@ -104,6 +107,13 @@ internal sealed class BookStage : IRenderStage
             // A book that was waiting and is now replaced is never shown; it is closed here.
             if (superseded is not null) _retirement.Retire(superseded);
         }
+    }
+
+    /// <summary>과대 확대 억제를 보이는 책과 뒤에 올 책에 건다.</summary>
+    public void SetShrinkOversizedOnly(bool enabled)
+    {
+        _shrinkOversizedOnly = enabled;
+        _current?.Viewport.SetShrinkOversizedOnly(enabled);
     }
 
     /// <summary>그림의 요청. 보기 상태는 책이 제 손으로 바꾼다.</summary>
@@ -272,6 +282,7 @@ internal sealed class BookStage : IRenderStage
         // 돌린 방향이 책을 옮겨도 살아남는다.
         if (displayed is not null) _orientation = displayed.Viewport.Orientation;
         if (next is not null) next.Viewport.SetOrientation(_orientation);
+        next?.Viewport.SetShrinkOversizedOnly(_shrinkOversizedOnly);
 
         _wake?.Dispose();
         _wake = null;

@@ -73,7 +73,8 @@ public enum RenderCommandKind
     ResetRotation,
     Resize,
     SetInterpolation,
-    SetBrightness
+    SetBrightness,
+    SetShrinkOversizedOnly
 }
 
 /// <summary>

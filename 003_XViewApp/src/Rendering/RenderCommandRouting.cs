@@ -18,7 +18,8 @@ internal static class RenderCommandRouting
             or RenderCommandKind.DropHeldFrame
             or RenderCommandKind.Resize
             or RenderCommandKind.SetInterpolation
-            or RenderCommandKind.SetBrightness => false,
+            or RenderCommandKind.SetBrightness
+            or RenderCommandKind.SetShrinkOversizedOnly => false,
 
         RenderCommandKind.Next
             or RenderCommandKind.Previous

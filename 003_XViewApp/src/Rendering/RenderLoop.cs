@@ -325,6 +325,10 @@ public sealed class RenderLoop : IAsyncDisposable
             case RenderCommandKind.SetBrightness:
                 _brightness = PageBrightness.Of(command.X);
                 break;
+            // Held by the book stage whichever stage is active, so books opened later keep it too.
+            case RenderCommandKind.SetShrinkOversizedOnly:
+                _books.SetShrinkOversizedOnly(command.X != 0f);
+                break;
             case RenderCommandKind.Redraw:
                 break;
             default:

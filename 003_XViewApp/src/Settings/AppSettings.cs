@@ -24,6 +24,9 @@ namespace XView.App.Settings
         public ReadingHistory History { get; set; } = new ();
         public FilingPreferences Filing { get; set; } = new ();
 
+        /// <summary>values the settings dialog keeps outside the sections (pixel budget, undo depth, ...)</summary>
+        public XView.App.Dialogs.PendingSettings Pending { get; set; } = new ();
+
         /// <summary>
         /// Off by default, so launch opens nothing until the user opts in.
         /// </summary>

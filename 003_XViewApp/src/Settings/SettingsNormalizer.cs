@@ -27,6 +27,7 @@ public static class SettingsNormalizer
             Translate = Normalize(settings.Translate ?? new TranslatePreferences()),
             History = Normalize(settings.History ?? new ReadingHistory()),
             Filing = Normalize(settings.Filing ?? new FilingPreferences()),
+            Pending = settings.Pending ?? new XView.App.Dialogs.PendingSettings(),
         };
     }
 
@@ -69,8 +70,8 @@ public static class SettingsNormalizer
             // models[0] is safe.
             models = [model];
         }
-        // Any scale other than 1, 2, 4 or 8 becomes 4; for example 3 becomes 4.
-        int scale = upscale.Scale is 1 or 2 or 4 or 8 ? upscale.Scale : 4;
+        // Any scale other than 1, 2, 3, 4 or 8 becomes 4; for example 5 becomes 4.
+        int scale = upscale.Scale is 1 or 2 or 3 or 4 or 8 ? upscale.Scale : 4;
         UpscaleDecisionAction preferredDecisionAction =
             Enum.IsDefined(upscale.PreferredDecisionAction) ? upscale.PreferredDecisionAction : UpscaleDecisionAction.Apply;
 

@@ -772,13 +772,17 @@ namespace XView.App
                 Notify("중복 검사가 이미 돌고 있습니다.");
                 return;
             }
-            // A successful cached result for the same folder is reused rather than scanning again.
+            // A successful cached result for the same folder is reused rather than scanning again,
+            // unless it was made for another open book: its keepers could then name this one.
             var result = _duplicateResult is { } current
                 && current.IsSuccess
                 && string.Equals(
                     current.DirectoryPath,
                     list.DirectoryPath,
                     StringComparison.OrdinalIgnoreCase)
+                && current.Groups.All(group
+                    => !group.FileNames.Contains(list.CurrentName, StringComparer.OrdinalIgnoreCase)
+                    || string.Equals(group.KeepName, list.CurrentName, StringComparison.OrdinalIgnoreCase))
                 ? current
                 : await ScanDuplicatesAsync(list).ConfigureAwait(true);
             if (result is null)

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text;
 using XView.App.Compare;
 
 namespace XView.App.Tests;
@@ -40,6 +41,23 @@ public sealed class CompareTests : IDisposable
         Assert.Equal(kind, partner.MatchKind);
         Assert.Equal(work, Path.GetDirectoryName(partner.Path));
         Assert.Equal(new[] { mark, mark, mark }, File.ReadAllBytes(partner.Path));
+    }
+
+    [Fact]
+    public void ALegacyKoreanNamedPageIsFoundUnderTheNameTheViewerShows()
+    {
+        // No UTF-8 flag: the names are CP949 bytes, which the viewer decodes as CP949.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        string dropped = Path.Combine(_root, "legacy.cbz");
+        using (ZipArchive zip = ZipFile.Open(dropped, ZipArchiveMode.Create, Encoding.GetEncoding(949)))
+        {
+            using Stream stream = zip.CreateEntry("가/002.png").Open();
+            stream.Write([5]);
+        }
+
+        ComparePartner partner = ComparePartnerExtractor.Extract(dropped, "가/002.png", _root);
+
+        Assert.Equal(ComparePartnerMatchKind.ExactEntry, partner.MatchKind);
     }
 
     [Fact]

@@ -90,6 +90,18 @@ public static class ZipCentralDirectoryParser
         return ZipIndexResult.Ok(BuildIndex(ReadEntries(directory), end, resolvedOffset, length, filenameCodePage));
     }
 
+    /// <summary>
+    /// The encoding the viewer decodes <paramref name="path"/>'s entry names with, for a
+    /// System.IO.Compression reader of the same book that must find the names the viewer shows.
+    /// A file that does not parse gets UTF-8, what that reader assumes anyway.
+    /// </summary>
+    public static System.Text.Encoding NameEncoding(string path)
+    {
+        using var handle = System.IO.File.OpenHandle(path);
+        var parsed = ParseAsync(handle, System.IO.RandomAccess.GetLength(handle), null, default).AsTask().GetAwaiter().GetResult();
+        return FilenameDecoder.Resolve(parsed.IsSuccess ? parsed.Index.FilenameEncoding.CodePage : FilenameEncodingDetector.Utf8CodePage);
+    }
+
     private static ZipEntryIndex BuildIndex(System.Collections.Generic.List<ZipEntry> entries, ZipEndRecord end, long resolvedOffset, long length, int? filenameCodePage)
     {
         var byteGroups = new System.Collections.Generic.List<ReadOnlyMemory<byte>>(entries.Count);

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using XView.Core.Sources;
+using XView.Core.Zip;
 
 namespace XView.App.Archives;
 
@@ -125,7 +126,8 @@ public static class ArchivePageRemoval
     {
         detail = string.Empty;
 
-        using ZipArchive source = ZipFile.OpenRead(archivePath);
+        // Names decode as the viewer decodes them, or a legacy CP949 entryName is never found.
+        using ZipArchive source = ZipFile.Open(archivePath, ZipArchiveMode.Read, ZipCentralDirectoryParser.NameEncoding(archivePath));
         // Lookup uses GetEntry, but skipping below compares FullName ordinally. With duplicate
         // names, every entry that matches is dropped.
         if (source.GetEntry(entryName) is null)

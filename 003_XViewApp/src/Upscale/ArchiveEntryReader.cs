@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using XView.Core.Zip;
 
 namespace XView.App.Upscale;
 
@@ -27,8 +28,9 @@ internal static partial class ArchiveEntryReader
     private static IEnumerable<ArchiveSourceEntry> EnumerateZip(string archivePath)
     {
         // The iterator is lazy: the archive opens on first MoveNext and closes when enumeration
-        // ends or is disposed, so entry.Open is only usable while enumerating.
-        using var archive = ZipFile.OpenRead(archivePath);
+        // ends or is disposed, so entry.Open is only usable while enumerating. Names decode as the
+        // viewer decodes them, so a legacy CP949 name matches the page it shows.
+        using var archive = ZipFile.Open(archivePath, ZipArchiveMode.Read, ZipCentralDirectoryParser.NameEncoding(archivePath));
         foreach (var entry in archive.Entries)
         {
             yield return new ArchiveSourceEntry(

@@ -3,6 +3,7 @@ namespace XView.App.Upscale;
 using System;
 using System.IO;
 using System.IO.Compression;
+using XView.Core.Zip;
 
 /// <summary>
 /// Puts an upscaled page back into the archive it came from by swapping that one entry.
@@ -96,7 +97,8 @@ internal static class ZipEntryReplacement
     private static bool TryWriteReplacement(string archivePath, string entryName, string resultPath, string staging, out string? reason)
     {
         reason = null;
-        using ZipArchive archive = ZipFile.OpenRead(archivePath);
+        // Names decode as the viewer decodes them, or a legacy CP949 entryName is never found.
+        using ZipArchive archive = ZipFile.Open(archivePath, ZipArchiveMode.Read, ZipCentralDirectoryParser.NameEncoding(archivePath));
         // The entry is checked before the staging file is created, so a missing name writes
         // nothing to disk.
         if (archive.GetEntry(entryName) is null)

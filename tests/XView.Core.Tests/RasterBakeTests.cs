@@ -42,6 +42,18 @@ public sealed partial class RasterTests
         AssertRegion(reader, 1, new RasterRegion(0, 0, Width / 2, Height / 2), step: 2, tolerance: 12);
     }
 
+    [Fact]
+    public void Bakes_a_tiled_tiff_which_has_no_scanlines_to_band()
+    {
+        string tiled = WriteSource("tiled.tif", tiled: true, withGeo: false);
+        string baked = Path.Combine(_folder, "baked.tif");
+        BakeResult result = RasterBakeSource.Bake(tiled, new TiffDecoder(), GeoReference.None, baked, _pool, new RowProgress(), default);
+        Assert.True(result.IsSuccess, result.Detail);
+
+        using IRasterReader reader = RasterReaderFactory.Open(baked, new DecoderRegistry()).Reader!;
+        AssertRegion(reader, 0, new RasterRegion(0, 0, Width, Height), step: 1, tolerance: 12);
+    }
+
     private sealed class RowProgress : IBakeProgress
     {
         public (int Done, int Total) Last { get; private set; }

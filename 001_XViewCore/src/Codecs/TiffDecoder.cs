@@ -122,7 +122,8 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
         DecodePlan planned = plan;
         return WithTiff(data, DecodeError.Corrupt, tiff =>
         {
-            if (Shape.Read(tiff) is not { ByRows: true } shape || shape.Size != planned.SourceSize
+            // A tiled TIFF has no scanlines to read, so its bands are cut from whole tiles.
+            if (Shape.Read(tiff) is not { } shape || !(shape.ByRows || tiff.IsTiled()) || shape.Size != planned.SourceSize
                 || planned.OutputSize != planned.SourceSize)
             {
                 return DecodeError.Unsupported;
@@ -141,7 +142,9 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
             {
                 for (int top = 0; top < height; top += rows)
                 {
-                    DecodeError error = FillRows(tiff, shape, top, 0, buffer, ct, Math.Min(rows, height - top), sequential: true);
+                    DecodeError error = shape.ByRows
+                        ? FillRows(tiff, shape, top, 0, buffer, ct, Math.Min(rows, height - top), sequential: true)
+                        : FillTiles(tiff, top, Math.Min(rows, height - top), buffer, ct);
                     if (error is not DecodeError.None)
                     {
                         return error;
@@ -230,6 +233,47 @@ public sealed class TiffDecoder : IImageDecoder, IBandImageDecoder
                 target[x + 1] = (byte)g;
                 target[x + 2] = (byte)r;
                 target[x + 3] = (byte)a;
+            }
+        }
+
+        return DecodeError.None;
+    }
+
+    /// <summary>
+    /// 줄 <paramref name="top"/>부터 <paramref name="rows"/>줄이 걸친 타일을 libtiff 의 RGBA 변환으로 풀어 BGRA 로 옮긴다.
+    /// <see cref="Raster.TiffRasterReader"/> 처럼, 타일은 늘 타일 높이만큼 아래에서 위로 채워진다.
+    /// </summary>
+    private static DecodeError FillTiles(Tiff tiff, int top, int rows, PixelBuffer destination, CancellationToken ct)
+    {
+        int tileWidth = tiff.GetField(TiffTag.TILEWIDTH)?[0].ToInt() ?? 0;
+        int tileHeight = tiff.GetField(TiffTag.TILELENGTH)?[0].ToInt() ?? 0;
+        int[] raster = new int[tileWidth * tileHeight];
+        for (int tileTop = top - top % tileHeight; tileTop < top + rows; tileTop += tileHeight)
+        {
+            if (ct.IsCancellationRequested)
+            {
+                return DecodeError.Canceled;
+            }
+
+            for (int left = 0; left < destination.Width; left += tileWidth)
+            {
+                if (!tiff.ReadRGBATile(left, tileTop, raster))
+                {
+                    return DecodeError.Corrupt;
+                }
+
+                int columns = Math.Min(tileWidth, destination.Width - left);
+                for (int y = Math.Max(top, tileTop); y < Math.Min(top + rows, tileTop + tileHeight); y++)
+                {
+                    ReadOnlySpan<int> source = raster.AsSpan((tileHeight - 1 - (y - tileTop)) * tileWidth, columns);
+                    Span<uint> target = MemoryMarshal.Cast<byte, uint>(destination.RowSpan(y - top)).Slice(left, columns);
+                    for (int x = 0; x < columns; x++)
+                    {
+                        // libtiff packs R, G, B, A from the low byte up, alpha already associated; BGRA swaps R and B.
+                        uint abgr = (uint)source[x];
+                        target[x] = (abgr & 0xFF00FF00u) | ((abgr >> 16) & 0xFFu) | ((abgr & 0xFFu) << 16);
+                    }
+                }
             }
         }
 

@@ -35,7 +35,7 @@ public class WebtoonTests
         Assert.False(mode.Sync(sizes, sizeRevision: 2, stripWidth: 100f));
 
         var layouts = new PageLayout[4];
-        var context = new ViewLayoutContext(sizes, 0, 100f, 300f, ViewportTransform.Identity, UserOrientation.None,
+        var context = new ViewLayoutContext(sizes, 0, 100f, 200f, ViewportTransform.Identity, UserOrientation.None,
             ReadingDirection.TopToBottom, mode.Anchor);
         int count = mode.Layout(in context, layouts, out var range);
 
@@ -49,5 +49,22 @@ public class WebtoonTests
         Assert.True(mode.Sync(sizes, sizeRevision: 2, stripWidth: 200f));
         Assert.Equal(700f, mode.ScrollY);
         Assert.Equal(3, mode.RelayoutCount);
+    }
+
+    [Fact]
+    public void PagingPastTheEndKeepsTheLastPageAtTheBottomOfTheView()
+    {
+        PageSizeInfo[] sizes = Enumerable.Repeat(Page(1200, 1600, NormalizedRect.Full), 6).ToArray();
+        var mode = new WebtoonViewMode();
+        mode.Sync(sizes, sizeRevision: 1, stripWidth: 1200f);
+        // Fourteen screens of 800 down a 9600-unit strip, as the page key steps in webtoon view.
+        for (int step = 0; step < 14; step++) mode.ScrollBy(800f);
+
+        var layouts = new PageLayout[4];
+        var context = new ViewLayoutContext(sizes, 0, 1200f, 800f, ViewportTransform.Identity, UserOrientation.None,
+            ReadingDirection.TopToBottom, mode.Anchor);
+        int count = mode.Layout(in context, layouts, out _);
+
+        Assert.Equal((5, -800f), (layouts[count - 1].Index, layouts[count - 1].Destination.Y));
     }
 }

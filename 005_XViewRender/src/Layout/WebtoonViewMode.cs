@@ -70,6 +70,9 @@ namespace XView.Render.Layout
             // When the orientation swaps axes, the screen width becomes the scroll axis.
             float viewHeight = context.Orientation.SwapsAxes
                 ? context.ViewportWidth : context.ViewportHeight;
+            // The offset stops one screen short of the strip's end, so paging past it keeps the end
+            // at the bottom of the view instead of scrolling it away.
+            _scrollY = Math.Min(_scrollY, MathF.Max(0f, _extent.TotalHeight - viewHeight / zoom));
             float contentTop = _scrollY;
             // The visible content span is in strip units. At zoom 2 an 800-pixel viewport covers
             // 400 units.

@@ -86,7 +86,11 @@ internal static class BookNavigator
         if (!moved)
         {
             // 더는 못 올라가거나 내려가는 쪽 — 책장으로 넘긴다.
+            int from = book.CurrentIndex;
             Step(book, dipDelta > 0f ? +1 : -1);
+            // The turned-to page shows from its top going forward and from its bottom going back.
+            if (book.CurrentIndex != from)
+                book.Viewport.PanBy(0f, dipDelta > 0f ? float.PositiveInfinity : float.NegativeInfinity);
             return;
         }
 

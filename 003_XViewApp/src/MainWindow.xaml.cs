@@ -443,6 +443,14 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             }
 
             OpenDiagnosticLog.Completed(origin, path, requestId, true, null);
+            // The book being left keeps the page it was left at, as the shutdown save keeps the
+            // last one's, so reopening it starts there.
+            if (_currentBookPath is { } left)
+                _settings = _settings with
+                {
+                    History = ReadingHistoryUpdater.Remember(_settings.History, left, _lastStatus.CurrentIndex,
+                        DateTimeOffset.UtcNow, _pending.RecentFilesLimit),
+                };
             // Book state is set before the view opens the book, so status updates raised while
             // opening already see the new path and geo data.
             _currentBookPath = path;
@@ -458,7 +466,11 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             }
             else if (result.Provider is not null)
             {
-                OpenPageBook(result.Provider, result.Title, result.InitialPageIndex);
+                // A folder book starts at the image that was opened, any other at the page the
+                // reading history remembers for it.
+                int remembered = ReadingHistoryUpdater.PageOf(_settings.History, path);
+                OpenPageBook(result.Provider, result.Title,
+                    result.FolderPagePaths is null && remembered > 0 ? remembered : result.InitialPageIndex);
             }
 
             StartupTrace.MarkOnce("book-scheduled", ref _scheduledMarked);

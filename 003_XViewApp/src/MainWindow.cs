@@ -201,7 +201,9 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
         try
         {
-            var neighborhood = await FolderListAsync(currentBookPath).ConfigureAwait(true);
+            // The file on screen, not the one opened: a folder-page book turns through its folder's
+            // files, and the list marker follows the page.
+            var neighborhood = await FolderListAsync(_displayedFile.Path ?? currentBookPath).ConfigureAwait(true);
             if (neighborhood is null)
             {
                 Notify("같은 폴더의 책 목록을 읽지 못했습니다.");

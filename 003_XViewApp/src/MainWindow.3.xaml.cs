@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         // is not placed, so the original stays exactly as it was.
         if (result.Error == TranslateError.Canceled || (result.IsSuccess && cancellationToken.IsCancellationRequested))
         {
-            UpscaleQueue.Update(job.Id, "취소됨 · 원본은 그대로입니다", 0, done: true);
+            UpscaleQueue.Update(job.Id, "취소됨 · 원본은 그대로입니다", 0, finished: true);
             DiagnosticLog.Write("translate-canceled", $"file={Path.GetFileName(target.Path)}");
             return;
         }
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         }
 
         var done = TranslateQueueText.DescribeDone(placed);
-        UpscaleQueue.Update(job.Id, done, 100d, done: true);
+        UpscaleQueue.Update(job.Id, done, 100d, finished: true);
         Notify(done);
         DiagnosticLog.Write("translate-done", $"file={Path.GetFileName(target.Path)} result={Path.GetFileName(placed.FinalPath)} overwrote={placed.Overwrote}");
         // A sibling page or book now exists next to the original, so the neighbour list for whatever
@@ -247,7 +247,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
     private void FailTranslate(BackgroundTranslateJob job, string text)
     {
-        UpscaleQueue.Update(job.Id, "실패 · " + text, 0, done: true);
+        UpscaleQueue.Update(job.Id, "실패 · " + text, 0, finished: true);
         Notify(text);
     }
 

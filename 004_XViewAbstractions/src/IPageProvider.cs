@@ -23,11 +23,6 @@ public interface IPageProvider : IAsyncDisposable
     /// </summary>
     bool TryLease(int index, in PageQuality quality, out PixelLease lease);
     PageState GetPageState(int index);
-    /// <summary>
-    /// Snaps a desired size to the quality step the provider decodes at. With allowLowerQuality, a later
-    /// TryLease may hand out a coarser step that is already resident (a renderer drawing what it has);
-    /// without it, only pixels at least this large (an export).
-    /// </summary>
     PageQuality SnapQuality(int index, int desiredWidth, int desiredHeight, bool allowLowerQuality);
 
     void Prioritize(in PageWindow window);

@@ -18,11 +18,7 @@ public enum DuplicateSweepError
     /// <summary>The operating system refused.</summary>
     AccessDenied,
 
-    /// <summary>
-    /// It recycles by default and this drive has no bin, and the per-delete "proceed to
-    /// permanent?" confirmation was refused (or not supplied, which is a refusal): batches never
-    /// silently escalate to permanent.
-    /// </summary>
+    /// <summary>It recycles by default and this drive has no bin.</summary>
     WouldBePermanent,
 
     /// <summary>Something beyond those, reported by message.</summary>

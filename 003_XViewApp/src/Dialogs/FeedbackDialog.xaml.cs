@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT.Interop;
 using XView.App.Diagnostics;
+using ZalnoRel.Report.Client;
 
 namespace XView.App.Dialogs;
 

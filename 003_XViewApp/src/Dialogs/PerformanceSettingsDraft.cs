@@ -17,7 +17,7 @@ public sealed class PerformanceSettingsDraft : ObservableObject
     private bool _isAutomatic;
     private double _megabytes;
     /// <summary>자동일 때 실제로 쓰는 상한.</summary>
-    private readonly long _automaticBytes = XView.App.Composition.PixelBudgetPolicy.RecommendForMachine();
+    private readonly long _automaticBytes = new PageProviderOptions().PixelBudgetBytes;
 
     /// <summary>업스케일 작업 폴더. 비어 있으면 기본 자리를 쓴다.</summary>
     private string _upscaleWorkRoot;

@@ -136,7 +136,7 @@ public sealed partial class UpscaleQueuePanel : UserControl
         Visibility = Visibility.Visible;
     }
 
-    internal void Update(long id, string state, double percent, bool done = false)
+    internal void Update(long id, string state, double percent, bool finished = false)
     {
         // Updates for unknown or already removed ids are ignored.
         if (!_rows.TryGetValue(id, out var row))
@@ -146,10 +146,10 @@ public sealed partial class UpscaleQueuePanel : UserControl
         row.State.Text = state;
         // Zero or negative progress on a running job shows an indeterminate bar instead of an
         // empty one.
-        row.Progress.IsIndeterminate = !done && percent <= 0d;
+        row.Progress.IsIndeterminate = !finished && percent <= 0d;
         // Out-of-range percentages are clamped, e.g. 130 shows as 100 and -5 as 0.
         row.Progress.Value = Math.Clamp(percent, 0d, 100d);
-        if (done)
+        if (finished)
         {
             row.Progress.IsIndeterminate = false;
             // Re-enabled because a cancel click disabled it; after finishing it becomes the remove

@@ -156,7 +156,7 @@ internal sealed class BookStage : IRenderStage
         int layoutCount = FrameComposer.Compose(book, _layouts, _velocity.Measure(book.CurrentIndex), out var window);
         _lastWindow = window;
         var framed = appearance with { Orientation = book.Viewport.Orientation };
-        book.Renderer.DrawFrame(_layouts.AsSpan(0, layoutCount), in window, in framed);
+        book.Renderer.DrawFrame(_layouts.AsSpan(0, layoutCount), ref window, ref framed);
 
         // Settled only when something was laid out and no page is still a placeholder.
         bool settled = layoutCount > 0 && book.Renderer.PlaceholderPages == 0;

@@ -95,7 +95,7 @@ internal static class ArchiveEntryReader
             {
                 // The buffer cannot grow past the limit, so failing here means the stream still
                 // had data or only hit EOF at the limit. For example, with a 100000-byte limit:
-                // 65536, then 100000, then OverBudget.
+                // 65536, then 100000, then TooLarge.
                 if (buffer.Length >= limit)
                 {
                     return ArchiveReadOutcome.Failed(SourceError.TooLarge);

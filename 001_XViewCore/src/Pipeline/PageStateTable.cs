@@ -141,7 +141,7 @@ internal sealed class PageStateTable {
 		if (Volatile.Read(in _decoding[index]) > 0) state |= PageState.Decoding;
 		if (anyResident) state |= PageState.Cached;
 		else if ((state & PageState.Cached) != 0) state = (state & ~PageState.Cached) | PageState.Evicted;
-		// PreviewResident is cleared unless the coarsest tier is resident, even if the stored flag
+		// ThumbAvailable is cleared unless the coarsest tier is resident, even if the stored flag
 		// has it.
 		if (!coarsestResident) state &= ~PageState.ThumbAvailable;
 		return state;

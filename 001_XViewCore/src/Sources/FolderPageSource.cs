@@ -145,7 +145,7 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
             return PageBytes.Fail(pageIndex, error, fullPath);
         }
 
-        // release: true ties this buffer to Release, which is what returns its lifetime slot.
+        // isZeroCopy: true ties this buffer to Release, which is what returns its lifetime slot.
         var bytes = new PageBytes(this, pageIndex, region.Memory, isZeroCopy: true);
 
         if (!_mapped.TryAdd(bytes, region))
@@ -171,7 +171,7 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
 
         if (want == 0)
         {
-            // An empty file gives an empty success with release: false, so the caller's finally
+            // An empty file gives an empty success with isZeroCopy: false, so the caller's finally
             // block returns the slot.
             return new PageBytes(this, pageIndex, ReadOnlyMemory<byte>.Empty, isZeroCopy: false);
         }

@@ -34,7 +34,7 @@ internal sealed class MappedFileRegion : MemoryManager<byte>
     {
         region = null;
         // A span can address at most int.MaxValue bytes, and an empty file cannot be mapped; both
-        // are reported as OutOfMemory.
+        // are reported as TooLarge.
         if (length <= 0 || length > int.MaxValue)
         {
             error = SourceError.TooLarge;

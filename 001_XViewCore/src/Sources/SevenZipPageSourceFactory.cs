@@ -206,7 +206,7 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
     private async ValueTask<PageBytes> ReadSlotAsync(int slot, int pageIndex, int maxBytes, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        // Once the source is closed, reads return Closed instead of touching the disposed store.
+        // Once the source is closed, reads return IoFailure instead of touching the disposed store.
         if (!_lifetime.TryAcquire())
             return PageBytes.Fail(pageIndex, SourceError.IoFailure, "소스가 이미 닫혔다");
 

@@ -19,8 +19,8 @@ internal static class NativeInflate
     public static SourceError Full(byte[] compressed, int compressedLength, Span<byte> destination)
     {
         ArgumentNullException.ThrowIfNull(compressed);
-        // An empty input or destination cannot describe a valid entry, so it is reported as a
-        // mismatch before anything is allocated.
+        // An empty input or destination cannot describe a valid entry, so it is reported as
+        // Corrupt before anything is allocated.
         if (compressedLength <= 0 || destination.IsEmpty) {
             return SourceError.Corrupt;
         }
@@ -31,7 +31,7 @@ internal static class NativeInflate
         try {
             var rc = LibDeflate.DeflateDecompress(decompressor, ref MemoryMarshal.GetReference(compressed.AsSpan(0, compressedLength)), (nuint)compressedLength, ref MemoryMarshal.GetReference(destination), (nuint)destination.Length, out var actual);
             return rc switch {
-                // A success that did not fill the destination is a wrong uncompressed size, not a corrupt stream.
+                // A success that did not fill the destination is a wrong uncompressed size, also reported as Corrupt.
                 Success => (nint)actual == destination.Length ? SourceError.None : SourceError.Corrupt,
                 BadData => SourceError.Corrupt,
                 ShortOutput => SourceError.Corrupt,

@@ -177,16 +177,6 @@ public sealed class PageProvider : IPageProvider, IPipelineHost
     /// <summary>쪽의 책 안 이름. 없는 쪽이면 빈 문자열.</summary>
     public string PageName(int index) => (uint)index < (uint)PageCount ? _source.Pages[index].Name : string.Empty;
 
-    /// <summary>쪽의 인코딩된 바이트 그대로. 읽지 못하면 null.</summary>
-    public byte[]? TryReadArchiveBytes(int index)
-    {
-        if ((uint)index >= (uint)PageCount || Volatile.Read(ref _disposed) != 0) return null;
-        // Callers run this off the UI thread, so waiting on the read blocks nobody who draws.
-        PageReadResult read = _read.ReadAsync(index, _shutdown.Token).AsTask().GetAwaiter().GetResult();
-        using PageData? data = read.Data;
-        return data?.Span.ToArray();
-    }
-
     /// <summary>쪽을 원본 크기로 새로 디코드해 PNG 로 돌려준다. 읽거나 디코드하지 못하면 null.</summary>
     public async Task<byte[]?> ExportCurrentAsPngAsync(int index)
     {

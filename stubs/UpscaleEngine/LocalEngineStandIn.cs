@@ -6,9 +6,7 @@
 //
 // It checks that the model's files are in MODELDIR (the model itself is not used), resizes the image
 // by SCALE with SkiaSharp tile by tile (TILE input pixels a side; none means the whole image at once)
-// and prints the percentage done ("50.00%") on stderr after each tile. To try the App's tile ladder,
-// set XVIEW_UPSCALE_STANDIN_TILE_LIMIT=N: a run with automatic tiles or tiles above N then prints the
-// device's out-of-memory line and fails, as a device with too little memory does.
+// and prints the percentage done ("50.00%") on stderr after each tile.
 //
 // Built, its output folder is laid out as the App's Upscale folder (the program and models/): copy it
 // as "Upscale" beside XView.exe.
@@ -19,8 +17,6 @@ namespace XView.Stubs.UpscaleEngine;
 
 public static class LocalEngineStandIn
 {
-    public const string TileLimitVariable = "XVIEW_UPSCALE_STANDIN_TILE_LIMIT";
-
     public static int Main(string[] args)
     {
         var options = new Dictionary<string, string>();
@@ -49,12 +45,6 @@ public static class LocalEngineStandIn
         if (source is null || scale < 1)
         {
             Console.Error.WriteLine($"decode image {input} failed");
-            return 255;
-        }
-
-        if (int.TryParse(Environment.GetEnvironmentVariable(TileLimitVariable), out var limit) && (tile <= 0 || tile > limit))
-        {
-            Console.Error.WriteLine("[0 Stand-in GPU]  vkAllocateMemory failed -2");
             return 255;
         }
 

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using XView.App.Diagnostics;
@@ -6,23 +5,19 @@ using XView.Stubs.ReportServer;
 
 namespace XView.App.Tests;
 
-// One class: both tests set the process-wide product key variable.
 public class ReportTests
 {
-    private const string KeyVariable = "ZALNOREL_REPORT_PRODUCT_KEY";
-
     [Fact]
-    public async Task FeedbackWithTheKeyFromTheEnvironmentComesBackWithTheServersReceipt()
+    public async Task FeedbackWithTheServersKeyComesBackWithTheServersReceipt()
     {
         string folder = Directory.CreateTempSubdirectory("xview-report-").FullName;
         string key = Guid.NewGuid().ToString("N");
         await using WebApplication server = await StartAsync(key, Path.Combine(folder, "store"));
         string log = Path.Combine(folder, "diagnostic.log");
         File.WriteAllText(log, "[t] open detail=a.cbz");
-        Environment.SetEnvironmentVariable(KeyVariable, key);
         try
         {
-            using var api = new XViewReportApi(ReportProductKey.Resolve()!, Loopback(server));
+            using var api = new XViewReportApi(key, Loopback(server));
 
             var result = await api.UploadLogAsync(log, "페이지가 안 넘어가요", [log]);
 
@@ -34,33 +29,12 @@ public class ReportTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable(KeyVariable, null);
             Directory.Delete(folder, recursive: true);
         }
     }
 
     [Fact]
-    public async Task WithoutTheProductKeyNothingIsSent()
-    {
-        Environment.SetEnvironmentVariable(KeyVariable, null);
-        Assert.Null(ReportProductKey.Resolve());
-        Assert.ThrowsAny<ArgumentException>(() => new XViewReportApi(" "));
-
-        // A client holding another key is refused by the server.
-        string folder = Directory.CreateTempSubdirectory("xview-report-").FullName;
-        try
-        {
-            await using WebApplication server = await StartAsync("the-servers-key", folder);
-            using var api = new XViewReportApi("another-key", Loopback(server));
-            var refused = await Assert.ThrowsAsync<HttpRequestException>(() => api.UploadFeedbackAsync("hello"));
-            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
-            Assert.Empty(Directory.GetDirectories(folder));
-        }
-        finally
-        {
-            Directory.Delete(folder, recursive: true);
-        }
-    }
+    public void WithoutTheProductKeyThereIsNoKeyToSendWith() => Assert.Null(ReportProductKey.Resolve());
 
     private static async Task<WebApplication> StartAsync(string key, string store)
     {

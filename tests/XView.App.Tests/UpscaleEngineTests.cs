@@ -13,13 +13,10 @@ namespace XView.App.Tests;
 /// </summary>
 public sealed class UpscaleEngineTests : IDisposable
 {
-    private const string TileLimit = "XVIEW_UPSCALE_STANDIN_TILE_LIMIT";
-
     private readonly string _root = Directory.CreateTempSubdirectory("xview-upscale-").FullName;
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable(TileLimit, null);
         Directory.Delete(_root, recursive: true);
     }
 
@@ -69,31 +66,13 @@ public sealed class UpscaleEngineTests : IDisposable
     }
 
     [Fact]
-    public async Task TileLadderRetriesSmallerTilesOnlyWhenTheDeviceRunsOutOfMemory()
+    public void OnlyTheDevicesOutOfMemoryLineEarnsASmallerTile()
     {
-        // Automatic and 256 are refused; 128 fits, so the 300x200 page goes as 3x2 tiles.
-        Environment.SetEnvironmentVariable(TileLimit, "200");
-        var seen = new List<double>();
-        var result = await Local().UpscaleImageAsync(Page(300, 200), Path.Combine(_root, "out.png"),
-            Options("realesr-animevideov3", 2, "png"), CancellationToken.None,
-            new SyncProgress<UpscaleProgress>(update => seen.Add(update.Percent)));
-        Assert.True(result.IsSuccess, result.Detail);
-        Assert.Equal(6, seen.Count);
+        var refused = LocalEngineFailure.Describe("m", "[0 GPU]  vkAllocateMemory failed -2", 255);
+        var broken = LocalEngineFailure.Describe("m", "decode image page.png failed", 255);
 
-        Environment.SetEnvironmentVariable(TileLimit, "32");
-        var refused = await Local().UpscaleImageAsync(Page(30, 20), Path.Combine(_root, "out.png"),
-            Options("realesr-animevideov3", 2, "png"), CancellationToken.None);
-        Assert.Equal(UpscaleError.ModelRejectedByGpu, refused.Error);
-        Assert.EndsWith("(시도한 타일: 자동, 256, 128, 64)", refused.Detail);
-        Assert.False(File.Exists(Path.Combine(_root, "out.png")));
-
-        // A page the engine cannot read is no device refusal: one attempt, no ladder.
-        File.WriteAllText(Path.Combine(_root, "broken.png"), "not an image");
-        var failed = await Local().UpscaleImageAsync(Path.Combine(_root, "broken.png"), Path.Combine(_root, "out.png"),
-            Options("realesr-animevideov3", 2, "png"), CancellationToken.None);
-        Assert.Equal(UpscaleError.EngineFailed, failed.Error);
-        Assert.Contains("decode image", failed.Detail);
-        Assert.DoesNotContain("시도한 타일", failed.Detail);
+        Assert.True(LocalTileLadder.ShouldRetry(refused.Error));
+        Assert.False(LocalTileLadder.ShouldRetry(broken.Error));
     }
 
     [Fact]

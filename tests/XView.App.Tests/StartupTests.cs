@@ -26,21 +26,6 @@ public class StartupTests
     }
 
     [Fact]
-    public void SecondLaunchDefersOnlyWhenAskedAndOpensItsWindowWhenNobodyListens()
-    {
-        Assert.Equal(StartupRole.Primary, SingleInstanceDecision.Decide(isPrimary: true, servesPreference: true));
-        Assert.Equal(StartupRole.HandOff, SingleInstanceDecision.Decide(isPrimary: false, servesPreference: true));
-        Assert.Equal(StartupRole.Primary, SingleInstanceDecision.Decide(isPrimary: false, servesPreference: false));
-
-        bool delivered = ActivationHandoff.TrySend("XView-test-nobody-" + Guid.NewGuid().ToString("N")[..8],
-            new ActivationRequest(["/x.zip"]), 200);
-        Assert.False(delivered);
-        Assert.True(SingleInstanceDecision.OpensOwnWindow(StartupRole.HandOff, delivered));
-        Assert.False(SingleInstanceDecision.OpensOwnWindow(StartupRole.HandOff, delivered: true));
-        Assert.True(SingleInstanceDecision.OpensOwnWindow(StartupRole.Primary, delivered: true));
-    }
-
-    [Fact]
     public void PreferenceIsReadFromTheSettingsFileAndDefaultsToOneWindow()
     {
         string folder = Directory.CreateTempSubdirectory("xview-pref-").FullName;

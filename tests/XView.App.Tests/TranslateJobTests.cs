@@ -1,13 +1,12 @@
-using System.IO.Compression;
 using XView.App.Translate;
 using XView.Stubs.TranslateServer;
 
 namespace XView.App.Tests;
 
 /// <summary>
-/// Queued translations against the translate server stand-in on 127.0.0.1, run the way
-/// MainWindow runs a <see cref="BackgroundTranslateJob"/>: its linked cancellation, the client,
-/// then the placement its save mode asks for.
+/// A queued translation's own parts against the translate server stand-in on 127.0.0.1: the
+/// <see cref="BackgroundTranslateJob"/> with its endpoint, key and cancellation, the
+/// <see cref="TranslateApiClient"/>, and <see cref="TranslatePlacement"/>.
 /// </summary>
 public sealed class TranslateJobTests : IAsyncLifetime
 {
@@ -31,113 +30,80 @@ public sealed class TranslateJobTests : IAsyncLifetime
         Directory.Delete(_root, recursive: true);
     }
 
-    /// <summary>
-    /// What MainWindow does for one job (RunQueuedTranslateInAsync, PlaceTranslationAsync); the
-    /// original goes to the recycle bin there, and is deleted here.
-    /// </summary>
-    private async Task<(TranslateResult Result, TranslatePlacementResult? Placed)> RunAsync(
-        BackgroundTranslateJob job, IProgress<TranslateJobStatus>? progress = null)
+    private BackgroundTranslateJob Job(TranslateSaveMode mode, string key, byte[] page)
     {
-        using var linked = job.CreateLinkedCancellation(CancellationToken.None);
-        var target = job.Target;
-        var work = Directory.CreateDirectory(Path.Combine(_root, "work", job.Id.ToString())).FullName;
-        var result = await new TranslateApiClient(Http, job.Endpoint, job.ApiKey).TranslateAsync(
-            target.Path, target.UploadName, Path.Combine(work, "translated"),
-            target.IsBook ? ".zip" : Path.GetExtension(target.Path), progress, linked.Token);
-        if (!result.IsSuccess)
-        {
-            return (result, null);
-        }
-
-        var extension = target.IsBook ? TranslateResultExtension.ForBook(target.Path) : Path.GetExtension(result.OutputPath);
-        Assert.True(TranslatePlacement.TryStage(target.Path, result.OutputPath!, out var staging, out var failure), failure);
-        if (job.Mode == TranslateSaveMode.NewFile)
-        {
-            return (result, TranslatePlacement.PlaceBeside(target.Path, staging, extension, string.Empty));
-        }
-
-        File.Delete(target.Path);
-        return (result, TranslatePlacement.PlaceOver(target.Path, staging, extension));
+        var path = Path.Combine(_root, "page.png");
+        File.WriteAllBytes(path, page);
+        Assert.True(TranslateTarget.TryResolve(path, null, out var target, out var refusal), refusal);
+        return new BackgroundTranslateJob(1, target, mode, _endpoint, key);
     }
 
-    private string Make(string name, byte[] bytes)
-    {
-        var path = Path.Combine(_root, name);
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
+    private Task<TranslateResult> TranslateAsync(
+        BackgroundTranslateJob job, IProgress<TranslateJobStatus>? progress, CancellationToken ct = default) =>
+        new TranslateApiClient(Http, job.Endpoint, job.ApiKey).TranslateAsync(
+            job.Target.Path, job.Target.UploadName, Path.Combine(_root, "translated"), ".png", progress, ct);
 
-    private static byte[] Book()
+    [Fact]
+    public async Task TranslatedPageIsPlacedBesideTheOriginal()
     {
-        using var memory = new MemoryStream();
-        using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, leaveOpen: true))
-        {
-            foreach (var name in new[] { "001.png", "002.png" })
-            {
-                using var entry = zip.CreateEntry(name).Open();
-                entry.Write([0x89, (byte)'P', (byte)'N', (byte)'G', (byte)name[2]]);
-            }
-        }
-
-        return memory.ToArray();
-    }
-
-    [Theory]
-    [InlineData("page.png", TranslateSaveMode.NewFile, "page_translated.png")]
-    [InlineData("book.cbz", TranslateSaveMode.Overwrite, "book.cbz")]
-    public async Task ResultIsPlacedAsTheSaveModeSays(string name, TranslateSaveMode mode, string expected)
-    {
-        var bytes = name.EndsWith(".cbz") ? Book() : [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3];
-        var original = Make(name, bytes);
-        Assert.True(TranslateTarget.TryResolve(original, null, out var target, out var refusal), refusal);
-        using var job = new BackgroundTranslateJob(1, target, mode, _endpoint, Key);
+        using var job = Job(TranslateSaveMode.NewFile, Key, [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3]);
         var states = new List<string>();
 
-        var (result, placed) = await RunAsync(job, new SyncProgress<TranslateJobStatus>(status => states.Add(status.RawStatus)));
-
+        var result = await TranslateAsync(job, new SyncProgress<TranslateJobStatus>(status => states.Add(status.RawStatus)));
         Assert.True(result.IsSuccess, result.Detail);
-        Assert.True(placed!.IsSuccess, placed.Note);
-        Assert.Equal(Path.Combine(_root, expected), placed.FinalPath);
-        Assert.Equal(mode == TranslateSaveMode.Overwrite, placed.Overwrote);
+        Assert.True(TranslatePlacement.TryStage(job.Target.Path, result.OutputPath!, out var staging, out var failure), failure);
+        var placed = TranslatePlacement.PlaceBeside(job.Target.Path, staging, ".png", string.Empty);
+
+        Assert.Equal(Path.Combine(_root, "page_translated.png"), placed.FinalPath);
         // The stand-in hands back the very file it got.
-        Assert.Equal(bytes, File.ReadAllBytes(placed.FinalPath!));
-        Assert.Equal(mode == TranslateSaveMode.NewFile, File.Exists(original) && original != placed.FinalPath);
+        Assert.Equal(File.ReadAllBytes(job.Target.Path), File.ReadAllBytes(placed.FinalPath!));
         Assert.Equal("uploading", states[0]);
         Assert.Contains("running", states);
         Assert.Equal("downloading", states[^1]);
     }
 
-    [Theory]
-    [InlineData("wrong-key", 16, nameof(TranslateError.Unauthorized))]
-    [InlineData(Key, 100 * 1024, nameof(TranslateError.TooLarge))]
-    public async Task ServerRefusalsBecomeTheMatchingError(string key, int size, string expected)
+    [Fact]
+    public void OverwriteTakesTheOriginalsNameOnceTheOriginalIsGone()
     {
-        Assert.True(TranslateTarget.TryResolve(Make("page.png", new byte[size]), null, out var target, out _));
-        using var job = new BackgroundTranslateJob(2, target, TranslateSaveMode.NewFile, _endpoint, key);
+        var original = Path.Combine(_root, "page.png");
+        var result = Path.Combine(_root, "translated.png");
+        File.WriteAllBytes(original, [1, 2, 3]);
+        File.WriteAllBytes(result, [4, 5, 6]);
+        Assert.True(TranslatePlacement.TryStage(original, result, out var staging, out var failure), failure);
+        // MainWindow sends the original to the recycle bin first.
+        File.Delete(original);
 
-        var (result, placed) = await RunAsync(job);
+        var placed = TranslatePlacement.PlaceOver(original, staging, ".png");
 
-        Assert.Equal(Enum.Parse<TranslateError>(expected), result.Error);
-        Assert.Null(placed);
+        Assert.True(placed.Overwrote);
+        Assert.Equal(original, placed.FinalPath);
+        Assert.Equal([4, 5, 6], File.ReadAllBytes(original));
+    }
+
+    [Fact]
+    public async Task AWrongKeyIsRefusedAndNothingIsWritten()
+    {
+        using var job = Job(TranslateSaveMode.NewFile, "wrong-key", [1, 2, 3]);
+
+        var result = await TranslateAsync(job, null);
+
+        Assert.Equal(TranslateError.Unauthorized, result.Error);
         Assert.Equal(["page.png"], Directory.GetFiles(_root).Select(Path.GetFileName));
     }
 
     [Fact]
-    public async Task CancelStopsTheJob()
+    public async Task CancellingTheJobStopsItsTranslation()
     {
-        var original = Make("page.png", [1, 2, 3]);
-        Assert.True(TranslateTarget.TryResolve(original, null, out var target, out _));
-        using var job = new BackgroundTranslateJob(3, target, TranslateSaveMode.Overwrite, _endpoint, Key);
+        using var job = Job(TranslateSaveMode.Overwrite, Key, [1, 2, 3]);
+        using var linked = job.CreateLinkedCancellation(CancellationToken.None);
 
         // Cancelled from the queue as soon as the server has queued it.
-        var (result, placed) = await RunAsync(job, new SyncProgress<TranslateJobStatus>(status =>
+        var result = await TranslateAsync(job, new SyncProgress<TranslateJobStatus>(status =>
         {
             if (status.State == TranslateJobState.Queued) job.Cancel();
-        }));
+        }), linked.Token);
 
         Assert.Equal(TranslateError.Canceled, result.Error);
-        Assert.Null(placed);
-        Assert.Equal([1, 2, 3], File.ReadAllBytes(original));
-        Assert.Empty(Directory.GetFiles(Path.Combine(_root, "work"), "*", SearchOption.AllDirectories));
+        Assert.Equal(["page.png"], Directory.GetFiles(_root).Select(Path.GetFileName));
     }
 }

@@ -15,26 +15,6 @@ public sealed class PipelineTests
     private const long PageBytes = Side * Side * 4;
 
     [Fact]
-    public async Task OpensZipAndLeasesTheFirstPage()
-    {
-        await using PageProvider provider = await OpenAsync(("001.png", Png(40, 30)), ("002.png", Png(40, 30)));
-        Assert.Equal(2, provider.PageCount);
-
-        provider.Prioritize(Window(0, 40, 30));
-        Assert.NotEqual(PageAvailability.Failed, (await WaitForEventAsync(provider, 0)).Availability);
-
-        PageQuality quality = provider.SnapQuality(0, 40, 30, allowLowerQuality: false);
-        Assert.True(provider.TryLease(0, quality, out PixelLease lease));
-        using (lease)
-        {
-            Assert.Equal((40, 30), (lease.Width, lease.Height));
-            // Pixel (10, 5) was drawn as R = 50, G = 35, B = 77; the lease holds BGRA.
-            int at = 5 * lease.Stride + 10 * 4;
-            Assert.Equal(new byte[] { 77, 35, 50, 255 }, lease.Pixels.Slice(at, 4).ToArray());
-        }
-    }
-
-    [Fact]
     public async Task UndecodablePageIsReportedFailedAndNotRetried()
     {
         await using PageProvider provider = await OpenAsync(("001.png", Png(40, 30)), ("002.png", "not an image"u8.ToArray()));

@@ -163,10 +163,6 @@ public sealed partial class MainWindow
             case Input.InputCommand.NextFile: OpenNextFile(); return;
             case Input.InputCommand.PreviousFile: OpenPreviousFile(); return;
             case Input.InputCommand.FileCurrentBook: FileCurrentBook(); return;
-            case Input.InputCommand.FileToSlot1: FileToSlot(1); return;
-            case Input.InputCommand.FileToSlot2: FileToSlot(2); return;
-            case Input.InputCommand.FileToSlot3: FileToSlot(3); return;
-            case Input.InputCommand.FileToSlot4: FileToSlot(4); return;
             case Input.InputCommand.DeleteCurrentBook: BeginDeleteCurrentBook(); return;
             case Input.InputCommand.UndoFiling: BeginUndoFiling(); return;
             case Input.InputCommand.CopyCurrentImage: CopyCurrentImage(); return;

@@ -896,7 +896,7 @@ public sealed partial class MainWindow
         {
             // 이 단축키가 넣을 품질을 정하는 곳이 다시 압축 도구뿐이므로,
             // 한 번도 고른 적 없으면 도구로 가라고 적는다.
-            Notify($"다시 압축 품질을 아직 고른 적이 없습니다. 먼저 ‘다시 압축…’ 을 한 번 실행해 품질을 고르면, 그다음부터 {KeyMap.Describe(InputCommand.QueueRecompress)} 이 그 품질로 대기열에 넣습니다.");
+            Notify("다시 압축 품질을 아직 고른 적이 없습니다. 먼저 ‘다시 압축…’ 을 한 번 실행해 품질을 고르면, 그다음부터 F11 이 그 품질로 대기열에 넣습니다.");
             return;
         }
 

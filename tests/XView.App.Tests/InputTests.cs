@@ -25,7 +25,7 @@ public class InputTests
         KeyMap.TryResolve(Assert.Single(ByText[text]), out var command) ? command : InputCommand.None;
 
     [Fact]
-    public void EveryCommandHasAKeyAndItsMenuAndHelpTextLeadBackToIt()
+    public void EveryKeyedCommandsMenuAndHelpTextLeadBackToIt()
     {
         // The mouse section comes last and repeats keyboard labels.
         var help = ShortcutSheet.Sections(WheelTarget.Pages).SkipLast(1).SelectMany(section => section.Rows)
@@ -34,6 +34,12 @@ public class InputTests
         {
             Assert.True(InputCommandCatalog.TryGet(command, out var info), $"{command} has no catalog row");
             string menu = KeyMap.Describe(command);
+            // A command with no key (the filing slots) gets no help row.
+            if (menu.Length == 0)
+            {
+                Assert.False(help.ContainsKey(info.Label), $"{command} has no key but a help row");
+                continue;
+            }
             Assert.All(menu.Split(", "), text => Assert.Equal(command, Resolve(text)));
             var row = help[info.Label];
             Assert.Equal(menu, string.Join(", ", [row.Gesture, .. row.Alternates.Split("  ·  ", StringSplitOptions.RemoveEmptyEntries)]));
@@ -41,8 +47,8 @@ public class InputTests
     }
 
     // The keys the program's own texts name: the empty window's hint (ShellViewModel), the upscale
-    // dialog's background notice (F12), the filing undo log (Ctrl+Z), page navigation that keeps
-    // Ctrl+PageUp/Down (MainWindow.cs) and the help overlay's Shift+F1.
+    // dialog's background notice (F12), the queued recompress notice (F11), the filing undo log
+    // (Ctrl+Z), page navigation that keeps Ctrl+PageUp/Down (MainWindow.cs) and the help overlay's Shift+F1.
     [Theory]
     [InlineData("Ctrl+O", InputCommand.OpenFile)]
     [InlineData("←", InputCommand.PreviousPage)]
@@ -53,6 +59,7 @@ public class InputTests
     [InlineData("3", InputCommand.ViewSpreadRightToLeft)]
     [InlineData("R", InputCommand.ToggleReadingDirection)]
     [InlineData("F12", InputCommand.RunUpscale)]
+    [InlineData("F11", InputCommand.QueueRecompress)]
     [InlineData("Ctrl+Z", InputCommand.UndoFiling)]
     [InlineData("Ctrl+PageUp", InputCommand.PreviousPage)]
     [InlineData("Ctrl+PageDown", InputCommand.NextPage)]

@@ -22,8 +22,9 @@ public static class KeyMap
     /// <summary>
     /// Rows in catalog order; within a command the first row is its primary gesture. Page
     /// navigation keeps Ctrl+PageUp/PageDown, so previous/next file live on the bracket keys.
-    /// Full screen takes F11, so the upscale and recompress commands sit elsewhere. F12, F (fit) and
-    /// R (reading direction) are the keys the upscale dialog and the empty window's hint name.
+    /// F11 queues a recompress, as the recompress notice says; full screen, which keeps its title-bar
+    /// and toolbar buttons, takes F8, a key no text names. F12, F (fit) and R (reading direction) are
+    /// the keys the upscale dialog and the empty window's hint name.
     /// </summary>
     private static readonly KeyBinding[] Table =
     [
@@ -51,17 +52,13 @@ public static class KeyMap
         new(new(OemKeys.Comma, None), InputCommand.PreviousFile),
         new(new(VirtualKey.W, Ctrl), InputCommand.CloseFile),
         new(new(VirtualKey.M, Ctrl), InputCommand.FileCurrentBook),
-        new(new(VirtualKey.Number1, Ctrl), InputCommand.FileToSlot1),
-        new(new(VirtualKey.Number2, Ctrl), InputCommand.FileToSlot2),
-        new(new(VirtualKey.Number3, Ctrl), InputCommand.FileToSlot3),
-        new(new(VirtualKey.Number4, Ctrl), InputCommand.FileToSlot4),
         new(new(VirtualKey.Delete, None), InputCommand.DeleteCurrentBook),
         new(new(VirtualKey.C, Ctrl), InputCommand.CopyCurrentImage),
         new(new(VirtualKey.U, Ctrl), InputCommand.ShowUpscale),
         // F12 first: the upscale dialog tells the reader each F12 press queues the saved run.
         new(new(VirtualKey.F12, None), InputCommand.RunUpscale),
         new(new(VirtualKey.U, CtrlShift), InputCommand.RunUpscale),
-        new(new(VirtualKey.F8, None), InputCommand.QueueRecompress),
+        new(new(VirtualKey.F11, None), InputCommand.QueueRecompress),
         new(new(VirtualKey.T, Ctrl), InputCommand.QueueTranslate),
         new(new(VirtualKey.Z, Ctrl), InputCommand.UndoFiling),
 
@@ -95,8 +92,8 @@ public static class KeyMap
         new(new(VirtualKey.B, Shift), InputCommand.BrightnessDown),
         new(new(VirtualKey.B, None), InputCommand.BrightnessUp),
 
-        new(new(VirtualKey.F11, None), InputCommand.ToggleFullscreen),
-        new(new(VirtualKey.F11, Shift), InputCommand.CycleWindowMode),
+        new(new(VirtualKey.F8, None), InputCommand.ToggleFullscreen),
+        new(new(VirtualKey.F8, Shift), InputCommand.CycleWindowMode),
         new(new(VirtualKey.Escape, None), InputCommand.Escape),
         new(new(VirtualKey.T, CtrlShift), InputCommand.ToggleAlwaysOnTop),
         new(new(VirtualKey.K, Ctrl), InputCommand.ShowScreenMirroring),

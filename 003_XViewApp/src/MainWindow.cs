@@ -373,8 +373,9 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
     private async Task CopyRasterImageAsync(string path)
     {
-        // The file itself goes on the clipboard, so nothing is decoded or re-encoded here.
-        await CopyPathToClipboardAsync(path).ConfigureAwait(true);
+        var result = await Task.Run(() => FaithfulImageClipboard.Encode(path)).ConfigureAwait(true);
+        if (!result.IsSuccess) { Notify(result.Failure!); return; }
+        CopyBytesAsPng(result.Bytes!);
     }
 
     private async Task CopyCurrentImageAsync(PageProvider provider, int pageIndex)
@@ -423,29 +424,6 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             Notify("현재 이미지를 클립보드에 복사했습니다.");
         }
         catch (Exception exception) when (exception is COMException or InvalidOperationException)
-        {
-            Notify($"현재 이미지를 복사하지 못했습니다: {exception.Message}");
-        }
-    }
-
-    /// <summary>
-    /// Puts the image file itself on the clipboard.
-    /// </summary>
-    private async Task CopyPathToClipboardAsync(string path)
-    {
-        try
-        {
-            var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
-            var package = new Windows.ApplicationModel.DataTransfer.DataPackage
-                { RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy };
-            package.SetBitmap(Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(file));
-            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-            Windows.ApplicationModel.DataTransfer.Clipboard.Flush();
-            Notify("현재 이미지를 클립보드에 복사했습니다.");
-        }
-        catch (Exception exception)
-            when (exception is COMException or InvalidOperationException
-                or UnauthorizedAccessException or IOException)
         {
             Notify($"현재 이미지를 복사하지 못했습니다: {exception.Message}");
         }

@@ -21,6 +21,7 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.UI;
+using SkiaSharp;
 using WinRT.Interop;
 using XView.App.Compare;
 using XView.App.Composition;
@@ -110,21 +111,58 @@ namespace XView.App
                 : Visibility.Visible;
         }
         /// <summary>
-        /// Pixels are decoded as premultiplied BGRA8, the format SoftwareBitmapSource accepts; other
-        /// formats make SetBitmapAsync fail.
+        /// Decodes off the UI thread (ConfigureAwait(false)), then copies the BGRA bytes straight
+        /// into a locked SoftwareBitmap buffer.
         /// </summary>
-        private async Task<ComparisonBitmap> LoadComparisonBitmapAsync(string path)
+        private static async Task<ComparisonBitmap> LoadComparisonBitmapAsync(
+            string path)
         {
-            StorageFile file = await StorageFile.GetFileFromPathAsync(path);
-            using IRandomAccessStreamWithContentType source = await file.OpenReadAsync();
-            BitmapDecoder decoder = await BitmapDecoder.CreateAsync(source);
-            using SoftwareBitmap bitmap = await decoder.GetSoftwareBitmapAsync(
-                BitmapPixelFormat.Bgra8,
-                BitmapAlphaMode.Premultiplied);
-            var source2 = new SoftwareBitmapSource();
-            await source2.SetBitmapAsync(bitmap);
-            return new ComparisonBitmap(source2, decoder.PixelWidth, decoder.PixelHeight);
+            var pixels = await DecodeCanvasPixelsAsync(path)
+                .ConfigureAwait(false);
+            var bitmapSize = pixels.SizeInPixels;
+            SoftwareBitmapSource memorySource = new();
+            SoftwareBitmap bitmap;
+            unsafe
+            {
+                // checked casts turn a size that does not fit in int into an OverflowException
+                // instead of a wrapped, negative dimension.
+                bitmap = new SoftwareBitmap(
+                    BitmapPixelFormat.Bgra8,
+                    checked((int)bitmapSize.Width),
+                    checked((int)bitmapSize.Height),
+                    BitmapAlphaMode.Straight);
+                // The buffer lock and its reference are disposed at the end of this block, before
+                // SetBitmapAsync, which needs the bitmap unlocked.
+                using var target = bitmap.LockBuffer(
+                    BitmapBufferAccessMode.Write);
+                using var reference = target.CreateReference();
+                var access = (IMemoryBufferByteAccess)reference;
+                access.GetBuffer(out var data, out var capacity);
+                // The copy length is the buffer capacity; if the decoded span is longer than this,
+                // CopyTo throws rather than writing past the buffer.
+                var length = checked((int)capacity);
+                pixels.Bytes.Span.CopyTo(new Span<byte>(data, length));
+            }
+            await memorySource.SetBitmapAsync(bitmap);
+            return new ComparisonBitmap(
+                memorySource,
+                checked((uint)bitmapSize.Width),
+                checked((uint)bitmapSize.Height));
         }
+        /// <summary>
+        /// The file's pixels at their own size as straight BGRA8, the layout the comparison's
+        /// SoftwareBitmap takes; Skia decodes them on a worker thread.
+        /// </summary>
+        private static Task<CanvasPixels> DecodeCanvasPixelsAsync(string path) => Task.Run(() =>
+        {
+            using SKCodec codec = SKCodec.Create(path)
+                ?? throw new IOException($"그림으로 읽지 못했습니다: {IOPath.GetFileName(path)}");
+            var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+            if (codec.GetPixels(info, out byte[] bytes) != SKCodecResult.Success)
+                throw new IOException($"그림으로 읽지 못했습니다: {IOPath.GetFileName(path)}");
+            return new CanvasPixels(new BitmapSize { Width = (uint)info.Width, Height = (uint)info.Height }, bytes);
+        });
+        private readonly record struct CanvasPixels(BitmapSize SizeInPixels, ReadOnlyMemory<byte> Bytes);
         private void OnUpscaleCompareSizeChanged(
             object sender,
             SizeChangedEventArgs e)

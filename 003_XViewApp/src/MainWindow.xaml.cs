@@ -47,15 +47,12 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 {
     private const string UpdateFeedAddress = "https://updates.example/xview/";
     private static readonly TimeSpan UpdateCheckDelay = TimeSpan.FromSeconds(5);
-    /// <summary>
-    /// No timeout, so long upscale requests are not cut off by the client.
-    /// </summary>
     private static readonly HttpClient UpscaleHttp = new(new SocketsHttpHandler
     {
         AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Brotli
     })
     {
-        Timeout = System.Threading.Timeout.InfiniteTimeSpan
+        Timeout = TimeSpan.FromMinutes(10)
     };
 
     private readonly AppServices _services;
@@ -79,7 +76,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     private int _neighborsMarked;
     private int _folderListMarked;
     private string? _currentBookPath;
-    private BookNeighborhood? _folderList;
+    private BookNeighborhood _folderList = BookNeighborhood.Empty;
     private FolderPagePaths? _folderPagePaths;
     /// <summary>
     /// The book title — set only for a folder-page book.
@@ -115,15 +112,11 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     private bool _panning;
     private EscapeHoldWatch _escapeHold;
     private static readonly TimeSpan OpenProgressTick = TimeSpan.FromMilliseconds(250);
-    private static readonly SlowOpenGate OpenProgressGate = SlowOpenGate.Default;
+    private static readonly SlowOpenGate OpenProgressGate = new();
     private Microsoft.UI.Xaml.DispatcherTimer _openProgressTimer;
     private long _openProgressStartedAt;
     private bool _openProgressWaiting;
-    /// <summary>
-    /// No overall timeout; only connecting is limited to 10 seconds, so long responses are not cut
-    /// off.
-    /// </summary>
-    private static readonly System.Net.Http.HttpClient TranslateHttp = new(new SocketsHttpHandler { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Brotli, ConnectTimeout = TimeSpan.FromSeconds(10) }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    private static readonly System.Net.Http.HttpClient TranslateHttp = new(new SocketsHttpHandler { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Brotli }) { Timeout = System.TimeSpan.FromMinutes(5) };
     private bool _translateQueueRunning;
     private CancellationTokenSource? _recompressing;
     private bool _recompressQueueRunning;

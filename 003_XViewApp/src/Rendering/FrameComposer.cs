@@ -25,8 +25,12 @@ internal static partial class FrameComposer
         }
 
         // 연결 보기는 쪽 크기가 바뀌면 띠의 길이를 다시 잰다.
-        if (book.ModeKind == ViewModeKind.Webtoon)
-            book.Webtoon.Sync(sizes, book.Sizes.Revision, StripWidthOf(sizes));
+        // The first strip starts at the book's page (the one it opened at, or the one the mode was
+        // switched from), not at the strip's top.
+        if (book.ModeKind == ViewModeKind.Webtoon
+            && book.Webtoon.Sync(sizes, book.Sizes.Revision, StripWidthOf(sizes))
+            && book.Webtoon.RelayoutCount == 1)
+            book.Webtoon.ScrollTo(book.Webtoon.Extent.OffsetOf(book.CurrentIndex));
 
         // 연결 보기는 보던 자리를, 다른 보기는 지금 쪽을 기준으로 삼는다.
         var anchor = book.ModeKind == ViewModeKind.Webtoon ? book.Webtoon.Anchor : new(book.CurrentIndex, 0f);

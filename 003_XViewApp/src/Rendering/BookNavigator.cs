@@ -78,6 +78,10 @@ internal static class BookNavigator
             return;
         }
 
+        // A page turn below waits for the frame that measures the new page; until then the
+        // viewport still holds the page left, whose edge would turn again.
+        if (book.PendingEdge != 0f) return;
+
         var before = book.Viewport.Transform;
         book.Viewport.PanBy(0f, -dipDelta);                     // 글 안에서는 문서가 손을 따라간다.
         // An unchanged PanY means the viewport hit its edge, which is what turns a scroll into a
@@ -88,9 +92,10 @@ internal static class BookNavigator
             // 더는 못 올라가거나 내려가는 쪽 — 책장으로 넘긴다.
             int from = book.CurrentIndex;
             Step(book, dipDelta > 0f ? +1 : -1);
-            // The turned-to page shows from its top going forward and from its bottom going back.
+            // The turned-to page shows from its top going forward and from its bottom going back;
+            // the frame that measures that page pans to the edge (FrameComposer.Compose).
             if (book.CurrentIndex != from)
-                book.Viewport.PanBy(0f, dipDelta > 0f ? float.PositiveInfinity : float.NegativeInfinity);
+                book.PendingEdge = dipDelta > 0f ? float.PositiveInfinity : float.NegativeInfinity;
             return;
         }
 

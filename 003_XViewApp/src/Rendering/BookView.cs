@@ -58,6 +58,9 @@ internal sealed class BookView : IAsyncDisposable
     /// <summary>마지막 탐색의 의도.</summary>
     public NavigationIntent Intent { get; set; }
 
+    /// <summary>다음 프레임이 새 쪽의 본문 크기를 잰 뒤 한 번 옮길 세로 끝(+∞ 위, −∞ 아래, 0 없음).</summary>
+    public float PendingEdge { get; set; }
+
     /// <summary>적재기가 아는 쪽의 수.</summary>
     public int PageCount => Provider.PageCount;
 

@@ -46,6 +46,12 @@ internal static partial class FrameComposer
 
         // 잰 본문 크기를 보기 틀에 알리고, 바뀐 변환으로 배치한다.
         book.Viewport.SetContentSize(contentWidth, contentHeight);
+        // A scroll's page turn pans to the new page's edge only now that its size is known.
+        if (book.PendingEdge != 0f)
+        {
+            book.Viewport.PanBy(0f, book.PendingEdge);
+            book.PendingEdge = 0f;
+        }
 
         var layoutView = new ViewLayoutContext(sizes, 0,
             viewportWidth, viewportHeight,

@@ -171,17 +171,34 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         {
             return;
         }
-        // CancellationToken.None is passed, so the preview always runs to completion or failure.
-        // Cancellation is checked by the caller once the preview is done.
-        DecodeResult? rented = RentAndFill(pool, plan, codec, null, CancellationToken.None);
-        if (rented is not { IsSuccess: true, Buffer: not null })
+        // The preview always runs to completion or failure. Cancellation is checked by the caller
+        // once the preview is done.
+        if (!pool.TryRent(plan.OutputSize.Width, plan.OutputSize.Height, PixelFormat.Bgra32Premul, out PixelBuffer? rented)
+            || rented is null)
         {
-            // A failed result may still carry a buffer, and it is returned to the pool here. On
-            // success, the published buffer is handed to the sink.
-            rented?.Buffer?.Dispose();
             return;
         }
-        sink.Publish(rented.Value.Buffer!, new DecodePreview(1, 2));
+        var info = new SKImageInfo(plan.OutputSize.Width, plan.OutputSize.Height, SKColorType.Bgra8888,
+            plan.IsOpaque ? SKAlphaType.Opaque : SKAlphaType.Premul);
+        bool ok = false;
+        try
+        {
+            // The input is cut on purpose, so incomplete input still yields a usable preview.
+            SKCodecResult result = codec.GetPixels(info, (nint)rented.UnsafePointer, rented.Stride, SKCodecOptions.Default);
+            ok = result is SKCodecResult.Success or SKCodecResult.IncompleteInput;
+        }
+        finally
+        {
+            // On failure the buffer is returned to the pool here. On success, it is handed to the sink.
+            if (!ok)
+            {
+                rented.Dispose();
+            }
+        }
+        if (ok)
+        {
+            sink.Publish(rented, new DecodePreview(1, 2));
+        }
     }
 
     private static unsafe DecodeResult DecodeOneShot(byte* source, int length, DecodePlan plan, IBufferPool pool,
@@ -237,7 +254,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             bool canceled = false;
             if (window is null)
             {
-                result = codec.GetPixels(info, destination);
+                result = codec.GetPixels(info, destination, rented.Stride, SKCodecOptions.Default);
             }
             else
             {

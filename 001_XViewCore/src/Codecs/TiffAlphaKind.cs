@@ -16,8 +16,8 @@ internal enum TiffAlphaKind
     /// invariant break if declared directly). Callers must keep the pixels <c>Premul</c>, ignore
     /// the declared <c>Opaque</c>, and re-tag via the unchecked premul constructor.
     /// </summary>
-    Premultiplied = 2,
+    Premultiplied = 1,
 
     /// <summary>libtiff <c>EXTRASAMPLE_UNASSALPHA</c> (tag value 2): true alpha over straight color.</summary>
-    Straight = 1,
+    Straight = 2,
 }

@@ -99,7 +99,9 @@ internal sealed class DecayingHistogram
             // the target, so the result is rounded up to a power-of-two bound.
             if (cumulative >= target) return UpperBoundOf(index);
         }
-        return UpperBoundOf(BucketCount - 1);
+        for (var index = BucketCount - 1; index > 0; index--)
+            if (_weights[index] > 0) return UpperBoundOf(index);
+        return UpperBoundOf(0);
     }
 
     /// <summary>지난 시각 이후 흐른 시간만큼 가중치를 붕괴시킨다.</summary>

@@ -399,6 +399,11 @@ internal sealed class PageScheduler : IAsyncDisposable
         {
             // Expected on cancel / dispose - not an error.
         }
+        catch (Exception)
+        {
+            // A failed read ends this job only; the lane keeps serving the queue.
+            _host.OnJobFailed(in job, SourceError.IoFailure);
+        }
         finally
         {
             // Exactly one side finishes each job: this block when the handoff did not happen, the
@@ -456,6 +461,8 @@ internal sealed class PageScheduler : IAsyncDisposable
 
             try { await _host.ScanHeaderAsync(index, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { MarkDone(); break; }
+            // A failed scan leaves that page's size unknown; the pump goes on with the next one.
+            catch (Exception) { }
 
             MarkDone();
         }

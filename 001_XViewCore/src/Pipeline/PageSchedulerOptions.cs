@@ -165,7 +165,7 @@ internal sealed class PageSizeTable
             return false;
 
         // The first answer for a page sets its size and counts it as known; a later,
-        // stronger one only raises the confidence.
+        // stronger one replaces its size and raises the confidence.
         if (current == PageSizeConfidence.Unknown)
         {
             _widths[index] = size.Width;
@@ -177,8 +177,15 @@ internal sealed class PageSizeTable
             _confidence[index] = (byte)confidence;
             RefreshEstimate();
         }
+        else
+        {
+            _knownWidthSum += size.Width - _widths[index];
+            _knownHeightSum += size.Height - _heights[index];
+            _widths[index] = size.Width;
+            _heights[index] = size.Height;
+        }
 
-        // On a stronger later answer the stored size stays and only the confidence rises.
+        // On a stronger later answer the stored size is replaced and the confidence rises.
         _confidence[index] = (byte)confidence;
         // Revision moves on a confidence rise alone too, so readers see the new confidence.
         Interlocked.Increment(ref _revision);

@@ -62,7 +62,11 @@ internal sealed class ReadyEventRing
     }
 
     /// <summary>순서 의미 없는 마일스톤(속성 처리 완료 등)을 알린다 — 버퍼 항목 없이 버전만 올린다.</summary>
-    internal long Bump() => Interlocked.Increment(ref _version);
+    internal long Bump()
+    {
+        using var scope = _gate.EnterScope();
+        return Interlocked.Increment(ref _version);
+    }
 
     /// <summary>
     /// <paramref name="sinceVersion"/> 이후 항목을 버퍼에 복사하고 그 수를 돌려준다. 스캔 시점의 버전을

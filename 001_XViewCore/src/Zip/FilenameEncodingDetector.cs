@@ -65,12 +65,12 @@ public static class FilenameEncodingDetector
         // The override is returned as given, without checking that it names a usable code page.
         // Decode falls back to Latin-1 for one that does not resolve.
         if (overrideCodePage is { } pinned)
-            return new FilenameEncodingInfo(pinned, Confidence: 1.0, false);
+            return new FilenameEncodingInfo(pinned, Confidence: 1.0, IsExplicitOverride: true);
 
         // One flagged entry settles every name. No bytes are inspected, so invalid UTF-8 under the
         // flag decodes with U+FFFD replacements.
         if (anyUtf8Flagged)
-            return new FilenameEncodingInfo(Utf8CodePage, Confidence: 1.0, true);
+            return new FilenameEncodingInfo(Utf8CodePage, Confidence: 1.0, IsExplicitOverride: false);
 
         // Tally once over the whole input, then decide. UTF-8 validity is a whole-datum property, and
         // the CP949/Shift_JIS comparison needs both candidates scored over the *same* bytes.

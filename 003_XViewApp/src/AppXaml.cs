@@ -44,12 +44,12 @@ public partial class App : Application
         };
     }
 
-    protected override void OnLaunched(LaunchActivatedEventArgs args)
+    protected override async void OnLaunched(LaunchActivatedEventArgs args)
     {
         StartupTrace.Mark("launched");
-        // Fire and forget: launch work is async, and OnLaunched must return without waiting for
-        // settings to load.
-        _ = LaunchAsync();
+        // Launch work is async, and OnLaunched returns at the first await without waiting for
+        // settings to load; a launch failure surfaces on the UI thread as an unhandled exception.
+        await LaunchAsync();
     }
 
     private async Task LaunchAsync()

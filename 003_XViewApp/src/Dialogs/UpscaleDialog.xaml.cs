@@ -229,9 +229,9 @@ public sealed partial class UpscaleDialog : ContentDialog
         try
         {
             var models = await new UpscaleModelCatalogClient(ModelCatalogHttp).ListAsync(endpoint, ApiKeyBox.Password).ConfigureAwait(true);
-            // The dialog may close while the request is in flight; once closed, its controls are
-            // left untouched and no choice depends on the fetched list.
-            if (_closed) return;
+            // The dialog may close, or the engine switch to Local, while the request is in flight;
+            // its controls are then left untouched and no choice depends on the fetched list.
+            if (_closed || SelectedEngine != UpscaleEngineKind.Remote) return;
             // An empty catalog keeps the current checkboxes rather than leaving the user with
             // nothing to pick.
             if (models.Length == 0) { ModelCatalogStatus.Text = "서버가 사용 가능한 모델을 반환하지 않았습니다. 현재 목록을 유지합니다."; return; }

@@ -73,7 +73,7 @@ public static class InputCommandCatalog
         new InputCommandInfo(InputCommand.PreviousFile, InputCommandGroup.File,
             InputCommandTarget.Shell, "이전 파일", RepeatsWhenHeld: false),
         new InputCommandInfo(InputCommand.CloseFile, InputCommandGroup.File,
-            InputCommandTarget.Render, "닫기", RepeatsWhenHeld: false),
+            InputCommandTarget.Shell, "닫기", RepeatsWhenHeld: false),
         new InputCommandInfo(InputCommand.FileCurrentBook, InputCommandGroup.File,
             InputCommandTarget.Shell, "정리 (1번 슬롯과 같음)", RepeatsWhenHeld: false),
         new InputCommandInfo(InputCommand.FileToSlot1, InputCommandGroup.File,

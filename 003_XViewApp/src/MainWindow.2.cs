@@ -111,14 +111,14 @@ namespace XView.App
                 : Visibility.Visible;
         }
         /// <summary>
-        /// Decodes off the UI thread (ConfigureAwait(false)), then copies the BGRA bytes straight
-        /// into a locked SoftwareBitmap buffer.
+        /// Awaits the decode and resumes on the UI thread (ConfigureAwait(true)), then copies the
+        /// BGRA bytes straight into a locked SoftwareBitmap buffer.
         /// </summary>
         private static async Task<ComparisonBitmap> LoadComparisonBitmapAsync(
             string path)
         {
             var pixels = await DecodeCanvasPixelsAsync(path)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
             var bitmapSize = pixels.SizeInPixels;
             SoftwareBitmapSource memorySource = new();
             SoftwareBitmap bitmap;
@@ -143,7 +143,12 @@ namespace XView.App
                 var length = checked((int)capacity);
                 pixels.Bytes.Span.CopyTo(new Span<byte>(data, length));
             }
-            await memorySource.SetBitmapAsync(bitmap);
+            var premultiplied = SoftwareBitmap.Convert(
+                bitmap,
+                BitmapPixelFormat.Bgra8,
+                BitmapAlphaMode.Premultiplied);
+            bitmap.Dispose();
+            await memorySource.SetBitmapAsync(premultiplied);
             return new ComparisonBitmap(
                 memorySource,
                 checked((uint)bitmapSize.Width),

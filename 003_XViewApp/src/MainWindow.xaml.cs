@@ -309,7 +309,15 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     {
         // Exchange makes sure only one caller cancels a given source, even when the bake's own
         // cleanup runs at the same time.
-        Interlocked.Exchange(ref _baking, null)?.Cancel();
+        // A bake that has just finished may already have disposed its source; nothing is left
+        // to cancel then.
+        try
+        {
+            Interlocked.Exchange(ref _baking, null)?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
     }
 
     private async Task BakeAndSwapAsync(string path, RasterView view, CancellationTokenSource baking)

@@ -243,6 +243,7 @@ internal sealed class RasterStage : IRenderStage
         _presentedOnce = false;
         _waitingBehindHeldFrame = false;
         _reading = null;
+        _dipWidth = float.NaN;
 
         if (retired is not null)
         {

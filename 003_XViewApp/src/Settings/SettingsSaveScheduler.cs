@@ -121,7 +121,7 @@ public sealed class SettingsSaveScheduler : IAsyncDisposable
         try
         {
             await Task.Delay(_debounce, _time, cancellationToken);
-            await WriteIfPendingAsync(cancellationToken);
+            await WriteIfPendingAsync(CancellationToken.None);
         }
         catch (OperationCanceledException)
         {

@@ -64,12 +64,11 @@ public readonly record struct FilterSettings(
     public static bool IsWithinThreshold(int sourceWidth, int sourceHeight)
     {
         // Zero or negative means the size is unknown, and unknown declines the filter rather than
-        // risking it. No megapixel limit is compared here, so MaxSourceMegapixels has no effect on
-        // this result.
+        // risking it. The megapixel limit is compared in Resolve, which knows MaxSourceMegapixels.
         if (sourceWidth <= 0 || sourceHeight <= 0)
             return false;
-        // Any positive size passes; for example, a 4000 by 3000 source (12 MP) passes against the
-        // 2 MP default.
+        // Any positive size passes here; for example, a 4000 by 3000 source (12 MP) passes, and
+        // Resolve then declines it against the 2 MP default.
         return true;
     }
 
@@ -79,6 +78,7 @@ public readonly record struct FilterSettings(
     /// </summary>
     public ImageFilterLevel Resolve(int sourceWidth, int sourceHeight) =>
         IsOff || !IsWithinThreshold(sourceWidth, sourceHeight)
+              || (double)sourceWidth * sourceHeight / 1_000_000d > MaxSourceMegapixels
             ? ImageFilterLevel.None
             : Level;
 }

@@ -743,7 +743,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         _filter?.OpenBook((string?)null);
     }
 
-    // --- filing slot (APP_IA.md §8) --------------------------------------
+    // --- filing slot --------------------------------------------------
 
     /// <summary>
     /// Files into slot 1 — the keyboard's command, and what a click on the slot button does.
@@ -887,7 +887,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     /// </summary>
     private IAsyncDisposable? TakeOpenBook() => _loop is null ? null : new RenderLoopBookHandle(_loop);
 
-    // --- recent files (APP_IA.md §5) -------------------------------------
+    // --- recent files -------------------------------------------------
 
     public void OpenRecent(string path)
     {

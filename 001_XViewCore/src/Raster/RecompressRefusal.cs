@@ -17,6 +17,6 @@ public enum RecompressRefusal
     /// <summary>Supported codec, unsupported pixel format for that codec.</summary>
     UnsupportedPixels,
 
-    /// <summary>Inefficient strips above the Phase 1 size cap.</summary>
+    /// <summary>Inefficient strips above the strip route's size cap.</summary>
     OversizedStrips,
 }

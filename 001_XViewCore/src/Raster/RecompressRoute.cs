@@ -10,9 +10,9 @@ public enum RecompressRoute
     /// </summary>
     Refused = 0,
 
-    /// <summary>Decode → re-encode (Phase 0).</summary>
+    /// <summary>Decode → re-encode.</summary>
     Tiles = 1,
 
-    /// <summary>Inefficient strips (Phase 1).</summary>
+    /// <summary>Inefficient strips.</summary>
     Strips = 2,
 }

@@ -4,7 +4,7 @@ namespace XView.Core.Zip;
 
 /// <summary>
 /// Decodes a ZIP entry name under the encoding the core resolved, replacing the old limitation of
-/// UTF-8-or-Latin-1 (DR-020 step 3, M15).
+/// UTF-8-or-Latin-1.
 /// </summary>
 /// <remarks>
 /// CP949/Shift_JIS need the code-page provider registered globally: <c>Encoding.GetEncoding(949)</c>
@@ -31,7 +31,7 @@ internal static class FilenameDecoder
     /// separators to <c>/</c>.
     /// </summary>
     /// <remarks>
-    /// Ridden-along normalisation (DR-020 step 3, M15) &#x2014; see the <see cref="ArchiveEntry.Path"/> contract.
+    /// Ridden-along normalisation &#x2014; see the <see cref="ArchiveEntry.Path"/> contract.
     /// Real archives carry both: ALZ names use <c>\</c> natively, and ZIP names of either kind hand-crafted
     /// with it. Targeted rather than global, because a decoded archive name is never meant to contain a
     /// backslash, so the replacement is always correcting a separator.

@@ -4,7 +4,7 @@ using XView.Abstractions;
 namespace XView.Core.Zip;
 
 /// <summary>
-/// Chooses an archive's filename code page from the core's own signal (DR-020 step 3, M15), so a
+/// Chooses an archive's filename code page from the core's own signal, so a
 /// legacy-CP949/Shift_JIS archive decodes by default and the localisation setting becomes a
 /// low-confidence fallback rather than the gate.
 /// </summary>
@@ -50,7 +50,7 @@ public static class FilenameEncodingDetector
     /// name; it outranks the UTF-8 validity check and is reported at confidence 1.0.
     /// </param>
     /// <param name="overrideCodePage">
-    /// A caller override (<see cref="FilenameOptions.Encoding"/>, M16) that wins over every detection
+    /// A caller override (<see cref="FilenameOptions.Encoding"/>) that wins over every detection
     /// signal above. <c>null</c> means no override: detect normally.
     /// </param>
     /// <returns>The chosen code page and the confidence in it.</returns>
@@ -76,7 +76,7 @@ public static class FilenameEncodingDetector
         // the CP949/Shift_JIS comparison needs both candidates scored over the *same* bytes.
         Tally tally = Tally.Collect(nameBytes);
 
-        // No high-bit byte anywhere: pure ASCII, so flat UTF-8 with reported confidence 1.0 (AC1).
+        // No high-bit byte anywhere: pure ASCII, so flat UTF-8 with reported confidence 1.0.
         if (tally.NonAsciiBytes == 0)
             return new FilenameEncodingInfo(Utf8CodePage, Confidence: 1.0, IsExplicitOverride: false);
 
@@ -110,7 +110,7 @@ public static class FilenameEncodingDetector
         if (!tally.Cp949.IsValid && !tally.ShiftJis.IsValid)
             return new FilenameEncodingInfo(Utf8CodePage, Confidence: 0.0, false);
 
-        // Both candidates decode cleanly: the typicality ratio (DR-021). A candidate whose
+        // Both candidates decode cleanly: the typicality ratio. A candidate whose
         // well-formed pairs are mostly in its character blocks is the right one, even though the
         // other one is structurally permissive enough to *also* decode everything.
         double cp949 = tally.Cp949.Typicality;
@@ -308,7 +308,7 @@ public static class FilenameEncodingDetector
     /// <param name="Typicality">Typical-pair count over total-pair count, in <c>[0, 1]</c>; 0 when there are no pairs.</param>
     private readonly record struct CandidateScore(bool IsValid, double Typicality);
 
-    /// <summary>The whole-input tally that drives the two-gate decision and the ratio (DR-020/DR-021).</summary>
+    /// <summary>The whole-input tally that drives the two-gate decision and the ratio.</summary>
     private readonly record struct Tally(int NonAsciiBytes, bool IsValidUtf8, CandidateScore Cp949, CandidateScore ShiftJis)
     {
         public static Tally Collect(IReadOnlyList<ReadOnlyMemory<byte>> nameBytes)

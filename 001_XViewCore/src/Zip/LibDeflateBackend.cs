@@ -3,7 +3,7 @@ using XView.Native;
 namespace XView.Core.Zip;
 
 /// <summary>
-/// Whether the DR-006 native inflate fast path is available, decided once per process.
+/// Whether the native inflate fast path is available, decided once per process.
 /// </summary>
 public static class LibDeflateBackend
 {
@@ -12,7 +12,7 @@ public static class LibDeflateBackend
     /// <summary>
     /// True when libdeflate's dynamic library was located and its entry points resolved, so decompression
     /// runs through libdeflate rather than the managed fallback. Fixed for the process lifetime — the probe
-    /// runs at most once (DR-006), never per call.
+    /// runs at most once, never per call.
     /// </summary>
     public static bool IsAvailable { get; } = Probe();
 

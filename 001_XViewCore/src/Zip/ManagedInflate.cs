@@ -4,7 +4,7 @@ using XView.Abstractions;
 namespace XView.Core.Zip;
 
 /// <summary>
-/// The managed whole-entry inflate, run only when libdeflate is unavailable or declines an input (DR-006) —
+/// The managed whole-entry inflate, run only when libdeflate is unavailable or declines an input —
 /// a performance degradation, never a failure.
 /// </summary>
 /// <remarks>
@@ -39,7 +39,7 @@ internal static class ManagedInflate
 
     /// <summary>
     /// Inflates what <i>can</i> be inflated and reports how much. The count of bytes written is the
-    /// salvage commitment (DR-007), so it is returned as measured.
+    /// salvage commitment, so it is returned as measured.
     /// </summary>
     public static int Prefix(byte[] compressed, int compressedLength, Span<byte> destination)
     {

@@ -7,7 +7,7 @@ namespace XView.App.Batch;
 /// Strong compression is already a quiet machine: its codecs are single-threaded,
 /// it holds one image in memory at a time, and it never touches the GPU. Left to
 /// run the way the upscaler runs, it leaves the fans at full again and leaves the
-/// SSD too hot to reference a decoded image afterwards (#16 / *QA-033-4*).
+/// SSD too hot to reference a decoded image afterwards.
 ///
 /// AI upscale is the opposite: it saturates the GPU and pins the CPU, and its
 /// output runs to tens of megabytes per page. Running a recompress queue behind

@@ -6,7 +6,7 @@ using XView.App.Input;
 namespace XView.App.Controls;
 
 /// <summary>
-///     지금 보고 있는 파일을 미리 정해 둔 슬롯 1~4 중 하나로 보내는 단추 줄(#311).
+///     지금 보고 있는 파일을 미리 정해 둔 슬롯 1~4 중 하나로 보내는 단추 줄.
 ///
 ///     단추를 누르면 <see cref="Commands"/>에 슬롯 번호를 넘길 뿐이고, 실제로 옮기는 일은 그쪽이 한다.
 /// </summary>

@@ -7,7 +7,7 @@ using XView.App.Settings;
 namespace XView.App.Controls;
 
 /// <summary>
-///     슬롯 단추 줄(#311)이 이 순간 그려 낼 상태 한 벌.
+///     슬롯 단추 줄이 이 순간 그려 낼 상태 한 벌.
 /// </summary>
 public sealed class QuickFileBarState : ObservableObject
 {

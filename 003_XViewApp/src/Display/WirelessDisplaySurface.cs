@@ -29,7 +29,7 @@ internal enum WirelessDisplaySurface
     /// <summary>
     /// The Display settings dialog is open. The toggle must NOT open the pane
     /// here — it would register as the pre-checked choice underneath the dialog,
-    /// which is exactly the jump the cast-throw trace recorded (#231).
+    /// which is exactly the jump the cast-throw trace recorded.
     /// </summary>
     DisplaySettings
 }

@@ -2,7 +2,7 @@ namespace XView.App.Upscale;
 
 /// <summary>
 /// Converts what the engine printed and how it ended into one outcome that is always
-/// handed over as fact (#54) — the same shape the remote path uses, so the viewer has a
+/// handed over as fact — the same shape the remote path uses, so the viewer has a
 /// single branch and the settings card can dim the failing model without parsing text.
 ///
 /// This is split out because the distinction matters: a model that will not fit the

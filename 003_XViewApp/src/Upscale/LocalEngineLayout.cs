@@ -1,7 +1,7 @@
 namespace XView.App.Upscale;
 
 /// <summary>
-/// Where the optional local upscale engine lives on disk (#54).
+/// Where the optional local upscale engine lives on disk.
 ///
 /// The engine is deliberately not part of XView's own installation: it is a separate
 /// download with its own model files that most readers never ask for. XView only needs

@@ -1,7 +1,7 @@
 namespace XView.App.Upscale;
 
 /// <summary>
-/// Which local models this machine has already shown it cannot run (#54).
+/// Which local models this machine has already shown it cannot run.
 ///
 /// A model the device refused is remembered so it is not tried again on every attempt;
 /// it is forgotten once a run of that model succeeds, which shows the driver or the

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace XView.App.Upscale;
 
 /// <summary>
-/// Reads the engine's own progress output (#54).
+/// Reads the engine's own progress output.
 ///
 /// The engine prints progress lines such as <c>83.33%</c> as it works. The number that
 /// directly precedes the LAST percent sign in a line is the one that is read.

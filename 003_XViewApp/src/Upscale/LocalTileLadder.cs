@@ -3,7 +3,7 @@ using System.Globalization;
 namespace XView.App.Upscale;
 
 /// <summary>
-/// Which tile sizes to try when a model will not fit the device in one pass (#54).
+/// Which tile sizes to try when a model will not fit the device in one pass.
 ///
 /// Tiling is what makes a too-small device usable at all — each tile is upscaled
 /// separately, so the engine's working set is one tile plus its output rather than the

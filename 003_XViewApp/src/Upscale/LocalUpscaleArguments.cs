@@ -4,7 +4,7 @@ namespace XView.App.Upscale;
 
 /// <summary>
 /// Turns "make this page bigger with this model" into the exact arguments the upscale
-/// engine's command line expects (#54).
+/// engine's command line expects.
 ///
 /// This is a pure function, so the arguments — the part that silently goes wrong when a
 /// flag changes — can be checked without running the real binary.

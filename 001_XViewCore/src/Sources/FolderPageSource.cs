@@ -171,8 +171,8 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
 
         if (want == 0)
         {
-            // An empty file gives an empty success with isZeroCopy: false, so the caller's finally
-            // block returns the slot.
+            // An empty file gives an empty success with isZeroCopy: false; like any success it
+            // keeps the slot until the bytes are disposed.
             return new PageBytes(this, pageIndex, ReadOnlyMemory<byte>.Empty, isZeroCopy: false);
         }
 
@@ -186,8 +186,8 @@ public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytes
             return PageBytes.Fail(pageIndex, SourceError.Corrupt, fullPath);
         }
 
-        // Copied buffers are not tracked for release, so the caller gives back the slot as soon as
-        // this returns.
+        // Copied buffers are not tracked for unmapping; disposing them gives back the slot through
+        // Release.
         return new PageBytes(this, pageIndex, new ReadOnlyMemory<byte>(buffer, 0, got), isZeroCopy: false);
     }
 

@@ -114,18 +114,18 @@ public sealed class PngDecoder : IImageDecoder
         }
 
         // IDAT 전부를 잇고 압축을 푼다. 전부다 — 몇 줄이 필요하든 스트림의 머리말부터다.
-        int legLength = (int)layout.RawLength;
-        byte[] scratch = ArrayPool<byte>.Shared.Rent(legLength);
+        int rawLength = (int)layout.RawLength;
+        byte[] scratch = ArrayPool<byte>.Shared.Rent(rawLength);
         try
         {
-            DecodeError inflate = Inflate(data, layout, scratch.AsSpan(0, legLength));
+            DecodeError inflate = Inflate(data, layout, scratch.AsSpan(0, rawLength));
             return inflate != DecodeError.None
                 ? DecodeResult.Fail(inflate, "IDAT 압축 해제 실패")
                 : RentAndFill(scratch, layout, plan, pool);
         }
         finally
         {
-            // ArrayPool may hand out a longer array; only the first legLength bytes are ever
+            // ArrayPool may hand out a longer array; only the first rawLength bytes are ever
             // written or read.
             ArrayPool<byte>.Shared.Return(scratch);
         }

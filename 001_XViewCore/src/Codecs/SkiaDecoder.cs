@@ -59,13 +59,13 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
                     return WebPCanvasHeader.TryRead(data, out info);
                 }
                 SKImageInfo size = codec.Info;
-                PageDimensions source2 = new(size.Width, size.Height);
-                if (!source2.IsValid)
+                PageDimensions sourceSize = new(size.Width, size.Height);
+                if (!sourceSize.IsValid)
                 {
                     return false;
                 }
                 info = new ImageInfo(
-                    source2,
+                    sourceSize,
                     size.AlphaType is not SKAlphaType.Opaque,
                     ToHint(codec.EncodedFormat),
                     ToOrientation(codec.EncodedOrigin),
@@ -144,9 +144,9 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             {
                 // The product is computed in long so a large image does not overflow int. For
                 // example, 50000 x 50000 gives 2,500,000,000 pixels.
-                long target = plan.SourceSize.Width * (long)plan.SourceSize.Height;
+                long pixelCount = plan.SourceSize.Width * (long)plan.SourceSize.Height;
                 JpegScanLayout layout = JpegScanReader.Read(data);
-                if (!JpegPreviewPolicy.ShouldPreview(layout, data.Length, target, _minPixelsForPreview))
+                if (!JpegPreviewPolicy.ShouldPreview(layout, data.Length, pixelCount, _minPixelsForPreview))
                 {
                     return Decode(data, plan, pool, ct);
                 }

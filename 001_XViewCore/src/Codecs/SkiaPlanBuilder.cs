@@ -134,12 +134,12 @@ internal static class SkiaPlanBuilder
         in PageDimensions source)
     {
         if (codec.EncodedFormat != SKEncodedImageFormat.Jpeg
-            || !JpegFrameHeader.TryRead(data, out bool wide, out int components))
+            || !JpegFrameHeader.TryRead(data, out bool isProgressive, out int components))
         {
             return false;
         }
         // The limit is 268,435,456 bytes, which is 2^28 or 256 MiB.
-        return JpegFrameHeader.CoefficientBytes(in source, wide, components) > 268_435_456L;
+        return JpegFrameHeader.CoefficientBytes(in source, isProgressive, components) > 268_435_456L;
     }
 
     /// <summary>인터레이스가 아닌 PNG만 입력 조각 단위로 디코딩해 중간 취소를 받는다.</summary>

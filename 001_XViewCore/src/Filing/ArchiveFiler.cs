@@ -64,11 +64,11 @@ public sealed class ArchiveFiler {
             await ownedOpenBook.DisposeAsync().ConfigureAwait(false);
         }
 
-        FilingOutcome probe = ProbeExclusive(paths.SourcePath, out string? excludedDetail);
+        FilingOutcome probe = ProbeExclusive(paths.SourcePath, out string? probeDetail);
         if (probe != FilingOutcome.Filed) {
             // The final true marks that the book was already closed, so the caller knows to reopen
             // it even on failure.
-            return (FilingResult.Fail(probe, paths.SourcePath, paths.TargetPath, excludedDetail, true));
+            return (FilingResult.Fail(probe, paths.SourcePath, paths.TargetPath, probeDetail, true));
         }
 
         FilingResult moved = await _executor.MoveAsync(paths.SourcePath, paths.TargetPath, request.Verification, progress, ct).ConfigureAwait(false);
@@ -104,9 +104,9 @@ public sealed class ArchiveFiler {
             return (FilingResult.Fail(paths.Outcome, entry.FiledPath, entry.OriginalPath, paths.Detail));
         }
 
-        FilingOutcome probe = ProbeExclusive(paths.SourcePath, out string? excludedDetail);
+        FilingOutcome probe = ProbeExclusive(paths.SourcePath, out string? probeDetail);
         if (probe != FilingOutcome.Filed) {
-            return (FilingResult.Fail(probe, paths.SourcePath, paths.TargetPath, excludedDetail));
+            return (FilingResult.Fail(probe, paths.SourcePath, paths.TargetPath, probeDetail));
         }
 
         // The restore always verifies content, whatever mode the original filing used.

@@ -41,12 +41,12 @@ public sealed class FilingUndoLog {
 
     /// <summary>가장 최근 기록을 꺼내지 않고 본다</summary>
     public FilingUndoEntry? Peek() {
-        using var _1 = _gate.EnterScope();
+        using var scope = _gate.EnterScope();
         return _entries.Count > 0 ? _entries[^1] : null;
     }
 
     public void Clear() {
-        using var _1 = _gate.EnterScope();
+        using var scope = _gate.EnterScope();
         _entries.Clear();
     }
 
@@ -54,13 +54,13 @@ public sealed class FilingUndoLog {
     /// Returns a copy, oldest first, so callers can persist it without holding the lock.
     /// </summary>
     public FilingUndoEntry[] Snapshot() {
-        using var _1 = _gate.EnterScope();
+        using var scope = _gate.EnterScope();
         return [.. _entries];
     }
 
     public void Restore(IEnumerable<FilingUndoEntry> entries) {
         ArgumentNullException.ThrowIfNull(entries);
-        using var _1 = _gate.EnterScope();
+        using var scope = _gate.EnterScope();
         _entries.Clear();
         _entries.AddRange(entries);
         // Restore trims from the front, so with depth 3 and five entries given, only the last
@@ -72,7 +72,7 @@ public sealed class FilingUndoLog {
 
     /// <summary>기록을 쌓는다. 깊이를 넘으면 가장 오래된 것부터 버린다</summary>
     internal void Push(FilingUndoEntry entry) {
-        using var _1 = _gate.EnterScope();
+        using var scope = _gate.EnterScope();
         _entries.Add(entry);
         // Push adds one at a time, so removing a single oldest entry is enough to stay within
         // Depth.
@@ -83,7 +83,7 @@ public sealed class FilingUndoLog {
 
     /// <summary>되돌릴 기록이 있으면 가장 최근 것을 뺀다</summary>
     internal bool TryPop(out FilingUndoEntry entry) {
-        using var _1 = _gate.EnterScope();
+        using var scope = _gate.EnterScope();
         if (_entries.Count == 0) {
             entry = default;
             return false;

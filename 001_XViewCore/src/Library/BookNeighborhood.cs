@@ -61,10 +61,10 @@ public sealed class BookNeighborhood
         {
             return null;
         }
-        var sorted = entries.ToArray();
-        string[] names = NamesOf(sorted);
+        var selected = entries.ToArray();
+        string[] names = NamesOf(selected);
         // The list keeps the selection order, not a sorted order, until an arrangement is applied.
-        return new BookNeighborhood(directory, sorted, names, names[0], 0);
+        return new BookNeighborhood(directory, selected, names, names[0], 0);
     }
 
     internal BookNeighborhood(string directoryPath, BookEntry[] sortedEntries, string currentName, int omittedCount = 0)

@@ -63,7 +63,7 @@ internal sealed class AdaptivePrefetchPolicy : IPrefetchPolicy
 
         var velocity = window.PageVelocity;
         var fast = Math.Abs(velocity) >= FastFlipVelocity;
-        var stationary = window.Intent == NavigationIntent.Jump;
+        var jumped = window.Intent == NavigationIntent.Jump;
 
         var requested = TierFor(context.RequestedTier, velocity, context.CoarserTierSavesWork);
         // TierFor has already lowered the tier by speed, and a fast flip lowers it one more step,
@@ -78,10 +78,10 @@ internal sealed class AdaptivePrefetchPolicy : IPrefetchPolicy
         var room = RoomFor(in stats, perPage, destination.Length);
         var queuing = destination.Slice(0, room);
 
-        var ahead = stationary ? _minAhead : AheadDepth(in stats);
+        var ahead = jumped ? _minAhead : AheadDepth(in stats);
         // A jump keeps the minimum ahead depth and only one page behind, and it skips
         // decode-ahead.
-        var behind = stationary ? 1 : BehindDepth(ahead, in window);
+        var behind = jumped ? 1 : BehindDepth(ahead, in window);
 
         var fan = new Fan(tier, DirectionOf(in window), ahead, behind);
 
@@ -91,7 +91,7 @@ internal sealed class AdaptivePrefetchPolicy : IPrefetchPolicy
         if (context.SpeculationAllowed)
         {
             count = EmitDirectional(in window, in context, in fan, last, queuing, count);
-            if (!stationary && ShouldDecodeAhead(in window, in stats))
+            if (!jumped && ShouldDecodeAhead(in window, in stats))
                 count = EmitDecodeAhead(in window, in context, in fan,
                     AdmitCount(in stats, perPage),
                     last, queuing, count);

@@ -16,9 +16,9 @@ public static class RecompressPlan
         }
         // Only 8-bit, contiguous RGB or RGBA is accepted. Planar layouts and other sample counts
         // are refused before the route is picked.
-        bool pixels = shape.BitsPerSample != 8 || !shape.IsContiguous
+        bool unsupportedPixels = shape.BitsPerSample != 8 || !shape.IsContiguous
             || shape.SamplesPerPixel is not (3 or 4);
-        if (pixels)
+        if (unsupportedPixels)
         {
             refusal = RecompressRefusal.UnsupportedPixels;
             return RecompressRoute.Refused;

@@ -94,14 +94,14 @@ internal static class TileJpegEncoder
 
         // GetField returns the tag's count first and its bytes second, hence the length check and
         // index 1.
-        FieldValue[]? quantization = tif.GetField(TiffTag.JPEGTABLES);
+        FieldValue[]? jpegTables = tif.GetField(TiffTag.JPEGTABLES);
 
-        if (quantization is null || quantization.Length < 2)
+        if (jpegTables is null || jpegTables.Length < 2)
         {
             return default;
         }
 
-        return new TileJpeg(bytes, quantization[1].GetBytes());
+        return new TileJpeg(bytes, jpegTables[1].GetBytes());
     }
 
     /// <summary>

@@ -9,12 +9,12 @@ internal static class EntryPathNormalizer
     {
         ArgumentNullException.ThrowIfNull(name);
 
-        var span = name.Replace('\\', '/');
+        var path = name.Replace('\\', '/');
         var start = 0;
 
-        while (start < span.Length)
+        while (start < path.Length)
         {
-            if (span[start] == '/')
+            if (path[start] == '/')
             {
                 start++;
 
@@ -23,7 +23,7 @@ internal static class EntryPathNormalizer
 
             // A lone "." or a name like ".hidden" stops the stripping, because only a "./" pair is
             // removed.
-            if (span[start] != '.' || start + 1 >= span.Length || span[start + 1] != '/')
+            if (path[start] != '.' || start + 1 >= path.Length || path[start + 1] != '/')
             {
                 break;
             }
@@ -32,6 +32,6 @@ internal static class EntryPathNormalizer
         }
 
         // A name made only of slashes and "./" becomes an empty string.
-        return start == 0 ? span : span[start..];
+        return start == 0 ? path : path[start..];
     }
 }

@@ -142,10 +142,10 @@ public sealed class ZipPageSource : IPageSource, IAsyncDisposable, IPageBytesOwn
         try
         {
             ZipEntry entry = _index.Entries[entryIndex];
-            SourceError prepared = Validate(entry);
-            if (prepared != SourceError.None)
+            SourceError error = Validate(entry);
+            if (error != SourceError.None)
             {
-                return PageBytes.Fail(pageIndex, prepared, entry.Name);
+                return PageBytes.Fail(pageIndex, error, entry.Name);
             }
 
             // Empty entries skip the local header read and still hold a reference, so Release

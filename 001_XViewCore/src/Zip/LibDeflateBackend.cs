@@ -27,11 +27,11 @@ public static class LibDeflateBackend
         {
             // Allocating and freeing one decompressor proves that the library loads and its entry
             // points bind. A zero handle counts as unavailable.
-            nint compressor = LibDeflate.AllocateDecompressor();
-            if (compressor == nint.Zero)
+            nint decompressor = LibDeflate.AllocateDecompressor();
+            if (decompressor == nint.Zero)
                 return false;
 
-            LibDeflate.FreeDecompressor(compressor);
+            LibDeflate.FreeDecompressor(decompressor);
             return true;
         }
         catch (DllNotFoundException)

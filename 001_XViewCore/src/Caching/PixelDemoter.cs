@@ -85,8 +85,7 @@ internal sealed class PixelDemoter
     {
         // Only the denominator changes. For example, a scale of 1/2 becomes 1/8, and the other
         // fields are copied unchanged.
-        var reduced = info with { Scale = new ScaleFactor(info.Scale.Numerator, info.Scale.Denominator * Factor) };
-        return reduced;
+        return info with { Scale = new ScaleFactor(info.Scale.Numerator, info.Scale.Denominator * Factor) };
     }
 
     /// <summary>

@@ -113,7 +113,7 @@ internal static class PngChunkReader
         bool hasExif = false;
 
         // 8 + 12 + 13 = 33, the first byte after IHDR and its CRC.
-        int offset = 8 + ChunkOverhead + HeaderChunkLength;
+        int offset = FirstChunkOffset + ChunkOverhead + HeaderChunkLength;
         while (offset + ChunkOverhead <= data.Length)
         {
             uint length = ReadUInt32(data, offset);

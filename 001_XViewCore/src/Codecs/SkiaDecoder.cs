@@ -22,7 +22,7 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
     /// The default sets the preview threshold to 64,000,000 source pixels, which is about an 8000 x
     /// 8000 image.
     /// </summary>
-    public SkiaDecoder() : this(64000000) { }
+    public SkiaDecoder() : this(JpegPreviewPolicy.MinPixelsForPreview) { }
 
     public SkiaDecoder(long minPixelsForPreview)
     {

@@ -20,7 +20,7 @@ public sealed class BufferPool : IBufferPool, IPixelBufferOwner, IDisposable
     private const int SlotsPerClass = 8;
 
     /// <summary>크기 등급 수.</summary>
-    private const int ClassCount = 57;
+    private const int ClassCount = SizeClass.Count;
 
     /// <summary>단일 버퍼의 상한.</summary>
     private const long MaxBufferBytes = int.MaxValue;
@@ -37,7 +37,7 @@ public sealed class BufferPool : IBufferPool, IPixelBufferOwner, IDisposable
     private volatile bool _disposed;
 
     /// <summary>64바이트 정렬로 풀을 만든다.</summary>
-    public BufferPool(long budgetBytes) : this(budgetBytes, 64) { }
+    public BufferPool(long budgetBytes) : this(budgetBytes, PixelBuffer.PreferredAlignment) { }
 
     /// <summary>지정한 예산과 정렬로 풀을 만든다.</summary>
     public BufferPool(long budgetBytes, int alignment)
@@ -76,8 +76,8 @@ public sealed class BufferPool : IBufferPool, IPixelBufferOwner, IDisposable
         var byteLength = GetByteLength(width, height, format);
         // Requests above the single-buffer cap, or with no size class, can never come from a
         // stored slab.
-        var sizeClass = byteLength <= MaxBufferBytes ? SizeClass.IndexOf(byteLength) : -1;
-        if (sizeClass == -1)
+        var sizeClass = byteLength <= MaxBufferBytes ? SizeClass.IndexOf(byteLength) : SizeClass.NotPooled;
+        if (sizeClass == SizeClass.NotPooled)
             return false;
 
         var start = sizeClass * SlotsPerClass;
@@ -130,7 +130,7 @@ public sealed class BufferPool : IBufferPool, IPixelBufferOwner, IDisposable
         Interlocked.Add(ref _bytesInUse, -record.ByteLength);
 
         // Unclassed buffers have no slots and always go back to native memory.
-        if (!_disposed && record.ClassIndex != -1 && TryPush(record.ClassIndex, record.Pointer))
+        if (!_disposed && record.ClassIndex != SizeClass.NotPooled && TryPush(record.ClassIndex, record.Pointer))
         {
             Interlocked.Add(ref _bytesPooled, record.SlabBytes);
             return;
@@ -170,8 +170,8 @@ public sealed class BufferPool : IBufferPool, IPixelBufferOwner, IDisposable
     internal long GetSlabByteLength(int width, int height, PixelFormat format)
     {
         var byteLength = GetByteLength(width, height, format);
-        var sizeClass = byteLength <= MaxBufferBytes ? SizeClass.IndexOf(byteLength) : -1;
-        return sizeClass != -1 ? SizeClass.BytesOf(sizeClass) : byteLength;
+        var sizeClass = byteLength <= MaxBufferBytes ? SizeClass.IndexOf(byteLength) : SizeClass.NotPooled;
+        return sizeClass != SizeClass.NotPooled ? SizeClass.BytesOf(sizeClass) : byteLength;
     }
 
     /// <summary>
@@ -188,10 +188,10 @@ public sealed class BufferPool : IBufferPool, IPixelBufferOwner, IDisposable
             return false;
 
         var sizeClass = SizeClass.IndexOf(byteLength);
-        var slabBytes = sizeClass != -1 ? SizeClass.BytesOf(sizeClass) : byteLength;
+        var slabBytes = sizeClass != SizeClass.NotPooled ? SizeClass.BytesOf(sizeClass) : byteLength;
 
         nint pointer = 0;
-        var recycled = sizeClass != -1 && TryPop(sizeClass, out pointer);
+        var recycled = sizeClass != SizeClass.NotPooled && TryPop(sizeClass, out pointer);
         if (recycled)
         {
             // A reused slab moves from pooled to in use; committed bytes are unchanged because no
@@ -219,7 +219,7 @@ public sealed class BufferPool : IBufferPool, IPixelBufferOwner, IDisposable
     private unsafe bool TryCommit(long byteLength, int sizeClass, bool enforceBudget, out nint pointer)
     {
         pointer = 0;
-        var slabBytes = sizeClass != -1 ? SizeClass.BytesOf(sizeClass) : byteLength;
+        var slabBytes = sizeClass != SizeClass.NotPooled ? SizeClass.BytesOf(sizeClass) : byteLength;
 
         if (Interlocked.Read(ref _bytesCommitted) + slabBytes > _budgetBytes)
         {

@@ -55,10 +55,9 @@ internal sealed class AdaptivePrefetchPolicy : IPrefetchPolicy
         if (context.PageCount <= 0 || destination.IsEmpty) return 0;
 
         // 뽑을 수 있는 끝은 준비된 페이지까지다 — 0 개면 0 개다.
-        var pages = context.PagesReady;
         // The last index that may be emitted is the lower of PageCount and PagesReady, minus one;
         // 10 pages with 3 ready gives last = 2.
-        var last = Math.Min(context.PageCount, Math.Max(0, pages)) - 1;
+        var last = Math.Min(context.PageCount, Math.Max(0, context.PagesReady)) - 1;
         if (last < 0) return 0;
 
         var velocity = window.PageVelocity;

@@ -77,9 +77,8 @@ public sealed class NeighborWarmupPolicy
     // The reserve headroom keeps the current book intact.
     private static int Affordable(long freeBudgetBytes)
     {
-        // Page size used to turn the free budget into a whole number of pages.
-        const long fullPageBytes = 14_700_000L;
-        var sharePages = PixelBudget.PagesFor(freeBudgetBytes, fullPageBytes);
+        // The average page size turns the free budget into a whole number of pages.
+        var sharePages = PixelBudget.PagesFor(freeBudgetBytes, PixelBudget.AveragePageBytes);
         // A share of at most 8 pages leaves nothing for neighbors.
         return Math.Max(0, sharePages - ReserveForCurrentBook);
     }

@@ -106,7 +106,7 @@ public sealed class CodecRasterReader : IRasterReader, IDisposable, IProgressive
 
         // Only the first 12 bytes at most are offered to the registry, so a file shorter than that
         // is still resolved and not rejected here.
-        IImageDecoder? decoder = decoders.Resolve(data.Slice(0, Math.Min(12, data.Length)));
+        IImageDecoder? decoder = decoders.Resolve(data.Slice(0, Math.Min(Codecs.ImageSignature.MaxLength, data.Length)));
         if (decoder is null)
         {
             // Every failure after mapping must release the region, because the reader that would

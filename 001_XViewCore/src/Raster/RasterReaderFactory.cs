@@ -21,7 +21,7 @@ public static class RasterReaderFactory
         ArgumentNullException.ThrowIfNull(decoders);
 
         // Twelve bytes are read for the signature check; a shorter file passes the shorter span.
-        Span<byte> probe = stackalloc byte[12];
+        Span<byte> probe = stackalloc byte[ImageSignature.MaxLength];
         long fileBytes;
 
         try

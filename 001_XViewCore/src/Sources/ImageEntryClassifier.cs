@@ -48,8 +48,7 @@ public static class ImageEntryClassifier
             return ImageFormatHint.Unknown;
         }
 
-        const int chars = MaxExtensionLength;
-        Span<char> lower = stackalloc char[chars];
+        Span<char> lower = stackalloc char[MaxExtensionLength];
         // ToLowerInvariant returns -1 when the destination is too small; the length check above
         // makes that case unreachable here.
         var lowered = extension.ToLowerInvariant(lower);

@@ -7,7 +7,7 @@ public static class BookDeletePolicy
 {
     /// <summary>
     /// 휴지통으로 보내는 모드이거나, 휴지통에 못 넣는 볼륨이면 확인창을 띄운다. 영구 삭제 모드는
-    /// 이미 다른 명령(ConfirmPermanentDelete)의 몫이라 여기서 또 묻지 않는다 — 규칙 1 '한 창에서 끝난다'.
+    /// 이미 다른 명령(ConfirmPermanentDelete)의 몫이라 여기서 또 묻지 않는다 — 한 창에서 끝난다.
     /// </summary>
     public static bool NeedsConfirmation(BookDeleteMode mode, bool canRecycle = true) =>
         !canRecycle || mode is BookDeleteMode.RecycleAfterConfirm;
@@ -27,7 +27,7 @@ public static class BookDeletePolicy
                     : BookDeleteAction.Recycle;
 }
 
-/// <summary>한 권을 지운 결과. 실패를 예외로 던지지 않고 값으로 내린다(규칙 3).</summary>
+/// <summary>한 권을 지운 결과. 실패를 예외로 던지지 않고 값으로 내린다.</summary>
 public readonly record struct BookDeleteResult(
     BookDeleteError Error,
     string Path,

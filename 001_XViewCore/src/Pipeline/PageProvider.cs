@@ -69,7 +69,7 @@ public sealed class PageProvider : IPageProvider, IPipelineHost
 
         _tables = new PageTables(new PageSizeTable(count, default), new PageStateTable(count, ScaleTier.Full),
             new ReadyEventRing(ReadyRingCapacity));
-        // The pixel cache leaves the pool its decode headroom (§8.5.1).
+        // The pixel cache leaves the pool its decode headroom.
         _cache = new PixelCache(pool, PixelBudget.CacheBudgetFor(options.PixelBudgetBytes), TimeProvider.System);
         _read = new PageReadStage(source, _encoded, _metrics);
         _decode = new PageDecodeStage(decoders, pool, _cache, _tables, _metrics, _tracker, source.Id, Wake);

@@ -31,7 +31,7 @@ internal sealed class PageStateTable {
 	// tiers whose decode is too large for the pixel budget; held so the planner cannot retry them forever on an oversized-preview reject.
 	private readonly byte[] _overCapTiers;
 
-	// Dead-tier marks are the rare, structural write, guarded separately (§6.1).
+	// Dead-tier marks are the rare, structural write, guarded separately.
 	private readonly Lock _deadGate = new Lock();
 
 	/// <summary>

@@ -7,7 +7,7 @@ namespace XView.Core.Pipeline;
 /// The <see cref="PipelineStats"/> record design and the <see cref="DecayingHistogram"/> is what computes it.
 /// </remarks>
 internal sealed class PipelineMetrics {
-	// p95: the planner's budgeting-tail by section 8.4
+	// p95: the planner's budgeting tail
 	private const double DecodeQuantile = 0.95;
 
 	private readonly TimeProvider _time;

@@ -3,9 +3,6 @@ namespace XView.Core.Pipeline;
 /// <summary>
 /// The internal signal on which the viewport scheduler acts.
 /// </summary>
-/// <remarks>
-/// See section 8.1.
-/// </remarks>
 internal readonly record struct PipelineStats(
 	StageCost Decode,
 	StageCost Read,

@@ -25,9 +25,9 @@ internal static class PixelBudget {
 	internal const long MaximumBytes = 2L << 30;
 	// one eighth of installed memory.
 	internal const int InstalledMemoryDivisor = 8;
-	// Upper bound of the speculative byte cap (§8.4.1).
+	// Upper bound of the speculative byte cap.
 	internal const long SpeculativeUnitBytes = 16 << 20;
-	// Decode working set runs beyond the bitmap, so the cache takes the portion remaining here (§8.5.1).
+	// Decode working set runs beyond the bitmap, so the cache takes the portion remaining here.
 	internal const int DecodeHeadroomDivisor = 8;
 	// Tier factors are eighths, so scaling by the square of a tier divides by 64.
 	private const long TierDenominatorSquared = 64L;
@@ -50,7 +50,7 @@ internal static class PixelBudget {
 	}
 
 	/// <summary>
-	/// The encoded cache budget: the pool budget less the decode headroom (§8.5.1).
+	/// The encoded cache budget: the pool budget less the decode headroom.
 	/// </summary>
 	internal static long CacheBudgetFor(long poolBudgetBytes) {
 		// Keeps seven eighths, e.g. 1 GiB gives 896 MiB; the result is at least 1 byte, and a
@@ -59,7 +59,7 @@ internal static class PixelBudget {
 	}
 
 	/// <summary>
-	/// The speculative byte cap for a budget: one speculative unit, clamped down with the budget (§8.4.1).
+	/// The speculative byte cap for a budget: one speculative unit, clamped down with the budget.
 	/// </summary>
 	internal static long SpeculativeUnitFor(long pixelBudgetBytes) {
 		// One eighth of the budget, never below 1 MiB, so 2 GiB still caps at 16 MiB and 64 MiB

@@ -5,7 +5,7 @@ namespace XView.Core.Raster;
 /// <summary>
 /// Receives a raster's pixels while its bake is still reading them, so the final cache entry costs
 /// no second pass over the picture — the raster-side twin of
-/// <see cref="Codecs.IProgressiveDecodeSink"/>, and the same lifetime contract.
+/// <see cref="IDecodePreviewSink"/>, and the same lifetime contract.
 /// </summary>
 public interface IRasterPreviewSink
 {

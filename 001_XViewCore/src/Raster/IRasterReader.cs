@@ -7,7 +7,7 @@ namespace XView.Core.Raster;
 /// </summary>
 public interface IRasterReader : IDisposable
 {
-    /// <summary>Level 0's size: what <see cref="RasterPyramid.Descriptors"/> index 0 measures.</summary>
+    /// <summary>Level 0's size: what <see cref="RasterPyramid.Levels"/> index 0 measures.</summary>
     PageDimensions FullSize { get; }
 
     /// <summary>

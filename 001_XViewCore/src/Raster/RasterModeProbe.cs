@@ -6,8 +6,8 @@ namespace XView.Core.Raster;
 
 /// <summary>
 /// 파일이 "큰 페이지" 축에 속하는지 한 번의 짧은 헤더 읽기로 판정한다. 픽셀은 디코드하지 않으므로 거대 영상에서도 빠르다 —
-/// TIFF 는 매직으로, 일반 래스터(RAW 포함)는 등록된 디코더들의 <see cref="IImageDecoder.TryReadInfo"/> 로 판정한다(TASK-103).
-/// 화면·프리페치 계획을 세우기 전에 부른다(TASK-056 T8).
+/// TIFF 는 매직으로, 일반 래스터(RAW 포함)는 등록된 디코더들의 <see cref="IImageDecoder.TryReadInfo"/> 로 판정한다.
+/// 화면·프리페치 계획을 세우기 전에 부른다.
 /// </summary>
 public static class RasterModeProbe
 {
@@ -19,14 +19,13 @@ public static class RasterModeProbe
 
     /// <summary>
     /// 페이지 크기(픽셀당 4바이트)가 페이지 버퍼의 할당 한도를 넘는가. 이때 TIFF 는 <see cref="TiffRasterReader"/> 로,
-    /// 나머지 거대 영상은 코덱의 페이지 축소 디코드로 길을 바꾼다(TASK-106). 차원만으로 판정해서 버퍼·전신 펼침을 짓지 않는다.
+    /// 나머지 거대 영상은 코덱의 페이지 축소 디코드로 길을 바꾼다. 차원만으로 판정해서 버퍼·전신 펼침을 짓지 않는다.
     /// </summary>
     public static bool ExceedsPageBuffer(PageDimensions size) =>
         size.IsValid && (long)size.Width * size.Height * 4L > int.MaxValue;
 
     /// <summary>
-    /// 파일이 처리 엔진의 <i>페이지 축</i>에 속하는가 — TIFF 거나, 등록된 디코더가 인식하는 거대 영상(ML-003)인가. 폴더 가상 쪽 브라우저가 이 한 곳을 쓰므로 RAW 판정이 양쪽에서 어긋나지 않는다
-    /// (TASK-103).
+    /// 파일이 처리 엔진의 <i>페이지 축</i>에 속하는가 — TIFF 거나, 등록된 디코더가 인식하는 거대 영상인가. 폴더 가상 쪽 브라우저가 이 한 곳을 쓰므로 RAW 판정이 양쪽에서 어긋나지 않는다.
     /// </summary>
     public static bool BelongsToRasterAxis(string path, IDecoderRegistry decoders)
     {
@@ -40,7 +39,7 @@ public static class RasterModeProbe
         return LooksLikeTiff(path) || IsOversizedImage(path, decoders);
     }
 
-    /// <summary>파일이 거대 영상 축(TASK-056 T8)에 속하는가 — 원본 차원이 페이지 버퍼 한도를 넘는가.</summary>
+    /// <summary>파일이 거대 영상 축에 속하는가 — 원본 차원이 페이지 버퍼 한도를 넘는가.</summary>
     public static bool IsOversizedImage(string path, IDecoderRegistry decoders)
     {
         ArgumentException.ThrowIfNullOrEmpty(path);
@@ -52,10 +51,10 @@ public static class RasterModeProbe
     }
 
     /// <summary>
-    /// 원본 픽셀 차원을 한 번의 짧은 헤더 읽기로 판정한다(TASK-122). 화면 계획은 크기만 필요하니 디코드 없이 읽는다(TASK-056 T8) —
-    /// 등록된 디코더들의 <see cref="IImageDecoder.TryReadInfo"/> 로(TASK-103).
+    /// 원본 픽셀 차원을 한 번의 짧은 헤더 읽기로 판정한다. 화면 계획은 크기만 필요하니 디코드 없이 읽는다 —
+    /// 등록된 디코더들의 <see cref="IImageDecoder.TryReadInfo"/> 로.
     /// TIFF 가 64KB 머리 판독으로 차원을 못 얻으면(IFD 가 파일 뒤쪽에 있는 경우 등), 가벼운 <i>열기</i>로 한 번 더
-    /// 본다 — 거대 영상을 처리할 수 없다고 틀린 판정을 굳히지 않는다(TASK-135).
+    /// 본다 — 거대 영상을 처리할 수 없다고 틀린 판정을 굳히지 않는다.
     /// </summary>
     public static bool TryGetFullSize(string path, IDecoderRegistry decoders, out PageDimensions size)
     {
@@ -74,7 +73,7 @@ public static class RasterModeProbe
     }
 
     /// <summary>
-    /// 앞머리만으로 차원을 얻지 못한 TIFF 의 차원을 — 리더를 한 번 열어 확정한다(TASK-135, D13). 리더는 넘기지 않고 바로 닫는다.
+    /// 앞머리만으로 차원을 얻지 못한 TIFF 의 차원을 — 리더를 한 번 열어 확정한다. 리더는 넘기지 않고 바로 닫는다.
     /// </summary>
     private static bool TryReadSizeByOpening(string path, IDecoderRegistry decoders, out PageDimensions size)
     {
@@ -140,7 +139,7 @@ public static class RasterModeProbe
     }
 
     /// <summary>
-    /// 파일 앞머리만 읽어 원본 픽셀 차원을 판독한다(TASK-103). 등록된 디코더들이 버퍼를 보고 인식하고, <see cref="IImageDecoder.TryReadInfo"/> 가
+    /// 파일 앞머리만 읽어 원본 픽셀 차원을 판독한다. 등록된 디코더들이 버퍼를 보고 인식하고, <see cref="IImageDecoder.TryReadInfo"/> 가
     /// 픽셀을 펼치지 않고 차원을 꺼낸다.
     /// </summary>
     public static bool TryReadSize(string path, IDecoderRegistry decoders, out PageDimensions size)

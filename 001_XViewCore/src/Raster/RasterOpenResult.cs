@@ -3,7 +3,7 @@ using XView.Core.Geo;
 namespace XView.Core.Raster;
 
 /// <summary>
-/// 래스터 파일을 여는 결과 — 예외 대신 값(D11). 성공 시 소유권이 넘어간 리더와 함께 <see cref="Geo"/> 지리 참조(D16)를 전한다.
+/// 래스터 파일을 여는 결과 — 예외 대신 값. 성공 시 소유권이 넘어간 리더와 함께 <see cref="Geo"/> 지리 참조를 전한다.
 /// 지리 캐리어는 리더 안에 두지 않는다. 값 없는 참조는 일반 RGB.
 /// </summary>
 public readonly struct RasterOpenResult
@@ -19,7 +19,7 @@ public readonly struct RasterOpenResult
     /// <summary>파일 최초 열기/탐색이 성공하면 non-null; 이 객체가 수명을 소유(Dispose 로 핸들 반납).</summary>
     public IRasterReader? Reader { get; }
 
-    /// <summary>지리 참조(D16) — <see cref="Ok(IRasterReader, GeoReference)"/> 로 건네진 값, 기본은 일반 RGB.</summary>
+    /// <summary>지리 참조 — <see cref="Ok(IRasterReader, GeoReference)"/> 로 건네진 값, 기본은 일반 RGB.</summary>
     public GeoReference Geo { get; }
 
     public RasterError Error { get; }
@@ -37,7 +37,7 @@ public readonly struct RasterOpenResult
     public static RasterOpenResult Ok(IRasterReader ownedReader) =>
         Ok(ownedReader, GeoReference.None);
 
-    /// <summary>지리 참조가 실린 성공 결과(D16 — GeoTIFF 턴).</summary>
+    /// <summary>지리 참조가 실린 성공 결과(GeoTIFF).</summary>
     public static RasterOpenResult Ok(IRasterReader ownedReader, GeoReference geo)
     {
         // A null reader would give a success with nothing to dispose, so it is rejected.

@@ -3,7 +3,7 @@ using XView.Abstractions;
 namespace XView.Core.Raster;
 
 /// <summary>
-/// 원본 페이지를 줄여 가진 같은 페이지의 해상도 레벨들 — 한 장의 여러 표현이지 *별개 세션* 이 아니다(D7).
+/// 원본 페이지를 줄여 가진 같은 페이지의 해상도 레벨들 — 한 장의 여러 표현이지 *별개 세션* 이 아니다.
 /// </summary>
 public sealed class RasterPyramid
 {

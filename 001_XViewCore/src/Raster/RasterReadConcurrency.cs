@@ -1,7 +1,7 @@
 namespace XView.Core.Raster;
 
 /// <summary>
-/// 래스터 읽기의 병렬도 계획. worker 는 밴드 단위로 나뉘므로 밴드 수를 넘지 않는다(TASK-108).
+/// 래스터 읽기의 병렬도 계획. worker 는 밴드 단위로 나뉘므로 밴드 수를 넘지 않는다.
 /// </summary>
 public readonly record struct RasterReadConcurrency(int MaxWorkers, long MinParallelBytes)
 {

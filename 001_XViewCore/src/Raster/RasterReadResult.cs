@@ -3,7 +3,7 @@ using XView.Abstractions;
 namespace XView.Core.Raster;
 
 /// <summary>
-/// 픽셀을 실제로 읽은(혹은 읽지 못한) 결과 — 예외 대신 값(D11). <see cref="Pixels"/>는 소유권과 함께 건네지며,
+/// 픽셀을 실제로 읽은(혹은 읽지 못한) 결과 — 예외 대신 값. <see cref="Pixels"/>는 소유권과 함께 건네지며,
 /// <c>using var result = reader.ReadRegion(...)</c> 이 표준이다. 실패 경로도 구조체만으로 표현한다.
 /// </summary>
 public readonly struct RasterReadResult
@@ -28,7 +28,7 @@ public readonly struct RasterReadResult
     /// <summary>이 읽기에서 해석한 블록 수.</summary>
     public long BlocksRead { get; }
 
-    /// <summary><i>잠정</i> 불투명도 — 출력 경계 2 의 단조 게이트가 성공 건만 누적·기각한다(RFC-002 §6, D17). 실패·취소 건은 이 값이 무엇이든 게이트를 건드리지 않는다.</summary>
+    /// <summary><i>잠정</i> 불투명도 — 단조 게이트가 성공 건만 누적·기각한다. 실패·취소 건은 이 값이 무엇이든 게이트를 건드리지 않는다.</summary>
     public bool IsOpaque { get; }
 
     public RasterError Error { get; }
@@ -39,7 +39,7 @@ public readonly struct RasterReadResult
 
     /// <summary>
     /// 성공 결과 — <paramref name="ownedPixels"/>는 이 순간부터 호출부가 Dispose 할 의무를 진다.
-    /// <paramref name="isOpaque"/>는 잠정값이다(출력 경계 2 의 단조 게이트가 구조에서 결정, D17 — 판독부의 값은 권고).
+    /// <paramref name="isOpaque"/>는 잠정값이다(단조 게이트가 구조에서 결정 — 판독부의 값은 권고).
     /// </summary>
     public static RasterReadResult Ok(
         PixelBuffer ownedPixels, in RasterLevel level, in RasterRegion region,

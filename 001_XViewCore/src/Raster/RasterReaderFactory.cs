@@ -4,8 +4,8 @@ using XView.Core.Codecs;
 namespace XView.Core.Raster;
 
 /// <summary>
-/// 파일을 여는 팩토리(A7) — 앞머리 서명이 TIFF 면 <see cref="TiffRasterReader"/>, 아니면 코덱 리더로 연다.
-/// 실패는 예외 대신 <see cref="RasterOpenResult.Fail"/> 로 답한다(D11).
+/// 파일을 여는 팩토리 — 앞머리 서명이 TIFF 면 <see cref="TiffRasterReader"/>, 아니면 코덱 리더로 연다.
+/// 실패는 예외 대신 <see cref="RasterOpenResult.Fail"/> 로 답한다.
 /// </summary>
 public static class RasterReaderFactory
 {
@@ -13,7 +13,7 @@ public static class RasterReaderFactory
         Open(path, decoders, RasterReadConcurrency.Default);
 
     /// <summary>
-    /// 읽기 병렬도까지 고르는 열기 — 현장 검증·회귀 검사용 진입점. 뷰어 경로는 기본값 <see cref="RasterReadConcurrency.Default"/> 그대로다(TASK-108).
+    /// 읽기 병렬도까지 고르는 열기 — 현장 검증·회귀 검사용 진입점. 뷰어 경로는 기본값 <see cref="RasterReadConcurrency.Default"/> 그대로다.
     /// </summary>
     public static RasterOpenResult Open(string path, IDecoderRegistry decoders, RasterReadConcurrency concurrency)
     {

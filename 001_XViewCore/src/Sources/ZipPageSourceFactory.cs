@@ -61,7 +61,7 @@ public sealed class ZipPageSourceFactory : IPageSourceFactory
             }
 
             // Delete sharing lets the file be renamed or removed while open; failures then show up
-            // as IoError on later reads.
+            // as IoFailure on later reads.
             handle = File.OpenHandle(
                 path,
                 FileMode.Open,
@@ -121,7 +121,7 @@ public sealed class ZipPageSourceFactory : IPageSourceFactory
         SourceOpenLimits limits = SourceOpenLimits.From(options);
         ZipPageList pageList = ZipPageListBuilder.Build(index);
         // The total is checked before the empty and encrypted checks, so oversized archives report
-        // LimitExceeded first.
+        // TooLarge first.
         if (pageList.TotalUncompressedBytes > limits.MaxTotalBytes)
         {
             return OpenResult.Fail(OpenError.TooLarge, "압축 해제 총 크기가 방어 한도를 넘습니다");

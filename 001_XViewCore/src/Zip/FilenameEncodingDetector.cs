@@ -10,7 +10,7 @@ namespace XView.Core.Zip;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>Precedence:</b> a caller-supplied <see cref="FilenameOptions.Encoding"/> override wins over everything;
+/// <b>Precedence:</b> a caller-supplied <see cref="OpenOptions.FilenameCodePage"/> override wins over everything;
 /// otherwise General-Purpose-Flags bit&#xA0;11 says UTF-8 outright; otherwise a full-input UTF-8 validity
 /// check; otherwise a CP949/Shift_JIS score off real bytes.
 /// </para>
@@ -50,7 +50,7 @@ public static class FilenameEncodingDetector
     /// name; it outranks the UTF-8 validity check and is reported at confidence 1.0.
     /// </param>
     /// <param name="overrideCodePage">
-    /// A caller override (<see cref="FilenameOptions.Encoding"/>) that wins over every detection
+    /// A caller override (<see cref="OpenOptions.FilenameCodePage"/>) that wins over every detection
     /// signal above. <c>null</c> means no override: detect normally.
     /// </param>
     /// <returns>The chosen code page and the confidence in it.</returns>

@@ -60,7 +60,7 @@ internal sealed class Win2DFilterChain : IDisposable
         if (!plan.UseSharpen)
             return image;
 
-        var sharpen = _sharpen ?? Create();
+        var sharpen = _sharpen ?? CreateSharpen();
         sharpen.Source = (IGraphicsEffectSource)image;
         sharpen.Amount = _sharpenAmount;
 
@@ -116,7 +116,7 @@ internal sealed class Win2DFilterChain : IDisposable
         _sharpen = null;
     }
 
-    private SharpenEffect Create()
+    private SharpenEffect CreateSharpen()
     {
         var sharpen = new SharpenEffect { Threshold = SharpenThreshold };
         _sharpen = sharpen;

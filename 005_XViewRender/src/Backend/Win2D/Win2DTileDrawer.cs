@@ -91,28 +91,28 @@ internal static class Win2DTileDrawer
 
             // Each tile is cut to the visible region, then mapped into the box by its share of the
             // panel. Tiles that do not meet the region are skipped.
-            float tile_left = MathF.Max(left, rect.X);
-            float tile_top = MathF.Max(top, rect.Y);
-            float tile_right = MathF.Min(right, rect.X + rect.Width);
-            float tile_bottom = MathF.Min(bottom, rect.Y + rect.Height);
-            if (tile_right - tile_left <= 0f || tile_bottom - tile_top <= 0f)
+            float tileLeft = MathF.Max(left, rect.X);
+            float tileTop = MathF.Max(top, rect.Y);
+            float tileRight = MathF.Min(right, rect.X + rect.Width);
+            float tileBottom = MathF.Min(bottom, rect.Y + rect.Height);
+            if (tileRight - tileLeft <= 0f || tileBottom - tileTop <= 0f)
             {
                 continue;
             }
 
             var destination = new Rect(
-                (tile_left - left) / panelWidth * boxWidth,
-                (tile_top - top) / panelHeight * boxHeight,
-                (tile_right - tile_left) / panelWidth * boxWidth,
-                (tile_bottom - tile_top) / panelHeight * boxHeight);
+                (tileLeft - left) / panelWidth * boxWidth,
+                (tileTop - top) / panelHeight * boxHeight,
+                (tileRight - tileLeft) / panelWidth * boxWidth,
+                (tileBottom - tileTop) / panelHeight * boxHeight);
 
             // The source rectangle is in tile-local pixels, because each bitmap holds only its own
             // tile.
             var tileSource = new Rect(
-                tile_left - rect.X,
-                tile_top - rect.Y,
-                tile_right - tile_left,
-                tile_bottom - tile_top);
+                tileLeft - rect.X,
+                tileTop - rect.Y,
+                tileRight - tileLeft,
+                tileBottom - tileTop);
 
             if (filters is null && brightness is null)
             {

@@ -69,9 +69,8 @@ public readonly record struct UserOrientation(QuarterTurn Turn, bool FlipHorizon
     /// </summary>
     public void UnmapUnitPoint(float x, float y, out float sourceX, out float sourceY)
     {
-        float flippedX = FlipHorizontal ? 1f - x : x;
-        float flippedY = FlipVertical ? 1f - y : y;
-        float sourceUnitX = flippedX, sourceUnitY = flippedY;
+        float sourceUnitX = FlipHorizontal ? 1f - x : x;
+        float sourceUnitY = FlipVertical ? 1f - y : y;
         // The inverse undoes the flips first and then the turns, reversing MapPoint's order. Each
         // pass undoes one clockwise quarter turn in the unit box.
         for (int step = (int)Turn; step > 0; step--)

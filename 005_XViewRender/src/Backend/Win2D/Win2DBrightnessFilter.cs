@@ -1,6 +1,5 @@
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Effects;
-using Windows.Graphics.Effects;
 
 namespace XView.Render.Backend.Win2D;
 
@@ -29,9 +28,7 @@ internal sealed class Win2DBrightnessFilter : IDisposable
         transfer.RedSlope = _factor;
         transfer.GreenSlope = _factor;
         transfer.BlueSlope = _factor;
-        // The source must be a Win2D image that also implements the effect source interface, or
-        // this cast throws.
-        transfer.Source = (IGraphicsEffectSource)source;
+        transfer.Source = source;
         return transfer;
     }
 

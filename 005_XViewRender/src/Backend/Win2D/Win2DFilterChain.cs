@@ -1,6 +1,5 @@
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Effects;
-using Windows.Graphics.Effects;
 using XView.Render.Filters;
 
 namespace XView.Render.Backend.Win2D;
@@ -53,7 +52,7 @@ internal sealed class Win2DFilterChain : IDisposable
             soften.BlurAmount = radius.Pixels;
             // Soften always reads the original bitmap, so sharpen sees the blurred result when
             // soften runs.
-            soften.Source = (IGraphicsEffectSource)source;
+            soften.Source = source;
             image = soften;
         }
 
@@ -61,7 +60,7 @@ internal sealed class Win2DFilterChain : IDisposable
             return image;
 
         var sharpen = _sharpen ?? CreateSharpen();
-        sharpen.Source = (IGraphicsEffectSource)image;
+        sharpen.Source = image;
         sharpen.Amount = _sharpenAmount;
 
         // These levels end after sharpen; the remaining levels add a blur and unsharp blend.
@@ -71,13 +70,13 @@ internal sealed class Win2DFilterChain : IDisposable
         var blur = _blur ?? CreateBlur();
         // The coarse blur reads the sharpened image so the blend subtracts detail of the same
         // input.
-        blur.Source = (IGraphicsEffectSource)sharpen;
+        blur.Source = sharpen;
 
         var unsharp = _unsharp ?? CreateUnsharp();
         // Both composite inputs derive from the sharpened node; output is Source1Amount times
         // sharpen plus Source2Amount times blur, since multiply and offset are zero.
-        unsharp.Source1 = (IGraphicsEffectSource)sharpen;
-        unsharp.Source2 = (IGraphicsEffectSource)blur;
+        unsharp.Source1 = sharpen;
+        unsharp.Source2 = blur;
         var blend = UnsharpBlend.ForLineArt(_sharpenAmount);
         unsharp.Source1Amount = blend.SourceAmount;
         unsharp.Source2Amount = blend.BlurAmount;

@@ -20,8 +20,8 @@ public sealed class ViewportState
     private float _dpiScale = 1f;
     private float _contentWidth = 1f;
     private float _contentHeight = 1f;
-    private float _minZoom = 0.02f;
-    private float _maxZoom = 16f;
+    private float _minZoom = ViewportMath.DefaultMinZoom;
+    private float _maxZoom = ViewportMath.DefaultMaxZoom;
 
     public ViewportTransform Transform => _transform;
     public FitMode FitMode => _fitMode;

@@ -31,9 +31,9 @@ internal sealed class Win2DFilterChain : IDisposable
     {
         _level = level;
         // Non-finite amounts become zero; finite ones are limited to 0 through 3.75.
-        _softenAmount = float.IsFinite(softenAmount) ? Math.Clamp(softenAmount, 0f, 3.75f) : 0f;
+        _softenAmount = float.IsFinite(softenAmount) ? Math.Clamp(softenAmount, 0f, FilterSettings.MaxSoftenAmount) : 0f;
         // Non-finite amounts become zero; finite ones are limited to 0 through 10.
-        _sharpenAmount = float.IsFinite(sharpenAmount) ? Math.Clamp(sharpenAmount, 0f, 10f) : 0f;
+        _sharpenAmount = float.IsFinite(sharpenAmount) ? Math.Clamp(sharpenAmount, 0f, FilterSettings.MaxSharpenAmount) : 0f;
     }
 
     public ICanvasImage Prepare(CanvasBitmap source)

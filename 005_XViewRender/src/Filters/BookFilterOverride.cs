@@ -1,8 +1,7 @@
 namespace XView.Render.Filters
 {
     /// <summary>
-    /// A single document's answer to the global filter suite
-    /// (viewer_spec_section_image_adjustment_appendix.md R5). Session state
+    /// A single document's answer to the global filter suite. Session state
     /// only, never persisted: opening a different document resets it. A forced
     /// level bypasses the style gate and its soft-gallery threshold; it never
     /// overrides app-owner policy or user dismissal.

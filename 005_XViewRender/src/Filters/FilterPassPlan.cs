@@ -1,7 +1,7 @@
 namespace XView.Render.Filters
 {
     /// <summary>
-    /// The guarded, bit-exact subset of the R4 effect priorities that can differ
+    /// The guarded, bit-exact subset of the effect priorities that can differ
     /// from image-free on a typical comic page.
     /// </summary>
     internal readonly record struct FilterPassPlan(bool UseSoften, bool UseSharpen)

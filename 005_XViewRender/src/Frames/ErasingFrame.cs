@@ -2,7 +2,7 @@ namespace XView.Render.Frames
 {
     /// <summary>
     /// A reader frame that owns at least one page is never blank. The suite
-    /// samples a true frame every present; an all-off frame erases (F3.9/F-ADJ).
+    /// samples a true frame every present; an all-off frame erases.
     /// </summary>
     public static class ErasingFrame
     {

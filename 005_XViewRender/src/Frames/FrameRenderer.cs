@@ -9,7 +9,7 @@ namespace XView.Render.Frames
     /// <summary>
     /// Draws one frame from drawable layouts: best cached texture, then an upload
     /// inside the shared upload budget, then the coarse fallback, then a
-    /// placeholder. Pages without usable pixels are never drawn (F4.3).
+    /// placeholder. Pages without usable pixels are never drawn.
     /// </summary>
     public sealed class FrameRenderer
     {

@@ -6,7 +6,7 @@ namespace XView.Render.Frames
     /// <summary>
     /// Maps a page's authoritative provider state to the placeholder it
     /// presents. Error outranks every in-flight state; a page with a known
-    /// size shows the skeleton until its state advances (F4.3).
+    /// size shows the skeleton until its state advances.
     /// Pure, so the selection logic is unit-testable without a backend.
     /// </summary>
     public static class PlaceholderSelector

@@ -3,7 +3,7 @@ namespace XView.Render.Frames
     /// <summary>
     /// Per-frame upload allowance. Spending is allocation-free bookkeeping
     /// reset at the start of each composed frame, so uploads are smoothed
-    /// across frames and never happen in bulk (F3.9, F4.12).
+    /// across frames and never happen in bulk.
     /// </summary>
     public sealed class UploadBudget
     {

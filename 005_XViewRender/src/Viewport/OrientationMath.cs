@@ -3,7 +3,7 @@ using XView.Abstractions;
 namespace XView.Render.Viewport;
 
 /// <summary>
-/// EXIF 가로세로 보정과 R59 회전·반전의 합성 — 표현 방식을 바꾸지 않고 값만 더한다.
+/// EXIF 가로세로 보정과 사용자 회전·반전의 합성 — 표현 방식을 바꾸지 않고 값만 더한다.
 ///
 /// 각 변환을 (쿼터턴 · 거울 여부) 쌍으로 보면 합성은 군 연산이 된다:
 ///   (a₁,m₁) ∘ (a₂,m₂) = (a₁ + (m₁ ? −a₂ : a₂), m₁ ≠ m₂)

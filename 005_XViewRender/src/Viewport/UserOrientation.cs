@@ -1,7 +1,7 @@
 namespace XView.Render.Viewport;
 
 /// <summary>
-/// 사용자 회전·반전 (R59) — <c>Turn</c> → <c>FlipHorizontal</c>·<c>FlipVertical</c> 순서로 적용한다
+/// 사용자 회전·반전 — <c>Turn</c> → <c>FlipHorizontal</c>·<c>FlipVertical</c> 순서로 적용한다
 /// (표시 좌표계: X 오른쪽 +, Y 아래쪽 +, <c>Turn.Clockwise90</c> = 시계 방향 90°).
 ///
 /// 픽셀 버퍼를 재배치하지 않는 순수 값 타입이다 — 좌표 사상과 치수 환산만 한다.

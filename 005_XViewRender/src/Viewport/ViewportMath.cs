@@ -40,7 +40,7 @@ public static class ViewportMath
     }
 
     /// <summary>
-    /// <see cref="FitZoom(FitMode, float, float, float, float, float)"/> + 자동 맞춤의 과대 확대 억제(R29.4) —
+    /// <see cref="FitZoom(FitMode, float, float, float, float, float)"/> + 자동 맞춤의 과대 확대 억제 —
     /// 켜져 있으면 자동 맞춤 배율이 1을 넘지 않는다.
     /// </summary>
     public static float FitZoom(FitMode mode, float contentWidth, float contentHeight,
@@ -135,10 +135,10 @@ public static class ViewportMath
             viewWidth * 0.5f - fractionX * contentWidth * zoom,
             viewHeight * 0.5f - fractionY * contentHeight * zoom);
 
-    // ── R30.1 이동 가능 범위 제한 ─────────────────────────────────────
+    // ── 이동 가능 범위 제한 ─────────────────────────────────────
 
     /// <summary>
-    /// 이동 가능 범위만큼만 팬 허용(R30.1) — 내용이 창보다 크면 여백이 생기지 않도록 제한하고,
+    /// 이동 가능 범위만큼만 팬 허용 — 내용이 창보다 크면 여백이 생기지 않도록 제한하고,
     /// 내용이 창보다 작으면 가운데 정렬을 유지한다.
     /// </summary>
     public static ViewportTransform ClampPan(in ViewportTransform transform,
@@ -175,7 +175,7 @@ public static class ViewportMath
         return (int)MathF.Ceiling(value);
     }
 
-    /// <summary>한 축의 확대된 길이(<paramref name="scaledLength"/>)가 창 길이(<paramref name="viewLength"/>) 이하이면 가운데 정렬, 크면 여백이 생기지 않도록 팬을 제한한다(R30.1).</summary>
+    /// <summary>한 축의 확대된 길이(<paramref name="scaledLength"/>)가 창 길이(<paramref name="viewLength"/>) 이하이면 가운데 정렬, 크면 여백이 생기지 않도록 팬을 제한한다.</summary>
     private static float ClampAxis(float pan, float scaledLength, float viewLength)
         => scaledLength <= viewLength ? (viewLength - scaledLength) * 0.5f : Math.Clamp(pan, viewLength - scaledLength, 0f);
 }

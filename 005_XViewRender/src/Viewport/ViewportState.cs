@@ -119,7 +119,7 @@ public sealed class ViewportState
     }
 
     /// <summary>
-    /// 과대 확대 억제 켜고 끄기(R29.4) — 중심 보존.
+    /// 과대 확대 억제 켜고 끄기 — 중심 보존.
     /// </summary>
     public void SetShrinkOversizedOnly(bool enabled)
     {
@@ -214,7 +214,7 @@ public sealed class ViewportState
         => SetFitMode(_lastAutoFit);
 
     /// <summary>
-    /// 팬 이동 — 이동 가능 범위로 제한한다(R30.1).
+    /// 팬 이동 — 이동 가능 범위로 제한한다.
     /// </summary>
     public void PanBy(float deltaX, float deltaY)
     {

@@ -4,7 +4,7 @@ using XView.Render.Backend;
 namespace XView.Render.Viewport;
 
 /// <summary>
-/// 내용 좌표 → 창 좌표의 2D 변환(R27.1) — 순수 수치 타입.
+/// 내용 좌표 → 창 좌표의 2D 변환 — 순수 수치 타입.
 /// </summary>
 public readonly record struct ViewportTransform(float Zoom, float PanX, float PanY)
 {

@@ -20,8 +20,8 @@ public sealed class ViewportState
     private float _dpiScale = 1f;
     private float _contentWidth = 1f;
     private float _contentHeight = 1f;
-    private float _minZoom = 0.02f;
-    private float _maxZoom = 16f;
+    private float _minZoom = ViewportMath.DefaultMinZoom;
+    private float _maxZoom = ViewportMath.DefaultMaxZoom;
 
     public ViewportTransform Transform => _transform;
     public FitMode FitMode => _fitMode;
@@ -119,7 +119,7 @@ public sealed class ViewportState
     }
 
     /// <summary>
-    /// 과대 확대 억제 켜고 끄기(R29.4) — 중심 보존.
+    /// 과대 확대 억제 켜고 끄기 — 중심 보존.
     /// </summary>
     public void SetShrinkOversizedOnly(bool enabled)
     {
@@ -214,7 +214,7 @@ public sealed class ViewportState
         => SetFitMode(_lastAutoFit);
 
     /// <summary>
-    /// 팬 이동 — 이동 가능 범위로 제한한다(R30.1).
+    /// 팬 이동 — 이동 가능 범위로 제한한다.
     /// </summary>
     public void PanBy(float deltaX, float deltaY)
     {

@@ -1,6 +1,5 @@
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Effects;
-using Windows.Graphics.Effects;
 using XView.Render.Filters;
 
 namespace XView.Render.Backend.Win2D;
@@ -32,9 +31,9 @@ internal sealed class Win2DFilterChain : IDisposable
     {
         _level = level;
         // Non-finite amounts become zero; finite ones are limited to 0 through 3.75.
-        _softenAmount = float.IsFinite(softenAmount) ? Math.Clamp(softenAmount, 0f, 3.75f) : 0f;
+        _softenAmount = float.IsFinite(softenAmount) ? Math.Clamp(softenAmount, 0f, FilterSettings.MaxSoftenAmount) : 0f;
         // Non-finite amounts become zero; finite ones are limited to 0 through 10.
-        _sharpenAmount = float.IsFinite(sharpenAmount) ? Math.Clamp(sharpenAmount, 0f, 10f) : 0f;
+        _sharpenAmount = float.IsFinite(sharpenAmount) ? Math.Clamp(sharpenAmount, 0f, FilterSettings.MaxSharpenAmount) : 0f;
     }
 
     public ICanvasImage Prepare(CanvasBitmap source)
@@ -53,15 +52,15 @@ internal sealed class Win2DFilterChain : IDisposable
             soften.BlurAmount = radius.Pixels;
             // Soften always reads the original bitmap, so sharpen sees the blurred result when
             // soften runs.
-            soften.Source = (IGraphicsEffectSource)source;
+            soften.Source = source;
             image = soften;
         }
 
         if (!plan.UseSharpen)
             return image;
 
-        var sharpen = _sharpen ?? Create();
-        sharpen.Source = (IGraphicsEffectSource)image;
+        var sharpen = _sharpen ?? CreateSharpen();
+        sharpen.Source = image;
         sharpen.Amount = _sharpenAmount;
 
         // These levels end after sharpen; the remaining levels add a blur and unsharp blend.
@@ -71,13 +70,13 @@ internal sealed class Win2DFilterChain : IDisposable
         var blur = _blur ?? CreateBlur();
         // The coarse blur reads the sharpened image so the blend subtracts detail of the same
         // input.
-        blur.Source = (IGraphicsEffectSource)sharpen;
+        blur.Source = sharpen;
 
         var unsharp = _unsharp ?? CreateUnsharp();
         // Both composite inputs derive from the sharpened node; output is Source1Amount times
         // sharpen plus Source2Amount times blur, since multiply and offset are zero.
-        unsharp.Source1 = (IGraphicsEffectSource)sharpen;
-        unsharp.Source2 = (IGraphicsEffectSource)blur;
+        unsharp.Source1 = sharpen;
+        unsharp.Source2 = blur;
         var blend = UnsharpBlend.ForLineArt(_sharpenAmount);
         unsharp.Source1Amount = blend.SourceAmount;
         unsharp.Source2Amount = blend.BlurAmount;
@@ -116,7 +115,7 @@ internal sealed class Win2DFilterChain : IDisposable
         _sharpen = null;
     }
 
-    private SharpenEffect Create()
+    private SharpenEffect CreateSharpen()
     {
         var sharpen = new SharpenEffect { Threshold = SharpenThreshold };
         _sharpen = sharpen;

@@ -51,12 +51,8 @@ internal static class GeoText
 	/// chosen <see cref="GeoMapService"/>. Culture-invariant coordinates.</summary>
 	public static string MapUrl(GeoMapService service, GeoPoint point, string label)
 	{
-		// The same local holds latitude and then longitude; lat and lon are both fixed before the
-		// URL is built.
-		double latitude = point.Latitude;
-		string lat = latitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
-		latitude = point.Longitude;
-		string lon = latitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
+		string lat = point.Latitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
+		string lon = point.Longitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
 		return service switch
 		{
 			GeoMapService.Naver => string.Create(CultureInfo.InvariantCulture, $"https://map.naver.com/p/search/{Uri.EscapeDataString(lat + "," + lon)}"),

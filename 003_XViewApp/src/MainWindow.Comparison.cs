@@ -423,8 +423,8 @@ namespace XView.App
             ClearDropComparison();
         }
         private void DisposeComparisonSources()
-            => disposeMemorySource(UpscaleOriginalImage, UpscaleResultImage);
-        static void disposeMemorySource(params Image[] images)
+            => DisposeSources(UpscaleOriginalImage, UpscaleResultImage);
+        static void DisposeSources(params Image[] images)
         {
             // Sources are collected first, then detached from every Image, and only then disposed,
             // so no Image still shows a disposed source.

@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         // Awaiting the build task also surfaces its construction failure; the listed kinds are
         // swallowed so shutdown continues.
         try { (await task.ConfigureAwait(true)).Dispose(); }
-        catch (Exception source) when (source is IOException or UnauthorizedAccessException or NotSupportedException or OperationCanceledException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException or OperationCanceledException)
         { }
     }
 
@@ -615,10 +615,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         }
         catch (OperationCanceledException) { }
         catch (COMException) when (_closing.IsCancellationRequested) { }
-        catch (Exception source)
+        catch (Exception exception)
         {
-            DiagnosticLog.Write("translate-queue-loop-failed", "type=" + source.GetType().Name + " message=" + source.Message);
-            Notify("AI 번역 대기열을 계속하지 못했습니다: " + source.Message);
+            DiagnosticLog.Write("translate-queue-loop-failed", "type=" + exception.GetType().Name + " message=" + exception.Message);
+            Notify("AI 번역 대기열을 계속하지 못했습니다: " + exception.Message);
         }
         finally
         {
@@ -681,7 +681,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
     {
         UpscaleQueue.Update(job.Id, "준비 중…", 0);
         string scratchRoot = XView.App.Upscale.UpscalePaths.ResolveRoot(_settings.Upscale.WorkRoot);
-        (bool made, string scratchDirectory, string realizationIssue) = await Task.Run(() =>
+        (bool made, string scratchDirectory, string failure) = await Task.Run(() =>
         {
             if (!XView.App.Upscale.UpscalePaths.TryCreateWorkDirectory(scratchRoot, out string folder, out string detail))
                 return (false, string.Empty, detail);
@@ -689,9 +689,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         }, cancellationToken).ConfigureAwait(true);
         if (!made)
         {
-            // realizationIssue is always set by the lambda, so the fallback text applies only if
+            // failure is always set by the lambda, so the fallback text applies only if
             // detail came back null.
-            FailTranslate(job, realizationIssue ?? "작업 폴더를 만들 수 없습니다.");
+            FailTranslate(job, failure ?? "작업 폴더를 만들 수 없습니다.");
             return;
         }
         // The work folder is marked in use so that sweeps leave it alone.

@@ -208,12 +208,12 @@ public sealed partial class MainWindow
     // Reports bake progress to the status line in whole percents.
     private sealed class BakeNotice : XView.Core.Raster.IBakeProgress
     {
-        private readonly MainWindow owner;
+        private readonly MainWindow _owner;
         private int _lastPercent;
 
         public BakeNotice(MainWindow owner)
         {
-            this.owner = owner;
+            _owner = owner;
             // -1 never matches a real percent, so the first report, even at 0%, is shown.
             _lastPercent = -1;
         }
@@ -234,7 +234,7 @@ public sealed partial class MainWindow
             string message = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"고화질 준비 중 {percent}%  ({rowsDone:N0} / {rowsTotal:N0} 줄)");
             // Report may arrive off the UI thread, so the message is posted to the dispatcher.
-            owner.DispatcherQueue.TryEnqueue(() => owner.Notify(message));
+            _owner.DispatcherQueue.TryEnqueue(() => _owner.Notify(message));
         }
     }
 

@@ -148,16 +148,16 @@ namespace XView.App
                 // Each failed model is retried exactly once, in place in its own slot. A retry
                 // that fails again is not retried. Only transient failures qualify; see
                 // IsRetryableUpscaleFailure.
-                for (var attempt = 0; attempt < completed.Length; attempt++)
+                for (var index = 0; index < completed.Length; index++)
                 {
-                    if (!IsRetryableUpscaleFailure(completed[attempt].Result))
+                    if (!IsRetryableUpscaleFailure(completed[index].Result))
                         continue;
                     progress.SetStatus("일시적으로 실패한 모델을 다시 처리하고 있습니다: "
-                        + completed[attempt].ModelId);
+                        + completed[index].ModelId);
                     DiagnosticLog.Write("upscale-model-retry",
-                        $"model={completed[attempt].ModelId} error={completed[attempt].Result.Error} "
-                        + $"detail={completed[attempt].Result.Detail}");
-                    completed[attempt] = await RunOneAsync(completed[attempt].ModelId)
+                        $"model={completed[index].ModelId} error={completed[index].Result.Error} "
+                        + $"detail={completed[index].Result.Detail}");
+                    completed[index] = await RunOneAsync(completed[index].ModelId)
                         .ConfigureAwait(true);
                 }
                 // Support is recorded only after retries, so the remembered support reflects each

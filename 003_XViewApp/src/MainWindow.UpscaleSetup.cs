@@ -161,10 +161,10 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
 
         // The existence probe is passed in, so the check runs against the real file system. A
         // non-null reason means overwriting is refused and the result goes beside the original.
-        var unplaceable = await Task.Run(() => TranslatePlacement.OverwriteBlockedReason(original, extension, File.Exists)).ConfigureAwait(true);
-        if (unplaceable is not null)
+        var blockedReason = await Task.Run(() => TranslatePlacement.OverwriteBlockedReason(original, extension, File.Exists)).ConfigureAwait(true);
+        if (blockedReason is not null)
         {
-            return await Task.Run(() => PlaceBesideOrDiscard(original, staging, extension, unplaceable)).ConfigureAwait(true);
+            return await Task.Run(() => PlaceBesideOrDiscard(original, staging, extension, blockedReason)).ConfigureAwait(true);
         }
 
         // The source shown right now is closed first so its file is released before it is replaced.

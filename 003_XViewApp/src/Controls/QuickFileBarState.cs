@@ -119,11 +119,11 @@ public sealed class QuickFileBarState : ObservableObject
             var label = ButtonLabel(slot?.Label, folder, i + 1);
             // Index i of SlotCommands belongs to slot i + 1, so that table must hold exactly four
             // entries in order.
-            var tip = KeyMap.Describe(SlotCommands[i]);
+            var shortcut = KeyMap.Describe(SlotCommands[i]);
             // Only a non-blank folder enables a slot. A label without a folder still shows, but
             // its button stays disabled.
             var hasFolder = !string.IsNullOrWhiteSpace(folder);
-            result[i] = new FilingSlotView(i + 1, label, folder, tip, hasFolder);
+            result[i] = new FilingSlotView(i + 1, label, folder, shortcut, hasFolder);
         }
 
         return result;

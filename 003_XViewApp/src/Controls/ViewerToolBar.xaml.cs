@@ -260,8 +260,8 @@ public sealed partial class ViewerToolBar : UserControl
     private void OnPositionSeekWheel(object sender, PointerRoutedEventArgs e)
     {
         if (_state is null || !_state.HasBook) return;
-        var status = e.GetCurrentPoint(PositionSeekSurface).Properties;
-        var page = PageSeekMath.FromWheel(_state.Status.CurrentPage, _state.Status.PageCount, status.MouseWheelDelta);
+        var properties = e.GetCurrentPoint(PositionSeekSurface).Properties;
+        var page = PageSeekMath.FromWheel(_state.Status.CurrentPage, _state.Status.PageCount, properties.MouseWheelDelta);
         if (page > 0 && page != _state.Status.CurrentPage) _commands?.GoToPage(page);
         _positionFade.Hold();
         PositionThumb.Visibility = Visibility.Visible;

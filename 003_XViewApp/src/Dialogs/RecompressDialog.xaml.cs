@@ -199,17 +199,17 @@ public sealed partial class RecompressDialog : ContentDialog
             return null;
 
         var bitmap = new WriteableBitmap(extent, extent);
-        var step = extent * extent;
-        var bgra = new byte[step * 4];
+        var pixelCount = extent * extent;
+        var bgra = new byte[pixelCount * 4];
         // Repacks each RGB24 pixel as BGRA with alpha fixed at 255: the pixel at index i reads
         // rgb[3i..3i+2] and writes bgra[4i..4i+3]. For extent 256 that is 65,536 pixels, 196,608
         // bytes in and 262,144 bytes out.
-        for (int direct = 0, a = 0, b = 0; direct < step; direct++, a += 3, b += 4)
+        for (int pixel = 0, source = 0, target = 0; pixel < pixelCount; pixel++, source += 3, target += 4)
         {
-            bgra[b] = rgb[a + 2];
-            bgra[b + 1] = rgb[a + 1];
-            bgra[b + 2] = rgb[a];
-            bgra[b + 3] = 255;
+            bgra[target] = rgb[source + 2];
+            bgra[target + 1] = rgb[source + 1];
+            bgra[target + 2] = rgb[source];
+            bgra[target + 3] = 255;
         }
 
         using (var stream = bitmap.PixelBuffer.AsStream())

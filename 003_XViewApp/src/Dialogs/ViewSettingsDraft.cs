@@ -84,10 +84,10 @@ public sealed class ViewSettingsDraft : ObservableObject
 
         // This reads the stored extension state once; after this, the rows' check boxes become the
         // source of truth.
-        FolderListExtensions unchecked_ = FolderListExtensions.Parse(
+        FolderListExtensions included = FolderListExtensions.Parse(
             view.FolderListUncheckedExtensions, view.FolderListCustomExtensions);
-        ArchiveKinds = KindRows(FolderListExtensions.ArchiveKinds, unchecked_);
-        ImageKinds = KindRows(FolderListExtensions.ImageKinds, unchecked_);
+        ArchiveKinds = KindRows(FolderListExtensions.ArchiveKinds, included);
+        ImageKinds = KindRows(FolderListExtensions.ImageKinds, included);
     }
 
     public IReadOnlyList<FolderListKindDraft> ArchiveKinds { get; }

@@ -38,7 +38,7 @@ public sealed partial class FullScreenPageProgressOverlay : UserControl
         // Observe runs on every Apply, even when the bar stays pinned in Fit mode, so the stored
         // status never goes stale and a later mode switch does not read as a navigation.
         var changed = NavigationProgressTrigger.Observe(ref _previousStatus, current);
-        var shouldHide = current.IsFullScreen && changed;
+        var shouldReveal = current.IsFullScreen && changed;
 
         // Maximum is kept at least 1, so an empty book (PageCount 0) still gives the bar a valid
         // range.
@@ -62,7 +62,7 @@ public sealed partial class FullScreenPageProgressOverlay : UserControl
 
         // Only a navigation while in Full View starts the hold-then-fade; otherwise a running fade
         // is left to finish.
-        if (shouldHide)
+        if (shouldReveal)
         {
             _fade.Show();
             return;

@@ -64,12 +64,12 @@ internal static class RasterRegionPlanner
             return false;
         }
 
-        double full = pyramid.FullSize.Width;
+        double fullWidth = pyramid.FullSize.Width;
         double levelWidth = level.Size.Width;
         double levelHeight = level.Size.Height;
         // Logical coordinates are in full-size pixels; a 1000-wide level of a 4000-wide image maps
         // logical X 2000 to 500.
-        double logicalToLevelX = levelWidth / full;
+        double logicalToLevelX = levelWidth / fullWidth;
         double logicalToLevelY = levelHeight / pyramid.FullSize.Height;
         if (!TryVisible(in transform, dipWidth, dipHeight, pyramid.FullSize,
                 out double left, out double top, out double right, out double bottom))

@@ -19,11 +19,11 @@ internal static class RasterTileCacheOption
             return 0;
         }
 
-        if (!long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var regions) || regions <= 0)
+        if (!long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var megabytes) || megabytes <= 0)
         {
             return 0;
         }
 
-        return regions == 1 ? RasterTileStore.DefaultBudgetBytes : Math.Min(regions, 4096) << 20;
+        return megabytes == 1 ? RasterTileStore.DefaultBudgetBytes : Math.Min(megabytes, 4096) << 20;
     }
 }

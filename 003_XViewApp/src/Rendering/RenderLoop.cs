@@ -215,14 +215,14 @@ public sealed class RenderLoop : IAsyncDisposable
     /// </summary>
     private void Pump()
     {
-        bool firstFrame = true;
+        bool needsAnotherFrame = true;
         try
         {
             while (_running)
             {
                 // The first frame, or a frame that asked for another, skips the wait so drawing
                 // continues without a new signal.
-                if (!firstFrame && Volatile.Read(ref _dirty) == 0)
+                if (!needsAnotherFrame && Volatile.Read(ref _dirty) == 0)
                 {
                     _wake.Wait(_shutdown.Token);
                 }
@@ -243,7 +243,7 @@ public sealed class RenderLoop : IAsyncDisposable
 
                 // Receives whether another frame is needed. The loop uses it as the next pass's
                 // reason to skip the wait.
-                firstFrame = RenderFrame();
+                needsAnotherFrame = RenderFrame();
             }
         }
         catch (OperationCanceledException)
@@ -274,14 +274,14 @@ public sealed class RenderLoop : IAsyncDisposable
                     Activate(_books);
                     _books.Schedule(opened, _held.IsHeld);
                 }
-                else if (command.Payload is RasterView inspected)
+                else if (command.Payload is RasterView raster)
                 {
                     Activate(_raster);
                     // Clears the previous raster readout, then records the new view as pending.
                     // OnRasterPresented promotes it to shown once it has been drawn.
                     ForgetRaster();
-                    _pendingRaster = inspected;
-                    _raster.Schedule(inspected, _held.IsHeld);
+                    _pendingRaster = raster;
+                    _raster.Schedule(raster, _held.IsHeld);
                     StartupTrace.MarkOnce("first-book-committed", ref _firstBookMarked);
 
                     // 래스터 문서도 첫 면을 기다린다.

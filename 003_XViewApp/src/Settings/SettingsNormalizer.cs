@@ -139,11 +139,11 @@ public static class SettingsNormalizer
         string label = string.IsNullOrWhiteSpace(slot.Label) ? string.Empty : slot.Label.Trim();
 
         // 표기가 자리를 밀지 않도록 12자로 자른다.
-        const int MaxLabelGraphemes = 12;
+        const int MaxLabelLength = 12;
         // The limit counts UTF-16 units, so a surrogate pair on the boundary can be split.
-        if (label.Length > MaxLabelGraphemes)
+        if (label.Length > MaxLabelLength)
         {
-            label = label[..MaxLabelGraphemes];
+            label = label[..MaxLabelLength];
         }
 
         return slot with

@@ -75,8 +75,8 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private static string DescribeBook(in FrameStatus status)
     {
-        var p = CultureInfo.CurrentCulture;
-        return string.Create(p,
+        var culture = CultureInfo.CurrentCulture;
+        return string.Create(culture,
                $"{status.CurrentIndex + 1} / {status.PageCount}" +
                $"   {status.Mode} · {status.Fit} · {status.Direction} · {status.ZoomPercent:0.#}%" +
                $"   {status.FrameMilliseconds:F1} ms");
@@ -88,14 +88,14 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private static string DescribeProgress(in FrameStatus status)
     {
-        var p = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         // Progressive refinement counts only while steps remain; at step 0 or when step reaches
         // total the line falls through to reading or timing.
         if (status.PreviewStep > 0 && status.PreviewTotal > status.PreviewStep)
         {
-            return string.Create(p, $"정련 중 {status.PreviewStep}/{status.PreviewTotal}…");
+            return string.Create(culture, $"정련 중 {status.PreviewStep}/{status.PreviewTotal}…");
         }
 
-        return status.IsReading ? "읽는 중…" : string.Create(p, $"{status.FrameMilliseconds:F1} ms");
+        return status.IsReading ? "읽는 중…" : string.Create(culture, $"{status.FrameMilliseconds:F1} ms");
     }
 }

@@ -29,7 +29,7 @@ internal static class DeleteText
         }
 
         // Unknown error values fall through to a generic message instead of throwing.
-        string cause = result.Error switch
+        return result.Error switch
         {
             BookDeleteError.NoBook => "열린 책이 없습니다.",
             BookDeleteError.Canceled => "지우지 않았습니다. 파일은 그대로입니다.",
@@ -39,6 +39,5 @@ internal static class DeleteText
             BookDeleteError.WouldBePermanent => "휴지통에 넣을 수 없어 지우지 않았습니다. " + RecycleText.Describe(result.Recycle),
             _ => "지우지 못했습니다.",
         };
-        return cause;
     }
 }

@@ -13,7 +13,7 @@ internal static class DuplicateText
 {
 	internal static string Describe(CoreDuplicates.DuplicateScanError error)
 	{
-		string result = error switch
+		return error switch
 		{
 			CoreDuplicates.DuplicateScanError.InvalidPath => "폴더 경로가 올바르지 않습니다.",
 			CoreDuplicates.DuplicateScanError.DirectoryNotFound => "그 폴더가 이제 없습니다.",
@@ -21,8 +21,6 @@ internal static class DuplicateText
 			CoreDuplicates.DuplicateScanError.IoFailure => "폴더를 읽는 중 오류가 났습니다. 네트워크 드라이브면 연결을 확인하세요.",
 			_ => "중복 검사를 마치지 못했습니다.",
 		};
-
-		return result;
 	}
 
 	/// <summary>
@@ -31,7 +29,7 @@ internal static class DuplicateText
 	/// </summary>
 	internal static string Describe(in CoreDuplicates.DuplicateScanProgress progress)
 	{
-		string result = progress.Phase switch
+		return progress.Phase switch
 		{
 			CoreDuplicates.DuplicateScanPhase.Listing => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 아카이브 {progress.Total}개를 찾았습니다"),
 			CoreDuplicates.DuplicateScanPhase.Screening => string.Create(CultureInfo.CurrentCulture, $"중복 검사: 후보 거르는 중 {progress.Done}/{progress.Total}"),
@@ -39,8 +37,6 @@ internal static class DuplicateText
 			CoreDuplicates.DuplicateScanPhase.Verifying => string.Create(CultureInfo.CurrentCulture, $"중복 정리: 지우기 전 대조 중 {progress.Done}/{progress.Total}"),
 			_ => string.Create(CultureInfo.CurrentCulture, $"중복 정리: {progress.Done}/{progress.Total} 처리했습니다"),
 		};
-
-		return result;
 	}
 
 	/// <summary>
@@ -94,7 +90,7 @@ internal static class DuplicateText
 
 	internal static string Describe(CoreDuplicates.DuplicateSweepError error)
 	{
-		string result = error switch
+		return error switch
 		{
 			CoreDuplicates.DuplicateSweepError.ContentDiffers => "검사 뒤에 내용이 달라져서 지우지 않았습니다",
 			CoreDuplicates.DuplicateSweepError.NotFound => "그 자리에 파일이 없습니다",
@@ -103,7 +99,5 @@ internal static class DuplicateText
 			CoreDuplicates.DuplicateSweepError.WouldBePermanent => "휴지통이 가득 차 지우지 않았습니다(영구 삭제가 될 뻔했습니다)",
 			_ => "지우기가 실패했습니다",
 		};
-
-		return result;
 	}
 }

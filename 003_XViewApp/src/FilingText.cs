@@ -14,7 +14,7 @@ internal static class FilingText
 	{
 		// Filed shows just the file name of the destination; a null DestinationPath becomes an
 		// empty string rather than throwing.
-		string result2 = result.Outcome switch
+		return result.Outcome switch
 		{
 			FilingOutcome.Filed => string.Create(CultureInfo.CurrentCulture, $"정리했습니다: {Path.GetFileName(result.DestinationPath ?? string.Empty)}"),
 			FilingOutcome.Skipped => "같은 이름이 이미 있어 건너뛰었습니다.",
@@ -37,8 +37,6 @@ internal static class FilingText
 			FilingOutcome.CopiedButSourceRemains => "옮겼지만 원본이 남았습니다. 원본을 지우지 못했습니다.",
 			_ => "정리하지 못했습니다.",
 		};
-
-		return result2;
 	}
 
 	/// <summary>
@@ -48,7 +46,7 @@ internal static class FilingText
 	/// </summary>
 	internal static string DescribeUndo(in FilingResult result)
 	{
-		string result2 = result.Outcome switch
+		return result.Outcome switch
 		{
 			FilingOutcome.Filed => string.Create(CultureInfo.CurrentCulture, $"되돌렸습니다: {Path.GetFileName(result.DestinationPath ?? string.Empty)}"),
 			FilingOutcome.NothingToUndo => "되돌릴 것이 없습니다.",
@@ -61,20 +59,16 @@ internal static class FilingText
 			FilingOutcome.Canceled => "되돌리기를 취소했습니다. 파일은 그대로입니다.",
 			_ => "되돌리지 못했습니다. 기록은 남아 있습니다.",
 		};
-
-		return result2;
 	}
 
 	internal static string Describe(in FilingProgress progress)
 	{
-		string result = progress.Phase switch
+		return progress.Phase switch
 		{
 			FilingPhase.Copying => string.Create(CultureInfo.CurrentCulture, $"정리 중… 복사 {progress.Fraction:P0}"),
 			FilingPhase.Verifying => "정리 중… 검증",
 			FilingPhase.Finishing => "정리 중… 마무리",
 			_ => "정리 중… 준비",
 		};
-
-		return result;
 	}
 }

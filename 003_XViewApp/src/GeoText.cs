@@ -33,7 +33,7 @@ internal static class GeoText
 	/// <summary>Null for a success (the card shows the coordinate instead).</summary>
 	public static string? Reason(GeoPickResult result)
 	{
-		string? result2 = result switch
+		return result switch
 		{
 			GeoPickResult.NoPointer => "좌표 — 마우스 포인터가 그림 칸 위에 있을 때만 알려 드립니다",
 			GeoPickResult.NoCursor => "좌표 — 마우스 자리를 읽지 못했습니다 (다시 눌러 보세요)",
@@ -43,8 +43,6 @@ internal static class GeoText
 			GeoPickResult.Unprojectable => "좌표 — 이 자리는 좌표계 밖입니다",
 			_ => null,
 		};
-
-		return result2;
 	}
 
 	/// <summary>The fixed (non-configurable) query URL for a picked point on the

@@ -202,14 +202,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
     private void ApplyStartupPreferences()
     {
         ViewPreferences view = _settings.View;
-        RenderCommand command = new RenderCommand(RenderCommandKind.SetViewMode, (int)view.ViewMode);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetReadingDirection, (int)view.Direction);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetFitMode, (int)view.Fit);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetShrinkOversizedOnly, _pending.ShrinkOversizedOnly ? 1f : 0f);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.SetViewMode, (int)view.ViewMode));
+        Post(new RenderCommand(RenderCommandKind.SetReadingDirection, (int)view.Direction));
+        Post(new RenderCommand(RenderCommandKind.SetFitMode, (int)view.Fit));
+        Post(new RenderCommand(RenderCommandKind.SetShrinkOversizedOnly, _pending.ShrinkOversizedOnly ? 1f : 0f));
         Chrome.SetAlwaysOnTop(view.AlwaysOnTop);
         _viewerState.IsToolBarPinned = view.ToolbarPinned;
         TitleBar.SetMenuPinned(_viewerState.IsToolBarPinned);
@@ -238,12 +234,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
             DiagnosticLog.Write("filter-policy", $"requested={image.FilterLevel} policy={_filter.Settings.Level} enabled={_filter.IsEnabled} soften={_filter.Settings.ClampedSoftenAmount:F2} sharpen={_filter.Settings.ClampedSharpenAmount:F2}");
         }
         // The scaling and brightness ride the command queue, followed by a repaint.
-        RenderCommand command = new RenderCommand(RenderCommandKind.SetInterpolation, (int)image.Interpolation);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetBrightness, image.Brightness);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.Redraw);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.SetInterpolation, (int)image.Interpolation));
+        Post(new RenderCommand(RenderCommandKind.SetBrightness, image.Brightness));
+        Post(new RenderCommand(RenderCommandKind.Redraw));
     }
 
     /// <summary>
@@ -521,14 +514,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
     /// </summary>
     private void OnFirstPagePainted()
     {
-        int? page = _reopenPageAfterImageSave;
-        if (page.HasValue)
+        if (_reopenPageAfterImageSave is int page)
         {
-            int value = page.GetValueOrDefault();
             // Cleared before posting so a later first paint does not jump back to the same page.
             _reopenPageAfterImageSave = null;
-            RenderCommand command = new RenderCommand(RenderCommandKind.GoToPage, value);
-            Post(command);
+            Post(new RenderCommand(RenderCommandKind.GoToPage, page));
         }
         string path = _deferredNeighborPath;
         // Taken and cleared at once, so the neighbor refresh runs at most once per deferred path.

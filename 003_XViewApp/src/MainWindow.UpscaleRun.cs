@@ -197,8 +197,7 @@ namespace XView.App
                 ResetUpscaleZoom();
                 PopulateUpscaleResultSelector(results);
                 RememberPendingUpscaleComparison(_upscaleComparison);
-                const string transition = "upscale-comparison-created";
-                DiagnosticLog.Write(transition,
+                DiagnosticLog.Write("upscale-comparison-created",
                     $"original={Path.GetFileName(originalPath)} results={string.Join(',', results.Select(item => item.ModelId))} count={results.Length} currentBook={Path.GetFileName(_currentBookPath)}");
                 // results[0] is safe here because the NothingSucceeded return above guarantees at
                 // least one result.
@@ -306,8 +305,7 @@ namespace XView.App
             }
             var previous = comparison.SelectedResultIndex;
             ShowNextUpscaleResult(comparison, forward);
-            const string transition = "upscale-comparison-navigation";
-            DiagnosticLog.Write(transition,
+            DiagnosticLog.Write("upscale-comparison-navigation",
                 $"source={source} forward={forward} from={previous} to={comparison.SelectedResultIndex} model={comparison.SelectedResult?.ModelId} currentBook={Path.GetFileName(_currentBookPath)} overlay={UpscaleCompareOverlay.Visibility}");
             return true;
         }
@@ -575,8 +573,7 @@ namespace XView.App
             else
             {
                 RememberPendingUpscaleComparison(comparison);
-                const string transition = "upscale-cancel-cleanup-failed";
-                DiagnosticLog.Write(transition,
+                DiagnosticLog.Write("upscale-cancel-cleanup-failed",
                     $"count={remaining.Length} files={string.Join('|', remaining.Select(Path.GetFileName))}");
                 Notify($"원본은 유지했지만 AI 결과 파일 {remaining.Length}개를 지우지 못했습니다. 다음 실행에서 다시 처리할 수 있습니다.");
             }

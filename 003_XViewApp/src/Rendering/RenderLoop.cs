@@ -147,8 +147,7 @@ public sealed class RenderLoop : IAsyncDisposable
         // The renderer is created here on the calling thread. The book reaches the render thread
         // only through the command queue.
         BookView book = new(provider, title, _books.CreateRenderer(provider, _backend), initialPageIndex, mode, direction, fit);
-        RenderCommand command = new(RenderCommandKind.OpenBook, Payload: book);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.OpenBook, Payload: book));
     }
 
     /// <summary>래스터 화면으로 보여 줄 문서를 연다. 뷰의 소유권은 렌더 루프로 넘어온다.</summary>
@@ -157,8 +156,7 @@ public sealed class RenderLoop : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(ownedView);
         // Uses the OpenBook kind too. Apply tells a raster open from a book open by the payload
         // type.
-        RenderCommand command = new(RenderCommandKind.OpenBook, Payload: ownedView);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.OpenBook, Payload: ownedView));
     }
 
 

@@ -1061,9 +1061,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             Title = "번역 결과로 원본을 덮어쓸까요?",
             Content = new TextBlock
             {
-                Text = "AI 번역이 끝나면 원본 파일을 휴지통으로 보내고, 번역된 결과를 원본 이름으로 저장합니다. "
-                    + "원본은 휴지통에서 되살릴 수 있습니다. "
-                    + "휴지통에 넣을 수 없는 파일은 덮어쓰지 않고 '_translated' 새 파일로 저장합니다.",
+                Text = TranslateSaveModeChange.ConfirmBody,
                 TextWrapping = TextWrapping.Wrap,
             },
             PrimaryButtonText = "덮어쓰기로",

@@ -177,11 +177,11 @@ public sealed partial class ViewerToolBar : UserControl
     /// </summary>
     private void ApplyCapabilityTips()
     {
-        var rotateReason = _state is null ? "열린 파일이 없습니다" : _state.RotateBlockedReason;
+        var rotateReason = _state is null ? ViewerCapability.NothingOpen : _state.RotateBlockedReason;
         SetTip(RotateClockwiseButton, InputCommand.RotateClockwise, rotateReason);
         SetTip(RotateCounterClockwiseButton, InputCommand.RotateCounterClockwise, rotateReason);
         SetTip(RotateHalfTurnButton, InputCommand.RotateHalfTurn, rotateReason);
-        var multiReason = _state is null ? "열린 파일이 없습니다" : _state.MultiPageBlockedReason;
+        var multiReason = _state is null ? ViewerCapability.NothingOpen : _state.MultiPageBlockedReason;
         SetTip(SpreadToggle, InputCommand.ViewSpread, multiReason);
         SetTip(SpreadRightToLeftToggle, InputCommand.ViewSpreadRightToLeft, multiReason);
         SetTip(ContinuousToggle, InputCommand.ViewContinuous, multiReason);

@@ -185,7 +185,7 @@ public sealed class TranslateSettingsDraft : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(preferences);
         // A null endpoint falls back to this built-in address. An empty string is kept as it is.
-        _endpoint = preferences.Endpoint ?? "http://203.0.113.10:8777/api/v1";
+        _endpoint = preferences.Endpoint ?? TranslatePreferences.DefaultEndpoint;
         _apiKey = apiKey ?? string.Empty;
         // Every save mode other than Overwrite maps to index 0, the new-file option.
         _saveModeIndex = preferences.SaveMode == Translate.TranslateSaveMode.Overwrite ? 1 : 0;

@@ -65,9 +65,9 @@ public sealed partial class UpscaleDialog : ContentDialog
         SelectTag(ArchiveFormatBox, NormalizeFormatTag(preferences.OutputFormat));
         // The slider spans 50..100; clamping keeps an out-of-range saved value from being coerced
         // silently.
-        QualitySlider.Value = Math.Clamp(preferences.Quality, 50, 100);
+        QualitySlider.Value = Math.Clamp(preferences.Quality, UpscaleRequestOptions.MinQuality, UpscaleRequestOptions.MaxQuality);
         SelectTag(ArchiveCompressionBox, preferences.ArchiveCompression.ToString());
-        SelectTag(ConcurrencyBox, Math.Clamp(preferences.ArchiveConcurrency, 1, 4).ToString(CultureInfo.InvariantCulture));
+        SelectTag(ConcurrencyBox, Math.Clamp(preferences.ArchiveConcurrency, UpscaleRequestOptions.MinConcurrency, UpscaleRequestOptions.MaxConcurrency).ToString(CultureInfo.InvariantCulture));
         // An unknown engine tag leaves EngineBox unselected, and SelectedEngine then reads as
         // Local.
         SelectTag(EngineBox, preferences.Engine.ToString());
@@ -85,8 +85,8 @@ public sealed partial class UpscaleDialog : ContentDialog
     /// within 1..4.
     /// </summary>
     private int SelectedConcurrency => int.TryParse((ConcurrencyBox.SelectedItem as ComboBoxItem)?.Tag as string, CultureInfo.InvariantCulture, out var value)
-        ? Math.Clamp(value, 1, 4)
-        : 4;
+        ? Math.Clamp(value, UpscaleRequestOptions.MinConcurrency, UpscaleRequestOptions.MaxConcurrency)
+        : UpscaleRequestOptions.DefaultConcurrency;
 
     private UpscaleArchiveCompression SelectedArchiveCompression =>
         Enum.TryParse<UpscaleArchiveCompression>((ArchiveCompressionBox.SelectedItem as ComboBoxItem)?.Tag as string, out var value)

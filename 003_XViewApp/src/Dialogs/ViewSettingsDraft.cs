@@ -197,9 +197,9 @@ public sealed class ViewSettingsDraft : ObservableObject
         }
     }
 
-    public static double ZoomStepMinimum => 1.01;
+    public static double ZoomStepMinimum => ViewPreferences.MinZoomStep;
 
-    public static double ZoomStepMaximum => 4;
+    public static double ZoomStepMaximum => ViewPreferences.MaxZoomStep;
 
     /// <summary>
     /// Two decimals, e.g. 1.25 shows as "×1.25".
@@ -218,9 +218,9 @@ public sealed class ViewSettingsDraft : ObservableObject
         }
     }
 
-    public static double PageRepeatVisibleSecondsMinimum => 0.001;
+    public static double PageRepeatVisibleSecondsMinimum => ViewPreferences.MinPageRepeatVisibleSeconds;
 
-    public static double PageRepeatVisibleSecondsMaximum => 1;
+    public static double PageRepeatVisibleSecondsMaximum => ViewPreferences.MaxPageRepeatVisibleSeconds;
 
     public double FolderListOpacity
     {
@@ -238,11 +238,11 @@ public sealed class ViewSettingsDraft : ObservableObject
         }
     }
 
-    public static double FolderListOpacityMinimum => 0.05;
+    public static double FolderListOpacityMinimum => XView.App.Overlays.FolderListOpacity.Minimum;
 
-    public static double FolderListOpacityMaximum => 1;
+    public static double FolderListOpacityMaximum => XView.App.Overlays.FolderListOpacity.Maximum;
 
-    public static double FolderListOpacityStep => 0.05;
+    public static double FolderListOpacityStep => XView.App.Overlays.FolderListOpacity.Step;
 
     /// <summary>
     /// P0 formats 0.35 as "35 %" style text depending on culture.

@@ -4,20 +4,6 @@ namespace XView.App.Input;
 
 public static class GestureText
 {
-    // Punctuation keys that `VirtualKey` has no member for.
-    private const VirtualKey OemPlus = (VirtualKey)187;
-    /// <summary>
-    /// Named for the keys they are matched against below. The numbers are the virtual-key codes for
-    /// which VirtualKey has no member.
-    /// </summary>
-    private const VirtualKey OemComma = (VirtualKey)188;
-    private const VirtualKey OemMinus = (VirtualKey)189;
-    private const VirtualKey OemPeriod = (VirtualKey)190;
-    private const VirtualKey Oem3 = (VirtualKey)192;
-    private const VirtualKey Oem4 = (VirtualKey)219;
-    private const VirtualKey Oem5 = (VirtualKey)220;
-    private const VirtualKey Oem6 = (VirtualKey)221;
-
     // Human-readable form of a binding, e.g. "Ctrl+Shift+→", "Num +", "Backspace".
     public static string Describe(KeyGesture gesture)
     {
@@ -60,14 +46,14 @@ public static class GestureText
             VirtualKey.Subtract => "Num -",
             VirtualKey.Multiply => "Num *",
             VirtualKey.Divide => "Num /",
-            Oem3 => "`",
-            Oem4 => "[",
-            Oem5 => "\\",
-            Oem6 => "]",
-            OemComma => ",",
-            OemPlus => "+",
-            OemMinus => "-",
-            OemPeriod => ".",
+            OemKeys.Grave => "`",
+            OemKeys.OpenBracket => "[",
+            OemKeys.Backslash => "\\",
+            OemKeys.CloseBracket => "]",
+            OemKeys.Comma => ",",
+            OemKeys.Plus => "+",
+            OemKeys.Minus => "-",
+            OemKeys.Period => ".",
             _ => FallbackName(key)
         };
     }

@@ -399,7 +399,7 @@ public sealed partial class ViewerMenuBar : UserControl
         // With no state, rotation shows a fixed reason instead of the state's own reason.
         // ViewerCapability.Describe combines the base label with whatever reason is passed in,
         // which may be null.
-        string? rotateReason = _state is null ? "열린 파일이 없습니다" : _state.RotateBlockedReason;
+        string? rotateReason = _state is null ? ViewerCapability.NothingOpen : _state.RotateBlockedReason;
         RotateClockwiseItem.Text = ViewerCapability.Describe(_rotateClockwiseLabel, rotateReason);
         RotateCounterClockwiseItem.Text =
             ViewerCapability.Describe(_rotateCounterClockwiseLabel, rotateReason);
@@ -408,7 +408,7 @@ public sealed partial class ViewerMenuBar : UserControl
         // The spread and continuous items share a single multi-page reason, matching the single
         // CanUseMultiPageView flag that enables all three.
         string? layoutReason =
-            _state is null ? "열린 파일이 없습니다" : _state.MultiPageBlockedReason;
+            _state is null ? ViewerCapability.NothingOpen : _state.MultiPageBlockedReason;
         SpreadItem.Text = ViewerCapability.Describe(_spreadLabel, layoutReason);
         SpreadRightToLeftItem.Text =
             ViewerCapability.Describe(_spreadRightToLeftLabel, layoutReason);

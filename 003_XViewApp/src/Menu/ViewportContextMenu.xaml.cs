@@ -200,13 +200,13 @@ namespace XView.App.Menu
         {
             // A null reason means the action is allowed; any text both disables the item and is
             // shown through Describe.
-            string? rotateBlocked = state is null ? "열린 파일이 없습니다" : state.RotateBlockedReason;
+            string? rotateBlocked = state is null ? ViewerCapability.NothingOpen : state.RotateBlockedReason;
             RotateMenu.IsEnabled = rotateBlocked is null;
             RotateMenu.Text = ViewerCapability.Describe(_rotateMenuLabel, rotateBlocked);
 
             // One reason governs all three multi-page modes, so they are always enabled or
             // disabled together; single page is never blocked here.
-            string? spreadBlocked = state is null ? "열린 파일이 없습니다" : state.MultiPageBlockedReason;
+            string? spreadBlocked = state is null ? ViewerCapability.NothingOpen : state.MultiPageBlockedReason;
             bool spreadEnabled = spreadBlocked is null;
             SpreadItem.IsEnabled = spreadEnabled;
             SpreadRightToLeftItem.IsEnabled = spreadEnabled;
@@ -218,7 +218,7 @@ namespace XView.App.Menu
             // Recompression needs both a state and shell commands, so a missing shell counts as no
             // open file even when a state exists.
             string? blocked = state is null || _shellCommands is null
-                ? "열린 파일이 없습니다"
+                ? ViewerCapability.NothingOpen
                 : state.RecompressBlockedReason;
             RecompressItem.IsEnabled = blocked is null;
             RecompressItem.Text = ViewerCapability.Describe(_recompressLabel, blocked);

@@ -49,8 +49,8 @@ public sealed partial class FolderPositionOverlay : UserControl
     private bool _sortDescending;
     private bool _isDockedRight;
     private double _titleDrag;
-    private double _panelWidth = 248;
-    private double _panelOpacity = 0.72;
+    private double _panelWidth = FolderListWidth.Default;
+    private double _panelOpacity = FolderListOpacity.Default;
     private bool _applyingOpacity;
     private bool _pointerOverPanel;
     private bool _pointerOverStrip;
@@ -69,10 +69,10 @@ public sealed partial class FolderPositionOverlay : UserControl
         _rowHeight = (double)Resources["FolderEntryRowHeight"];
         Width = _panelWidth;
 
-        OpacitySlider.Minimum = 0.05;
-        OpacitySlider.Maximum = 1;
-        OpacitySlider.StepFrequency = 0.05;
-        ApplyPanelOpacity(0.72);
+        OpacitySlider.Minimum = FolderListOpacity.Minimum;
+        OpacitySlider.Maximum = FolderListOpacity.Maximum;
+        OpacitySlider.StepFrequency = FolderListOpacity.Step;
+        ApplyPanelOpacity(FolderListOpacity.Default);
         OpacitySlider.ValueChanged += OnOpacityChanged;
 
         InitializeHold();

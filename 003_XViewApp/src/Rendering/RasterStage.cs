@@ -6,6 +6,7 @@ using XView.Core.Raster;
 using XView.Render.Backend;
 using XView.Render.Frames;
 using XView.Render.Layout;
+using XView.Render.Viewport;
 
 /// <summary>the scheduled raster document owned by the render slot</summary>
 /// <remarks>
@@ -15,9 +16,6 @@ using XView.Render.Layout;
 /// </remarks>
 internal sealed class RasterStage : IRenderStage
 {
-    private const long TileReadCap = 16L << 20;
-    private const long MaxTileReadBytes = 128L << 20;
-
     private readonly IRenderBackend _backend;
     private readonly RasterTileStore _store;
     private readonly Lock _gate = new();
@@ -69,8 +67,8 @@ internal sealed class RasterStage : IRenderStage
         ArgumentNullException.ThrowIfNull(onFailure);
         _backend = backend;
         _store = new RasterTileStore(tileCacheBytes);
-        _overviewBytes = Math.Min(textureBudgetBytes / 8, TileReadCap);
-        _maxReadBytes = Math.Max(1, Math.Min(textureBudgetBytes - _overviewBytes, MaxTileReadBytes));
+        _overviewBytes = Math.Min(textureBudgetBytes / 8, RasterRegionPlanner.MaxOverviewBytes);
+        _maxReadBytes = Math.Max(1, Math.Min(textureBudgetBytes - _overviewBytes, RasterRegionPlanner.MaxReadBytes));
         _signal = signal;
         _onFirstFrame = onFirstFrame;
         _onFailure = onFailure;
@@ -308,8 +306,8 @@ internal sealed class RasterStage : IRenderStage
         var wholePage = MathF.Min(
             surface.DipWidth / MathF.Max(1, view.FullSize.Width),
             surface.DipHeight / MathF.Max(1, view.FullSize.Height));
-        var minimum = MathF.Min(0.02f, wholePage * 0.5f);
-        view.Viewport.SetZoomLimits(MathF.Max(minimum, float.Epsilon), 16f);
+        var minimum = MathF.Min(ViewportMath.DefaultMinZoom, wholePage * 0.5f);
+        view.Viewport.SetZoomLimits(MathF.Max(minimum, float.Epsilon), ViewportMath.DefaultMaxZoom);
     }
 
     // ------------------------------------------------------------------ the decode thread's hand-off

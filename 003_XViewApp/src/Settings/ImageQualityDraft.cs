@@ -72,13 +72,13 @@ public sealed class ImageQualityDraft : ObservableObject
     public static double AmountMinimum => 0.0;
 
     /// <summary>The soften slider ceiling.</summary>
-    public static double SoftenAmountMaximum => 3.75;
+    public static double SoftenAmountMaximum => FilterSettings.MaxSoftenAmount;
 
     /// <summary>The soften slider step.</summary>
     public static double SoftenAmountStep => 0.05;
 
     /// <summary>The sharpen slider ceiling.</summary>
-    public static double SharpenAmountMaximum => 10.0;
+    public static double SharpenAmountMaximum => FilterSettings.MaxSharpenAmount;
 
     /// <summary>The sharpen slider step.</summary>
     public static double SharpenAmountStep => 0.1;
@@ -99,7 +99,7 @@ public sealed class ImageQualityDraft : ObservableObject
     public static double BrightnessMaximum => 1.6f;
 
     /// <summary>The brightness slider step: 5%.</summary>
-    public static double BrightnessStep => 0.05f;
+    public static double BrightnessStep => PageBrightness.StepSize;
 
     /// <summary>The zero-means-off index (0 끄기, 1 부드럽게, 2 선명하게, 3 둘 다).</summary>
     public int FilterIndex

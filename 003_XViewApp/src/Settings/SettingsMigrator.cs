@@ -58,7 +58,7 @@ public sealed class SettingsMigrator
         int version = ReadVersion(document);
         // The target version 2 must match the last registered step; a file already at 2 or newer
         // returns unchanged.
-        while (version < 2)
+        while (version < AppSettings.CurrentSchemaVersion)
         {
             // Steps are looked up by FromVersion, so their order in the list does not matter; a
             // gap in the chain throws.

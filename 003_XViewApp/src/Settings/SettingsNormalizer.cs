@@ -5,6 +5,7 @@ using XView.App.Translate;
 using XView.App.Overlays;
 using XView.Core.Library;
 using XView.Render.Backend;
+using XView.Render.Filters;
 
 namespace XView.App.Settings;
 
@@ -35,7 +36,7 @@ public static class SettingsNormalizer
     {
         // Trailing slashes are removed, so "host/api/" and "host/api" give the same endpoint.
         string endpoint = string.IsNullOrWhiteSpace(translate.Endpoint)
-            ? "http://203.0.113.10:8777/api/v1"
+            ? TranslatePreferences.DefaultEndpoint
             : translate.Endpoint.Trim().TrimEnd('/');
         // Undefined enum values from a hand-edited file fall back to NewFile.
         TranslateSaveMode saveMode = Enum.IsDefined(translate.SaveMode)
@@ -87,18 +88,15 @@ public static class SettingsNormalizer
 
     static ImagePreferences Normalize(ImagePreferences image)
     {
-        const float defaultFilter = 1.2f;
-        const float defaultMegapixels = 2f;
-
         // NaN or infinity falls back to the default; finite values are clamped, so 15 becomes 10.
-        float filterAmount = float.IsFinite(image.FilterAmount) ? Math.Clamp(image.FilterAmount, 0f, 10f) : defaultFilter;
+        float filterAmount = float.IsFinite(image.FilterAmount) ? Math.Clamp(image.FilterAmount, 0f, 10f) : FilterSettings.DefaultAmount;
         // A non-finite soften amount takes the clamped filter amount; for example filter 10 gives
         // soften 3.75.
-        float softenAmount = ClampAmount(image.EffectiveSoftenAmount, filterAmount, 3.75f);
-        float sharpenAmount = ClampAmount(image.EffectiveSharpenAmount, filterAmount, 10f);
+        float softenAmount = ClampAmount(image.EffectiveSoftenAmount, filterAmount, FilterSettings.MaxSoftenAmount);
+        float sharpenAmount = ClampAmount(image.EffectiveSharpenAmount, filterAmount, FilterSettings.MaxSharpenAmount);
         float maxSourceMegapixels = float.IsFinite(image.MaxSourceMegapixels)
             ? Math.Clamp(image.MaxSourceMegapixels, 0.25f, 8f)
-            : defaultMegapixels;
+            : FilterSettings.DefaultMaxSourceMegapixels;
 
         return image with
         {
@@ -155,15 +153,12 @@ public static class SettingsNormalizer
 
     static ViewPreferences Normalize(ViewPreferences view)
     {
-        const double defaultZoomStep = 1.2;
-        const double defaultRepeatSeconds = 0.01;
-
         // A zoom step of 1.0 or below would not zoom, so the lower bound is 1.01; for example 0.5
         // becomes 1.01.
-        double zoomStep = double.IsFinite(view.ZoomStep) ? Math.Clamp(view.ZoomStep, 1.01, 4.0) : defaultZoomStep;
+        double zoomStep = double.IsFinite(view.ZoomStep) ? Math.Clamp(view.ZoomStep, ViewPreferences.MinZoomStep, ViewPreferences.MaxZoomStep) : ViewPreferences.DefaultZoomStep;
         double repeat = double.IsFinite(view.PageRepeatVisibleSeconds)
-            ? Math.Clamp(view.PageRepeatVisibleSeconds, 0.001, 1.0)
-            : defaultRepeatSeconds;
+            ? Math.Clamp(view.PageRepeatVisibleSeconds, ViewPreferences.MinPageRepeatVisibleSeconds, ViewPreferences.MaxPageRepeatVisibleSeconds)
+            : ViewPreferences.DefaultPageRepeatVisibleSeconds;
         double folderListWidth = FolderListWidth.Clamp(view.FolderListWidth);
         double folderListOpacity = FolderListOpacity.Clamp(view.FolderListOpacity);
 

@@ -98,7 +98,7 @@ public sealed class SettingsStore
                 AppSettingsJsonContext.Default.AppSettings)
                 ?? throw new JsonException("설정 파일이 null 로 역직렬화되었다.");
             // 버전이 없거나 낮은 문서도 현재 스키마의 값으로 돌려준다.
-            settings = settings with { SchemaVersion = Math.Max(migratedVersion, 2) };
+            settings = settings with { SchemaVersion = Math.Max(migratedVersion, AppSettings.CurrentSchemaVersion) };
             return new ReadAttempt(SettingsNormalizer.Normalize(settings), content, fileVersion, null);
         }
         catch (OperationCanceledException)

@@ -82,7 +82,7 @@ public sealed record ViewPreferences
     /// <summary>
     /// The folder list's width, in logical pixels.
     /// </summary>
-    public double FolderListWidth { get; set; } = 248;
+    public double FolderListWidth { get; set; } = XView.App.Overlays.FolderListWidth.Default;
 
     /// <summary>
     /// Whether the folder list sits on the right edge instead of the left.
@@ -101,7 +101,7 @@ public sealed record ViewPreferences
     /// <summary>
     /// The folder list's opacity.
     /// </summary>
-    public double FolderListOpacity { get; set; } = 0.72;
+    public double FolderListOpacity { get; set; } = XView.App.Overlays.FolderListOpacity.Default;
 
     /// <summary>
     /// Read leniently so an unknown sort key does not fail the load.

@@ -16,7 +16,7 @@ namespace XView.App.Upscale;
 /// </summary>
 internal static class LocalTileLadder
 {
-    /// <summary>Passed for the first attempt; the engine picks its own tile size.</summary>
+    /// <summary>Passed when the engine picks its own thread count; no <c>-j</c> argument is emitted.</summary>
     internal const int EngineDefaultThreads = 0;
 
     /// <summary>
@@ -26,7 +26,7 @@ internal static class LocalTileLadder
     /// more memory than the one already refused, and each attempt costs a whole engine
     /// process.
     /// </summary>
-    internal static readonly int[] Sizes = [EngineDefaultThreads, 256, 128, 64];
+    internal static readonly int[] Sizes = [LocalUpscaleArguments.AutoTile, 256, 128, 64];
 
     /// <summary>
     /// Only a device refusal is worth another attempt: cancellation is the reader's own
@@ -44,5 +44,5 @@ internal static class LocalTileLadder
     /// The sizes that were tried, for the message shown when every rung fails.
     /// </summary>
     internal static string DescribeAttempts(IEnumerable<int> tried) =>
-        string.Join(", ", tried.Select(t => t == EngineDefaultThreads ? "자동" : t.ToString(CultureInfo.InvariantCulture)));
+        string.Join(", ", tried.Select(t => t == LocalUpscaleArguments.AutoTile ? "자동" : t.ToString(CultureInfo.InvariantCulture)));
 }

@@ -32,7 +32,7 @@ using XView.Render.Viewport;
 namespace XView.App;
 
 /// <summary>
-/// The single window (MIXED_CHERRY_PICK.md §8). Only native interactive presents come here;
+/// The single window. Only native interactive presents come here;
 /// no XAML image control ever holds a page.
 /// </summary>
 public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands, IFilingSlotCommands,
@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
         OpenDiagnosticLog.Completed(origin, path, requestId, false, result.Error.ToString());
         // A neighbour listing taken before this open names files the new volume may not have:
         InvalidateNeighbors();
-        // And the position describes a book that is no longer open. BOOK_LOAD's error path does the
+        // And the position describes a book that is no longer open. The book-load error path does the
         // same clear — the outcome-driven model ran the book too long without ending the position.
         ViewerHost.ClearFolderPosition();
         // Cleared on failure so a progress display held back for the first content is not left
@@ -662,7 +662,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
     //
     // Each command travels the same path the keyboard and the wheel use: a Post into the render
     // thread's lossy mailbox. None of them mutate shared state here, which is what keeps the
-    // state owned by a single thread (DATA_CONTRACTS.md §7).
+    // state owned by a single thread.
 
     public void GoToFirstPage() => Post(new RenderCommand(RenderCommandKind.First));
 
@@ -1017,7 +1017,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             XamlRoot = root,
             Title = "xview 정보",
             // The stamp is the same two lines a bug report carries, so a reader reads off the version
-            // without going through the file a support request names (FEATURE.md §15).
+            // without going through the file a support request names.
             Content = BuildStamp.Line + "\n"
                 + $".NET {Environment.Version}\n\n"
                 + "Windows 전용 만화책·거대 이미지 뷰어.\n"
@@ -1232,7 +1232,7 @@ public sealed partial class MainWindow : Window, IViewerCommands, IShellCommands
             // The session is recorded only after both surfaces loaded; an earlier return leaves
             // _dropComparison null, so ClearDropComparison has nothing to remove.
             _dropComparison = new DropComparison(workDirectory, droppedPath, currentName, partner);
-            // Work directory shielding (section 8.3): CleanupObsoleteWorkDirectories must not take
+            // Work directory shielding: CleanupObsoleteWorkDirectories must not take
             // the directory away while the compare split is still reading from it.
             _upscaleWorkDirectoriesInUse.Add(workDirectory);
             kept = true;

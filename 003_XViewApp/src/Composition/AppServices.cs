@@ -6,8 +6,8 @@ using XView.Core.Sources;
 
 namespace XView.App.Composition;
 
-// The read stack, wired once at launch behind the engine's contracts (contract 10.1,
-// 10.12 dependency injection). It holds no per-book state.
+// The read stack, wired once at launch behind the engine's contracts by dependency injection.
+// It holds no per-book state.
 public sealed class AppServices : IDisposable
 {
     private readonly BufferPool _pool;
@@ -26,22 +26,22 @@ public sealed class AppServices : IDisposable
         ISourceRegistry sources = new SourceRegistry();
         // Archive formats share one priority, above the folder source at 10, so archive factories
         // are consulted before the folder fallback.
-        sources.Register(new ZipPageSourceFactory(), priority: 100); // contract 3.2
-        sources.Register(new RarPageSourceFactory(), priority: 100); // contract 3.3
-        sources.Register(new SevenZipPageSourceFactory(), priority: 100); // contract 3.4
+        sources.Register(new ZipPageSourceFactory(), priority: 100);
+        sources.Register(new RarPageSourceFactory(), priority: 100);
+        sources.Register(new SevenZipPageSourceFactory(), priority: 100);
         sources.Register(new FolderPageSourceFactory(), priority: 10);
 
         IDecoderRegistry decoders = new DecoderRegistry();
         // PNG outranks the general Skia decoder, and TIFF sits below it, so a format two decoders
         // both accept goes to the higher priority.
-        decoders.Register(new PngDecoder(), priority: 110); // contract 4.4
-        decoders.Register(new SkiaDecoder(), priority: 100); // contract 4.3
-        decoders.Register(new TiffDecoder(), priority: 90); // contract 4.5
+        decoders.Register(new PngDecoder(), priority: 110);
+        decoders.Register(new SkiaDecoder(), priority: 100);
+        decoders.Register(new TiffDecoder(), priority: 90);
         StartupTrace.Mark("services-decoders");
 
         // The pool is the only disposable owned here; registries are assigned after it so every
         // exposed member exists once construction returns.
-        _pool = new BufferPool(pixelBudgetBytes); // contract 4.2
+        _pool = new BufferPool(pixelBudgetBytes);
         Sources = sources;
         Decoders = decoders;
         StartupTrace.Mark("services-done");

@@ -1,7 +1,7 @@
 namespace XView.App.Composition;
 
 // A drop batch opens its first valid path immediately and queues only when more than one path is
-// present. Keeping this distinction pure lets the viewer satisfy contract 8.1.
+// present. Keeping this distinction pure lets the viewer rely on it.
 internal readonly record struct OpenBatchPlan(string? First, bool NeedsQueue)
 {
     internal static OpenBatchPlan From(IReadOnlyList<string> paths)

@@ -1,6 +1,6 @@
 namespace XView.App.Composition;
 
-// Contract 4.2 budgets process-wide RGBA pixel memory. The user's setting is megabytes; a value
+// The budget covers process-wide RGBA pixel memory. The user's setting is megabytes; a value
 // of zero or less selects the automatic budget, one eighth of the memory available to the
 // process, clamped between the minimum and maximum below.
 internal static class PixelBudgetPolicy

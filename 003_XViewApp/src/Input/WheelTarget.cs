@@ -3,7 +3,7 @@ namespace XView.App.Input;
 /// <summary>
 /// What an unmodified wheel turn does, as a persisted setting.
 ///
-/// <c>HugeImage</c> is the application's identity (P-036): a reader of huge
+/// <c>HugeImage</c> is the application's identity: a reader of huge
 /// images, where rolling the wheel through a manga page is the natural reading
 /// motion. <c>Pages</c> is the ordinary reader behaviour — a notch turns
 /// a whole page — which a reader of already-page-sized images may prefer.

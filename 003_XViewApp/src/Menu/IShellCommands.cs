@@ -23,7 +23,7 @@ public interface IShellCommands
     /// any heading it carried; where the book file itself says it was taken when
     /// it carries no GPS of its own — an archive entry, the folder holding a
     /// subbook, or a virtual page — drawn so a subbook does not read as where the
-    /// picture was taken (*P-053-4*); and honest emptiness.
+    /// picture was taken; and honest emptiness.
     /// </summary>
     string? DescribeCoordinateLine(out bool isAnswer);
 

@@ -178,7 +178,7 @@ public sealed partial class FolderPositionOverlay : UserControl
         if (names.Count == 0)
         {
             // EmptyText carries the reason — "nothing here" and
-            // "the filter matched nothing" (L11).
+            // "the filter matched nothing".
             _directory = directoryPath;
             Rebuild(names);
             _currentIndex = -1;
@@ -308,7 +308,7 @@ public sealed partial class FolderPositionOverlay : UserControl
         _titleDrag = 0;
 
         // The dock drives IsDockedRight; assigning first would snap the
-        // panel to its old edge for one frame before the flip. Per panel (L9).
+        // panel to its old edge for one frame before the flip. Per panel.
         IsDockedRight = dock;
         Commands?.SetFolderListDock(dock);
         MaybeHide();
@@ -335,7 +335,7 @@ public sealed partial class FolderPositionOverlay : UserControl
     {
         ArgumentNullException.ThrowIfNull(e);
         _sawGrabStart = false;
-        // Per panel: one panel's width never reaches the other (L9).
+        // Per panel: one panel's width never reaches the other.
         Commands?.SetFolderListWidth(_panelWidth);
         MaybeHide();
         e.Handled = true;
@@ -473,7 +473,7 @@ public sealed partial class FolderPositionOverlay : UserControl
         Reveal();
     }
 
-    /// A closed panel never takes a pointer (L13).
+    /// A closed panel never takes a pointer.
     private void ApplyInteractivity()
     {
         var interactive = _isPinned || _pointerOverPanel;
@@ -571,7 +571,7 @@ public sealed partial class FolderPositionOverlay : UserControl
     }
 
     /// Command-initiated values (toolbar cycle, Alt+arrow, restored session)
-    /// reach the panel through PanelOpacity, never through this path (L9).
+    /// reach the panel through PanelOpacity, never through this path.
     private void OnOpacityChanged(object sender, RangeBaseValueChangedEventArgs e)
     {
         if (_applyingOpacity) return;
@@ -580,7 +580,7 @@ public sealed partial class FolderPositionOverlay : UserControl
         Backdrop.Opacity = _panelOpacity;
         // The menu's Opacity item and Alt+Down/Up read IsOpacityAt(), which
         // only learns here that a drag has landed — the per-panel event alone
-        // would leave it a step behind (L9).
+        // would leave it a step behind.
         Commands?.SetFolderListOpacity(_panelOpacity);
         HoldOpen();
     }

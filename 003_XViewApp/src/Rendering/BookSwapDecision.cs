@@ -21,7 +21,7 @@ internal enum BookSwapDecision
     /// The decode failed, so there is no image to show. The shell announces the
     /// failure — for a freshly opened book that carries the file-specific reason
     /// and replaces the keep-showing-the-old-book fallback — instead of leaving
-    /// a blank surface described as "전환 미완료" (*QA-027-1*).
+    /// a blank surface described as "전환 미완료".
     /// </summary>
     Failed,
 

@@ -23,7 +23,7 @@ internal enum StartupRole
     /// <summary>
     /// Deferred, but there is nothing to defer to: delivering the request would
     /// need this process's own window LIST-box, which freezes under a
-    /// wineventhook (`.docs/issues/280.md`). Continue as a normal launch
+    /// wineventhook. Continue as a normal launch
     /// instead of exiting — two windows for one request is the cost of never
     /// losing one.
     /// </summary>

@@ -7,7 +7,7 @@ public enum TranslateSaveMode
 {
     /// <summary>
     /// A sibling named by suffix; the source is never rewritten, so the same page is
-    /// requested again until the problem is fixed (BP-040).
+    /// requested again until the problem is fixed.
     /// </summary>
     NewFile,
 

@@ -1,8 +1,7 @@
 namespace XView.App.Upscale;
 
 /// <summary>
-/// The seam between <see cref="UpscaleController"/> and the AI process
-/// (`.docs/issues/343.md` S-1).
+/// The seam between <see cref="UpscaleController"/> and the AI process.
 /// </summary>
 internal interface IUpscaleEngine
 {

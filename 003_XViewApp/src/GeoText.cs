@@ -33,7 +33,7 @@ internal static class GeoText
 	/// <summary>Null for a success (the card shows the coordinate instead).</summary>
 	public static string? Reason(GeoPickResult result)
 	{
-		string? result2 = result switch
+		return result switch
 		{
 			GeoPickResult.NoPointer => "좌표 — 마우스 포인터가 그림 칸 위에 있을 때만 알려 드립니다",
 			GeoPickResult.NoCursor => "좌표 — 마우스 자리를 읽지 못했습니다 (다시 눌러 보세요)",
@@ -43,20 +43,14 @@ internal static class GeoText
 			GeoPickResult.Unprojectable => "좌표 — 이 자리는 좌표계 밖입니다",
 			_ => null,
 		};
-
-		return result2;
 	}
 
 	/// <summary>The fixed (non-configurable) query URL for a picked point on the
 	/// chosen <see cref="GeoMapService"/>. Culture-invariant coordinates.</summary>
 	public static string MapUrl(GeoMapService service, GeoPoint point, string label)
 	{
-		// The same local holds latitude and then longitude; lat and lon are both fixed before the
-		// URL is built.
-		double latitude = point.Latitude;
-		string lat = latitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
-		latitude = point.Longitude;
-		string lon = latitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
+		string lat = point.Latitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
+		string lon = point.Longitude.ToString(CoordinateFormat, CultureInfo.InvariantCulture);
 		return service switch
 		{
 			GeoMapService.Naver => string.Create(CultureInfo.InvariantCulture, $"https://map.naver.com/p/search/{Uri.EscapeDataString(lat + "," + lon)}"),

@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         // Awaiting the build task also surfaces its construction failure; the listed kinds are
         // swallowed so shutdown continues.
         try { (await task.ConfigureAwait(true)).Dispose(); }
-        catch (Exception source) when (source is IOException or UnauthorizedAccessException or NotSupportedException or OperationCanceledException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException or OperationCanceledException)
         { }
     }
 
@@ -202,14 +202,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
     private void ApplyStartupPreferences()
     {
         ViewPreferences view = _settings.View;
-        RenderCommand command = new RenderCommand(RenderCommandKind.SetViewMode, (int)view.ViewMode);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetReadingDirection, (int)view.Direction);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetFitMode, (int)view.Fit);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetShrinkOversizedOnly, _pending.ShrinkOversizedOnly ? 1f : 0f);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.SetViewMode, (int)view.ViewMode));
+        Post(new RenderCommand(RenderCommandKind.SetReadingDirection, (int)view.Direction));
+        Post(new RenderCommand(RenderCommandKind.SetFitMode, (int)view.Fit));
+        Post(new RenderCommand(RenderCommandKind.SetShrinkOversizedOnly, _pending.ShrinkOversizedOnly ? 1f : 0f));
         Chrome.SetAlwaysOnTop(view.AlwaysOnTop);
         _viewerState.IsToolBarPinned = view.ToolbarPinned;
         TitleBar.SetMenuPinned(_viewerState.IsToolBarPinned);
@@ -238,12 +234,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
             DiagnosticLog.Write("filter-policy", $"requested={image.FilterLevel} policy={_filter.Settings.Level} enabled={_filter.IsEnabled} soften={_filter.Settings.ClampedSoftenAmount:F2} sharpen={_filter.Settings.ClampedSharpenAmount:F2}");
         }
         // The scaling and brightness ride the command queue, followed by a repaint.
-        RenderCommand command = new RenderCommand(RenderCommandKind.SetInterpolation, (int)image.Interpolation);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.SetBrightness, image.Brightness);
-        Post(command);
-        command = new RenderCommand(RenderCommandKind.Redraw);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.SetInterpolation, (int)image.Interpolation));
+        Post(new RenderCommand(RenderCommandKind.SetBrightness, image.Brightness));
+        Post(new RenderCommand(RenderCommandKind.Redraw));
     }
 
     /// <summary>
@@ -521,14 +514,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
     /// </summary>
     private void OnFirstPagePainted()
     {
-        int? page = _reopenPageAfterImageSave;
-        if (page.HasValue)
+        if (_reopenPageAfterImageSave is int page)
         {
-            int value = page.GetValueOrDefault();
             // Cleared before posting so a later first paint does not jump back to the same page.
             _reopenPageAfterImageSave = null;
-            RenderCommand command = new RenderCommand(RenderCommandKind.GoToPage, value);
-            Post(command);
+            Post(new RenderCommand(RenderCommandKind.GoToPage, page));
         }
         string path = _deferredNeighborPath;
         // Taken and cleared at once, so the neighbor refresh runs at most once per deferred path.
@@ -615,10 +605,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         }
         catch (OperationCanceledException) { }
         catch (COMException) when (_closing.IsCancellationRequested) { }
-        catch (Exception source)
+        catch (Exception exception)
         {
-            DiagnosticLog.Write("translate-queue-loop-failed", "type=" + source.GetType().Name + " message=" + source.Message);
-            Notify("AI 번역 대기열을 계속하지 못했습니다: " + source.Message);
+            DiagnosticLog.Write("translate-queue-loop-failed", "type=" + exception.GetType().Name + " message=" + exception.Message);
+            Notify("AI 번역 대기열을 계속하지 못했습니다: " + exception.Message);
         }
         finally
         {
@@ -681,7 +671,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
     {
         UpscaleQueue.Update(job.Id, "준비 중…", 0);
         string scratchRoot = XView.App.Upscale.UpscalePaths.ResolveRoot(_settings.Upscale.WorkRoot);
-        (bool made, string scratchDirectory, string realizationIssue) = await Task.Run(() =>
+        (bool made, string scratchDirectory, string failure) = await Task.Run(() =>
         {
             if (!XView.App.Upscale.UpscalePaths.TryCreateWorkDirectory(scratchRoot, out string folder, out string detail))
                 return (false, string.Empty, detail);
@@ -689,9 +679,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IViewerComman
         }, cancellationToken).ConfigureAwait(true);
         if (!made)
         {
-            // realizationIssue is always set by the lambda, so the fallback text applies only if
+            // failure is always set by the lambda, so the fallback text applies only if
             // detail came back null.
-            FailTranslate(job, realizationIssue ?? "작업 폴더를 만들 수 없습니다.");
+            FailTranslate(job, failure ?? "작업 폴더를 만들 수 없습니다.");
             return;
         }
         // The work folder is marked in use so that sweeps leave it alone.

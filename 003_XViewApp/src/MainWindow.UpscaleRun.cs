@@ -148,16 +148,16 @@ namespace XView.App
                 // Each failed model is retried exactly once, in place in its own slot. A retry
                 // that fails again is not retried. Only transient failures qualify; see
                 // IsRetryableUpscaleFailure.
-                for (var attempt = 0; attempt < completed.Length; attempt++)
+                for (var index = 0; index < completed.Length; index++)
                 {
-                    if (!IsRetryableUpscaleFailure(completed[attempt].Result))
+                    if (!IsRetryableUpscaleFailure(completed[index].Result))
                         continue;
                     progress.SetStatus("일시적으로 실패한 모델을 다시 처리하고 있습니다: "
-                        + completed[attempt].ModelId);
+                        + completed[index].ModelId);
                     DiagnosticLog.Write("upscale-model-retry",
-                        $"model={completed[attempt].ModelId} error={completed[attempt].Result.Error} "
-                        + $"detail={completed[attempt].Result.Detail}");
-                    completed[attempt] = await RunOneAsync(completed[attempt].ModelId)
+                        $"model={completed[index].ModelId} error={completed[index].Result.Error} "
+                        + $"detail={completed[index].Result.Detail}");
+                    completed[index] = await RunOneAsync(completed[index].ModelId)
                         .ConfigureAwait(true);
                 }
                 // Support is recorded only after retries, so the remembered support reflects each
@@ -197,8 +197,7 @@ namespace XView.App
                 ResetUpscaleZoom();
                 PopulateUpscaleResultSelector(results);
                 RememberPendingUpscaleComparison(_upscaleComparison);
-                const string transition = "upscale-comparison-created";
-                DiagnosticLog.Write(transition,
+                DiagnosticLog.Write("upscale-comparison-created",
                     $"original={Path.GetFileName(originalPath)} results={string.Join(',', results.Select(item => item.ModelId))} count={results.Length} currentBook={Path.GetFileName(_currentBookPath)}");
                 // results[0] is safe here because the NothingSucceeded return above guarantees at
                 // least one result.
@@ -306,8 +305,7 @@ namespace XView.App
             }
             var previous = comparison.SelectedResultIndex;
             ShowNextUpscaleResult(comparison, forward);
-            const string transition = "upscale-comparison-navigation";
-            DiagnosticLog.Write(transition,
+            DiagnosticLog.Write("upscale-comparison-navigation",
                 $"source={source} forward={forward} from={previous} to={comparison.SelectedResultIndex} model={comparison.SelectedResult?.ModelId} currentBook={Path.GetFileName(_currentBookPath)} overlay={UpscaleCompareOverlay.Visibility}");
             return true;
         }
@@ -575,8 +573,7 @@ namespace XView.App
             else
             {
                 RememberPendingUpscaleComparison(comparison);
-                const string transition = "upscale-cancel-cleanup-failed";
-                DiagnosticLog.Write(transition,
+                DiagnosticLog.Write("upscale-cancel-cleanup-failed",
                     $"count={remaining.Length} files={string.Join('|', remaining.Select(Path.GetFileName))}");
                 Notify($"원본은 유지했지만 AI 결과 파일 {remaining.Length}개를 지우지 못했습니다. 다음 실행에서 다시 처리할 수 있습니다.");
             }

@@ -147,8 +147,7 @@ public sealed class RenderLoop : IAsyncDisposable
         // The renderer is created here on the calling thread. The book reaches the render thread
         // only through the command queue.
         BookView book = new(provider, title, _books.CreateRenderer(provider, _backend), initialPageIndex, mode, direction, fit);
-        RenderCommand command = new(RenderCommandKind.OpenBook, Payload: book);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.OpenBook, Payload: book));
     }
 
     /// <summary>래스터 화면으로 보여 줄 문서를 연다. 뷰의 소유권은 렌더 루프로 넘어온다.</summary>
@@ -157,8 +156,7 @@ public sealed class RenderLoop : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(ownedView);
         // Uses the OpenBook kind too. Apply tells a raster open from a book open by the payload
         // type.
-        RenderCommand command = new(RenderCommandKind.OpenBook, Payload: ownedView);
-        Post(command);
+        Post(new RenderCommand(RenderCommandKind.OpenBook, Payload: ownedView));
     }
 
 
@@ -215,14 +213,14 @@ public sealed class RenderLoop : IAsyncDisposable
     /// </summary>
     private void Pump()
     {
-        bool firstFrame = true;
+        bool needsAnotherFrame = true;
         try
         {
             while (_running)
             {
                 // The first frame, or a frame that asked for another, skips the wait so drawing
                 // continues without a new signal.
-                if (!firstFrame && Volatile.Read(ref _dirty) == 0)
+                if (!needsAnotherFrame && Volatile.Read(ref _dirty) == 0)
                 {
                     _wake.Wait(_shutdown.Token);
                 }
@@ -243,7 +241,7 @@ public sealed class RenderLoop : IAsyncDisposable
 
                 // Receives whether another frame is needed. The loop uses it as the next pass's
                 // reason to skip the wait.
-                firstFrame = RenderFrame();
+                needsAnotherFrame = RenderFrame();
             }
         }
         catch (OperationCanceledException)
@@ -274,14 +272,14 @@ public sealed class RenderLoop : IAsyncDisposable
                     Activate(_books);
                     _books.Schedule(opened, _held.IsHeld);
                 }
-                else if (command.Payload is RasterView inspected)
+                else if (command.Payload is RasterView raster)
                 {
                     Activate(_raster);
                     // Clears the previous raster readout, then records the new view as pending.
                     // OnRasterPresented promotes it to shown once it has been drawn.
                     ForgetRaster();
-                    _pendingRaster = inspected;
-                    _raster.Schedule(inspected, _held.IsHeld);
+                    _pendingRaster = raster;
+                    _raster.Schedule(raster, _held.IsHeld);
                     StartupTrace.MarkOnce("first-book-committed", ref _firstBookMarked);
 
                     // 래스터 문서도 첫 면을 기다린다.

@@ -9,7 +9,7 @@ namespace XView.Core.Sources;
 public sealed class FolderPageSource : IPageSource, IAsyncDisposable, IPageBytesOwner
 {
     /// <summary>폴더·로컬 파일은 로컬 볼륨이라 OS가 유니코드로 판독한다. 코드페이지를 추정할 근거가 없다.</summary>
-    private static readonly FilenameEncodingInfo UnicodeFromOs = new(Zip.FilenameEncodingDetector.Utf8CodePage, 1.0, true);
+    private static readonly FilenameEncodingInfo UnicodeFromOs = new(Zip.FilenameEncodingDetector.Utf8CodePage, 1.0, IsExplicitOverride: false);
 
     private readonly string _root;
     private readonly PageEntry[] _pages;

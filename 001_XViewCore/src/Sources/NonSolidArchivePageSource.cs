@@ -24,7 +24,7 @@ public sealed class NonSolidArchivePageSource : IPageSource, IPageBytesOwner
 
     public FilenameEncodingInfo FilenameEncoding => UnicodeFromArchive;
 
-    private static readonly FilenameEncodingInfo UnicodeFromArchive = new(Zip.FilenameEncodingDetector.Utf8CodePage, 1.0, true);
+    private static readonly FilenameEncodingInfo UnicodeFromArchive = new(Zip.FilenameEncodingDetector.Utf8CodePage, 1.0, IsExplicitOverride: false);
 
     internal NonSolidArchivePageSource(BookId id, ArchiveReaderPool ownedPool, ArchivePageList pageList, long maxEntryBytes)
     {

@@ -82,7 +82,7 @@ public sealed class SolidArchivePageSource : IPageSource, IPageBytesOwner
     /// <summary>
     /// Names are reported as code page 65001 with full confidence, whatever the archive holds.
     /// </summary>
-    private static readonly FilenameEncodingInfo UnicodeFromArchive = new(Zip.FilenameEncodingDetector.Utf8CodePage, 1.0, true);
+    private static readonly FilenameEncodingInfo UnicodeFromArchive = new(Zip.FilenameEncodingDetector.Utf8CodePage, 1.0, IsExplicitOverride: false);
 
     private readonly ArchiveFormat _format;
     private readonly string _path;

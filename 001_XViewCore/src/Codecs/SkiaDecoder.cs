@@ -171,34 +171,18 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
         {
             return;
         }
-        // The preview always runs to completion or failure. Cancellation is checked by the caller
-        // once the preview is done.
-        if (!pool.TryRent(plan.OutputSize.Width, plan.OutputSize.Height, PixelFormat.Bgra32Premul, out PixelBuffer? rented)
-            || rented is null)
+        // CancellationToken.None is passed, so the preview always runs to completion or failure.
+        // Cancellation is checked by the caller once the preview is done. The input is cut on
+        // purpose, so incomplete input still yields a usable preview.
+        DecodeResult? rented = RentAndFill(pool, plan, codec, null, CancellationToken.None, acceptIncompleteInput: true);
+        if (rented is not { IsSuccess: true, Buffer: not null })
         {
+            // A failed result may still carry a buffer, and it is returned to the pool here. On
+            // success, the published buffer is handed to the sink.
+            rented?.Buffer?.Dispose();
             return;
         }
-        var info = new SKImageInfo(plan.OutputSize.Width, plan.OutputSize.Height, SKColorType.Bgra8888,
-            plan.IsOpaque ? SKAlphaType.Opaque : SKAlphaType.Premul);
-        bool ok = false;
-        try
-        {
-            // The input is cut on purpose, so incomplete input still yields a usable preview.
-            SKCodecResult result = codec.GetPixels(info, (nint)rented.UnsafePointer, rented.Stride, SKCodecOptions.Default);
-            ok = result is SKCodecResult.Success or SKCodecResult.IncompleteInput;
-        }
-        finally
-        {
-            // On failure the buffer is returned to the pool here. On success, it is handed to the sink.
-            if (!ok)
-            {
-                rented.Dispose();
-            }
-        }
-        if (ok)
-        {
-            sink.Publish(rented, new DecodePreview(1, 2));
-        }
+        sink.Publish(rented.Value.Buffer!, new DecodePreview(1, 2));
     }
 
     private static unsafe DecodeResult DecodeOneShot(byte* source, int length, DecodePlan plan, IBufferPool pool,
@@ -234,8 +218,9 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
     }
 
     /// <param name="window"><c>null</c>이면 원샷, 아니면 점진.</param>
+    /// <param name="acceptIncompleteInput">The preview's cut input decodes as far as it goes and counts as a success.</param>
     private static unsafe DecodeResult? RentAndFill(IBufferPool pool, DecodePlan plan, SKCodec codec,
-        GrowingWindowStream? window, CancellationToken ct)
+        GrowingWindowStream? window, CancellationToken ct, bool acceptIncompleteInput = false)
     {
         if (!pool.TryRent(plan.OutputSize.Width, plan.OutputSize.Height, PixelFormat.Bgra32Premul, out PixelBuffer? rented)
             || rented is null)
@@ -273,7 +258,8 @@ public sealed class SkiaDecoder : IImageDecoder, IProgressiveImageDecoder, IBand
             {
                 return DecodeResult.Fail(DecodeError.Canceled, "디코딩 중 취소");
             }
-            if (result is not SKCodecResult.Success)
+            if (result is not SKCodecResult.Success
+                && !(acceptIncompleteInput && result is SKCodecResult.IncompleteInput))
             {
                 return DecodeResult.Fail(ToError(result), "픽셀 디코딩 실패");
             }

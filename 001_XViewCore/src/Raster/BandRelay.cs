@@ -91,8 +91,8 @@ internal sealed class BandRelay : IDisposable
 
     public void Recycle(in BandSlot slot)
     {
-        // After shutdown, returned buffers are simply dropped.
-        if (_free.IsAddingCompleted)
+        // After shutdown, returned buffers are simply dropped; a disposed queue can no longer be asked.
+        if (_disposed || _free.IsAddingCompleted)
         {
             return;
         }

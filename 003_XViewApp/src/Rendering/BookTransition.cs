@@ -90,9 +90,9 @@ internal sealed class BookTransition
                 return BookSwapDecision.Failed;
             }
 
-            // Ready as soon as the first page has started decoding its header, before it is fully
-            // painted.
-            if ((state & PageState.SizeKnown) != 0)
+            // Ready only once the first page's decoded pixels are resident, so the swap never shows
+            // a blank page and a decode failure is still reported above.
+            if ((state & PageState.Cached) != 0)
                 return BookSwapDecision.Ready;
         }
 

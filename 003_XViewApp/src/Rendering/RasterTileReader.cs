@@ -125,8 +125,9 @@ internal sealed class RasterTileReader : IAsyncDisposable
         }
         finally
         {
+            // The gate stays undisposed: a swap or read still waiting on it, or arriving later, takes
+            // it, finds the reader closed and returns false or Canceled. Its wait handle is never made.
             _gate.Release();
-            _gate.Dispose();
             _closing.Dispose();
         }
     }
